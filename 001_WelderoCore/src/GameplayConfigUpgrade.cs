@@ -53,7 +53,7 @@ namespace Weldero.Core
                 var live = JObject.Parse(json, settings);
                 // The current defaults are built in code, serialized and parsed again, so the
                 // comparison is by JSON structure rather than by text.
-                var current = JsonConvert.SerializeObject(new GameplayConfig { Perks = Registry.CreateDefault(includeOrange: true) }, Formatting.Indented);
+                var current = JsonConvert.SerializeObject(new GameplayConfig { Perks = Registry.CreateDefault(applyPlacementPolicy: true) }, Formatting.Indented);
                 // DeepEquals ignores formatting and comments, since the parser skips comments, so
                 // a reformatted but unchanged default still matches.
                 if (JToken.DeepEquals(live, JObject.Parse(current, settings)))

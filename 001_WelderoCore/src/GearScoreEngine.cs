@@ -177,10 +177,10 @@ namespace Weldero.Core
         private static Points Calculate(IReadOnlyList<GearScoreItem> items, IReadOnlyList<Row> source, BalanceLimits limits, bool includeNative = true)
         {
             Bucket shared = new Bucket(); Bucket[] local = items.Select(item => new Bucket()).ToArray();
-            // Local, neutral and negative rows are all kept. Any other shared perk counts once per
+            // Local, standard and negative rows are all kept. Any other shared perk counts once per
             // id: the highest amount wins, and ties go to the lowest item identity in ordinal
             // order.
-            List<Row> rows = source.Where(row => row.Rule.Local || row.Definition.Class == PerkClass.Neutral || row.Definition.Class == PerkClass.Negative).Concat(source.Where(row => !row.Rule.Local && row.Definition.Class != PerkClass.Neutral && row.Definition.Class != PerkClass.Negative).GroupBy(row => row.Perk.Id, StringComparer.Ordinal).Select(group => group.OrderByDescending(row => row.Amount).ThenBy(row => row.Item.Identity, StringComparer.Ordinal).First())).ToList();
+            List<Row> rows = source.Where(row => row.Rule.Local || row.Definition.Class == PerkClass.Standard || row.Definition.Class == PerkClass.Negative).Concat(source.Where(row => !row.Rule.Local && row.Definition.Class != PerkClass.Standard && row.Definition.Class != PerkClass.Negative).GroupBy(row => row.Perk.Id, StringComparer.Ordinal).Select(group => group.OrderByDescending(row => row.Amount).ThenBy(row => row.Item.Identity, StringComparer.Ordinal).First())).ToList();
             // For each pair, if the first perk is present, the second is dropped everywhere.
             foreach (string[] family in new[] { new[] { "yggdrasils_shelter", "emergency_ward" }, new[] { "bifrost_stride", "windstep" }, new[] { "fates_renewal", "second_breath" }, new[] { "worldsmith", "master_repair" }, new[] { "heimdalls_bastion", "runic_guard" } })
                 if (rows.Any(row => row.Perk.Id == family[0])) rows.RemoveAll(row => row.Perk.Id == family[1]);

@@ -32,7 +32,8 @@ public enum PerkVisualElements
     Frost = 1 << 1,
     Lightning = 1 << 2,
     Poison = 1 << 3,
-    Spirit = 1 << 4
+    Spirit = 1 << 4,
+    NativeMask = Fire | Frost | Lightning | Poison | Spirit
 }
 
 /// <summary>
