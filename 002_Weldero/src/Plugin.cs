@@ -274,7 +274,7 @@ namespace Weldero
             // torn-down visual system.
             Effects.EffectRuntime.Activated -= Visuals.FateVisuals.Activate;
             // Current is cleared last. After that, the static log helpers do nothing.
-            _harmony?.UnpatchSelf(); Visuals.FateVisuals.Shutdown(); UI.NornBrandAssets.Clear(); Current = null;
+            _harmony?.UnpatchAll(_harmony.Id); Visuals.FateVisuals.Shutdown(); UI.NornBrandAssets.Clear(); Current = null;
         }
 
         private void RegisterCommands()

@@ -156,7 +156,7 @@ internal static class EquipmentAudioNetwork
         internal bool Impact;
         internal float Pitch;
         internal Vector3 Position;
-        internal FateVisualStyle Style = new(FateVisualMode.None, 0, 0, 0, 0, 0, 0);
+        internal FateVisualStyle Style = new(0, 0, 0, 0, 0, 0, 0);
     }
 
     private sealed class Counter { internal int Value; }

@@ -103,6 +103,64 @@ internal static partial class EquipmentNativeAudio
         return result.OrderBy(x => x.Path, StringComparer.Ordinal).Take(6).ToArray();
     }
 
+    /// <summary>
+    /// The row's named accent effect when the game has it, else the first candidate weapon whose
+    /// own hit (impact) or start, trigger and trail (swing) effects hold suitable clips. Results
+    /// are cached until ObjectDB changes or WarmUp drops the index.
+    /// </summary>
+    internal static Sample[] Resolve(int family, bool impact)
+    {
+        if (family < 0 || family >= Weapons.Length || !ObjectDB.instance || ObjectDB.instance.m_items.Count == 0)
+            return Array.Empty<Sample>();
+        if (database != ObjectDB.instance) { sourceIndex = null; database = ObjectDB.instance; }
+        if (sourceIndex == null) { Samples.Clear(); sourceIndex = Index(); }
+        int key = family * 2 + (impact ? 1 : 0);
+        if (Samples.TryGetValue(key, out Sample[] cached)) return cached;
+        string accent = Accents[family][impact ? 1 : 0], kind = impact ? "/impact" : "/swing";
+        Sample[] result = accent.Length > 0 && sourceIndex.TryGetValue(accent, out ZSFX[] named) ? Collect(named, accent) : Array.Empty<Sample>();
+        foreach (string prefab in Weapons[family])
+            if (result.Length == 0 && sourceIndex.TryGetValue(prefab + kind, out ZSFX[] own)) result = Collect(own, prefab + kind);
+        return Samples[key] = result;
+    }
+
+    /// <summary>
+    /// Sounds keyed by effect prefab name and by "item/swing" or "item/impact", read from the
+    /// effect lists of every item, its attacks and their projectiles.
+    /// </summary>
+    private static Dictionary<string, ZSFX[]> Index()
+    {
+        Dictionary<string, List<ZSFX>> index = new();
+        void Add(string key, ZSFX[] sounds) { if (!index.TryGetValue(key, out var list)) index[key] = list = new(); list.AddRange(sounds); }
+        foreach (GameObject prefab in ObjectDB.instance.m_items)
+        {
+            ItemDrop item = prefab ? prefab.GetComponent<ItemDrop>() : null;
+            if (!item) continue;
+            List<object> owners = new() { item.m_itemData.m_shared };
+            foreach (Attack attack in new[] { item.m_itemData.m_shared.m_attack, item.m_itemData.m_shared.m_secondaryAttack })
+            {
+                if (attack == null) continue;
+                owners.Add(attack);
+                if (attack.m_attackProjectile) owners.AddRange(attack.m_attackProjectile.GetComponentsInChildren<Projectile>(true));
+            }
+            foreach (object owner in owners)
+                foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                {
+                    if (field.GetValue(owner) is not EffectList effects) continue;
+                    string name = field.Name.ToLowerInvariant();
+                    string kind = name.Contains("water") ? null : name.Contains("hit") ? "/impact"
+                        : name.Contains("start") || name.Contains("trigger") || name.Contains("trail") ? "/swing" : null;
+                    foreach (EffectList.EffectData data in effects.m_effectPrefabs ?? Array.Empty<EffectList.EffectData>())
+                    {
+                        if (data == null || !data.m_enabled || !data.m_prefab) continue;
+                        ZSFX[] sounds = data.m_prefab.GetComponentsInChildren<ZSFX>(true);
+                        Add(data.m_prefab.name, sounds);
+                        if (kind != null) Add(prefab.name + kind, sounds);
+                    }
+                }
+        }
+        return index.ToDictionary(x => x.Key, x => x.Value.Distinct().ToArray(), StringComparer.Ordinal);
+    }
+
     internal static string Describe(int family, bool impact)
     {
         Sample[] selected = Resolve(family, impact);

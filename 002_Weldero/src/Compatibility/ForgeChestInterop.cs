@@ -221,7 +221,7 @@ internal static class ForgeChestInterop
                 Crafty = Method(extensions, "IsCraftyContainer", typeof(bool), typeof(Container));
                 PullMode = Method(crafty, "PullModeAllows", typeof(bool), typeof(ZNetView));
             }
-            else if (assembly.GetName().Version is Version version && version >= new Version(1, 8, 26)) throw Failure("Container toggle API is missing");
+            else if (assembly.GetName().Version is System.Version version && version >= new System.Version(1, 8, 26)) throw Failure("Container toggle API is missing");
         }
         internal bool Prevented => Bool(Prevent.Invoke(null, null), "pulling toggle response");
         internal float Range

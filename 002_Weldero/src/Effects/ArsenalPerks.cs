@@ -279,7 +279,7 @@ namespace Weldero.Effects
                 if (EffectRuntime.Activate(player, rebuke))
                     CombatRuntime.SendProc(player, attacker,
                         frame.Blocked * EffectRuntime.Value(rebuke, "amount") / 100f,
-                        HitData.DamageType.Fire, null, "shield_rebuke");
+                        HitData.DamageType.Frost, null, "shield_rebuke");
             }
             if (frame.Timed)
             {

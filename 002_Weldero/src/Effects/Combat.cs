@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
+using Weldero.Core;
 using Weldero.Items;
 using UnityEngine;
 using static Weldero.Effects.EffectRuntime;

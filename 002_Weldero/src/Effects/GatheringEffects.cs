@@ -59,7 +59,7 @@ namespace Weldero.Effects
             var reader=GatheringRuntime.Health(__instance,__args);if(reader==null)return true;
             // The yield bonus is the sum of both perks, capped at the configured limit; the health
             // before the hit is read so a real loss can be detected afterward.
-            __state=new GatheringRuntime.ResourceContext{Previous=GatheringRuntime.Current,Yield=Mathf.Min(EffectRuntime.Limits.ResourceBonusPercent,EffectRuntime.Value(proof.Perks.FirstOrDefault(x=>x.Id=="natures_favor"&&EffectRuntime.IsImplemented(x)),"amount")+EffectRuntime.Value(proof.Perks.FirstOrDefault(x=>x.Id=="earths_bounty"&&EffectRuntime.IsImplemented(x)),"amount")),Health=reader,Before=reader(),Player=hit.GetAttacker() as Player,Stamp=stamp,Owner=target.GetZDO().GetOwner(),Target=target.GetZDO().m_uid};
+            __state=new GatheringRuntime.ResourceContext{Previous=GatheringRuntime.Current,Yield=Mathf.Min((float)EffectRuntime.Limits.ResourceBonusPercent,EffectRuntime.Value(proof.Perks.FirstOrDefault(x=>x.Id=="natures_favor"&&EffectRuntime.IsImplemented(x)),"amount")+EffectRuntime.Value(proof.Perks.FirstOrDefault(x=>x.Id=="earths_bounty"&&EffectRuntime.IsImplemented(x)),"amount")),Health=reader,Before=reader(),Player=hit.GetAttacker() as Player,Stamp=stamp,Owner=target.GetZDO().GetOwner(),Target=target.GetZDO().m_uid};
             // The previous context is kept so nested calls restore it instead of clearing it.
             GatheringRuntime.Current=__state;return true;
         }

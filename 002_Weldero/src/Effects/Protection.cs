@@ -69,8 +69,8 @@ static class DotTickScope
 /// The remaining damage is captured before the call so the added amount can be attributed; nothing
 /// is recorded when the game rejects the damage.
 /// </summary>
-[HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddFireDamage))] static class FireOwnership { static void Prefix(float ___m_fireDamageLeft, out float __state) => __state = ___m_fireDamageLeft; static void Postfix(SE_Burning __instance, float damage, float ___m_fireDamageLeft, bool __result, float __state) { if (__result) DamageTelemetry.AddDot(__instance, "fire", __state, ___m_fireDamageLeft, damage); } }
-[HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddSpiritDamage))] static class SpiritOwnership { static void Prefix(float ___m_spiritDamageLeft, out float __state) => __state = ___m_spiritDamageLeft; static void Postfix(SE_Burning __instance, float damage, float ___m_spiritDamageLeft, bool __result, float __state) { if (__result) DamageTelemetry.AddDot(__instance, "spirit", __state, ___m_spiritDamageLeft, damage); } }
+[HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddFireDamage))] static class FireOwnership { static void Prefix(float ___m_fireDamageLeft, out float __state) => __state = ___m_fireDamageLeft; static void Postfix(SE_Burning __instance, float damage, float ___m_fireDamageLeft, bool __result, float __state) { if (__result) DamageTelemetry.AddDot(__instance, "fire", __state, ___m_fireDamageLeft, damage, false); } }
+[HarmonyPatch(typeof(SE_Burning), nameof(SE_Burning.AddSpiritDamage))] static class SpiritOwnership { static void Prefix(float ___m_spiritDamageLeft, out float __state) => __state = ___m_spiritDamageLeft; static void Postfix(SE_Burning __instance, float damage, float ___m_spiritDamageLeft, bool __result, float __state) { if (__result) DamageTelemetry.AddDot(__instance, "spirit", __state, ___m_spiritDamageLeft, damage, false); } }
 [HarmonyPatch(typeof(SE_Poison), nameof(SE_Poison.AddDamage))] static class PoisonOwnership {
     static void Prefix(float ___m_damageLeft, out float __state) => __state = ___m_damageLeft;
     /// <summary>

@@ -55,7 +55,7 @@ public static class EffectRuntime
     }
     internal static State Get(Player p) => States.GetValue(p, _ => new());
     public static void Invalidate(Player p) { if (p) Get(p).Dirty = true; }
-    private static readonly Dictionary<string, PerkDefinition> Implemented = Registry.CreateDefault(syntheticCompatibility: true).ToDictionary(x => x.Id, StringComparer.Ordinal);
+    private static readonly Dictionary<string, PerkDefinition> Implemented = Registry.CreateDefault(applyPlacementPolicy: true).ToDictionary(x => x.Id, StringComparer.Ordinal);
     private static readonly HashSet<string> Diagnosed = new(StringComparer.Ordinal);
     /// <summary>
     /// Found by reflection once, at type load: every ItemData field on Humanoid, so equipment slots

@@ -273,7 +273,7 @@ internal static class ReelingScope
             + (state.MomentumUntil > Time.time ? state.Momentum : 0);
         var multiplier = EffectRuntime.Multiplier(
             drag,
-            Plugin.Settings.Limits.AttackSpeedPercent
+            (float)Plugin.Settings.Limits.AttackSpeedPercent
         );
         __instance.m_pullLineSpeed *= multiplier;
         __instance.m_pullLineSpeedMaxSkill *= multiplier;

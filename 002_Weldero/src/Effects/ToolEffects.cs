@@ -178,6 +178,27 @@ internal static class ToolEffects
     }
 }
 
+/// <summary>
+/// While a garden cell is aimed, the placement ray drops straight down onto the ground at that
+/// cell instead of following the camera, within the player's placement reach.
+/// </summary>
+[HarmonyPatch(typeof(Player), "PieceRayTest")]
+internal static class GardenRayAim
+{
+    static bool Prefix(Player __instance, ref bool __result, ref Vector3 point, ref Vector3 normal, ref Piece? piece, ref Heightmap? heightmap, ref Collider? waterSurface)
+    {
+        if (ToolEffects.GardenRay is not { } cell)
+            return true;
+        __result = Physics.Raycast(cell + Vector3.up * 5f, Vector3.down, out var hit, 10f, (int)ToolEffects.TerrainMask.GetValue(__instance))
+            && Vector3.Distance(__instance.m_eye.position, hit.point) < (float)ToolEffects.MaxDistance.GetValue(__instance);
+        point = __result ? hit.point : Vector3.zero;
+        normal = __result ? hit.normal : Vector3.zero;
+        piece = null; waterSurface = null;
+        heightmap = __result ? hit.collider.GetComponent<Heightmap>() : null;
+        return false;
+    }
+}
+
 [HarmonyPatch(typeof(Player), nameof(Player.Repair))]
 internal static class RepairScopePatch
 {

@@ -33,12 +33,12 @@ internal static class ToolModInterop
         {
             // Only these exact versions are hooked by reflection; any other version leaves the
             // integration off.
-            if (hoeInfo.Metadata.Version == new Version(2, 0, 6) || hoeInfo.Metadata.Version == new Version(2, 1, 1))
+            if (hoeInfo.Metadata.Version == new System.Version(2, 0, 6) || hoeInfo.Metadata.Version == new System.Version(2, 1, 1))
             {
                 var type = hoeInfo.Instance.GetType();
                 deltaField = AccessTools.Field(type, "lastTotalDelta");
                 resetKey = AccessTools.Method(type, "GetToolModKey");
-                if (hoeInfo.Metadata.Version == new Version(2, 1, 1))
+                if (hoeInfo.Metadata.Version == new System.Version(2, 1, 1))
                 {
                     wireDelta = FindHoeWireDelta(type);
                     // For 2.1.1 the whole hoe integration needs the wire helper, so if it is
@@ -53,7 +53,7 @@ internal static class ToolModInterop
                 }
             }
         }
-        if (Chainloader.PluginInfos.TryGetValue(AreaRepair, out var repairInfo) && repairInfo.Metadata.Version == new Version(1, 1, 7))
+        if (Chainloader.PluginInfos.TryGetValue(AreaRepair, out var repairInfo) && repairInfo.Metadata.Version == new System.Version(1, 1, 7))
         {
             var enabled = AccessTools.Field(repairInfo.Instance.GetType(), "EnableAreaRepair");
             areaEnabled = enabled?.GetValue(null);

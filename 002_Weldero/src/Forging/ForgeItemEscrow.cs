@@ -4,7 +4,6 @@ using System.Linq;
 using Weldero.Items;
 using Weldero.Networking;
 using UnityEngine;
-using ItemDrop = global::ItemDrop;
 
 namespace Weldero.Forging
 {

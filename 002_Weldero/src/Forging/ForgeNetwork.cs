@@ -162,7 +162,7 @@ namespace Weldero.Forging
                 {
                     var salvage=request.Action=="prepare-salvage";
                     var immediate=request.Action=="prepare-reforge-immediate";
-                    var kind=salvage?ForgeKind.Salvage:immediate?ForgeKind.ReforgeImmediate:ForgeKind.Reforge;
+                    var kind=salvage?ForgeKind.Salvage:immediate?ForgeKind.ImmediateReforge:ForgeKind.Reforge;
                     ValidateOrder(request.Order,salvage);
                     // Preparing again with the same transaction ID is idempotent, as long as the
                     // kind, items and materials match what was saved. Comparison is done on
@@ -170,7 +170,7 @@ namespace Weldero.Forging
                     result=journal.Find(request.TransactionId,ownerId,host);
                     if(result!=null)
                     {
-                        if(result.Kind==ForgeKind.Cancelled)throw new InvalidOperationException("This forge transaction was cancelled before preparation. Start a new transaction.");
+                        if(result.Kind==ForgeKind.Cancellation)throw new InvalidOperationException("This forge transaction was cancelled before preparation. Start a new transaction.");
                         var saved=ReadOrder(result);
                         if(result.Kind!=kind||ItemsJson(saved.Items)!=ItemsJson(request.Order.Items)||MaterialsJson(saved.Materials)!=MaterialsJson(request.Order.Materials))
                             throw new InvalidOperationException("The forge transaction is already bound to different equipment or materials.");
@@ -216,22 +216,22 @@ namespace Weldero.Forging
                 else if(request.Action=="recover")
                 {
                     result=request.TransactionId.Length==0?journal.Pending(ownerId,host):journal.Find(request.TransactionId,ownerId,host);
-                    if(result!=null&&result.State==ForgeState.PaymentConfirmed)result=MakeReady(store,result,ownerId,host);
+                    if(result!=null&&result.State==ForgeState.Paid)result=MakeReady(store,result,ownerId,host);
                 }
                 else if(request.Action=="paid")
                 {
                     result=journal.ConfirmPayment(request.TransactionId,ownerId,host,request.PaymentProof,store.Persist);
-                    if(result.State==ForgeState.PaymentConfirmed)result=MakeReady(store,result,ownerId,host);
+                    if(result.State==ForgeState.Paid)result=MakeReady(store,result,ownerId,host);
                 }
                 else if(request.Action=="decide")
-                    result=journal.DecideReforge(request.TransactionId,ownerId,host,request.Decision,store.Persist);
+                    result=journal.DecideReforge(request.TransactionId,ownerId,host,request.Decision??ForgeDecision.None,store.Persist);
                 else if(request.Action=="complete")result=journal.CompleteSalvage(request.TransactionId,ownerId,host,store.Persist);
                 else if(request.Action=="cancel")result=journal.Find(request.TransactionId,ownerId,host)==null?journal.CancelUnprepared(request.TransactionId,ownerId,host,store.Persist):journal.CancelPrepared(request.TransactionId,ownerId,host,store.Persist);
                 else throw new InvalidDataException("Unknown forge operation.");
                 // The backup is synced after every successful action, including read-only ones
                 // like recover, so a backup left behind earlier still catches up.
                 store.BackupCurrent();
-                if(result!=null&&result.Kind==ForgeKind.Cancelled)result=null;
+                if(result!=null&&result.Kind==ForgeKind.Cancellation)result=null;
                 else if(result!=null)result.GenerationSeed=0;
                 return new ForgeReply{Success=true,RequestId=request.RequestId,Action=request.Action,TransactionId=request.TransactionId,Record=result};
             }
@@ -312,7 +312,7 @@ namespace Weldero.Forging
                     throw new InvalidDataException("Forge journal and backup disagree at the same transaction revision.");
                 var state=(ForgeState)(int)old["State"];
                 // A transaction in a final state must match its backup exactly.
-                if((state==ForgeState.Completed||state==ForgeState.SalvageCompleted||state==ForgeState.NoOp||state==ForgeState.NoOpSalvage)&&!JToken.DeepEquals(current,old))
+                if((state==ForgeState.Applied||state==ForgeState.Kept||state==ForgeState.Completed||state==ForgeState.Cancelled)&&!JToken.DeepEquals(current,old))
                     throw new InvalidDataException("A finalized forge transaction differs from its backup.");
             }
         }

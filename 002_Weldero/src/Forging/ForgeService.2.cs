@@ -39,9 +39,9 @@ public static partial class ForgeService
     /// </summary>
     public static bool HasChoice => session is { Paid: true } && record?.State == ForgeState.ChoiceReady && CandidateItem != null;
     /// <summary>
-    /// Unpaid and cancellable only before any server state past Quoted.
+    /// Unpaid and cancellable only before any server state past Prepared.
     /// </summary>
-    public static bool PendingUnpaid => !corrupt && session != null && !session.Paid && record is null or { State: ForgeState.Quoted };
+    public static bool PendingUnpaid => !corrupt && session != null && !session.Paid && record is null or { State: ForgeState.Prepared };
     public static bool PendingPaid => !corrupt && session is { Paid: true };
     public static bool PendingSalvage => session is { Kind: ForgeKind.Salvage };
     public static bool CanCancel => !Busy && PendingUnpaid;
@@ -55,7 +55,7 @@ public static partial class ForgeService
     public static Fateprint? LastReforgedFate { get; private set; }
     // Quick Reforge deliberately reuses the paid, saved state machine but never persists or
     // offers an undecided candidate. Its deferred notification belongs to the presentation API.
-    private static bool IsReforge(ForgeKind kind) => kind == ForgeKind.Reforge || kind == ForgeKind.QuickReforge;
+    private static bool IsReforge(ForgeKind kind) => kind == ForgeKind.Reforge || kind == ForgeKind.ImmediateReforge;
 
     public static void Initialize()
     {
@@ -213,7 +213,7 @@ public static partial class ForgeService
                 Id = Guid.NewGuid().ToString("N"),
                 Authority = NetworkAuthority.TrustFingerprint,
                 World = World(),
-                Kind = salvage ? ForgeKind.Salvage : ForgeKind.QuickReforge,
+                Kind = salvage ? ForgeKind.Salvage : ForgeKind.ImmediateReforge,
                 Order = order,
                 Proof = Guid.NewGuid().ToString("N")
             };
@@ -245,7 +245,7 @@ public static partial class ForgeService
         if (zdo is null) { throw new InvalidOperationException(ForgeRules.T("Open a crafting station to start the operation.", "Öffne eine Werkstation, um den Vorgang zu starten.")); }
         Send(new ForgeRequest
         {
-            Action = session!.Kind == ForgeKind.QuickReforge
+            Action = session!.Kind == ForgeKind.ImmediateReforge
                 ? "prepare-reforge-immediate"
                 : session.Kind == ForgeKind.Reforge ? "prepare-reforge" : "prepare-salvage",
             Order = session.Order, StationUser = zdo.m_uid.UserID, StationId = zdo.m_uid.ID
@@ -268,7 +268,7 @@ public static partial class ForgeService
     });
 
     public static void Keep() => Decide(ForgeDecision.Keep);
-    public static void Apply() => Decide(ForgeDecision.ApplyNew);
+    public static void Apply() => Decide(ForgeDecision.Apply);
 
     private static void Decide(ForgeDecision decision) => Try(() =>
     {
@@ -338,7 +338,7 @@ public static partial class ForgeService
             Finish(ForgeRules.T("Unpaid operation cancelled.", "Unbezahlter Vorgang abgebrochen."));
             return;
         }
-        if (next.State is ForgeState.Quoted)
+        if (next.State is ForgeState.Prepared)
         {
             // For unpaid sessions the order of checks matters. An unpaid choice-style Reforge is
             // cancelled, any other unpaid kind pays locally, and a paid one only resends its
@@ -347,10 +347,10 @@ public static partial class ForgeService
             if (!session.Paid) { Pay(); return; }
             Send(new ForgeRequest { Action = "paid", PaymentProof = session.Proof }); return;
         }
-        // Every state beyond Quoted or Cancelled implies the server holds payment. Without a saved
+        // Every state beyond Prepared or Cancelled implies the server holds payment. Without a saved
         // local payment, continuing could deliver items or materials that were never debited.
         if (!session.Paid) { throw new InvalidDataException("The paid server receipt has no matching saved character payment. Recovery stopped to prevent item or material duplication."); }
-        if (next.State == ForgeState.Reserved)
+        if (next.State == ForgeState.Paid)
         { Send(new ForgeRequest { Action = "paid", PaymentProof = session.Proof }); return; }
         if (IsReforge(next.Kind))
         {
@@ -361,10 +361,10 @@ public static partial class ForgeService
                 // offered again after a reload.
                 Send(new ForgeRequest { Action = "decide", Decision = ForgeDecision.Keep }); return;
             }
-            if (next.State is ForgeState.NewKept or ForgeState.Completed) { DeliverReforge(next); return; }
+            if (next.State is ForgeState.Kept or ForgeState.Applied) { DeliverReforge(next); return; }
             throw new InvalidDataException("Unexpected reforge receipt state.");
         }
-        if (next.State is ForgeState.SalvagePaid or ForgeState.SalvageCompleted)
+        if (next.State is ForgeState.SalvageReady or ForgeState.Completed)
         { DeliverSalvage(next); return; }
         throw new InvalidDataException("Unexpected salvage receipt state.");
     }
@@ -488,9 +488,9 @@ public static partial class ForgeService
         // The completion notice fires only for a Quick Reforge that completed and was never
         // delivered before. A recovered delivery never fires the event a second time.
         var notifyCompletion = !session.Delivered &&
-                               session.Kind == ForgeKind.QuickReforge &&
-                               receipt.Kind == ForgeKind.QuickReforge &&
-                               receipt.State == ForgeState.Completed;
+                               session.Kind == ForgeKind.ImmediateReforge &&
+                               receipt.Kind == ForgeKind.ImmediateReforge &&
+                               receipt.State == ForgeState.Applied;
         var original = CurrentItem;
         Fateprint? completedFate = null;
         if (!session.Delivered)
@@ -498,7 +498,7 @@ public static partial class ForgeService
             var item = CurrentItem ?? throw new InvalidOperationException(ForgeRules.T("Return the original item to your inventory, then recover.", "Lege das ursprüngliche Item ins Inventar zurück und stelle den Vorgang wieder her."));
             Checkpoint(() =>
             {
-                if (receipt.State == ForgeState.Completed)
+                if (receipt.State == ForgeState.Applied)
                 {
                     var old = item.GetMaxDurability() > 0 ? Mathf.Clamp01(item.m_durability / item.GetMaxDurability()) : 1;
                     var signed = JsonConvert.DeserializeObject<SignedFate>(receipt.CandidatePayload) ?? throw new InvalidDataException("Missing candidate.");
@@ -513,13 +513,13 @@ public static partial class ForgeService
                 else
                 {
                     session.Delivered = true;
-                    session.Decision = receipt.State == ForgeState.Completed
-                        ? ForgeDecision.ApplyNew
+                    session.Decision = receipt.State == ForgeState.Applied
+                        ? ForgeDecision.Apply
                         : ForgeDecision.Keep;
                 }
             });
         }
-        var message = receipt.State == ForgeState.Completed
+        var message = receipt.State == ForgeState.Applied
             ? ForgeRules.T("New Fateprint applied. Item level preserved.", "Neuer Fateprint übernommen. Item-Stufe beibehalten.")
             : ForgeRules.T("Original kept. This roll's materials were consumed.", "Original behalten. Die Materialien dieses Wurfs wurden verbraucht.");
         if (notifyCompletion) { Finished(message); } else { Finish(message); }
@@ -544,7 +544,7 @@ public static partial class ForgeService
         if (session is null) { return; }
         if (!session.Delivered)
         {
-            if (receipt.State == ForgeState.SalvageCompleted)
+            if (receipt.State == ForgeState.Completed)
             {
                 // The paid checkpoint persists in the same save that finalizes it.  If the
                 // server has Completed but the saved checkpoint carries no payout, this
@@ -565,7 +565,7 @@ public static partial class ForgeService
         }
         // Delivery is saved locally before the server is told to complete. If that message is
         // lost, recovery finds Delivered set and only resends complete.
-        if (receipt.State != ForgeState.SalvageCompleted) { Send(new ForgeRequest { Action = "complete" }); return; }
+        if (receipt.State != ForgeState.Completed) { Send(new ForgeRequest { Action = "complete" }); return; }
         Finish(ForgeRules.T("Equipment salvaged. Materials returned to your inventory.", "Ausrüstung verwertet. Materialien wurden deinem Inventar hinzugefügt."));
     }
 
@@ -871,6 +871,17 @@ public static partial class ForgeService
             flags = owner.GetInventory().GetAllItems().Concat(references)
                 .Distinct()
                 .ToDictionary(item => item, item => item.m_equipped);
+        }
+
+        internal void Restore(Player owner)
+        {
+            foreach (var slot in slots) { slot.Key.SetValue(owner, slot.Value); }
+            foreach (var flag in flags) { flag.Key.m_equipped = flag.Value; }
+            Setup.Invoke(owner, null);
+            // The rollback counts only when the slots, flags and interop equipment read back as captured.
+            if (slots.Any(slot => slot.Key.GetValue(owner) != slot.Value) || flags.Any(flag => flag.Key.m_equipped != flag.Value) || extra.Except(EquipmentInterop.Equipped(owner)).Any() ||
+                !new HashSet<ItemDrop.ItemData>(EquipmentInterop.ReferencedEquipment(owner)).SetEquals(references.OfType<ItemDrop.ItemData>()))
+            { throw new InvalidOperationException("The equipped items did not return to their saved state."); }
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Weldero.Items;
 public static class Classification {
     public static Func<GameplayConfig> ConfigProvider { get; set; }
 
-    public static ItemProfile Describe(ItemDrop.ItemData item) {
+    public static ItemProfile Describe(this ItemDrop.ItemData item) {
         var shared = item?.m_shared;
         if (shared == null) {
             return null;
@@ -287,7 +287,7 @@ public static class Classification {
     /// Uses the drop prefab, falls back to the ObjectDB lookup, and finally uses the shared name.
     /// The name "Sword(Clone)" becomes "Sword", so instances match override keys.
     /// </summary>
-    public static string PrefabName(ItemDrop.ItemData item) {
+    public static string PrefabName(this ItemDrop.ItemData item) {
         var prefab = item.m_dropPrefab;
         if (prefab == null && ObjectDB.instance != null) {
             prefab = ObjectDB.instance.GetItemPrefab(item.m_shared);

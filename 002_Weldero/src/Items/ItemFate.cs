@@ -54,7 +54,7 @@ namespace Weldero.Items
         /// Returns the verified Fateprint, or null when it is absent, unparseable or unverified.
         /// Data that fails is never removed from the item; only its effects are withheld.
         /// </summary>
-        public static Fateprint Read(ItemDrop.ItemData item)
+        public static Fateprint Read(this ItemDrop.ItemData item)
         {
             if (item?.m_customData == null || !item.m_customData.TryGetValue(DataKey, out string json)) return null;
             item.m_customData.TryGetValue(SignatureKey, out string signature);

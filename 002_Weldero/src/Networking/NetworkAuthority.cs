@@ -21,6 +21,7 @@ namespace Weldero.Networking
         private const string RequestRpc = "Weldero.Authority.Request.v1";
         private const string ReplyRpc = "Weldero.Authority.Reply.v1";
         private const string Sha256Oid = "2.16.840.1.101.3.4.2.1";
+        public const string Version = Plugin.PluginVersion;
 
         private static Func<GameplayConfig> getConfig;
         private static Action<string> applyConfig;

@@ -56,7 +56,7 @@ public sealed class CompactPerkDetails : IDisposable
         _lastParentSize = _parent.rect.size;
         _title.text = data.Name + PerkTextStyle.ClassSuffix(data.Class); PerkTextStyle.Apply(_title, data.NameStyle ?? PerkTextAppearance.Plain(data.Color), data.Name.Length);
         _rarityAccent.gameObject.SetActive(PerkTextStyle.ClassLabel(data.Class).Length>0);
-        _rarityAccent.color = PerkTextStyle.ClassAccent(data.Class)*new Color(1,1,1,data.Class==PerkClass.Rare?.95f:.6f);
+        _rarityAccent.color = PerkTextStyle.ClassAccent(data.Class, Color.clear)*new Color(1,1,1,data.Class==PerkClass.Ultra?.95f:.6f);
         _body.text = (string.IsNullOrEmpty(data.ChangeLabel)?"":$"<color=#{ColorUtility.ToHtmlStringRGB(data.ChangeColor)}>{data.ChangeLabel}</color>\n\n")+data.Details;
         _quality.text = string.Join("\n",new[] {data.Quality,data.Score}.Where(s=>!string.IsNullOrEmpty(s)));
         float scale = NornUiMetrics.Scale(_parent.rect.size); Root.localScale=Vector3.one*scale;
@@ -76,7 +76,7 @@ public sealed class CompactPerkDetails : IDisposable
         // 46 is the fixed vertical padding: 12 at the top, 6 below the title, 16 below the body
         // and 12 at the bottom. The height never exceeds the space available in the parent.
         float height = Mathf.Min(maximumHeight,titleHeight+bodyHeight+qualityHeight+46f); Root.sizeDelta = new Vector2(width,height);
-        NornWidgets.At(_rarityAccent.rectTransform,2,8,data.Class==PerkClass.Rare?3:2,Mathf.Max(1f,height-16f));
+        NornWidgets.At(_rarityAccent.rectTransform,2,8,data.Class==PerkClass.Ultra?3:2,Mathf.Max(1f,height-16f));
         NornWidgets.At(_title.rectTransform, 14, 12, contentWidth, titleHeight);
         // The body takes whatever height is left, at least 1. With ellipsis overflow, any text
         // beyond that height is cut off rather than spilling over the quality line.

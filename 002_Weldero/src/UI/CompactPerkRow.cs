@@ -249,7 +249,7 @@ public sealed class CompactPerkRow : MonoBehaviour, IPointerEnterHandler, IPoint
 
     /// <summary>Stable classification tint. Hover changes only highlight opacity.</summary>
     private Color RestingColor => PerkTextStyle.ClassAccent(_data.Class, RestColor)
-        * new Color(1, 1, 1, _data.Class == PerkClass.Relic ? .10f : _data.Class == PerkClass.Fate ? .055f : 1);
+        * new Color(1, 1, 1, _data.Class == PerkClass.Ultra ? .10f : _data.Class == PerkClass.Special ? .055f : 1);
 
     public void Set(CompactPerkData data)
     {
@@ -261,7 +261,7 @@ public sealed class CompactPerkRow : MonoBehaviour, IPointerEnterHandler, IPoint
         var classified = PerkTextStyle.ClassLabel(data.Class).Length > 0;
         _rarityAccent.gameObject.SetActive(classified);
         _rarityAccent.color = PerkTextStyle.ClassAccent(data.Class, Color.clear)
-            * new Color(1, 1, 1, data.Class == PerkClass.Relic ? 0.95f : 0.6f);
+            * new Color(1, 1, 1, data.Class == PerkClass.Ultra ? 0.95f : 0.6f);
         // Snap instead of animating so a recycled row never fades from the previous perk's colour.
         _highlight.Snap(IsHovered ? HoverColor : RestingColor);
         var projection = CompactPerkProjection.FromSummary(data.Summary);
@@ -319,7 +319,7 @@ public sealed class CompactPerkRow : MonoBehaviour, IPointerEnterHandler, IPoint
         var c = _columns.Value;
         Root.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, _width);
         Root.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
-        NornWidgets.At(_rarityAccent.rectTransform, 0f, 3f, _data.Class == PerkClass.Relic ? 3f : 2f, Mathf.Max(1f, height - 6f));
+        NornWidgets.At(_rarityAccent.rectTransform, 0f, 3f, _data.Class == PerkClass.Ultra ? 3f : 2f, Mathf.Max(1f, height - 6f));
         _name.fontSize = c.NameFontSize;
         // Horizontal signs align across every row while the right edge keeps the chance gutter.
         NornWidgets.At(_change.rectTransform, Padding, 0, MarkerWidth, height);

@@ -45,7 +45,7 @@ public static class EquipmentComparison
             model.AutomaticSwapResolved = reference == null && resolved;
             model.Status = model.Baseline == null ? ComparisonStatus.NoBaseline
                 : candidate == model.Baseline ? ComparisonStatus.SameItem
-                : ComparisonStatus.Ready;
+                : ComparisonStatus.Compared;
             model.Summary = model.Status == ComparisonStatus.NoBaseline
                 ? (german ? "Nichts Vergleichbares ausgerüstet. Angezeigt werden die Werte dieses Gegenstands."
                           : "Nothing comparable equipped. Showing this item's values.")
@@ -476,7 +476,7 @@ public static class EquipmentComparison
             After = after,
             BeforeActive = oldRuns,
             AfterActive = newRuns,
-            Change = before == null ? PerkChange.Added : after == null ? PerkChange.Removed : same ? PerkChange.Unchanged : PerkChange.Changed,
+            Change = before == null ? PerkChange.Gained : after == null ? PerkChange.Lost : same ? PerkChange.Unchanged : PerkChange.Changed,
         };
     }
 
@@ -506,7 +506,7 @@ public static class EquipmentComparison
         // from 10 to 8 gives a delta of -2 and a result of +1.
         int raw = Math.Sign(delta) * (parameter.HigherIsBetter ? 1 : -1);
         // A curse flips the result once more, so a stronger curse counts as worse.
-        return raw * (definition.Class == PerkClass.Curse ? -1 : 1);
+        return raw * (definition.Class == PerkClass.Negative ? -1 : 1);
     }
 
     private static void AddEquipmentNotes(ItemDrop.ItemData candidate, Player player, bool manual, List<string> notes, bool german)

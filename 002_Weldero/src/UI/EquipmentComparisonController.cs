@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using BepInEx.Configuration;
-using Weldero.Core.Runtime;
+using Weldero.Core;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;

@@ -178,7 +178,7 @@ namespace Weldero.UI {
         }
 
         private void ItemBanner(ItemDrop.ItemData item,string label,Weldero.Core.Fateprint fate,RectTransform parent) {
-            var banner=Card("ItemBanner",FateUi.ColorOf(fate?.Rank ?? Rank.Common),parent);
+            var banner=Card("ItemBanner",FateUi.ColorOf(fate?.Rank ?? 0),parent);
             banner.gameObject.AddComponent<LayoutElement>().flexibleWidth=1;
             var identity=NornWidgets.Rect("ItemIdentity",banner); var identityLayout=identity.gameObject.AddComponent<LayoutElement>();
             var icon=NornWidgets.Rect("Icon",identity); NornWidgets.At(icon,0,4,54,54); var iconImage=icon.gameObject.AddComponent<Image>(); iconImage.sprite=item.GetIcon(); iconImage.preserveAspect=true; iconImage.raycastTarget=false; iconImage.enabled=iconImage.sprite;
@@ -265,7 +265,7 @@ namespace Weldero.UI {
             var definition=FateUi.Definition(perk.Id);
             var card=PerkCard("PerkChange_"+perk.Id,definition?.Class);
             // For a curse the colors are reversed: gaining one is shown red and losing one green.
-            string stateColor=perk.Change==PerkChange.Gained ? (definition?.Class==PerkClass.Curse ? "#F09393" : "#8FE0A2") : perk.Change==PerkChange.Lost ? (definition?.Class==PerkClass.Curse ? "#8FE0A2" : "#F09393") : "#B9C2C5";
+            string stateColor=perk.Change==PerkChange.Gained ? (definition?.Class==PerkClass.Negative ? "#F09393" : "#8FE0A2") : perk.Change==PerkChange.Lost ? (definition?.Class==PerkClass.Negative ? "#8FE0A2" : "#F09393") : "#B9C2C5";
             var title=Paragraph(card,"ChangeTitle","<color="+stateColor+">"+state+"</color>   <b>"+E(perk.Name)+"</b>"+PerkTextStyle.ClassSuffix(definition?.Class,12));
             var currentRoll=perk.After ?? perk.Before;
             // The roll after the swap is styled when there is one; otherwise the roll before is
@@ -335,11 +335,11 @@ namespace Weldero.UI {
             if ((object)_model.BaselineFate!=null && (object)_model.Baseline!=(object)_model.Candidate) { Section(T("SAVED VALUES · REFERENCE","GESPEICHERTE WERTE · REFERENZ")); ExactFate(_model.BaselineFate,_model.BaselineDiagnostic); }
             Section(T("VALHEIM ITEM DETAILS","VALHEIM-ITEMDETAILS"));
             Paragraph(_content,"NativeInfoHelp",T("Original item descriptions, native effects and set requirements. These are native tooltip values for the current character; they do not simulate the complete loadout after a swap.","Originale Beschreibungen, angeborene Effekte und Set-Anforderungen. Diese normalen Tooltip-Werte beziehen sich auf den aktuellen Charakter; sie simulieren nicht die komplette Ausrüstung nach einem Wechsel."),15,NornWidgets.Muted);
-            var nativeCandidate=Card("NativeCandidate",FateUi.ColorOf(_model.CandidateFate?.Rank ?? Rank.Common));
+            var nativeCandidate=Card("NativeCandidate",FateUi.ColorOf(_model.CandidateFate?.Rank ?? 0));
             Paragraph(nativeCandidate,"NativeTitle",T("THIS ITEM · ","DIESES ITEM · ")+ItemName(_model.Candidate,_model.CandidateFate),18);
             Paragraph(nativeCandidate,"NativeItemInfo",_model.CandidateNativeInfo,16);
             if ((object)_model.Baseline!=null && (object)_model.Baseline!=(object)_model.Candidate) {
-                var nativeBaseline=Card("NativeBaseline",FateUi.ColorOf(_model.BaselineFate?.Rank ?? Rank.Common)); Paragraph(nativeBaseline,"NativeTitle",E(_model.BaselineLabel)+" · "+ItemName(_model.Baseline,_model.BaselineFate),18); Paragraph(nativeBaseline,"NativeItemInfo",_model.BaselineNativeInfo,16);
+                var nativeBaseline=Card("NativeBaseline",FateUi.ColorOf(_model.BaselineFate?.Rank ?? 0)); Paragraph(nativeBaseline,"NativeTitle",E(_model.BaselineLabel)+" · "+ItemName(_model.Baseline,_model.BaselineFate),18); Paragraph(nativeBaseline,"NativeItemInfo",_model.BaselineNativeInfo,16);
             }
             Paragraph(_content,"RangeExplanation",T("Ranges below are the current server definitions for this rarity. Existing rolls remain saved permanently and can differ after a balance change. An item's PQS does not predict its drop chance or your final combat damage.","Die Spannen stammen aus den aktuellen Server-Regeln für diese Seltenheit. Bestehende Rolls bleiben dauerhaft gespeichert und können nach Balance-Änderungen davon abweichen. PQS sagt weder die Dropchance noch deinen endgültigen Kampfschaden aus."),15,NornWidgets.Muted);
             Paragraph(_content,"ProbabilityExplanation",E(ProbabilityText.Explanation(_german)),15,NornWidgets.Muted);
@@ -448,7 +448,7 @@ namespace Weldero.UI {
             var card=Card(name,PerkTextStyle.ClassAccent(kind,NornWidgets.Gold));
             // A curse card gets a 3-unit accent stripe. The cast assumes the Card helper creates a
             // child named "Accent".
-            if(kind==PerkClass.Curse) (card.Find("Accent") as RectTransform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal,3);
+            if(kind==PerkClass.Negative) (card.Find("Accent") as RectTransform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal,3);
             return card;
         }
         private void CreateScrollbar() { var bar=NornWidgets.Rect("Scrollbar",Scroll.transform); NornWidgets.Fill(bar,0,0,0,0); bar.anchorMin=new(1,0);bar.offsetMin=new(7,0);bar.offsetMax=new(13,0); NornWidgets.SurfaceAt(bar,NornWidgets.HeaderSurface); var handle=NornWidgets.Rect("Handle",bar); NornWidgets.Fill(handle); var graphic=NornWidgets.SurfaceAt(handle,Color.white); var scrollbar=bar.gameObject.AddComponent<Scrollbar>(); scrollbar.handleRect=handle; scrollbar.targetGraphic=graphic; scrollbar.direction=Scrollbar.Direction.BottomToTop; NornWidgets.StyleScrollbar(scrollbar); Scroll.verticalScrollbar=scrollbar; Scroll.verticalScrollbarVisibility=ScrollRect.ScrollbarVisibility.AutoHide; }

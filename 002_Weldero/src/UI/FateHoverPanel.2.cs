@@ -140,7 +140,14 @@ public sealed class FateHoverPanel : IDisposable
         if (_lastParentSize != _parent.rect.size) { Layout(); _details.Hide(); if (_placed) Place(_lastPointer); }
     }
 
-    public void ScrollBy(float delta) { }
+    public void ScrollBy(float delta)
+    {
+        if (!IsVisible) return;
+        // A positive wheel delta moves towards the top, as in NornScrollRect; the offset stays
+        // within how far the taller column overflows the viewport.
+        var overflow = Mathf.Max(0f, Mathf.Max(_nativeColumn.rect.height, _perkColumn.rect.height) - _viewport.rect.height);
+        _content.anchoredPosition = new Vector2(0f, Mathf.Clamp(_content.anchoredPosition.y - NornUiMetrics.ScrollUnits(delta, _viewport.rect.height), 0f, overflow));
+    }
 
     public void Dispose()
     { if (_disposed) return; _disposed=true; _model=null; _details.Dispose(); if (Root) { Root.gameObject.SetActive(false); UnityEngine.Object.Destroy(Root.gameObject); } _cards.Clear(); }
@@ -155,7 +162,7 @@ public sealed class FateHoverPanel : IDisposable
         // The native column follows its unwrapped text width held to 245–290; the perk column adds
         // an 18 gap and a fixed 570. Example: native 260 gives perks 848 and width 880 after 16
         // padding each side.
-        var native = Mathf.Clamp(idealNative, 245f, 290f), perks = native + 18f + 570f, width = perks + 32f;
+        float native = Mathf.Clamp(idealNative, 245f, 290f), perks = native + 18f + 570f, width = perks + 32f;
         var activeRows = _cards.Count(c => c.Root.gameObject.activeSelf);
         var subtitleH = PreferredHeight(_subtitle, width - 32f);
         var comparisonH = _comparisonContext.gameObject.activeSelf ? PreferredHeight(_comparisonContext, width - 32f) + 3f : 0f;

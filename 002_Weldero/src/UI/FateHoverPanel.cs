@@ -487,7 +487,7 @@ public sealed class FateHoverModel
                     var compact = CompactPerkData.From(definition, rolled, german, null, "");
                     // A removed penalty is shown green, because losing it is an improvement; any
                     // other removed perk is shown red.
-                    ColorUtility.TryParseHtmlString(definition?.Class == PerkClass.Penalty ? "#8FE0A2" : "#F09393", out var labelColor);
+                    ColorUtility.TryParseHtmlString(definition?.Class == PerkClass.Negative ? "#8FE0A2" : "#F09393", out var labelColor);
                     model.RemovedPerks.Add(new FateHoverPerk
                     {
                         Name = compact.Name, Effect = compact.Summary, Summary = compact.Summary,
@@ -524,14 +524,14 @@ public sealed class FateHoverModel
                 Details = compact.Details,
                 DropChance = compact.DropChance, Score = compact.Score, Color = compact.Color,
                 NameStyle = compact.NameStyle, Class = compact.Class,
-                IsPenalty = definition?.Class == PerkClass.Penalty
+                IsPenalty = definition?.Class == PerkClass.Negative
             };
             if (comparison is not null)
             {
                 item0.ChangeLabel = HoverComparison.ChangeLabel(rolled, comparison, german);
                 ColorUtility.TryParseHtmlString(HoverComparison.ChangeColor(rolled, comparison), out item0.ChangeColor);
                 var candidate = HoverComparison.CandidatePerk(rolled, comparison);
-                item0.ChangeOrder = candidate?.Change == PerkChange.Added ? 0 : candidate?.Change == PerkChange.Changed ? 1 : 2;
+                item0.ChangeOrder = candidate?.Change == PerkChange.Gained ? 0 : candidate?.Change == PerkChange.Changed ? 1 : 2;
             }
             // The cap marker is added only to supported perks that have a cap notice.
             if (supported && FateUi.CapNotice(fate, rolled).Length > 0) item0.Effect += " <color=#F0AA77>[cap: F6]</color>";

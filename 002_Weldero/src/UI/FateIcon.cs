@@ -348,7 +348,7 @@ public sealed class FateIcon : MonoBehaviour
     {
         // Iterate over a copy because Destroy ends in OnDestroy, which removes entries from Live.
         foreach (var live in Live.ToArray())
-            if (live != null) { live.Restore(); Object.Destroy(live); }
+            if (live != null) { live.Restore(); UnityEngine.Object.Destroy(live); }
         // New tables drop every owner-to-component mapping, since ConditionalWeakTable has no
         // Clear on this target.
         Live.Clear(); Icons = new ConditionalWeakTable<GameObject, FateIcon>();

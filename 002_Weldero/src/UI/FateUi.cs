@@ -136,7 +136,7 @@ public static class FateUi
     }
     public static string Describe(Fateprint fate, bool expanded)
     {
-        var Rarity = Rarity(fate);
+        var Rarity = FateUi.Rarity(fate);
         var Builder = new StringBuilder();
         if (fate.Rank == 0 && fate.Perks.Count == 0)
         {
@@ -149,7 +149,7 @@ public static class FateUi
 
         foreach (var Rolled in fate.Perks)
         {
-            var Definition = Definition(Rolled.Id);
+            var Definition = FateUi.Definition(Rolled.Id);
             if (Definition is null || !EffectRuntime.IsImplemented(Rolled))
                 Builder.Append("\n<color=#F0AA77>Unsupported effect disabled: ").Append(Escape(Rolled.Id)).Append("</color>");
             else
@@ -171,7 +171,7 @@ public static class FateUi
                         var Quality = Rolled.QualityScores.TryGetValue(Parameter.Id, out var Score) && Score is >= 0 and <= 10000
                             ? PercentageText.Format(Score / 100d)
                             : "unavailable";
-                        Builder.Append("\n  ").Append(Escape(Parameter.Id)).Append(": ").Append(Parameter.Unit == "%" ? PercentageText.Number(EffectiveParameter.Min) : EffectiveParameter.Min.ToString("F" + Parameter.Precision, System.Globalization.CultureInfo.InvariantCulture)).Append('–').Append(Parameter.Unit == "%" ? PercentageText.Number(EffectiveParameter.Max) : EffectiveParameter.Max.ToString("F" + Parameter.Precision, System.Globalization.CultureInfo.InvariantCulture)).Append(Escape(Parameter.Unit)).Append("; ").Append(Definition.Class == PerkClass.Penalty ? "severity" : "quality score").Append(" ").Append(Quality);
+                        Builder.Append("\n  ").Append(Escape(Parameter.Id)).Append(": ").Append(Parameter.Unit == "%" ? PercentageText.Number(EffectiveParameter.Min) : EffectiveParameter.Min.ToString("F" + Parameter.Precision, System.Globalization.CultureInfo.InvariantCulture)).Append('–').Append(Parameter.Unit == "%" ? PercentageText.Number(EffectiveParameter.Max) : EffectiveParameter.Max.ToString("F" + Parameter.Precision, System.Globalization.CultureInfo.InvariantCulture)).Append(Escape(Parameter.Unit)).Append("; ").Append(Definition.Class == PerkClass.Negative ? "severity" : "quality score").Append(" ").Append(Quality);
                         if (Rolled.Odds is not null && Rolled.Odds.ParameterQualityOrBetterProbabilities.TryGetValue(Parameter.Id, out var ParameterProbability))
                             Builder.Append("; this parameter quality or higher: ").Append(ProbabilityText.Percentage(ParameterProbability));
                     }
@@ -219,7 +219,7 @@ public static class FateUi
         return Total / (100d * rolled.Values.Count);
     }
     public static string PerkColor(PerkDefinition definition, RolledPerk rolled, bool active = true) => "#" + ColorUtility.ToHtmlStringRGB(PerkTextStyle.For(definition, rolled, active).NameColor);
-    public static string PerkColor(PerkClass kind) => kind switch { PerkClass.Defensive => "#C5B7F2", PerkClass.Offensive => "#E8CB85", PerkClass.Penalty => "#E7A098", _ => "#9ADDD2" };
+    public static string PerkColor(PerkClass kind) => kind switch { PerkClass.Special => "#C5B7F2", PerkClass.Ultra => "#E8CB85", PerkClass.Negative => "#E7A098", _ => "#9ADDD2" };
     public static void Tick()
     {
         EquipmentComparisonController.Tick();

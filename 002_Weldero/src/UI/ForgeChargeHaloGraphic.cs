@@ -32,7 +32,7 @@ internal sealed class ForgeChargeHaloGraphic : MaskableGraphic
                 // and 1 and half-lights hold 2.
                 var on = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(_heat * 5f - i));
                 var c = tint; c.a = .06f + on * .2f;
-                var root = new Vector2(x, y), tip = root + new Vector2(-side * s * .065f, s * .025f);
+                Vector2 root = new Vector2(x, y), tip = root + new Vector2(-side * s * .065f, s * .025f);
                 Stroke(mesh, root, tip, 1f, c);
                 Stroke(mesh, root, root + Vector2.up * s * .065f, .8f, c);
             }

@@ -1201,7 +1201,9 @@ public sealed class ForgePanel : IDisposable
         NornWidgets.StyleScrollbar(bar);
         scroll.verticalScrollbar = bar; scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
     }
-    public void ScrollPage(int direction, float deltaTime) { }
+    // Held PageUp/PageDown move 380 units a second, as in the F6 window.
+    public void ScrollPage(int direction, float deltaTime) =>
+        RestoreScroll(DetailScroll, DetailScroll.content.anchoredPosition.y + direction * 380f * deltaTime);
 
     public void Hide()
     {

@@ -28,14 +28,14 @@ namespace Weldero.UI; public static class HoverComparison{
  /// <summary>
  /// An inactive candidate perk is reported before any comparison, and its color is always neutral.
  /// </summary>
- public static string ChangeLabel(RolledPerk roll,EquipmentComparisonModel model,bool german=false){if(!PerkComparable(model))return"";var row=CandidatePerk(roll,model);if(row==null||!row.AfterActive||!Healthy(model.CandidateDiagnostic))return german?"INAKTIV":"INACTIVE";if(!Healthy(model.BaselineDiagnostic)||UnknownPrevious(roll.Id,model))return german?"NICHT VERGLICHEN":"NOT COMPARED";return row.Change switch{PerkChange.New=>german?"+ NEU":"+ NEW",PerkChange.Changed=>german?"VERÄNDERT":"CHANGED",_=>german?"GLEICH":"UNCHANGED"};}
+ public static string ChangeLabel(RolledPerk roll,EquipmentComparisonModel model,bool german=false){if(!PerkComparable(model))return"";var row=CandidatePerk(roll,model);if(row==null||!row.AfterActive||!Healthy(model.CandidateDiagnostic))return german?"INAKTIV":"INACTIVE";if(!Healthy(model.BaselineDiagnostic)||UnknownPrevious(roll.Id,model))return german?"NICHT VERGLICHEN":"NOT COMPARED";return row.Change switch{PerkChange.Gained=>german?"+ NEU":"+ NEW",PerkChange.Changed=>german?"VERÄNDERT":"CHANGED",_=>german?"GLEICH":"UNCHANGED"};}
  /// <summary>
  /// Returns amber when the changed parameters move in both directions, since they are neither all
  /// better nor all worse. Parameters whose direction is zero are ignored. With one direction, the
  /// color is green or red to match it. A new perk is colored by its class, and a negative perk that
  /// gets added counts as worse.
  /// </summary>
- public static string ChangeColor(RolledPerk roll,EquipmentComparisonModel model){var row=CandidatePerk(roll,model);if(!PerkComparable(model)||row==null||!row.AfterActive||!Healthy(model.CandidateDiagnostic)||!Healthy(model.BaselineDiagnostic)||UnknownPrevious(roll.Id,model))return NeutralColor;var definition=FateUi.Definition(roll.Id);if(definition==null)return NeutralColor;if(row.Change==PerkChange.New)return definition.Class!=PerkClass.Negative?BetterColor:WorseColor;if(row.Change!=PerkChange.Changed||row.Before==null)return NeutralColor;var directions=definition.Parameters.Where(p=>row.Before.Values.ContainsKey(p.Id)&&roll.Values.ContainsKey(p.Id)).Select(p=>EquipmentComparison.ParameterDirection(definition,p,row.Before.Values[p.Id],roll.Values[p.Id])).Where(d=>d!=0).Distinct().ToArray();return directions.Length==1?(directions[0]>0?BetterColor:WorseColor):"#E8C47A";}
+ public static string ChangeColor(RolledPerk roll,EquipmentComparisonModel model){var row=CandidatePerk(roll,model);if(!PerkComparable(model)||row==null||!row.AfterActive||!Healthy(model.CandidateDiagnostic)||!Healthy(model.BaselineDiagnostic)||UnknownPrevious(roll.Id,model))return NeutralColor;var definition=FateUi.Definition(roll.Id);if(definition==null)return NeutralColor;if(row.Change==PerkChange.Gained)return definition.Class!=PerkClass.Negative?BetterColor:WorseColor;if(row.Change!=PerkChange.Changed||row.Before==null)return NeutralColor;var directions=definition.Parameters.Where(p=>row.Before.Values.ContainsKey(p.Id)&&roll.Values.ContainsKey(p.Id)).Select(p=>EquipmentComparison.ParameterDirection(definition,p,row.Before.Values[p.Id],roll.Values[p.Id])).Where(d=>d!=0).Distinct().ToArray();return directions.Length==1?(directions[0]>0?BetterColor:WorseColor):"#E8C47A";}
  /// <summary>
  /// Matches tooltip lines to stats by their label, then checks that the printed number equals the
  /// compared stat's After value before adding a delta after it. Each stat id is annotated at most
@@ -118,7 +118,7 @@ namespace Weldero.UI; public static class HoverComparison{
  /// Non-percent numbers show at most three decimals. Examples: 1.23456 → "1.235", 2.0 → "2".
  /// </summary>
  private static string Number(double value,bool german,string unit="")=>unit=="%"?PercentageText.Number(value,german):value.ToString("0.###",CultureInfo.GetCultureInfo(german?"de-DE":"en-US"));
- private static bool Comparable(EquipmentComparisonModel model)=>model.Baseline!=null&&(model.Status==ComparisonStatus.Different||model.Status==ComparisonStatus.SameItem);
+ private static bool Comparable(EquipmentComparisonModel model)=>model.Baseline!=null&&(model.Status==ComparisonStatus.Compared||model.Status==ComparisonStatus.SameItem);
  /// <summary>
  /// Rows are matched by id only, ignoring the definition version. An inactive copy of the same perk
  /// on the baseline therefore marks every row with that id as not comparable.

@@ -33,6 +33,8 @@ internal static class NornWidgets
         return rect;
     }
 
+    internal static RectTransform AsRectTransform(this Transform transform) => (RectTransform)transform;
+
     internal static void At(RectTransform rect, float x, float y, float width, float height)
     {
         rect.anchorMin = rect.anchorMax = rect.pivot = TopLeft;

@@ -251,7 +251,7 @@ public static class PerkTextStyle
         // Matching goes by effect id when there is one, so renamed perks that share an effect
         // share a colour. Cursed always wins before any other match.
         string id = definition.Effect.Length > 0 ? definition.Effect : definition.Id;
-        if (definition.Class == PerkClass.Cursed) return Penalty;
+        if (definition.Class == PerkClass.Negative) return Penalty;
         switch (id)
         {
             case "emberbound": case "ward_fire": return Fire;

@@ -142,6 +142,20 @@ public sealed partial class FateEquipmentAnchors : MonoBehaviour
         return bones[slot];
     }
 
+    /// <summary>
+    /// Thighs, then shins, found by name as BindSurfaces finds them; cached until ClearAll or a
+    /// bone is destroyed.
+    /// </summary>
+    private Transform[] LegBones()
+    {
+        if (legBones != null && legBones.All(b => b)) return legBones;
+        var all = GetComponentsInChildren<Transform>(true).Where(t => !t.name.StartsWith("Weldero", StringComparison.Ordinal)).ToArray();
+        return legBones = new[] { "LeftUpLeg", "RightUpLeg", "LeftLeg", "RightLeg" }
+            .Select(n => all.FirstOrDefault(t => string.Equals(t.name, n, StringComparison.OrdinalIgnoreCase) ||
+                                               t.name.EndsWith(":" + n, StringComparison.OrdinalIgnoreCase)))
+            .Where(t => t).ToArray();
+    }
+
     private void SyncScale(Transform mount)
     {
         var parent = mount.parent;

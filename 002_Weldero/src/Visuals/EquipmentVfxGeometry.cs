@@ -260,6 +260,38 @@ public static partial class EquipmentVfxGeometry
             }
             UpdatePoints(targetSpace);return Points.Length>0;
         }
+        public bool Refresh(Transform? targetSpace)
+        {
+            if(disposed||Source==null)return false;
+            // Positions restart from the sampled rest pose, because ApplyBlends adds its deltas on
+            // top of them.
+            Array.Copy(layout.Vertices,positions,positions.Length);Array.Copy(layout.Normals,normals,normals.Length);
+            if(UsesBlendShapes)ApplyBlends();
+            if(UsesSkinning)
+            {
+                // Each bone's skin matrix is bone * bindpose, taken back into the renderer's space so
+                // the result is what BakeMesh would give. A destroyed bone drops out and the
+                // remaining weights are renormalised.
+                var toLocal=Source.transform.worldToLocalMatrix;
+                foreach(int bone in usedBones)
+                {
+                    boneValid[bone]=bones[bone];
+                    if(boneValid[bone]){matrices[bone]=toLocal*bones[bone].localToWorldMatrix*layout.Bindposes[bone];normalMatrices[bone]=matrices[bone].inverse.transpose;}
+                }
+                for(int i=0;i<positions.Length&&i<layout.Influences.Length;i++)
+                {
+                    Vector3 point=Vector3.zero,normal=Vector3.zero;float total=0;
+                    foreach(var influence in layout.Influences[i])
+                    {
+                        if(influence.Bone<0||influence.Bone>=boneValid.Length||!boneValid[influence.Bone]||influence.Weight<=0)continue;
+                        point+=matrices[influence.Bone].MultiplyPoint3x4(positions[i])*influence.Weight;
+                        normal+=normalMatrices[influence.Bone].MultiplyVector(normals[i])*influence.Weight;total+=influence.Weight;
+                    }
+                    if(total>0){positions[i]=point/total;normals[i]=normal/total;}
+                }
+            }
+            UpdatePoints(targetSpace);return Points.Length>0;
+        }
         private void UpdatePoints(Transform? targetSpace)
         {
             // Without a target space the points stay in the renderer's own space. Normals use the

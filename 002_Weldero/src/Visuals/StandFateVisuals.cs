@@ -155,9 +155,9 @@ public sealed class StandFateVisuals : MonoBehaviour {
     /// Index 7 is never returned. Unknown slots map to -1, which matches no model.
     /// </summary>
     private static int Target(VisSlot slot){
-        switch(slot){case VisSlot.HandLeft:return 0;case VisSlot.HandRight:return 1;case VisSlot.Chest:return 2;
-            case VisSlot.Legs:return 3;case VisSlot.Helmet:return 4;case VisSlot.Shoulder:return 5;
-            case VisSlot.Utility:return 6;case VisSlot.BackLeft:return 8;case VisSlot.BackRight:return 9;}
+        switch(slot){case VisSlot.HandRight:return 0;case VisSlot.HandLeft:return 1;case VisSlot.Helmet:return 2;
+            case VisSlot.Chest:return 3;case VisSlot.Legs:return 4;case VisSlot.Shoulder:return 5;
+            case VisSlot.Utility:return 6;case VisSlot.BackRight:return 8;case VisSlot.BackLeft:return 9;}
         return -1;
     }
     private static void Clear(GameObject model){model.GetComponent<WeaponSurfaceGlow>()?.ClearSurface();model.GetComponent<FateGlow>()?.ClearVisual();}

@@ -253,12 +253,12 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
             // meshes still get effects of a sensible size.
             float scale = Mathf.Clamp(Mathf.Max(sourceSize.x, Mathf.Max(sourceSize.y, sourceSize.z)), 0.25f, 1.5f);
             binding.Effect.SetBudget(budget);
-            binding.Effect.Configure(Rank, Seed, style, binding.Anchors, scale, setKey: setKey);
+            binding.Effect.Configure(Rank, Seed, style, binding.Anchors, scale, false, setKey: setKey);
             if (binding.Samples != null)
             {
                 binding.Effect.UpdateAnchors(binding.Anchors, binding.SampleNormals);
             }
-            binding.Surface = EquipmentSurfaceVfx.Create(source, transform, style, Seed);
+            binding.Surface = EquipmentSurfaceVfx.Create(source, transform, style, Seed, false);
             attachments.Add(binding);
         }
         BuildLods();

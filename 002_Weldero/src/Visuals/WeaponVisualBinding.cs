@@ -52,7 +52,7 @@ public static class WeaponVisualBinding
         FateGlow? old = model.GetComponent<FateGlow>();
         // Any earlier FateGlow is cleared before the surface glow is attached, so the two kinds
         // never stack on one weapon.
-        if (old) { old.ClearVisual(); Object.Destroy(old); }
+        if (old) { old.ClearVisual(); UnityEngine.Object.Destroy(old); }
         // The set palette only repaints the surface; rank, seed and perk geometry still come from
         // the snapshot.
         WeaponSurfaceGlow.Attach(model, rank, seed, setPalette == null ? style : style.WithSetPalette(setPalette), setKey);
@@ -64,6 +64,6 @@ public static class WeaponVisualBinding
         if (!model) return;
         model.GetComponent<WeaponSurfaceGlow>()?.ClearSurface();
         FateGlow? old = model.GetComponent<FateGlow>();
-        if (old) { old.ClearVisual(); Object.Destroy(old); }
+        if (old) { old.ClearVisual(); UnityEngine.Object.Destroy(old); }
     }
 }
