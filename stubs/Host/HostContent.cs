@@ -1,0 +1,71 @@
+// The game's data that the start puts in its world: a few item prefabs and recipes. Not the real game.
+using UnityEngine;
+
+namespace Weldero.Host;
+
+public static class HostContent
+{
+    public static readonly (string Name, int Amount)[] StartingItems = { ("Wood", 50), ("Iron", 60), ("Stone", 40), ("Resin", 20) };
+
+    public static void Fill(ObjectDB db, ZNetScene scene, Transform prefabs)
+    {
+        static HitData.DamageTypes Damage(float slash = 0, float blunt = 0, float pierce = 0, float chop = 0, float pickaxe = 0) =>
+            new() { m_slash = slash, m_blunt = blunt, m_pierce = pierce, m_chop = chop, m_pickaxe = pickaxe };
+        Item(db, scene, prefabs, "Wood", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 50);
+        Item(db, scene, prefabs, "Iron", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 30);
+        Item(db, scene, prefabs, "Stone", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 50);
+        Item(db, scene, prefabs, "Resin", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 50);
+        Item(db, scene, prefabs, "Tar", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 50);
+        Item(db, scene, prefabs, "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, Damage(slash: 55), 1);
+        Item(db, scene, prefabs, "AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, Damage(slash: 30, chop: 40), 1);
+        Item(db, scene, prefabs, "PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, Damage(pierce: 20, pickaxe: 40), 1).m_attack.m_pickaxeSpecial = true;
+        Item(db, scene, prefabs, "BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Damage(pierce: 32), 1).m_attack.m_bowDraw = true;
+        Item(db, scene, prefabs, "ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, default, 1);
+        Item(db, scene, prefabs, "ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "HelmetIron", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "Hammer", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "Cultivator", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "FishingRod", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Fishing, default, 1);
+        Recipe(db, "SwordIron", ("Wood", 2), ("Iron", 20));
+        Recipe(db, "AxeIron", ("Wood", 2), ("Iron", 20));
+        Recipe(db, "PickaxeIron", ("Wood", 3), ("Iron", 20));
+        Recipe(db, "BowFineWood", ("Wood", 10), ("Resin", 5));
+        Recipe(db, "ShieldWood", ("Wood", 10), ("Resin", 4));
+        Recipe(db, "ArmorIronChest", ("Iron", 20));
+        Recipe(db, "HelmetIron", ("Iron", 20));
+        Recipe(db, "Hammer", ("Wood", 3), ("Stone", 2));
+        Recipe(db, "Cultivator", ("Wood", 5), ("Iron", 5));
+        Recipe(db, "FishingRod", ("Wood", 8), ("Resin", 2));
+        Recipe(db, "Tar", ("Resin", 2));
+    }
+
+    static ItemDrop.ItemData.SharedData Item(ObjectDB db, ZNetScene scene, Transform prefabs, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, HitData.DamageTypes damage, int stack)
+    {
+        var go = new GameObject(name, typeof(ZNetView));
+        go.transform.SetParent(prefabs, false);
+        var drop = go.AddComponent<ItemDrop>();
+        var equipment = type != ItemDrop.ItemData.ItemType.Material;
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+        {
+            m_name = "$item_" + name.ToLowerInvariant(), m_itemType = type, m_skillType = skill, m_damages = damage,
+            m_maxStackSize = stack, m_maxQuality = equipment ? 4 : 1, m_useDurability = equipment, m_maxDurability = equipment ? 200 : 100,
+            m_armor = type is ItemDrop.ItemData.ItemType.Chest or ItemDrop.ItemData.ItemType.Helmet ? 14 : 0,
+            m_blockPower = type == ItemDrop.ItemData.ItemType.Shield ? 20 : 0, m_weight = equipment ? 1.5f : 1f,
+            m_icons = new[] { Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(.5f, .5f)) }
+        };
+        drop.m_itemData.m_dropPrefab = go;
+        db.m_items.Add(go);
+        scene.m_prefabs.Add(go);
+        scene.m_namedPrefabs[name.GetStableHashCode()] = go;
+        return drop.m_itemData.m_shared;
+    }
+
+    static void Recipe(ObjectDB db, string item, params (string Name, int Amount)[] resources)
+    {
+        var recipe = ScriptableObject.CreateInstance<Recipe>();
+        recipe.name = "Recipe_" + item;
+        recipe.m_item = db.GetItemPrefab(item).GetComponent<ItemDrop>();
+        recipe.m_resources = resources.Select(r => new Piece.Requirement { m_resItem = db.GetItemPrefab(r.Name).GetComponent<ItemDrop>(), m_amount = r.Amount }).ToArray();
+        db.m_recipes.Add(recipe);
+    }
+}
