@@ -303,7 +303,7 @@ public class Humanoid : Character
     public VisEquipment m_visEquipment;
     public CharacterAnimEvent m_animEvent;
     public Attack m_currentAttack, m_previousAttack;
-    public bool m_currentAttackIsSecondary, m_blocking;
+    public bool m_blocking;
     public float m_blockTimer = -1f, m_timeSinceLastAttack = 999f, m_attackDrawTime, m_blockStaminaDrain = 10f;
     public readonly List<StatusEffect> m_equipmentStatusEffects = new();
 
@@ -371,13 +371,10 @@ public class Humanoid : Character
         if (!m_animEvent) m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         if (!attack.Start(this, m_animEvent, weapon, m_previousAttack, m_timeSinceLastAttack, GetAttackDrawPercentage())) return false;
         m_currentAttack = attack;
-        m_currentAttackIsSecondary = secondaryAttack;
         m_timeSinceLastAttack = 0f;
         m_attackDrawTime = 0f;
         return true;
     }
-
-    public void OnAttackTrigger() { if (m_currentAttack != null) m_currentAttack.OnAttackTrigger(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool BlockAttack(HitData hit, Character attacker)
@@ -576,7 +573,7 @@ public class Player : Humanoid
     public float m_maxCarryWeight = 300f, m_baseHP = 25f, m_baseStamina = 50f;
     public float m_stamina = 50f, m_maxStamina = 50f, m_staminaRegen = 6f, m_staminaRegenDelay = 1f, m_staminaRegenTimer;
     public float m_eitr, m_maxEitr, m_eitrRegen = 2f, m_eitrRegenDelay = 1f, m_eitrRegenTimer;
-    public float m_runStaminaDrain = 10f, m_dodgeStaminaUsage = 10f;
+    public float m_runStaminaDrain = 10f, m_dodgeStaminaUsage = 10f, m_sneakStaminaDrain = 5f, m_swimStaminaDrainMinSkill = 5f, m_swimStaminaDrainMaxSkill = 2f;
     public List<Food> m_foods = new();
     public float m_foodUpdateTimer;
     public bool m_enableAutoPickup = true;
@@ -733,6 +730,18 @@ public class Player : Humanoid
     {
         m_staminaRegenTimer -= dt;
         m_eitrRegenTimer -= dt;
+        if (IsSneaking())
+        {
+            float drain = m_sneakStaminaDrain * dt;
+            m_seman.ModifySneakStaminaUsage(drain, ref drain);
+            UseStamina(drain);
+        }
+        if (IsSwimming() && !IsOnGround() && m_currentVel.magnitude > .1f)
+        {
+            float drain = Mathf.Lerp(m_swimStaminaDrainMinSkill, m_swimStaminaDrainMaxSkill, GetSkillFactor(Skills.SkillType.Swim)) * dt;
+            m_seman.ModifySwimStaminaUsage(drain, ref drain);
+            UseStamina(drain);
+        }
         float factor = InAttack() || InDodge() || IsEncumbered() || IsSwimming() && !IsOnGround() ? 0f : IsBlocking() ? .8f : 1f;
         float multiplier = 1f;
         m_seman.ModifyStaminaRegen(ref multiplier);

@@ -18,7 +18,6 @@ public class DropTable
     public int m_dropMin = 1;
     public int m_dropMax = 1;
     public float m_dropChance = 1f;
-    public bool m_oneOfEach;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
@@ -26,16 +25,14 @@ public class DropTable
     public List<GameObject> GetDropList(int amount)
     {
         var result = new List<GameObject>();
-        var pool = new List<DropData>(m_drops);
-        if (pool.Count == 0 || UnityEngine.Random.value > m_dropChance) return result;
-        for (int i = 0; i < amount && pool.Count > 0; i++)
+        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return result;
+        for (int i = 0; i < amount; i++)
         {
-            float roll = UnityEngine.Random.Range(0f, pool.Sum(d => d.m_weight)), sum = 0f;
-            var pick = pool.FirstOrDefault(d => roll <= (sum += d.m_weight));
-            if (!pick.m_item) pick = pool[^1];
+            float roll = UnityEngine.Random.Range(0f, m_drops.Sum(d => d.m_weight)), sum = 0f;
+            var pick = m_drops.FirstOrDefault(d => roll <= (sum += d.m_weight));
+            if (!pick.m_item) pick = m_drops[^1];
             int stack = UnityEngine.Random.Range(pick.m_stackMin, pick.m_stackMax + 1);
             for (int n = 0; n < stack; n++) result.Add(pick.m_item);
-            if (m_oneOfEach) pool.Remove(pick);
         }
         return result;
     }

@@ -10,10 +10,7 @@ public class EffectList
     {
         public GameObject m_prefab;
         public bool m_enabled = true;
-        public int m_variant = -1;
         public bool m_attach;
-        public bool m_randomRotation;
-        public bool m_scale;
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -24,15 +21,12 @@ public class EffectList
         var created = new List<GameObject>();
         foreach (var effect in m_effectPrefabs)
         {
-            if (effect == null || !effect.m_enabled || !effect.m_prefab || (variant >= 0 && effect.m_variant >= 0 && variant != effect.m_variant)) continue;
-            var rotation = effect.m_randomRotation ? UnityEngine.Random.rotation : baseRot;
-            var go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, rotation);
-            if (effect.m_scale) go.transform.localScale = effect.m_prefab.transform.localScale * scale;
+            if (effect == null || !effect.m_enabled || !effect.m_prefab) continue;
+            var go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            go.transform.localScale *= scale;
             if (effect.m_attach && baseParent) go.transform.SetParent(baseParent, true);
             created.Add(go);
         }
         return created.ToArray();
     }
-
-    public bool HasEffects() => m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab);
 }

@@ -12,9 +12,6 @@ public class FishingFloat : MonoBehaviour, IProjectile
     public float m_breakDistance = 4f;
     public float m_range = 10f;
     public float m_catchDistance = 1.5f;
-    public EffectList m_nibbleEffect = new();
-    public EffectList m_pickupEffect = new();
-    public EffectList m_lineBreakEffect = new();
     public Fish m_nibbler;
     public float m_nibbleTime = -100f;
     public float m_lineLength;
@@ -66,7 +63,6 @@ public class FishingFloat : MonoBehaviour, IProjectile
         if (!fish) return;
         m_nibbler = fish.GetComponent<Fish>();
         m_nibbleTime = Time.time;
-        m_nibbleEffect.Create(transform.position, Quaternion.identity, transform);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -102,7 +98,6 @@ public class FishingFloat : MonoBehaviour, IProjectile
         if (!pulling) m_lineLength = Mathf.Max(m_lineLength, distance);
         if (distance > m_maxDistance || (fish && distance > m_lineLength + m_breakDistance))
         {
-            m_lineBreakEffect.Create(transform.position, Quaternion.identity);
             if (fish) fish.OnHooked(null);
             ZNetScene.instance.Destroy(gameObject);
             return;
@@ -117,7 +112,6 @@ public class FishingFloat : MonoBehaviour, IProjectile
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Catch(Fish fish, Character owner)
     {
-        m_pickupEffect.Create(transform.position, Quaternion.identity);
         fish.OnHooked(null);
         if (owner is Humanoid humanoid && fish.GetComponent<ItemDrop>()) humanoid.Pickup(fish.gameObject, false, false);
         else fish.GetComponent<ZNetView>().InvokeRPC("Pickup");

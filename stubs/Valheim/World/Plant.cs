@@ -14,7 +14,6 @@ public class Plant : MonoBehaviour
     public float m_growRadiusVines;
     public float m_attachDistance;
     public Heightmap.Biome m_biome = (Heightmap.Biome)~0;
-    public EffectList m_growEffect = new();
     ZNetView m_nview;
     Status m_status;
     float m_updateTime;
@@ -86,7 +85,6 @@ public class Plant : MonoBehaviour
         if (m_status != Status.Healthy || m_grownPrefabs.Length == 0) return;
         var prefab = m_grownPrefabs[UnityEngine.Random.Range(0, m_grownPrefabs.Length)];
         Instantiate(prefab, transform.position, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-        m_growEffect.Create(transform.position, transform.rotation);
         ZNetScene.instance.Destroy(gameObject);
     }
 }

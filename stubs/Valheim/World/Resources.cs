@@ -9,8 +9,6 @@ public class TreeBase : MonoBehaviour, IDestructible
     public DropTable m_dropWhenDestroyed = new();
     public GameObject m_logPrefab;
     public GameObject m_stubPrefab;
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
     ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
@@ -26,9 +24,7 @@ public class TreeBase : MonoBehaviour, IDestructible
         if (health <= 0f || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f) return;
         health -= hit.m_damage.m_chop;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         if (health > 0f) return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
         if (m_stubPrefab) Instantiate(m_stubPrefab, transform.position, transform.rotation);
         if (m_logPrefab) Instantiate(m_logPrefab, transform.position + Vector3.up, transform.rotation);
         DropTable.DropItems(m_dropWhenDestroyed.GetDropList(), transform.position, 0.5f);
@@ -42,8 +38,6 @@ public class TreeLog : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public DropTable m_dropWhenDestroyed = new();
     public GameObject m_subLogPrefab;
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
     ZNetView m_nview;
 
     void Awake() { m_nview = GetComponent<ZNetView>(); if (m_nview && m_nview.GetZDO() != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage); }
@@ -59,9 +53,7 @@ public class TreeLog : MonoBehaviour, IDestructible
         if (health <= 0f || hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f) return;
         health -= hit.m_damage.m_chop;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         if (health > 0f) return;
-        m_destroyedEffect.Create(transform.position, transform.rotation);
         if (m_subLogPrefab) Instantiate(m_subLogPrefab, transform.position, transform.rotation);
         DropTable.DropItems(m_dropWhenDestroyed.GetDropList(), transform.position, 0.5f);
         ZNetScene.instance.Destroy(gameObject);
@@ -75,8 +67,6 @@ public class MineRock : MonoBehaviour, IDestructible
     public int m_minToolTier;
     public GameObject m_areaRoot;
     public DropTable m_dropItems = new();
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
     Collider[] m_hitAreas;
     ZNetView m_nview;
 
@@ -106,10 +96,8 @@ public class MineRock : MonoBehaviour, IDestructible
         if (health <= 0f || hit.m_toolTier < m_minToolTier || hit.m_damage.m_pickaxe <= 0f) return;
         health -= hit.m_damage.m_pickaxe;
         zdo.Set(key, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         if (health > 0f) return;
         var area = m_hitAreas[hitAreaIndex];
-        m_destroyedEffect.Create(area.bounds.center, Quaternion.identity);
         DropTable.DropItems(m_dropItems.GetDropList(), area.bounds.center, 0.3f);
         area.gameObject.SetActive(false);
         if (Enumerable.Range(0, m_hitAreas.Length).All(i => zdo.GetFloat("Health" + i, m_health) <= 0f)) ZNetScene.instance.Destroy(gameObject);
@@ -124,8 +112,6 @@ public class MineRock5 : MonoBehaviour, IDestructible
     public float m_health = 2f;
     public int m_minToolTier;
     public DropTable m_dropItems = new();
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
     List<HitArea> m_hitAreas;
     ZNetView m_nview;
 
@@ -173,9 +159,7 @@ public class MineRock5 : MonoBehaviour, IDestructible
         if (area == null || area.m_health <= 0f || hit.m_toolTier < m_minToolTier || hit.m_damage.m_pickaxe <= 0f) return;
         area.m_health -= hit.m_damage.m_pickaxe;
         SaveHealth();
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         if (area.m_health > 0f) return;
-        m_destroyedEffect.Create(area.m_collider.bounds.center, Quaternion.identity);
         DropTable.DropItems(m_dropItems.GetDropList(), area.m_collider.bounds.center, 0.3f);
         area.m_collider.gameObject.SetActive(false);
         if (m_hitAreas.All(a => a.m_health <= 0f)) ZNetScene.instance.Destroy(gameObject);

@@ -52,14 +52,12 @@ public class TerrainOp : MonoBehaviour
 
     public static bool m_forceDisableTerrainOps;
     public Settings m_settings = new();
-    public EffectList m_onPlacedEffect = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         if (m_forceDisableTerrainOps) return;
         TerrainComp.FindOrCreate(transform.position).ApplyOperation(this);
-        m_onPlacedEffect.Create(transform.position, Quaternion.identity);
         Destroy(gameObject);
     }
 }

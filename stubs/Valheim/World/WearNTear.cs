@@ -10,8 +10,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float m_support = 1f;
     public string m_requiredPersistentEvent = "";
     public Heightmap.Biome m_requiredBiome;
-    public EffectList m_destroyedEffect = new();
-    public EffectList m_hitEffect = new();
     ZNetView m_nview;
     float m_lastRepair = -10f, m_rainTimer;
 
@@ -55,12 +53,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     void RPC_Repair(long sender) { if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health); }
 
     public void Damage(HitData hit) { if (m_nview && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit); }
-    void RPC_Damage(long sender, HitData hit)
-    {
-        if (!m_nview.IsOwner() || GetHealth() <= 0f) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        ApplyDamage(hit.GetTotalDamage(), hit);
-    }
+    void RPC_Damage(long sender, HitData hit) { if (m_nview.IsOwner()) ApplyDamage(hit.GetTotalDamage(), hit); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyDamage(float damage, HitData hitData = null)
@@ -69,11 +62,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         if (health <= 0f) return false;
         health -= damage;
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f)
-        {
-            m_destroyedEffect.Create(transform.position, transform.rotation);
-            ZNetScene.instance.Destroy(gameObject);
-        }
+        if (health <= 0f) ZNetScene.instance.Destroy(gameObject);
         return true;
     }
 }

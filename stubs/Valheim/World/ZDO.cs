@@ -21,9 +21,8 @@ public class ZDO
     public ZDOID m_uid;
     public int m_prefab;
     public Vector3 m_position;
-    public Quaternion m_rotation;
     public long m_owner;
-    public uint DataRevision, OwnerRevision;
+    public uint DataRevision;
     readonly Dictionary<(Type, int), object> m_data = new();
 
     public ZDO(ZDOID id, Vector3 position) { m_uid = id; m_position = position; }
@@ -69,15 +68,11 @@ public class ZDO
     public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 position) => m_position = position;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; OwnerRevision++; } }
+    public void SetOwner(long uid) => m_owner = uid;
     public bool IsValid() => ZDOMan.instance?.GetZDO(m_uid) == this;
 }
 

@@ -7,11 +7,10 @@ public interface ISocket { string GetHostName(); }
 public class ZNetPeer
 {
     public ISocket m_socket;
-    public bool m_server;
     public long m_uid;
     public ZDOID m_characterID;
     public string m_playerName = "";
-    public ZNetPeer(ISocket socket, bool server) { m_socket = socket; m_server = server; }
+    public ZNetPeer(ISocket socket) => m_socket = socket;
     public bool IsReady() => m_uid != 0;
 }
 
@@ -33,7 +32,7 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         m_zdoMan = new ZDOMan(Utils.GenerateUID());
-        m_routedRpc = new ZRoutedRpc(m_isServer) { m_id = m_zdoMan.m_sessionID };
+        m_routedRpc = new ZRoutedRpc { m_id = m_zdoMan.m_sessionID };
     }
     void Update() { if (IsServer()) m_netTime += Time.deltaTime; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -76,19 +75,12 @@ public static class ZRpc
             switch (value)
             {
                 case int v: pkg.Write(v); break;
-                case uint v: pkg.Write(v); break;
                 case long v: pkg.Write(v); break;
-                case ulong v: pkg.Write(v); break;
                 case float v: pkg.Write(v); break;
-                case double v: pkg.Write(v); break;
                 case bool v: pkg.Write(v); break;
                 case string v: pkg.Write(v); break;
-                case byte[] v: pkg.Write(v); break;
                 case ZPackage v: pkg.Write(v); break;
                 case ZDOID v: pkg.Write(v); break;
-                case Vector3 v: pkg.Write(v); break;
-                case Quaternion v: pkg.Write(v); break;
-                case List<string> v: pkg.Write(v.Count); foreach (var s in v) pkg.Write(s); break;
                 case HitData v: var hit = new ZPackage(); v.Serialize(ref hit); pkg.Write(hit); break;
                 default: throw new ArgumentException("Unsupported RPC parameter type " + value?.GetType());
             }
@@ -98,20 +90,13 @@ public static class ZRpc
     static object Read(Type type, ZPackage pkg)
     {
         if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(uint)) return pkg.ReadUInt();
         if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(ulong)) return pkg.ReadULong();
         if (type == typeof(float)) return pkg.ReadSingle();
-        if (type == typeof(double)) return pkg.ReadDouble();
         if (type == typeof(bool)) return pkg.ReadBool();
         if (type == typeof(string)) return pkg.ReadString();
-        if (type == typeof(byte[])) return pkg.ReadByteArray();
         if (type == typeof(ZPackage)) return pkg.ReadPackage();
         if (type == typeof(ZDOID)) return pkg.ReadZDOID();
-        if (type == typeof(Vector3)) return pkg.ReadVector3();
-        if (type == typeof(Quaternion)) return pkg.ReadQuaternion();
         if (type == typeof(HitData)) { var hit = new HitData(); var data = pkg.ReadPackage(); hit.Deserialize(ref data); return hit; }
-        if (type == typeof(List<string>)) { var list = new List<string>(); for (int n = pkg.ReadInt(); n > 0; n--) list.Add(pkg.ReadString()); return list; }
         throw new ArgumentException("Unsupported RPC parameter type " + type);
     }
 }
@@ -124,16 +109,14 @@ public class ZRoutedRpc
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
     public long m_id;
-    public bool m_server;
     readonly Dictionary<int, Action<long, ZPackage>> m_functions = new();
 
-    public ZRoutedRpc(bool server) { m_server = server; instance = this; }
+    public ZRoutedRpc() => instance = this;
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p), ZRpc.Read<V>(p));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p), ZRpc.Read<V>(p), ZRpc.Read<B>(p));
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZNet.instance?.GetServerPeer()?.m_uid ?? m_id, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
@@ -156,7 +139,6 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
     public static bool m_forceDisableInit;
-    public bool m_persistent;
     public ZDO m_zdo;
     readonly Dictionary<int, Action<long, ZPackage>> m_functions = new();
 
@@ -164,24 +146,22 @@ public class ZNetView : MonoBehaviour
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
     }
+    // Stands in for the transform sync: the owner keeps its object's position in the ZDO.
+    void LateUpdate() { if (IsOwner()) m_zdo.SetPosition(transform.position); }
     void OnDestroy() { if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.m_instances.Remove(m_zdo); }
 
     public ZDO GetZDO() => m_zdo;
     public void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p));
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p), ZRpc.Read<V>(p));
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s, ZRpc.Read<T>(p), ZRpc.Read<U>(p), ZRpc.Read<V>(p), ZRpc.Read<B>(p));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters) { if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters); }
     public void InvokeRPC(long targetID, string method, params object[] parameters) { if (IsValid()) ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters); }
@@ -192,20 +172,19 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new();
-    public List<GameObject> m_nonNetViewPrefabs = new();
     public Dictionary<int, GameObject> m_namedPrefabs = new();
     public Dictionary<ZDO, ZNetView> m_instances = new();
 
     void Awake()
     {
         instance = this;
-        foreach (var prefab in m_prefabs.Concat(m_nonNetViewPrefabs)) if (prefab) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+        foreach (var prefab in m_prefabs) if (prefab) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
     void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) =>
-        m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab ? prefab : m_prefabs.Concat(m_nonNetViewPrefabs).FirstOrDefault(p => p && p.name.GetStableHashCode() == hash);
+        m_namedPrefabs.TryGetValue(hash, out var prefab) && prefab ? prefab : m_prefabs.FirstOrDefault(p => p && p.name.GetStableHashCode() == hash);
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var view) && view ? view : null;
     public GameObject FindInstance(ZDOID id) { var view = FindInstance(ZDOMan.instance?.GetZDO(id)); return view ? view.gameObject : null; }

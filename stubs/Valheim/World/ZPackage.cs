@@ -16,7 +16,6 @@ public class ZPackage
     public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(byte[] array) { m_writer.Write(array.Length); m_writer.Write(array); }
-    public void Write(byte data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
@@ -27,12 +26,10 @@ public class ZPackage
     public void Write(string data) => m_writer.Write(data);
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
-    public void Write(Vector2i v) { m_writer.Write(v.x); m_writer.Write(v.y); }
     public void Write(Quaternion v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); m_writer.Write(v.w); }
 
     public ZPackage ReadPackage() => new(ReadByteArray());
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public byte ReadByte() => m_reader.ReadByte();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -43,7 +40,6 @@ public class ZPackage
     public string ReadString() => m_reader.ReadString();
     public ZDOID ReadZDOID() => new(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Vector2i ReadVector2i() => new(m_reader.ReadInt32(), m_reader.ReadInt32());
     public Quaternion ReadQuaternion() => new(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 
     public string GetBase64() => Convert.ToBase64String(GetArray());

@@ -15,5 +15,4 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Contains(key);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeysEnums.Remove(key);
 }
