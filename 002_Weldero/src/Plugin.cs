@@ -308,9 +308,9 @@ namespace Weldero
                             {
                                 // Unity's overloaded bool check skips destroyed or empty recipe
                                 // entries. Only items that Classification can describe are
-                                // validated by the generator.
+                                // validated by the generator, which exists once a configuration applied.
                                 var profile = !r || !r.m_item ? null : Items.Classification.Describe(r.m_item.m_itemData);
-                                if (profile is not null) problems.AddRange(Generator.Validate(profile));
+                                if (profile is not null && Generator is not null) problems.AddRange(Generator.Validate(profile));
                             }
                         args.Context.AddString(problems.Count == 0 ? "All configured and currently loaded craftable equipment pools validate." : string.Join("\n", problems));
                         return;

@@ -38,8 +38,17 @@ public static class HostWorld
         var events = new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
         events.transform.SetParent(Root.transform, false);
         Console = new GameObject("Console").AddComponent<Console>();
-        new GameObject("MessageHud").AddComponent<MessageHud>();
-        var player = new GameObject("Player", typeof(Rigidbody), typeof(ZNetView)).AddComponent<Player>();
+        var hud = new GameObject("MessageHud").AddComponent<MessageHud>();
+        hud.m_messageText = new GameObject("TopLeftText").AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_messageCenterText = new GameObject("CenterText").AddComponent<TMPro.TextMeshProUGUI>();
+        // The in-game GUI canvas: the HUD with its hotbar and the (closed) inventory window.
+        var gui = new GameObject("IngameGui", typeof(RectTransform), typeof(Canvas));
+        new GameObject("Hud", typeof(RectTransform), typeof(Hud)).transform.SetParent(gui.transform, false);
+        new GameObject("HotKeyBar", typeof(RectTransform), typeof(HotkeyBar)).transform.SetParent(Hud.instance.transform, false);
+        new GameObject("Inventory_screen", typeof(RectTransform), typeof(InventoryGui)).transform.SetParent(gui.transform, false);
+        // The game's camera, tagged as the main camera and steered by GameCamera.
+        new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)) { tag = "MainCamera" }.transform.position = new Vector3(0, 2, -4);
+        var player = new GameObject("Player", typeof(Rigidbody), typeof(ZNetView), typeof(VisEquipment)).AddComponent<Player>();
         player.SetLocalPlayer();
         player.m_name = "Host";
         foreach (var (name, amount) in HostContent.StartingItems) player.GetInventory().AddItem(name, amount, 1, 0, 0L, "", new Vector2i(-1, -1));

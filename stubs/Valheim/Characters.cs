@@ -31,7 +31,7 @@ public class Character : MonoBehaviour, IDestructible
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
         if (!m_eye) m_eye = transform;
-        if (m_nview) m_nview.Register<ZPackage>("RPC_Damage", (sender, pkg) => { var hit = new HitData(); hit.Deserialize(ref pkg); RPC_Damage(sender, hit); });
+        if (m_nview) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
     public virtual void OnDestroy() => s_characters.Remove(this);
@@ -126,12 +126,7 @@ public class Character : MonoBehaviour, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        if (m_nview && m_nview.IsValid())
-        {
-            var pkg = new ZPackage();
-            hit.Serialize(ref pkg);
-            m_nview.InvokeRPC("RPC_Damage", pkg);
-        }
+        if (m_nview && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Damage", hit);
         else RPC_Damage(0L, hit);
     }
 

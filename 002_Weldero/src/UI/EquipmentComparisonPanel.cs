@@ -128,9 +128,9 @@ namespace Weldero.UI {
             _title.text=T("Equipment comparison","Ausrüstung vergleichen");
             _subtitle.text=T("Compare equipment, understand perks and inspect saved values.","Ausrüstung vergleichen · Perks verstehen · Werte nachlesen");
             var labels=_german?new[]{"Vergleich","Perks erklärt","Werte & Regeln"}:new[]{"Compare","Perks explained","Values & rules"};
-            for(int i=0;i<3;i++) { _tabs[i].GetComponentInChildren<TextMeshProUGUI>().text=labels[i]; NornWidgets.StyleButton(_tabs[i],i==_tab,false); }
-            _pin.GetComponentInChildren<TextMeshProUGUI>().text=T("Remember this item","Als Referenz merken");
-            _unpin.GetComponentInChildren<TextMeshProUGUI>().text=T("Compare equipped","Angelegtes vergleichen");
+            for(int i=0;i<3;i++) { _tabs[i].GetComponentInChildren<TextMeshProUGUI>(true).text=labels[i]; NornWidgets.StyleButton(_tabs[i],i==_tab,false); }
+            _pin.GetComponentInChildren<TextMeshProUGUI>(true).text=T("Remember this item","Als Referenz merken");
+            _unpin.GetComponentInChildren<TextMeshProUGUI>(true).text=T("Compare equipped","Angelegtes vergleichen");
             // Returning to the equipped comparison is possible only while a reference item is
             // remembered.
             _unpin.interactable=_pinned; NornWidgets.StyleButton(_pin,true,false); NornWidgets.StyleButton(_unpin,false,false);

@@ -20,7 +20,7 @@ public class Attack
     public float m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_staggerMultiplier = 1f, m_raiseSkillAmount = 1f;
     public bool m_lowerDamagePerHit = true, m_multiHit = true, m_consumeItem;
     public float m_attackRange = 1.5f, m_attackHeight = .6f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_maxYAngle;
-    public EffectList m_hitEffect = new(), m_hitTerrainEffect = new();
+    public EffectList m_hitEffect = new(), m_hitTerrainEffect = new(), m_triggerEffect = new();
     public GameObject m_spawnOnTrigger, m_spawnOnHit, m_attackProjectile;
     public float m_projectileVel = 10f, m_projectileVelMin = 2f, m_projectileAccuracy = 10f, m_projectileAccuracyMin = 20f;
     public int m_projectiles = 1, m_projectileBursts = 1;
@@ -103,6 +103,7 @@ public class Attack
     public void OnAttackTrigger()
     {
         if (!UseAmmo(out m_lastUsedAmmo)) return;
+        m_triggerEffect.Create(m_character.transform.position, m_character.transform.rotation, m_character.transform);
         if (m_spawnOnTrigger)
         {
             var spawned = UnityEngine.Object.Instantiate(m_spawnOnTrigger, m_character.transform.position, m_character.transform.rotation);
