@@ -42,6 +42,22 @@ public static class HostContent
         Recipe(db, "Cultivator", ("Wood", 5), ("Iron", 5));
         Recipe(db, "FishingRod", ("Wood", 8), ("Resin", 2));
         Recipe(db, "Tar", ("Resin", 2));
+        Foundry(scene, prefabs, db.GetItemPrefab("Iron"), db.GetItemPrefab("HelmetIron"));
+    }
+
+    /// <summary>The foundry piece: a cooking station with two slots that turns iron into a helmet.</summary>
+    static void Foundry(ZNetScene scene, Transform prefabs, GameObject input, GameObject output)
+    {
+        var go = new GameObject("piece_FrostFoundry");
+        go.transform.SetParent(prefabs, false);
+        go.AddComponent<ZNetView>();
+        var station = go.AddComponent<CookingStation>();
+        station.m_slots = new[] { new GameObject("slot0").transform, new GameObject("slot1").transform };
+        foreach (var slot in station.m_slots) slot.SetParent(go.transform, false);
+        station.m_recordCrafter = true;
+        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = input.GetComponent<ItemDrop>(), m_to = output.GetComponent<ItemDrop>(), m_cookTime = 2f });
+        scene.m_prefabs.Add(go);
+        scene.m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }
 
     static ItemDrop.ItemData.SharedData Item(ObjectDB db, ZNetScene scene, Transform prefabs, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, HitData.DamageTypes damage, int stack)
@@ -76,7 +92,7 @@ public static class HostContent
             s_box = new Mesh { name = "box" };
             s_box.vertices = Enumerable.Range(0, 8).Select(i => new Vector3((i & 1) * .1f - .05f, (i >> 1 & 1) * .8f, (i >> 2 & 1) * .04f - .02f)).ToArray();
             s_box.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
-            s_box.RecalculateNormals();
+            s_box.normals = s_box.vertices.Select(v => (v - new Vector3(0, .4f, 0)).normalized).ToArray();
             s_box.RecalculateBounds();
         }
         var attach = new GameObject("attach", typeof(MeshFilter), typeof(MeshRenderer));

@@ -35,21 +35,42 @@ public class WorldFxTests
         return player.GetInventory().GetAllItems().Except(before).FirstOrDefault();
     }
 
+    internal static ItemDrop.ItemData CraftQualifying(string prefab, Func<Weldero.Visuals.FateVisualStyle, bool> accept = null)
+    {
+        var inventory = HostWorld.LocalPlayer.GetInventory();
+        for (var i = 0; i < 80; i++)
+        {
+            var item = Craft(prefab);
+            var fate = item == null ? null : ItemFate.Read(item);
+            var style = Weldero.Visuals.FateVisualStyle.FromFate(fate, item);
+            if (style.IsVisible && (accept == null || accept(style))) return item;
+            if (item != null) inventory.RemoveItem(item);
+        }
+        throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 80 crafts");
+    }
+
+    static string Tree(Transform t, string indent = "")
+    {
+        var line = indent + t.name + " [" + string.Join(",", t.GetComponents<Component>().Select(c => c.GetType().Name)) + "]\n";
+        for (int i = 0; i < t.childCount; i++) line += Tree(t.GetChild(i), indent + "  ");
+        return line;
+    }
+
     [Fact]
     public void Explore()
     {
-        for (int k = 0; k < 5; k++)
-        {
-            var item = Craft("SwordIron");
-            output.WriteLine(item == null ? "null" : item.m_shared.m_name + " " + string.Join(",", item.m_customData.Keys));
-            var fate = item == null ? null : ItemFate.Read(item);
-            if (fate != null)
-            {
-                output.WriteLine($"rank {fate.Rank} seed {fate.CosmeticSeed} perks {string.Join(";", fate.Perks.Select(p => p.Id + ":" + string.Join("/", p.QualityScores?.Select(q => q.Key + "=" + q.Value) ?? Array.Empty<string>())))}");
-                var style = Weldero.Visuals.FateVisualStyle.FromFate(fate, item);
-                output.WriteLine($"style {style.Signature} visible {style.IsVisible}");
-            }
-            output.WriteLine(string.Join(" | ", MessageHud.instance ? "" : ""));
-        }
+        var player = HostWorld.LocalPlayer;
+        var item = CraftQualifying("SwordIron");
+        var fate = ItemFate.Read(item);
+        var style = Weldero.Visuals.FateVisualStyle.FromFate(fate, item);
+        output.WriteLine($"style {style.Signature} {style.Composition.Name}");
+        output.WriteLine("equip " + player.EquipItem(item));
+        HostWorld.Frames(30);
+        output.WriteLine(Tree(player.transform));
+        output.WriteLine(Weldero.Visuals.AuthoredVfxAssets.Diagnostic);
+        player.UnequipItem(item);
+        HostWorld.Frames(30);
+        output.WriteLine(Tree(player.transform));
+        player.GetInventory().RemoveItem(item);
     }
 }
