@@ -22,15 +22,25 @@ public static class HostContent
         sword.m_attack.m_hitEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Sound(prefabs, "sfx_sword_hit", .5f) } };
         Item(db, scene, prefabs, "AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, Damage(slash: 30, chop: 40), 1);
         Item(db, scene, prefabs, "PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, Damage(pierce: 20, pickaxe: 40), 1).m_attack.m_pickaxeSpecial = true;
-        Item(db, scene, prefabs, "BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Damage(pierce: 32), 1).m_attack.m_bowDraw = true;
+        var bow = Item(db, scene, prefabs, "BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Damage(pierce: 32), 1).m_attack;
+        bow.m_bowDraw = true;
+        // The bow looses an arrow projectile.
+        bow.m_attackType = Attack.AttackType.Projectile;
+        bow.m_attackProjectile = new GameObject("bow_projectile");
+        bow.m_attackProjectile.transform.SetParent(prefabs, false);
+        bow.m_attackProjectile.AddComponent<ZNetView>(); bow.m_attackProjectile.AddComponent<Projectile>();
+        bow.m_projectileVel = 60f; bow.m_projectileVelMin = 2f;
         Item(db, scene, prefabs, "ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, default, 1);
         Item(db, scene, prefabs, "ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, Skills.SkillType.None, default, 1);
         Item(db, scene, prefabs, "HelmetIron", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None, default, 1);
         var pieces = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         pieces.transform.SetParent(prefabs, false);
         Item(db, scene, prefabs, "Hammer", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1).m_buildPieces = pieces;
-        Item(db, scene, prefabs, "Cultivator", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1).m_buildPieces = pieces;
-        Item(db, scene, prefabs, "FishingRod", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.Fishing, default, 1).m_animationState = ItemDrop.ItemData.AnimationState.FishingRod;
+        Item(db, scene, prefabs, "Cultivator", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1).m_buildPieces = Table(prefabs, "_CultivatorPieceTable");
+        Item(db, scene, prefabs, "Hoe", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1).m_buildPieces = Table(prefabs, "_HoePieceTable");
+        var rod = Item(db, scene, prefabs, "FishingRod", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Fishing, default, 1);
+        rod.m_animationState = ItemDrop.ItemData.AnimationState.FishingRod;
+        Work(db, scene, prefabs, pieces, rod);
         Recipe(db, "SwordIron", ("Wood", 2), ("Iron", 20));
         Recipe(db, "AxeIron", ("Wood", 2), ("Iron", 20));
         Recipe(db, "PickaxeIron", ("Wood", 3), ("Iron", 20));
@@ -41,8 +51,134 @@ public static class HostContent
         Recipe(db, "Hammer", ("Wood", 3), ("Stone", 2));
         Recipe(db, "Cultivator", ("Wood", 5), ("Iron", 5));
         Recipe(db, "FishingRod", ("Wood", 8), ("Resin", 2));
+        Recipe(db, "Hoe", ("Wood", 5), ("Stone", 2));
         Recipe(db, "Tar", ("Resin", 2));
         Foundry(scene, prefabs, db.GetItemPrefab("Iron"), db.GetItemPrefab("HelmetIron"));
+        Workbench(scene, prefabs);
+        ModContent(db, scene, prefabs);
+        Creature(scene, prefabs, "Greydwarf", 200f);
+        // The game's burning, poison and wet effects, which hits and SEMan add by name.
+        Effect<SE_Burning>(db, "Burning", 5f); Effect<SE_Burning>(db, "Spirit", 3f); Effect<SE_Poison>(db, "Poison", 0f); Effect<SE_Wet>(db, "Wet", 60f);
+    }
+
+    static PieceTable Table(Transform prefabs, string name)
+    {
+        var table = new GameObject(name).AddComponent<PieceTable>();
+        table.transform.SetParent(prefabs, false);
+        return table;
+    }
+
+    /// <summary>
+    /// What work needs: a tree and a rock with drop tables (wood and stone lie on the item layer
+    /// as the game's items do), a wall and the repair tool for the hammer, carrot seeds and their
+    /// sapling for the cultivator, a level-ground piece for the hoe, and the rod's cast: a
+    /// fishing float, bait and a fish.
+    /// </summary>
+    static void Work(ObjectDB db, ZNetScene scene, Transform prefabs, PieceTable hammer, ItemDrop.ItemData.SharedData rod)
+    {
+        GameObject Prefab(string name, string layer, Vector3 size, params Type[] components)
+        {
+            var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
+            go.transform.SetParent(prefabs, false);
+            go.AddComponent<ZNetView>();
+            if (size != Vector3.zero) { var box = go.AddComponent<BoxCollider>(); box.size = size; box.center = new Vector3(0f, size.y / 2f, 0f); }
+            foreach (var type in components) go.AddComponent(type);
+            scene.m_prefabs.Add(go);
+            scene.m_namedPrefabs[name.GetStableHashCode()] = go;
+            return go;
+        }
+        Piece.Requirement[] Cost(string item, int amount) => new[] { new Piece.Requirement { m_resItem = db.GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = amount } };
+        DropTable.DropData Drop(string item, int stack) => new() { m_item = db.GetItemPrefab(item), m_stackMin = stack, m_stackMax = stack, m_weight = 1f };
+        foreach (var name in new[] { "Wood", "Stone" })
+        {
+            var item = db.GetItemPrefab(name);
+            item.layer = LayerMask.NameToLayer("item");
+            item.AddComponent<Rigidbody>(); item.AddComponent<BoxCollider>().size = Vector3.one * .3f;
+        }
+        var tree = Prefab("Beech1", "static_solid", new Vector3(.6f, 8f, .6f), typeof(TreeBase)).GetComponent<TreeBase>();
+        tree.m_health = 200f; tree.m_dropWhenDestroyed.m_drops.Add(Drop("Wood", 10));
+        var rock = Prefab("rock4_copper", "static_solid", new Vector3(2f, 1.5f, 2f), typeof(MineRock)).GetComponent<MineRock>();
+        rock.m_health = 200f; rock.m_dropItems.m_drops.Add(Drop("Stone", 10));
+        var wall = Prefab("woodwall", "piece", new Vector3(2f, 2f, .2f), typeof(Piece), typeof(WearNTear));
+        wall.GetComponent<Piece>().m_name = "$piece_woodwall"; wall.GetComponent<Piece>().m_resources = Cost("Wood", 1);
+        var repair = Prefab("Repair", "piece", Vector3.zero, typeof(Piece)).GetComponent<Piece>();
+        repair.m_repairPiece = true;
+        hammer.m_pieces.AddRange(new[] { wall, repair.gameObject });
+        Item(db, scene, prefabs, "CarrotSeeds", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 100);
+        var sapling = Prefab("sapling_carrot", "piece_nonsolid", new Vector3(.2f, .5f, .2f), typeof(Piece), typeof(Plant));
+        sapling.GetComponent<Piece>().m_name = "$piece_sapling_carrot"; sapling.GetComponent<Piece>().m_resources = Cost("CarrotSeeds", 1);
+        var plant = sapling.GetComponent<Plant>();
+        plant.m_name = "$piece_sapling_carrot"; plant.m_growTime = plant.m_growTimeMax = 4000f; plant.m_growRadius = .5f;
+        db.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(sapling);
+        var level = Prefab("mud_road", "piece", Vector3.zero, typeof(Piece), typeof(TerrainOp));
+        level.GetComponent<Piece>().m_name = "$piece_mud_road";
+        level.GetComponent<TerrainOp>().m_settings = new TerrainOp.Settings { m_level = true, m_levelRadius = 2f, m_square = true, m_paintCleared = true, m_paintRadius = 2f };
+        db.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(level);
+        // The rod casts its float as a drawn projectile that takes the bait equipped as its ammo.
+        Item(db, scene, prefabs, "FishingBait", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None, default, 100);
+        var fishingFloat = Prefab("FishingFloat", "Default", Vector3.zero, typeof(FishingFloat)).GetComponent<FishingFloat>();
+        fishingFloat.m_pullLineSpeed = 3f;
+        rod.m_attack.m_attackType = Attack.AttackType.Projectile; rod.m_attack.m_bowDraw = true;
+        rod.m_attack.m_attackProjectile = fishingFloat.gameObject;
+        rod.m_attack.m_projectileVel = rod.m_attack.m_projectileVelMin = 10f; rod.m_attack.m_projectileAccuracy = rod.m_attack.m_projectileAccuracyMin = 0f;
+        var fish = Item(db, scene, prefabs, "Fish1", ItemDrop.ItemData.ItemType.Fish, Skills.SkillType.None, default, 20);
+        var fishPrefab = db.GetItemPrefab("Fish1");
+        fishPrefab.AddComponent<Fish>().m_baits.Add(db.GetItemPrefab("FishingBait"));
+        fishPrefab.GetComponent<Fish>().m_pickupItem = fishPrefab;
+    }
+
+    /// <summary>A creature prefab: a body collider on the character layer, its AI and health.</summary>
+    static void Creature(ZNetScene scene, Transform prefabs, string name, float health)
+    {
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
+        go.transform.SetParent(prefabs, false);
+        go.AddComponent<ZNetView>(); go.AddComponent<BaseAI>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
+        var creature = go.AddComponent<Character>();
+        creature.m_name = "$enemy_" + name.ToLowerInvariant();
+        creature.m_health = health;
+        scene.m_prefabs.Add(go);
+        scene.m_namedPrefabs[name.GetStableHashCode()] = go;
+    }
+
+    static void Effect<T>(ObjectDB db, string name, float ttl) where T : StatusEffect
+    {
+        var effect = ScriptableObject.CreateInstance<T>();
+        effect.name = name; effect.m_name = "$se_" + name.ToLowerInvariant(); effect.m_ttl = ttl;
+        db.m_StatusEffects.Add(effect);
+    }
+
+    /// <summary>
+    /// What the other mods' interop works on: a fish (an ingredient with quality levels), a belt
+    /// crafted from it at the workbench, an axe whose hits carry poison, and a chest piece.
+    /// </summary>
+    static void ModContent(ObjectDB db, ZNetScene scene, Transform prefabs)
+    {
+        Item(db, scene, prefabs, "Fish1", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 20).m_maxQuality = 5;
+        Item(db, scene, prefabs, "BeltStrength", ItemDrop.ItemData.ItemType.Utility, Skills.SkillType.None, default, 1);
+        Recipe(db, "BeltStrength", ("Fish1", 1), ("Iron", 5));
+        Item(db, scene, prefabs, "AxeJotunBane", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, new HitData.DamageTypes { m_slash = 40, m_poison = 20, m_chop = 40 }, 1);
+        Recipe(db, "AxeJotunBane", ("Wood", 2), ("Iron", 10));
+        db.m_recipes[^1].m_craftingStation = scene.GetPrefab("piece_workbench").GetComponent<CraftingStation>();
+        var chest = new GameObject("piece_chest_wood");
+        chest.transform.SetParent(prefabs, false);
+        chest.AddComponent<ZNetView>();
+        var container = chest.AddComponent<Container>();
+        container.m_name = "$piece_chestwood"; container.m_width = 5; container.m_height = 2;
+        scene.m_prefabs.Add(chest);
+        scene.m_namedPrefabs[chest.name.GetStableHashCode()] = chest;
+    }
+
+    /// <summary>The workbench piece: a crafting station (the forge works at the player's station).</summary>
+    static void Workbench(ZNetScene scene, Transform prefabs)
+    {
+        var go = new GameObject("piece_workbench");
+        go.transform.SetParent(prefabs, false);
+        go.AddComponent<ZNetView>();
+        var station = go.AddComponent<CraftingStation>();
+        station.m_name = "$piece_workbench"; station.m_craftingSkill = Skills.SkillType.Crafting;
+        scene.m_prefabs.Add(go);
+        scene.m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }
 
     /// <summary>The foundry piece: a cooking station with two slots that turns iron into a helmet.</summary>

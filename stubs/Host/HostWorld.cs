@@ -15,12 +15,20 @@ public static class HostWorld
     public static Plugin Plugin { get; private set; }
     public static Player LocalPlayer => Player.m_localPlayer;
     public static Console Console { get; private set; }
+    public static CraftingStation Workbench { get; private set; }
 
-    /// <summary>Sets the loader's paths under the data folder, starts the world and loads the plug-in.</summary>
-    public static Plugin Start(string dataFolder)
+    /// <summary>
+    /// Sets the loader's paths under the data folder, starts the world, loads the other mods given
+    /// (stand-ins, by GUID; none is the default) as the loader does before this plug-in, which
+    /// soft-depends on them, and then loads the plug-in.
+    /// </summary>
+    public static Plugin Start(string dataFolder, params string[] mods)
     {
         Paths.SetGameRoot(dataFolder);
+        // The game's own save folder (character profiles) under the data folder too.
+        Application.persistentDataPath = Path.Combine(Paths.GameRootPath, "Valheim");
         StartWorld();
+        foreach (var guid in mods) Weldero.StandIn.Mods.ModRegistry.Register(guid);
         return LoadPlugin();
     }
 
@@ -30,6 +38,13 @@ public static class HostWorld
         ZNet.m_isDedicated = false;
         Root = new GameObject("_GameMain");
         Root.AddComponent<ZNet>();
+        // The zone system (world keys; the sea a little under the ground) and the ground: one flat
+        // meadows terrain tile whose top is at y = 0.
+        Root.AddComponent<ZoneSystem>().m_waterLevel = -1f;
+        var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.SetParent(Root.transform, false);
+        ground.AddComponent<Heightmap>().m_width = 256f;
+        var box = ground.AddComponent<BoxCollider>(); box.size = new Vector3(256f, 1f, 256f); box.center = new Vector3(0f, -.5f, 0f);
         var prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
         var scene = Root.AddComponent<ZNetScene>();
@@ -48,15 +63,36 @@ public static class HostWorld
         new GameObject("Inventory_screen", typeof(RectTransform), typeof(InventoryGui)).transform.SetParent(gui.transform, false);
         // The game's camera, tagged as the main camera and steered by GameCamera.
         new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)) { tag = "MainCamera" }.transform.position = new Vector3(0, 2, -4);
-        var player = new GameObject("Player", typeof(Rigidbody), typeof(ZNetView), typeof(VisEquipment)).AddComponent<Player>();
+        // The floating damage numbers of the game's HUD.
+        new GameObject("DamageText", typeof(DamageText)).transform.SetParent(Root.transform, false);
+        var player = new GameObject("Player", typeof(Rigidbody), typeof(ZNetView), typeof(VisEquipment), typeof(Skills)).AddComponent<Player>();
         player.SetLocalPlayer();
         player.m_name = "Host";
+        // The character's level-of-detail group, which VisEquipment refills with its renderers.
+        var lod = player.GetComponent<VisEquipment>().m_lodGroup = player.gameObject.AddComponent<LODGroup>();
+        lod.SetLODs(new[] { new LOD(.1f, Array.Empty<Renderer>()) });
+        // The eye the placement and aiming rays start from; the look (its pitch) is set as the mouse would.
+        player.m_eye = new GameObject("EyePos").transform;
+        player.m_eye.SetParent(player.transform, false);
+        player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+        // The game's default key bindings for the buttons it reads.
+        ZInput.m_buttons["Attack"] = KeyCode.Mouse0; ZInput.m_buttons["Remove"] = KeyCode.Mouse2;
+        // As the game does on spawn: the profile's player id and name.
+        player.SetPlayerID(Utils.GenerateUID(), "Host");
         foreach (var (name, amount) in HostContent.StartingItems) player.GetInventory().AddItem(name, amount, 1, 0, 0L, "", new Vector2i(-1, -1));
+        // The session's character profile, a workbench beside the player, and the recipes the character knows.
+        Root.AddComponent<Game>();
+        Workbench = UnityEngine.Object.Instantiate(scene.GetPrefab("piece_workbench"), new Vector3(1, 0, 0), Quaternion.identity).GetComponent<CraftingStation>();
+        foreach (var recipe in db.m_recipes) player.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
     /// <summary>Loads the plug-in as the loader does: a plug-in list entry, then a GameObject with Plugin added (Awake runs).</summary>
     public static Plugin LoadPlugin()
     {
+        // The loader loads every plug-in assembly before any Awake; the plug-in looks the other
+        // mods' types up by name across loaded assemblies, so theirs is loaded here even when no
+        // other mod is registered.
+        _ = typeof(Weldero.StandIn.Mods.ModRegistry).Assembly;
         var attribute = (BepInPlugin)Attribute.GetCustomAttribute(typeof(Plugin), typeof(BepInPlugin));
         Chainloader.PluginInfos[attribute.GUID] = new PluginInfo { Metadata = attribute, Location = typeof(Plugin).Assembly.Location };
         var manager = new GameObject("BepInEx_Manager");

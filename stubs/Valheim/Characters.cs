@@ -398,7 +398,10 @@ public class Humanoid : Character
         float stamina = parry ? m_blockStaminaDrain : m_blockStaminaDrain * Mathf.Clamp01(blocked / Mathf.Max(blockPower, .01f));
         m_seman.ModifyBlockStaminaUsage(stamina, ref stamina);
         UseStamina(stamina);
-        if (HaveStamina() && !IsStaggering())
+        bool held = HaveStamina() && !IsStaggering();
+        // What gets through the guard still builds up the blocker's stagger.
+        AddStaggerDamage(left.GetTotalPhysicalDamage() * hit.m_staggerMultiplier, hit.m_dir);
+        if (held)
         {
             hit.BlockDamage(blocked);
             if (DamageText.instance) DamageText.instance.ShowText(DamageText.TextType.Blocked, hit.m_point + Vector3.up * .5f, blocked);
@@ -407,6 +410,18 @@ public class Humanoid : Character
         if (blocker.m_shared.m_useDurability) blocker.m_durability -= before / Mathf.Max(blockPower, .01f);
         RaiseSkill(Skills.SkillType.Blocking, parry ? 2f : 1f);
         if (attacker && parry) attacker.Stagger(-hit.m_dir);
+        if (held)
+        {
+            // A held block keeps part of the push; a parry deflects the attacker with the shield's force, as a hit without damage.
+            float kept = Mathf.Clamp01(Mathf.Clamp01(blocked / Mathf.Max(blockPower, .01f)) * .5f);
+            hit.m_pushForce *= kept;
+            if (attacker && parry)
+            {
+                var deflect = new HitData { m_pushForce = blocker.GetDeflectionForce() * (1f - kept), m_dir = (attacker.transform.position - transform.position).normalized };
+                deflect.m_dir.y = 0f;
+                attacker.Damage(deflect);
+            }
+        }
         return true;
     }
 

@@ -246,7 +246,7 @@ static class DeepRoots
 }
 static class TerrainToolStyle
 {
-    internal sealed class Approved { internal string Proof = ""; internal bool Manual; internal float Delta; internal bool Square; }
+    internal sealed class Approved { internal string Proof = ""; internal bool Manual; internal float Delta; internal bool Square; internal TerrainOp.Settings Native; }
     internal const int Marker = 0x4E465447;
     internal static readonly ConditionalWeakTable<TerrainOp.Settings, Approved> ApprovedSettings = new();
     internal static TerrainOp.Settings Apply(TerrainOp.Settings original, Fateprint fate)
@@ -283,15 +283,25 @@ static class TailoredTerrainRadius
         var settings = TerrainToolStyle.Apply(scope.HasManualBrush ? ToolModInterop.AddManualBrush(__instance.m_settings, scope.ManualBrushDelta) : __instance.m_settings, fate);
         // If the widened brush touches a protected area, the game's own settings stay in place.
         if (!PrivateArea.CheckAccess(__instance.transform.position, TerrainToolStyle.FootprintRadius(settings), false, false)) return;
+        var native = __instance.m_settings;
         __instance.m_settings = settings;
         // Approval is keyed by this settings instance, so only settings built here get proof data
-        // added when serialized.
-        TerrainToolStyle.ApprovedSettings.Add(settings, new() { Proof = scope.Proof, Manual = scope.HasManualBrush, Delta = scope.ManualBrushDelta, Square = settings.m_square });
+        // added when serialized; the game's own settings are kept to be sent in their place.
+        TerrainToolStyle.ApprovedSettings.Add(settings, new() { Proof = scope.Proof, Manual = scope.HasManualBrush, Delta = scope.ManualBrushDelta, Square = settings.m_square, Native = native });
     }
 }
 [HarmonyPatch(typeof(TerrainOp.Settings), nameof(TerrainOp.Settings.Serialize))]
 static class TerrainProofWrite
 {
+    /// <summary>
+    /// The receiver rebuilds the brush from the game's own settings and the proof (TerrainProofRead),
+    /// so those are sent rather than the widened copy, which would be widened a second time.
+    /// </summary>
+    static bool Prefix(TerrainOp.Settings __instance, ZPackage pkg)
+    {
+        if (!TerrainToolStyle.ApprovedSettings.TryGetValue(__instance, out var approved) || approved.Native == null) return true;
+        approved.Native.Serialize(pkg); return false;
+    }
     static void Postfix(TerrainOp.Settings __instance, ZPackage pkg)
     {
         if (!TerrainToolStyle.ApprovedSettings.TryGetValue(__instance, out var approved)) return;

@@ -744,9 +744,9 @@ namespace Weldero.Networking
             else
             {
                 string exclusionJson = JsonConvert.SerializeObject(new {
-                    Schema = "processor-exclusion-v1",
+                    Kind = "processor-exclusion-v1",
                     Transaction = transaction,
-                    Output = marker.Output,
+                    Prefab = marker.Output,
                     Host = identity,
                     Recipe = receipt.Recipe
                 });

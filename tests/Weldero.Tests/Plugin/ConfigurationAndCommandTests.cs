@@ -79,17 +79,21 @@ public class ConfigurationAndCommandTests(PluginFixture world)
     [Fact]
     public void ConfigurationProblemIsShownTopLeftEveryThirtySeconds()
     {
+        const string text = "Invalid Weldero gameplay configuration: test";
+        var hud = MessageHud.instance;
+        bool Shown() { var shown = hud.m_messageText.text == text || hud.m_msgQeue.Any(m => m.m_text == text); hud.m_messageText.text = ""; hud.m_msgQeue.Clear(); return shown; }
         var problem = typeof(Weldero.Plugin).GetProperty(nameof(Weldero.Plugin.ConfigurationProblem))!;
-        problem.SetValue(null, "Invalid Weldero gameplay configuration: test");
+        HostWorld.Frames(60 * 31);
+        Shown();
+        problem.SetValue(null, text);
         try
         {
-            HostWorld.Frames(300);
-            Assert.Equal("Invalid Weldero gameplay configuration: test", MessageHud.instance.m_messageText.text);
-            MessageHud.instance.m_messageText.text = "";
-            HostWorld.Frames(60 * 20);
-            Assert.Equal("", MessageHud.instance.m_messageText.text);
-            HostWorld.Frames(60 * 11);
-            Assert.Equal("Invalid Weldero gameplay configuration: test", MessageHud.instance.m_messageText.text);
+            HostWorld.Frames(1);
+            Assert.True(Shown());
+            HostWorld.Frames(60 * 29);
+            Assert.False(Shown());
+            HostWorld.Frames(60 * 2);
+            Assert.True(Shown());
         }
         finally { problem.SetValue(null, ""); }
     }

@@ -22,7 +22,13 @@ public sealed class PluginFixture
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
         File.WriteAllText(SettingsPath, GameplayConfigUpgrade.FrozenDefaultJson("0.4.4"));
-        HostWorld.Start(Data);
+        // The plug-in looks MyDirtyHoe and AzuAreaRepair up once, as it loads, so they are there
+        // from the start. Left on they would change every test's terrain brushes and repairs: area
+        // repair is turned off in its own config, and MyDirtyHoe is taken out again (the plug-in
+        // checks for its patches on each use); InteropTests turn each on for their own run.
+        HostWorld.Start(Data, "MagicMike.MyDirtyHoe", "Azumatt.AzuAreaRepair");
+        AzuAreaRepair.AzuAreaRepairPlugin.EnableAreaRepair.Value = AzuAreaRepair.AzuAreaRepairPlugin.Toggle.Off;
+        Weldero.StandIn.Mods.ModRegistry.Unregister("MagicMike.MyDirtyHoe");
         HostWorld.Frames(10);
     }
 }

@@ -1,0 +1,216 @@
+using UnityEngine;
+using Weldero.Core;
+using Weldero.Effects;
+using Weldero.Host;
+using Weldero.Items;
+using Xunit;
+
+namespace Weldero.Tests.Plugin;
+
+/// <summary>
+/// The arena of the combat tests: a crafted item re-signed with the perks under test, stand-in
+/// creatures, swings and blows; everything is put back afterwards.
+/// </summary>
+public abstract class CombatArena : IDisposable
+{
+    static readonly Dictionary<string, PerkDefinition> Definitions = Registry.CreateDefault(true).ToDictionary(x => x.Id);
+    protected readonly List<GameObject> spawned = new();
+    readonly List<ItemDrop.ItemData> items = new();
+    protected static Player Me => HostWorld.LocalPlayer;
+
+    protected CombatArena()
+    {
+        DamageTelemetry.Reset();
+        // A skill at its top keeps the swing's skill roll in one range, so seeded swings match.
+        Me.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 100;
+    }
+
+    public void Dispose()
+    {
+        foreach (var item in items) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
+        foreach (var go in spawned) if (go) UnityEngine.Object.Destroy(go);
+        foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
+        Me.GetSkills().m_skillData.Remove(Skills.SkillType.Swords);
+        Me.m_blocking = false;
+        HostWorld.Frames(121);
+        Me.SetHealth(Me.GetMaxHealth());
+        Me.m_stamina = Me.m_maxStamina;
+    }
+
+    /// <summary>Crafts the item as the game does (InventoryGui.DoCrafting) and waits for its signed Fateprint.</summary>
+    protected ItemDrop.ItemData Craft(string prefab)
+    {
+        var gui = InventoryGui.instance;
+        if (!InventoryGui.IsVisible()) gui.Show(null);
+        var before = Me.GetInventory().GetAllItems().ToList();
+        gui.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == prefab);
+        gui.m_craftUpgradeItem = null;
+        Me.m_noPlacementCost = true;
+        try
+        {
+            gui.DoCrafting(Me);
+            for (var i = 0; i < 200; i++)
+            {
+                HostWorld.Frames();
+                var made = Me.GetInventory().GetAllItems().Except(before).FirstOrDefault(x => x.m_dropPrefab && x.m_dropPrefab.name == prefab);
+                if (made != null && ItemFate.Read(made) != null) { items.Add(made); gui.Hide(); HostWorld.Frames(); return made; }
+            }
+        }
+        finally { Me.m_noPlacementCost = false; }
+        throw new Xunit.Sdk.XunitException("the craft of " + prefab + " gave no signed item");
+    }
+
+    /// <summary>
+    /// Puts the perks under test at known amounts into the item's Fateprint and has the authority
+    /// sign it again (ItemFate.Write → NetworkAuthority.Sign), as a reforge does.
+    /// </summary>
+    internal static ItemDrop.ItemData Perks(ItemDrop.ItemData item, params (string Id, double Amount)[] perks)
+    {
+        var fate = ItemFate.Read(item);
+        fate.Perks = perks.Select(p =>
+        {
+            var d = Definitions[p.Id];
+            var values = d.Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Min);
+            return new RolledPerk { Id = p.Id, DefinitionVersion = d.DefinitionVersion, Values = values, QualityScores = values.ToDictionary(x => x.Key, _ => 5000) };
+        }).ToList();
+        fate.Odds = null;
+        fate.Rank = perks.Length;
+        fate.RarityId = Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
+        ItemFate.Write(item, fate);
+        return item;
+    }
+
+    protected static double Max(string id) => Definitions[id].Parameters.First(x => x.Id == "amount").Max;
+
+    /// <summary>A greydwarf at an offset in the player's frame, already aware of the player (no backstab).</summary>
+    protected Character Spawn(float right, float ahead)
+    {
+        var t = Me.transform;
+        var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), t.position + t.right * right + t.forward * ahead, Quaternion.LookRotation(-t.forward));
+        spawned.Add(go);
+        HostWorld.Frames();
+        var creature = go.GetComponent<Character>();
+        creature.GetBaseAI().SetAlerted(true);
+        return creature;
+    }
+
+    /// <summary>Swings the equipped weapon; the skill roll is seeded on the frame the hit lands.</summary>
+    protected static void Swing(bool secondary = false, int seed = 7)
+    {
+        Me.m_stamina = Me.m_maxStamina;
+        Assert.True(Me.StartAttack(null, secondary));
+        var attack = Me.m_currentAttack;
+        while (!attack.m_triggered) { UnityEngine.Random.InitState(seed); HostWorld.Frames(); }
+        HostWorld.Frames(30);
+    }
+
+    protected static float Lost(Character c, Action act) { var before = c.GetHealth(); act(); return before - c.GetHealth(); }
+
+    protected static HitData Blow(Character attacker, float slash, bool ranged = false)
+    {
+        var hit = new HitData { m_point = Me.GetCenterPoint(), m_dir = (Me.transform.position - attacker.transform.position).normalized, m_blockable = true, m_dodgeable = true, m_ranged = ranged };
+        hit.m_damage.m_slash = slash;
+        hit.SetAttacker(attacker);
+        return hit;
+    }
+
+}
+
+/// <summary>J7: combat perks on a crafted, signed item, against a stand-in creature.</summary>
+[Collection("Plugin")]
+public class CombatTests : CombatArena
+{
+    [Fact]
+    public void MeleeHit_AddsThePerksRolledDamage_AndAConfirmedHitFiresItsProcOncePerCooldown()
+    {
+        var sword = Perks(Craft("SwordIron"), ("stormspark", 50));
+        Assert.True(Me.EquipItem(sword));
+        var bystander = Spawn(4, 1.2f);
+        var first = Spawn(0, 1.2f);
+        float sparked = 0, plain = Lost(first, () => sparked = Lost(bystander, () => Swing()));
+        Assert.True(plain > 0);
+        // The hit's owner confirmed the health lost; the chain lightning carried half of it to the bystander.
+        Assert.Equal(plain * .5f, sparked, 3);
+
+        Perks(sword, ("razor_edge", 20), ("stormspark", 50));
+        var second = Spawn(0, 1.2f);
+        UnityEngine.Object.Destroy(first.gameObject);
+        float again = 0, boosted = Lost(second, () => again = Lost(bystander, () => Swing()));
+        Assert.Equal(plain * 1.2f, boosted, 2);
+        // Within the stormspark cooldown the second confirmed hit chains nothing.
+        Assert.Equal(0f, again);
+    }
+
+    [Fact]
+    public void IncomingDamage_WardsCutOnlyTheirElement_StackUpToTheReductionLimit_AndEinherjarCatchesALethalHit()
+    {
+        var chest = Perks(Craft("ArmorIronChest"), ("ward_fire", 10));
+        var helmet = Perks(Craft("HelmetIron"), ("ward_fire", 10));
+        Me.EquipItem(chest); Me.EquipItem(helmet);
+        var brute = Spawn(0, 1.5f);
+        float Take(float slash) { Me.SetMaxHealth(1000); Me.SetHealth(1000); return Lost(Me, () => Me.Damage(Blow(brute, slash))); }
+        float plain = Take(100);
+        Assert.True(plain > 0);
+        Perks(chest, ("ward_slash", 5));
+        Assert.Equal(plain * .95f, Take(100), 2);
+        // Two top wards would cut 2 × max; the damage reduction limit (75%) holds.
+        Perks(chest, ("ward_slash", Max("ward_slash"))); Perks(helmet, ("ward_slash", Max("ward_slash")));
+        Assert.True(2 * Max("ward_slash") > 75);
+        Assert.Equal(plain * .25f, Take(100), 2);
+
+        Perks(chest, ("einherjars_return", 20));
+        Me.SetMaxHealth(100); Me.SetHealth(10);
+        Me.Damage(Blow(brute, 500));
+        Assert.Equal(20f, Me.GetHealth());
+        // The two seconds of protection after the rescue ignore the next blow.
+        Me.Damage(Blow(brute, 500));
+        Assert.Equal(20f, Me.GetHealth());
+    }
+
+    [Fact]
+    public void ShieldBlock_RefundsItsStamina_BracesTheStagger_AndRebukesTheAttackerWithFrost()
+    {
+        var shield = Perks(Craft("ShieldWood"), ("shield_breath", 50), ("shield_rebuke", 100), ("braced_guard", 40));
+        Me.EquipItem(shield);
+        var brute = Spawn(0, 1.5f);
+        Me.m_blocking = true;
+        HostWorld.Frames(20); // past the parry window: a plain block
+        Me.m_stamina = 40; Me.m_staggerDamage = 0;
+        float rebuked = Lost(brute, () => Me.Damage(Blow(brute, 20)));
+        // Block power 20 against 20 slash: 15 blocked, 5 through; the block cost 10 × 15/20, half refunded.
+        Assert.Equal(40 - 7.5f * .5f, Me.m_stamina, 3);
+        // The 5 through the guard stagger the blocker twice: braced in the block, in full as damage.
+        Assert.Equal(5 * .6f + 5, Me.m_staggerDamage, 3);
+        Assert.Equal(15f, rebuked, 3);
+        var lane = Assert.Single(DamageTelemetry.Snapshot().Sources, x => x.SourceId == "shield_rebuke");
+        Assert.Equal("frost", lane.Element);
+    }
+
+    [Fact]
+    public void BowPerk_LaunchesTheArrowFaster()
+    {
+        var bow = Perks(Craft("BowFineWood"), ("trueflight", 20));
+        Me.EquipItem(bow);
+        Me.m_attackDrawTime = 1f; Me.m_stamina = Me.m_maxStamina;
+        Assert.True(Me.StartAttack(null, false));
+        Projectile arrow = null;
+        for (var i = 0; i < 40 && !arrow; i++) { HostWorld.Frames(); arrow = UnityEngine.Object.FindObjectsOfType<Projectile>().FirstOrDefault(); }
+        Assert.NotNull(arrow);
+        spawned.Add(arrow.gameObject);
+        Assert.Equal(bow.m_shared.m_attack.m_projectileVel * 1.2f, arrow.m_vel.magnitude, 2);
+    }
+
+    [Fact]
+    public void SwordSecondary_LongpointReachesFartherForThatThrustOnly()
+    {
+        var sword = Perks(Craft("SwordIron"), ("longpoint", 20));
+        Me.EquipItem(sword);
+        var range = sword.m_shared.m_secondaryAttack.m_attackRange;
+        // Just past the native reach (1.5 m from the swing's origin to the body's edge).
+        var far = Spawn(0, range + .5f + .2f);
+        Assert.Equal(0f, Lost(far, () => Swing()));
+        Assert.True(Lost(far, () => Swing(secondary: true)) > 0);
+        Assert.Equal(range, sword.m_shared.m_secondaryAttack.m_attackRange);
+        Assert.Equal(range, Me.m_previousAttack.m_attackRange);
+    }
+}
