@@ -57,8 +57,16 @@ public static class HostContent
         Workbench(scene, prefabs);
         ModContent(db, scene, prefabs);
         Creature(scene, prefabs, "Greydwarf", 200f);
+        // Staves whose cast raises an area on the caster: an elemental nova that hurts enemies, a blood ward that shields the caster.
+        Staff(db, scene, prefabs, "StaffNova", Skills.SkillType.ElementalMagic, Damage(blunt: 20), Area(prefabs, "staff_nova_aoe", ""));
+        Effect<SE_Shield>(db, "Staff_shield", 60f);
+        var ward = Area(prefabs, "staff_shield_aoe", "Staff_shield");
+        ward.m_hitOwner = ward.m_hitFriendly = true; ward.m_hitEnemy = false;
+        Staff(db, scene, prefabs, "StaffShield", Skills.SkillType.BloodMagic, default, ward);
         // The game's burning, poison and wet effects, which hits and SEMan add by name.
         Effect<SE_Burning>(db, "Burning", 5f); Effect<SE_Burning>(db, "Spirit", 3f); Effect<SE_Poison>(db, "Poison", 0f); Effect<SE_Wet>(db, "Wet", 60f);
+        // Rested, which resting by a fire gives (its length grows with comfort).
+        Effect<SE_Rested>(db, "Rested", 0f);
     }
 
     static PieceTable Table(Transform prefabs, string name)
@@ -121,8 +129,8 @@ public static class HostContent
         rod.m_attack.m_attackType = Attack.AttackType.Projectile; rod.m_attack.m_bowDraw = true;
         rod.m_attack.m_attackProjectile = fishingFloat.gameObject;
         rod.m_attack.m_projectileVel = rod.m_attack.m_projectileVelMin = 10f; rod.m_attack.m_projectileAccuracy = rod.m_attack.m_projectileAccuracyMin = 0f;
-        var fish = Item(db, scene, prefabs, "Fish1", ItemDrop.ItemData.ItemType.Fish, Skills.SkillType.None, default, 20);
-        var fishPrefab = db.GetItemPrefab("Fish1");
+        Item(db, scene, prefabs, "Fish2", ItemDrop.ItemData.ItemType.Fish, Skills.SkillType.None, default, 20);
+        var fishPrefab = db.GetItemPrefab("Fish2");
         fishPrefab.AddComponent<Fish>().m_baits.Add(db.GetItemPrefab("FishingBait"));
         fishPrefab.GetComponent<Fish>().m_pickupItem = fishPrefab;
     }
@@ -139,6 +147,24 @@ public static class HostContent
         creature.m_health = health;
         scene.m_prefabs.Add(go);
         scene.m_namedPrefabs[name.GetStableHashCode()] = go;
+    }
+
+    static void Staff(ObjectDB db, ZNetScene scene, Transform prefabs, string name, Skills.SkillType skill, HitData.DamageTypes damage, Aoe area)
+    {
+        var cast = Item(db, scene, prefabs, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, skill, damage, 1).m_attack;
+        cast.m_attackType = Attack.AttackType.None;
+        cast.m_attackAnimation = "staff_cast";
+        cast.m_spawnOnTrigger = area.gameObject;
+        Recipe(db, name, ("Wood", 5), ("Resin", 2));
+    }
+
+    static Aoe Area(Transform prefabs, string name, string statusEffect)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(prefabs, false);
+        var area = go.AddComponent<Aoe>();
+        area.m_radius = 4f; area.m_ttl = 1f; area.m_statusEffect = statusEffect;
+        return area;
     }
 
     static void Effect<T>(ObjectDB db, string name, float ttl) where T : StatusEffect

@@ -66,6 +66,9 @@ public static class HostWorld
         // The floating damage numbers of the game's HUD.
         new GameObject("DamageText", typeof(DamageText)).transform.SetParent(Root.transform, false);
         var player = new GameObject("Player", typeof(Rigidbody), typeof(ZNetView), typeof(VisEquipment), typeof(Skills)).AddComponent<Player>();
+        // The player's body, on the character layer as in the game (areas and enemies find it; building rays do not).
+        player.gameObject.layer = LayerMask.NameToLayer("character");
+        player.gameObject.AddComponent<CapsuleCollider>().center = Vector3.up;
         player.SetLocalPlayer();
         player.m_name = "Host";
         // The character's level-of-detail group, which VisEquipment refills with its renderers.
@@ -81,7 +84,8 @@ public static class HostWorld
         player.SetPlayerID(Utils.GenerateUID(), "Host");
         foreach (var (name, amount) in HostContent.StartingItems) player.GetInventory().AddItem(name, amount, 1, 0, 0L, "", new Vector2i(-1, -1));
         // The session's character profile, a workbench beside the player, and the recipes the character knows.
-        Root.AddComponent<Game>();
+        // The game's player prefab, which names the characters' ZDOs; the host's player is built as its instance.
+        Root.AddComponent<Game>().m_playerPrefab = player.gameObject;
         Workbench = UnityEngine.Object.Instantiate(scene.GetPrefab("piece_workbench"), new Vector3(1, 0, 0), Quaternion.identity).GetComponent<CraftingStation>();
         foreach (var recipe in db.m_recipes) player.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }

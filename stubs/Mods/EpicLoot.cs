@@ -42,11 +42,13 @@ namespace EpicLoot.MagicItemEffects
 {
     public static class ModifyDamage
     {
-        // The tooltip's damage: the item's own damage raised by its ModifyDamage percentage.
+        // The tooltip's damage: the item's own damage, its AddFireDamage percentage of that added as
+        // fire, all raised by its ModifyDamage percentage.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static HitData.DamageTypes GetDamageWithMagicEffects(ItemDrop.ItemData item)
         {
             var damage = item.GetDamage();
+            damage.m_fire += damage.GetTotalDamage() * MagicItem.Value(item, "AddFireDamage") / 100f;
             damage.Modify(1f + MagicItem.Value(item, "ModifyDamage") / 100f);
             return damage;
         }

@@ -298,7 +298,9 @@ public class ItemStand : MonoBehaviour
         if (m_visualItem) Destroy(m_visualItem);
         m_visualItem = null;
         var prefab = itemName == "" ? null : ObjectDB.instance.GetItemPrefab(itemName);
-        if (prefab) m_visualItem = Instantiate(prefab, m_attachOther ? m_attachOther : transform);
+        // As the game does, the stand shows a copy of the item's "attach" model, not the whole item.
+        var attach = prefab ? prefab.transform.Find("attach") : null;
+        if (prefab) m_visualItem = Instantiate(attach ? attach.gameObject : prefab, m_attachOther ? m_attachOther : transform);
     }
 }
 

@@ -18,8 +18,12 @@ public abstract class CombatArena : IDisposable
     readonly List<ItemDrop.ItemData> items = new();
     protected static Player Me => HostWorld.LocalPlayer;
 
+    readonly Vector3 home = Me.transform.position;
+
     protected CombatArena()
     {
+        // A clear field away from what other tests leave around the start.
+        Me.transform.position = new Vector3(250, 0, 250);
         DamageTelemetry.Reset();
         // A skill at its top keeps the swing's skill roll in one range, so seeded swings match.
         Me.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 100;
@@ -32,6 +36,7 @@ public abstract class CombatArena : IDisposable
         foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
         Me.GetSkills().m_skillData.Remove(Skills.SkillType.Swords);
         Me.m_blocking = false;
+        Me.transform.position = home;
         HostWorld.Frames(121);
         Me.SetHealth(Me.GetMaxHealth());
         Me.m_stamina = Me.m_maxStamina;
@@ -106,10 +111,10 @@ public abstract class CombatArena : IDisposable
 
     protected static float Lost(Character c, Action act) { var before = c.GetHealth(); act(); return before - c.GetHealth(); }
 
-    protected static HitData Blow(Character attacker, float slash, bool ranged = false)
+    protected static HitData Blow(Character attacker, float slash, float pure = 0, bool ranged = false)
     {
         var hit = new HitData { m_point = Me.GetCenterPoint(), m_dir = (Me.transform.position - attacker.transform.position).normalized, m_blockable = true, m_dodgeable = true, m_ranged = ranged };
-        hit.m_damage.m_slash = slash;
+        hit.m_damage.m_slash = slash; hit.m_damage.m_damage = pure;
         hit.SetAttacker(attacker);
         return hit;
     }
@@ -142,7 +147,7 @@ public class CombatTests : CombatArena
     }
 
     [Fact]
-    public void IncomingDamage_WardsCutOnlyTheirElement_StackUpToTheReductionLimit_AndEinherjarCatchesALethalHit()
+    public void IncomingDamage_WardsCutOnlyTheirElement_StackUpToTheReductionLimit_ThenABarrierAndEinherjarCatchLowAndLethalHits()
     {
         var chest = Perks(Craft("ArmorIronChest"), ("ward_fire", 10));
         var helmet = Perks(Craft("HelmetIron"), ("ward_fire", 10));
@@ -158,13 +163,17 @@ public class CombatTests : CombatArena
         Assert.True(2 * Max("ward_slash") > 75);
         Assert.Equal(plain * .25f, Take(100), 2);
 
-        Perks(chest, ("einherjars_return", 20));
-        Me.SetMaxHealth(100); Me.SetHealth(10);
-        Me.Damage(Blow(brute, 500));
-        Assert.Equal(20f, Me.GetHealth());
-        // The two seconds of protection after the rescue ignore the next blow.
-        Me.Damage(Blow(brute, 500));
-        Assert.Equal(20f, Me.GetHealth());
+        Perks(chest, ("emergency_ward", 20), ("einherjars_return", 25));
+        Me.SetMaxHealth(100); Me.SetHealth(100);
+        // Armor-piercing blows. Left under 30% health, the emergency ward raises a barrier of 20% max health.
+        Me.Damage(Blow(brute, 0, pure: 72));
+        Me.Damage(Blow(brute, 0, pure: 32));
+        Assert.Equal(100 - 72 - (32 - 20), Me.GetHealth(), 3);
+        // A lethal blow: Einherjar's return restores 25% and ignores blows for two seconds.
+        Me.Damage(Blow(brute, 0, pure: 500));
+        Assert.Equal(25f, Me.GetHealth(), 3);
+        Me.Damage(Blow(brute, 0, pure: 500));
+        Assert.Equal(25f, Me.GetHealth(), 3);
     }
 
     [Fact]
@@ -187,10 +196,11 @@ public class CombatTests : CombatArena
     }
 
     [Fact]
-    public void BowPerk_LaunchesTheArrowFaster()
+    public void BowPerks_LaunchTheArrowFaster_AndAddPointBlankDamageAtImpact()
     {
-        var bow = Perks(Craft("BowFineWood"), ("trueflight", 20));
+        var bow = Perks(Craft("BowFineWood"), ("trueflight", 20), ("point_blank", 10));
         Me.EquipItem(bow);
+        var target = Spawn(0, 4f);
         Me.m_attackDrawTime = 1f; Me.m_stamina = Me.m_maxStamina;
         Assert.True(Me.StartAttack(null, false));
         Projectile arrow = null;
@@ -198,6 +208,10 @@ public class CombatTests : CombatArena
         Assert.NotNull(arrow);
         spawned.Add(arrow.gameObject);
         Assert.Equal(bow.m_shared.m_attack.m_projectileVel * 1.2f, arrow.m_vel.magnitude, 2);
+        // The arrow carries the bow's attribution from launch; point blank is judged from there at impact.
+        Assert.True(Lost(target, () => HostWorld.Frames(30)) > 0);
+        var ledger = DamageTelemetry.Snapshot();
+        Assert.Equal(ledger.BaseDamage * .1, Assert.Single(ledger.Sources, x => x.SourceId == "point_blank").Damage, 2);
     }
 
     [Fact]
@@ -212,5 +226,25 @@ public class CombatTests : CombatArena
         Assert.True(Lost(far, () => Swing(secondary: true)) > 0);
         Assert.Equal(range, sword.m_shared.m_secondaryAttack.m_attackRange);
         Assert.Equal(range, Me.m_previousAttack.m_attackRange);
+    }
+
+    [Fact]
+    public void StaffCast_WideSigilWidensItsDamagingArea_AndWardweaveStrengthensTheCastersShield()
+    {
+        var nova = Perks(Craft("StaffNova"), ("runic_potency", 10));
+        Me.EquipItem(nova);
+        // The body's near edge 4.3 m away: outside the nova's native 4 m, inside 4 × 1.2.
+        var edge = Spawn(0, 4.8f);
+        Assert.Equal(0f, Lost(edge, () => Swing()));
+        Perks(nova, ("wide_sigil", 20));
+        Assert.True(Lost(edge, () => Swing()) > 0);
+        Assert.Equal(4f, nova.m_shared.m_attack.m_spawnOnTrigger.GetComponent<Aoe>().m_radius);
+
+        Me.EquipItem(Perks(Craft("StaffShield"), ("wardweave", 20), ("lingering_ward", 30)));
+        Swing();
+        var shield = Assert.IsType<SE_Shield>(Me.GetSEMan().GetStatusEffect("Staff_shield".GetStableHashCode()));
+        Me.GetSEMan().RemoveStatusEffect(shield.NameHash());
+        Assert.Equal(100 * 1.2f, shield.m_totalAbsorbDamage, 3);
+        Assert.Equal(60 * 1.3f, shield.m_ttl, 3);
     }
 }

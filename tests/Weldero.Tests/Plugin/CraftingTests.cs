@@ -83,10 +83,15 @@ public class CraftingTests
     {
         using var bag = new InventoryScope();
         using var settings = new SettingsScope(WithWeights(WelderoPlugin.Settings, "transcendent"));
+        static void ChimeAndCelebration()
+        {
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.name == "Weldero rarity sound" && a.clip != null);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<RectTransform>(), t => t.name == "WelderoCraftCelebration");
+        }
         var sword = Crafting.Craft("SwordIron");
+        ChimeAndCelebration();
         var chest = Crafting.Craft("ArmorIronChest");
-        Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), a => a.name == "Weldero rarity sound" && a.clip != null);
-        Assert.Contains(UnityEngine.Object.FindObjectsOfType<RectTransform>(), t => t.name == "WelderoCraftCelebration");
+        ChimeAndCelebration();
 
         var messages = MessageHud.instance.m_msgQeue.Select(m => m.m_text).Append(MessageHud.instance.m_messageText.text).ToList();
         foreach (var item in new[] { sword, chest })

@@ -10,8 +10,9 @@ namespace Weldero.Tests.Plugin;
 [Collection("Plugin")]
 public class DamageTelemetryTests : CombatArena
 {
-    static TMPro.TextMeshProUGUI[] Texts(string name, bool shown = false) =>
-        UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(true).Where(t => t.name == name && (!shown || t.gameObject.activeInHierarchy)).ToArray();
+    /// <summary>The overlay's texts by "parent/name".</summary>
+    static TMPro.TextMeshProUGUI[] Texts(string path, bool shown = false) =>
+        UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(true).Where(t => t.transform.parent && t.transform.parent.name + "/" + t.name == path && (!shown || t.gameObject.activeInHierarchy)).ToArray();
 
     static void Press(KeyCode key) { Input.SetKey(key, true); HostWorld.Frames(); Input.SetKey(key, false); HostWorld.Frames(2); }
 
@@ -29,14 +30,14 @@ public class DamageTelemetryTests : CombatArena
         Assert.Equal(ledger.BaseDamage * .25, razor.Damage, 2);
         Assert.Equal("Razor Edge", razor.Label);
 
-        Assert.Equal(N3(ledger.TotalDamage), Assert.Single(Texts("Total")).text);
-        Assert.Contains(Texts("PerkDamage", shown: true), t => t.text == "+" + razor.Damage.ToString("F3", CultureInfo.InvariantCulture) + "  Razor Edge");
+        Assert.Equal(N3(ledger.TotalDamage), Assert.Single(Texts("DamageMeter/Total")).text);
+        Assert.Contains(Texts("PerkDamageNumbers/PerkDamage", shown: true), t => t.text == "+" + razor.Damage.ToString("F3", CultureInfo.InvariantCulture) + "  Razor Edge");
         Press(KeyCode.F9);
-        var breakdown = Assert.Single(Texts("Breakdown", shown: true)).text;
+        var breakdown = Assert.Single(Texts("Content/Breakdown", shown: true)).text;
         Assert.Contains("Razor Edge</color>  ·  slash    <b>" + N3(razor.Damage) + "</b>", breakdown);
         Assert.Contains("<b>Perk damage</b>    " + N3(razor.Damage), breakdown);
         Press(KeyCode.F9);
-        Assert.Empty(Texts("Breakdown", shown: true));
+        Assert.Empty(Texts("Content/Breakdown", shown: true));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Weldero.Core;
 using Weldero.Forging;
@@ -219,12 +220,29 @@ public class ForgeTests(PluginFixture world)
             Assert.Equal(40, Count("Iron"));
             Assert.Contains(Journal("WelderoData"), r => (int)r["State"] == (int)ForgeState.Cancelled);
 
+            // Pending again, the character reloads: the saved operation is recovered by itself.
             Roll();
             Assert.True(ForgeService.PendingUnpaid);
-            Click("Primary");
+            var me = P;
+            Player.m_localPlayer = null;
+            HostWorld.Frames();
+            me.SetLocalPlayer();
+            Assert.True(Until(() => ForgeService.HasPending && ForgeService.Busy));
             Assert.True(Until(() => !ForgeService.HasPending && !ForgeService.Busy));
             Assert.Equal(25, Count("Iron"));
             Assert.NotEqual(oldFate, ForgeItemEscrow.Item.m_customData[ItemFate.DataKey]);
+
+            // Reopened after the reload, the forge still holds the item; dragged back onto the grid, it leaves the socket.
+            Assert.False(ForgeController.IsOpen);
+            Tab("WelderoReforgeTab");
+            var reforged = ForgeItemEscrow.Item;
+            var slot = Panel.Find("ItemSocket/DropSlot").gameObject;
+            var grid = (RectTransform)Gui.m_playerGrid.transform;
+            var drag = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, position = grid.TransformPoint(grid.rect.center) };
+            slot.GetComponent<IBeginDragHandler>().OnBeginDrag(drag);
+            slot.GetComponent<IEndDragHandler>().OnEndDrag(drag);
+            Assert.True(Inv.ContainsItem(reforged));
+            Assert.Null(ForgeItemEscrow.Item);
         });
     }
 
@@ -264,6 +282,8 @@ public class ForgeTests(PluginFixture world)
             Assert.False(ForgeService.HasPending);
             Assert.Equal(10, Count("Iron"));
             Assert.Equal(fate, sword.m_customData[ItemFate.DataKey]);
+            Click("Secondary");
+            Assert.True(Inv.ContainsItem(sword));
         });
     }
 

@@ -1,112 +1,291 @@
 using UnityEngine;
+using Weldero.Core;
+using Weldero.Effects;
+using Weldero.Forging;
 using Weldero.Host;
 using Weldero.Items;
 using Weldero.StandIn.Mods;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Weldero.Tests.Plugin;
 
+/// <summary>J19: each other mod's stand-in registered as the loader would, and the plug-in's interop doing its part.</summary>
 [Collection("Plugin")]
-public class InteropTests(ITestOutputHelper output)
+public class InteropTests
 {
     static Player P => HostWorld.LocalPlayer;
     static Inventory Bag => P.GetInventory();
 
-    /// <summary>Puts the given perks into the item's Fateprint and has the authority sign it again, as the forge does.</summary>
+    /// <summary>The other mod is present for the scope of a test (its plug-in entry and object), then gone.</summary>
+    sealed class Mod : IDisposable
+    {
+        readonly string[] guids;
+        public Mod(params string[] guids) { this.guids = guids; foreach (var g in guids) ModRegistry.Register(g); }
+        public void Dispose() { foreach (var g in guids) ModRegistry.Unregister(g); }
+    }
+
+    static readonly Dictionary<string, PerkDefinition> Definitions = Registry.CreateDefault(true).ToDictionary(d => d.Id);
+
+    /// <summary>Puts the given perks into the item's Fateprint and has the authority sign it again, as a reforge does.</summary>
     static ItemDrop.ItemData Perks(ItemDrop.ItemData item, params (string Id, double Amount)[] perks)
     {
-        var defaults = Weldero.Core.Registry.CreateDefault(true).ToDictionary(d => d.Id);
         var fate = ItemFate.Read(item);
-        fate.Perks = perks.Select(p => new Weldero.Core.RolledPerk { Id = p.Id, DefinitionVersion = defaults[p.Id].DefinitionVersion,
-            Values = defaults[p.Id].Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Max),
-            QualityScores = defaults[p.Id].Parameters.ToDictionary(x => x.Id, _ => 5000) }).ToList();
-        fate.Odds = null;
-        fate.Rank = perks.Length;
-        fate.RarityId = Weldero.Core.Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
+        fate.Perks = perks.Select(p => new RolledPerk { Id = p.Id, DefinitionVersion = Definitions[p.Id].DefinitionVersion,
+            Values = Definitions[p.Id].Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Min),
+            QualityScores = Definitions[p.Id].Parameters.ToDictionary(x => x.Id, _ => 5000) }).ToList();
+        (fate.Odds, fate.Rank) = (null, perks.Length);
+        fate.RarityId = Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
         ItemFate.Write(item, fate);
         return item;
     }
 
-    string Label() => string.Join("|", UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.name == "EquippedGearScore").Select(t => t.text));
+    static string Center => MessageHud.instance.m_messageCenterText.text;
+    static Container Chest(params (string Item, int Amount)[] items)
+    {
+        var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), P.transform.position + P.transform.right * 2, Quaternion.identity).GetComponent<Container>();
+        foreach (var (item, amount) in items) chest.GetInventory().AddItem(item, amount, 1, 0, 0L, "", new Vector2i(-1, -1));
+        return chest;
+    }
 
-    static Character Spawn()
+    [Fact]
+    public void SequentialCraftingBonus_SkipsWelderoEquipment_ButStillRaisesOtherOutput()
+    {
+        using var bag = new InventoryScope();
+        using var mod = new Mod("Azumatt.AzuAntiArthriticCrafting");
+        var first = Crafting.Craft("SwordIron");
+        var second = Crafting.Craft("SwordIron");
+        Assert.Equal((1, 1), (first.m_quality, second.m_quality));
+        Assert.NotNull(ItemFate.Read(second));
+        Crafting.Craft("Tar");
+        Assert.Equal(2, Bag.CountItems("$item_tar"));
+        Crafting.Craft("Tar");
+        Assert.Equal(2 + 3, Bag.CountItems("$item_tar"));
+    }
+
+    [Fact]
+    public void QualityIngredientsWithChestPulling_RefuseTheEquipmentCraft_WithoutConsumingMaterials()
+    {
+        using var bag = new InventoryScope();
+        P.SetCraftingStation(HostWorld.Workbench);
+        try
+        {
+            Bag.AddItem("Fish1", 2, 3, 0, 0L, "", new Vector2i(-1, -1));
+            // With neither mod there the belt crafts as usual.
+            Assert.NotNull(ItemFate.Read(Crafting.Craft("BeltStrength")));
+            var iron = Bag.CountItems("$item_iron");
+            using var mods = new Mod("MidnightsFX.ImpactfulSkills", "Azumatt.AzuCraftyBoxes");
+            var gui = Crafting.Gui();
+            gui.SetRecipe(Crafting.Recipe("BeltStrength"));
+            gui.OnCraftPressed();
+            HostWorld.Frames(130);
+            Assert.StartsWith("This equipment recipe has conflicting ingredient-quality and container-pulling rules.", Center);
+            Assert.Equal((1, 1, iron), (Bag.CountItems("$item_beltstrength"), Bag.CountItems("$item_fish1"), Bag.CountItems("$item_iron")));
+            // Pulling turned off for the character: the ingredients come from the inventory and the craft goes on.
+            AzuCraftyBoxes.AzuCraftyBoxesPlugin.preventPulling.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.On;
+            Assert.NotNull(ItemFate.Read(Crafting.Craft("BeltStrength")));
+        }
+        finally { P.SetCraftingStation(null); }
+    }
+
+    [Fact]
+    public void CraftingSkillBonusOutput_IsAdmittedWithinImpactfulSkillsBound_AndEveryPieceSigned()
+    {
+        using var bag = new InventoryScope();
+        using var mod = new Mod("MidnightsFX.ImpactfulSkills");
+        var skill = P.GetSkills().GetSkill(Skills.SkillType.Crafting);
+        skill.m_level = 100;
+        try
+        {
+            Bag.AddItem("Fish1", 1, 1, 0, 0L, "", new Vector2i(-1, -1));
+            Crafting.Gui().SetRecipe(Crafting.Recipe("BeltStrength"));
+            InventoryGui.instance.OnCraftPressed();
+            HostWorld.Frames(200);
+            // One belt plus the mod's bonus of 2 at full skill, each with its own signed Fateprint.
+            var belts = Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_beltstrength").ToList();
+            Assert.Equal(3, belts.Count);
+            Assert.All(belts, b => Assert.Equal(NetworkAuthority.TrustFingerprint, b.m_customData[ItemFate.IssuerKey]));
+            Assert.Equal(3, belts.Select(b => ItemFate.Read(b).ItemId).Distinct().Count());
+        }
+        finally { skill.m_level = 0; }
+    }
+
+    [Fact]
+    public void EpicLootDamagePreview_AddsWelderoDamageOnce_OnTopOfItsOwn()
+    {
+        using var bag = new InventoryScope();
+        using var mod = new Mod("randyknapp.mods.epicloot");
+        var sword = Perks(Crafting.Craft("SwordIron"), ("razor_edge", 20), ("runic_potency", 50));
+        sword.m_customData["EpicLoot.AddFireDamage"] = "10";
+        var preview = EpicLoot.MagicItemEffects.ModifyDamage.GetDamageWithMagicEffects(sword);
+        // 55 slash raised 20% once; EpicLoot's fire (10% of the 55) raised by the runic 50%.
+        Assert.Equal(66f, preview.m_slash, 3);
+        Assert.Equal(8.25f, preview.m_fire, 3);
+    }
+
+    static Character Greydwarf()
     {
         var t = P.transform;
         var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), t.position + t.forward * 1.2f, Quaternion.LookRotation(-t.forward));
         HostWorld.Frames();
-        var c = go.GetComponent<Character>(); c.GetBaseAI().SetAlerted(true); return c;
+        var greydwarf = go.GetComponent<Character>();
+        greydwarf.GetBaseAI().SetAlerted(true);
+        return greydwarf;
     }
-    static void Swing()
+
+    /// <summary>Swings the equipped weapon at a fresh greydwarf and returns what the hit added to the damage ledger, per source/element.</summary>
+    static Dictionary<string, double> Swing(float health = 200)
     {
+        var target = Greydwarf();
+        target.SetMaxHealth(1000); target.SetHealth(health);
+        var before = Lanes();
         P.m_stamina = P.m_maxStamina;
         Assert.True(P.StartAttack(null, false));
         var attack = P.m_currentAttack;
         while (!attack.m_triggered) { UnityEngine.Random.InitState(7); HostWorld.Frames(); }
         HostWorld.Frames(30);
+        ZNetScene.instance.Destroy(target.gameObject);
+        return Lanes().ToDictionary(x => x.Key, x => x.Value - before.GetValueOrDefault(x.Key));
     }
-    string Ledger() => string.Join("; ", Weldero.Effects.DamageTelemetry.Snapshot().Sources.Select(x => x.SourceId + "/" + x.Element + "=" + x.Damage));
+    static Dictionary<string, double> Lanes() => DamageTelemetry.Snapshot().Sources.ToDictionary(x => x.SourceId + "/" + x.Element, x => x.Damage);
 
     [Fact]
-    public void ExploreHits()
+    public void EpicLootHits_ConvertedDamageKeepsItsSources_AndItsOwnSpiritStrikeGetsNoWelderoPerk()
     {
         using var bag = new InventoryScope();
-        var axe = Perks(Crafting.Craft("AxeJotunBane"), ("razor_edge", 20));
+        using var mod = new Mod("randyknapp.mods.epicloot");
+        var axe = Perks(Crafting.Craft("AxeJotunBane"), ("runic_potency", 50), ("executioner", 7));
+        InventoryGui.instance.Hide();
         P.EquipItem(axe);
-        ModRegistry.Register("randyknapp.mods.epicloot");
-        try
-        {
-            var g = Spawn(); var h = g.GetHealth(); Swing();
-            output.WriteLine("plain lost " + (h - g.GetHealth()) + " :: " + Ledger());
-            axe.m_customData["EpicLoot.PoisonToTrueDamage"] = "50";
-            g = Spawn(); h = g.GetHealth(); Swing();
-            output.WriteLine("conv lost " + (h - g.GetHealth()) + " :: " + Ledger());
-            axe.m_customData.Remove("EpicLoot.PoisonToTrueDamage");
-            Perks(axe, ("executioner", 7));
-            axe.m_customData["EpicLoot.SpiritStrike"] = "10";
-            g = Spawn(); g.SetMaxHealth(1000); g.SetHealth(150); h = g.GetHealth(); Swing();
-            output.WriteLine("spirit lost " + (h - g.GetHealth()) + " :: " + Ledger());
-        }
-        finally { P.UnequipItem(axe); ModRegistry.Unregister("randyknapp.mods.epicloot"); }
+        // Half the poison becomes true damage; a third of that poison was the runic perk's.
+        axe.m_customData["EpicLoot.PoisonToTrueDamage"] = "50";
+        var converted = Swing();
+        Assert.Equal(.5, converted["runic_potency/damage"] / converted["base/damage"], 3);
+        axe.m_customData.Remove("EpicLoot.PoisonToTrueDamage");
+
+        // Against a wounded target the executioner adds to the swing, not to EpicLoot's spirit hit.
+        var plain = Swing(150);
+        axe.m_customData["EpicLoot.SpiritStrike"] = "10";
+        var struck = Swing(150);
+        Assert.True(struck["base/spirit"] > 0);
+        Assert.Equal(plain["executioner/slash"], struck["executioner/slash"], 3);
     }
 
     [Fact]
-    public void ExploreSlots()
+    public void ItemInAnExtraUtilitySlot_CountsAsEquipped()
     {
         using var bag = new InventoryScope();
-        Bag.AddItem("Fish1", 2, 1, 0, 0L, "", new Vector2i(-1, -1));
+        Bag.AddItem("Fish1", 1, 1, 0, 0L, "", new Vector2i(-1, -1));
         var belt = Crafting.Craft("BeltStrength");
-        output.WriteLine("h " + Bag.GetHeight() + " belt at " + belt.m_gridPos);
-        ModRegistry.Register("shudnal.ExtraSlots");
-        try
-        {
-            output.WriteLine("h " + Bag.GetHeight());
-            InventoryGui.instance.Show(null);
-            HostWorld.Frames(30);
-            output.WriteLine("label " + Label() + " score " + GearScoreService.ForEquipment(P).Score);
-            Bag.RemoveItem(belt); Bag.AddItem(belt, 1, 0, 4);
-            HostWorld.Frames(30);
-            output.WriteLine("label " + Label() + " score " + GearScoreService.ForEquipment(P).Score + " at " + belt.m_gridPos);
-        }
-        finally { ModRegistry.Unregister("shudnal.ExtraSlots"); output.WriteLine("h after " + Bag.GetHeight()); }
+        string Score() { HostWorld.Frames(30); return UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.name == "EquippedGearScore").text; }
+        var rows = Bag.GetHeight();
+        using (new Mod("shudnal.ExtraSlots"))
+            try
+            {
+                InventoryGui.instance.Show(null);
+                Assert.EndsWith("<b><mspace=0.55em>0.00</mspace></b>", Score());
+                Bag.RemoveItem(belt);
+                Bag.AddItem(belt, 1, 0, rows);
+                var worn = GearScoreService.ForItem(belt).Score;
+                Assert.True(worn > 0);
+                Assert.Contains(FateUi.GearScoreDigits(FateUi.GearScoreNumber(worn)), Score());
+            }
+            finally { Bag.RemoveItem(belt); Bag.m_height = rows; }
     }
 
     [Fact]
-    public void ExplorePreview()
+    public void ForgeQuote_IsPaidFromANearbyChest_ThroughItsOwnersLease()
     {
         using var bag = new InventoryScope();
-        ModRegistry.Register("randyknapp.mods.epicloot");
+        P.SetCraftingStation(HostWorld.Workbench);
+        var sword = Crafting.Craft("SwordIron");
+        foreach (var iron in Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_iron").ToList()) Bag.RemoveItem(iron);
+        Bag.AddItem("Iron", 5, 1, 0, 0L, "", new Vector2i(-1, -1));
+        var chest = Chest(("Iron", 20));
+        var gui = InventoryGui.instance;
+        var panel = gui.m_crafting.Find("WelderoForgeHost/WelderoForge");
         try
         {
-            var sword = Perks(Crafting.Craft("SwordIron"), ("razor_edge", 20));
-            sword.m_customData["EpicLoot.ModifyDamage"] = "10";
-            var d = EpicLoot.MagicItemEffects.ModifyDamage.GetDamageWithMagicEffects(sword);
-            output.WriteLine($"preview {d.m_slash} getdamage {sword.GetDamage().m_slash}");
-            P.EquipItem(sword);
-            d = EpicLoot.MagicItemEffects.ModifyDamage.GetDamageWithMagicEffects(sword);
-            output.WriteLine($"equipped preview {d.m_slash} getdamage {sword.GetDamage().m_slash}");
-            P.UnequipItem(sword);
+            using var mod = new Mod("Azumatt.AzuCraftyBoxes");
+            gui.Show(null); HostWorld.Frames();
+            gui.m_tabUpgrade.transform.parent.Find("WelderoReforgeTab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            gui.SetupDragItem(sword, Bag, 1);
+            panel.Find("ItemSocket/DropSlot").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            HostWorld.Frames(5);
+            Assert.Equal(new[] { "15 / 25", "2 / 48" }, panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.name == "MaterialAmount").Select(t => t.text));
+            panel.Find("Primary").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            for (var i = 0; i < 600 && ForgeService.LastReforgedItem != sword; i++) HostWorld.Frames();
+            Assert.Same(sword, ForgeService.LastReforgedItem);
+            // The inventory's 5 first, the chest the other 10, saved to the chest's ZDO; the chest is free again.
+            Assert.Equal((0, 10), (Bag.CountItems("$item_iron"), chest.GetInventory().CountItems("$item_iron")));
+            var stored = new Inventory("saved", null, 5, 2);
+            stored.Load(new ZPackage(chest.m_nview.GetZDO().GetString("items", "")));
+            Assert.Equal(10, stored.CountItems("$item_iron"));
+            Assert.False(chest.IsInUse());
         }
-        finally { ModRegistry.Unregister("randyknapp.mods.epicloot"); }
+        finally { gui.Hide(); ZNetScene.instance.Destroy(chest.gameObject); P.SetCraftingStation(null); }
+    }
+
+    [Fact]
+    public void FatedEquipment_NeverQuickStacksIntoChests_NorGoesIntoDrawers()
+    {
+        using var bag = new InventoryScope();
+        var fated = Crafting.Craft("SwordIron");
+        Bag.RemoveItem(fated); Bag.AddItem(fated, 1, 0, 2);
+        var plain = Bag.AddItem("SwordIron", 1, 1, 0, 0L, "", new Vector2i(1, 2));
+        var chest = Chest(("SwordIron", 1));
+        var drawer = new GameObject("drawer", typeof(ZNetView)) { transform = { position = P.transform.position + P.transform.forward * 3 } }.AddComponent<ItemDrawers.Game.DrawerComponent>();
+        try
+        {
+            using (new Mod("goldenrevolver.quick_stack_store"))
+            {
+                Input.SetKey(KeyCode.P, true); HostWorld.Frames(); Input.SetKey(KeyCode.P, false); HostWorld.Frames();
+                Assert.Equal((false, true, 2), (Bag.ContainsItem(plain), Bag.ContainsItem(fated), chest.GetInventory().CountItems("$item_swordiron")));
+            }
+            using (new Mod("com.rossdwest.itemdrawers"))
+            {
+                drawer.m_nview.GetZDO().Set("Prefab", "SwordIron");
+                Bag.RemoveItem(fated);
+                var lying = ItemDrop.DropItem(fated, 1, drawer.transform.position, Quaternion.identity);
+                var other = ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData.Clone(), 1, drawer.transform.position, Quaternion.identity);
+                HostWorld.Frames(120);
+                Assert.Equal((true, false, 1), ((bool)lying, (bool)other, drawer.Amount));
+                ZNetScene.instance.Destroy(lying.gameObject);
+            }
+        }
+        finally { ZNetScene.instance.Destroy(chest.gameObject); UnityEngine.Object.Destroy(drawer.gameObject); }
+    }
+
+    [Fact]
+    public void AreaRepair_MendsThePiecesAround_WithTheHammersDurabilityPerk()
+    {
+        using var bag = new InventoryScope();
+        var hammer = Perks(Crafting.Craft("Hammer"), ("tool_care", 50));
+        InventoryGui.instance.Hide();
+        P.EquipItem(hammer);
+        P.m_selectedPiece = P.m_buildPieces.m_pieces.FindIndex(p => p.GetComponent<Piece>().m_repairPiece);
+        var t = P.transform;
+        var walls = new[] { t.forward * 2, t.forward * 2 + t.right * 3, t.forward * 2 - t.right * 3, t.forward * 12 }
+            .Select(o => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("woodwall"), t.position + o, t.rotation).GetComponent<WearNTear>()).ToArray();
+        HostWorld.Frames();
+        var area = AzuAreaRepair.AzuAreaRepairPlugin.EnableAreaRepair;
+        area.Value = AzuAreaRepair.AzuAreaRepairPlugin.Toggle.On;
+        try
+        {
+            foreach (var wall in walls) wall.ApplyDamage(40);
+            P.m_eye.localRotation = Quaternion.Euler(20, 0, 0);
+            P.m_stamina = P.m_maxStamina;
+            HostWorld.Frames(30);
+            Input.SetKey(KeyCode.Mouse0, true); HostWorld.Frames(); Input.SetKey(KeyCode.Mouse0, false); HostWorld.Frames();
+            // The wall aimed at and the two within 7.5 m are mended, the far one not; each cost the hammer 1 durability, halved by tool care.
+            Assert.Equal(new[] { 100f, 100f, 100f, 60f }, walls.Select(w => w.GetHealth()));
+            Assert.Equal(200 - 3 * .5f, hammer.m_durability, 3);
+        }
+        finally
+        {
+            area.Value = AzuAreaRepair.AzuAreaRepairPlugin.Toggle.Off;
+            P.m_eye.localRotation = Quaternion.identity;
+            P.UnequipItem(hammer);
+            foreach (var wall in walls) ZNetScene.instance.Destroy(wall.gameObject);
+        }
     }
 }

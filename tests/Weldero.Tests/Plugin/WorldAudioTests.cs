@@ -26,15 +26,17 @@ public class WorldAudioTests
         return WorldFx.Sources("Weldero rarity sound").Except(before).SingleOrDefault();
     }
 
-    /// <summary>Swings the equipped weapon and hands back the accent voice that played, if any.</summary>
-    static AudioSource Swing()
+    /// <summary>Swings the equipped weapon and hands back the accent voices that played.</summary>
+    static AudioSource[] Accents()
     {
         var before = WorldFx.Sources("Weldero equipment audio").ToDictionary(s => s, s => s.playCount);
         Player.AddStamina(1000);
         Assert.True(Player.StartAttack(null, false));
         HostWorld.Frames(45);
-        return WorldFx.Sources("Weldero equipment audio").FirstOrDefault(s => !before.TryGetValue(s, out var count) || s.playCount > count);
+        return WorldFx.Sources("Weldero equipment audio").Where(s => !before.TryGetValue(s, out var count) || s.playCount > count).ToArray();
     }
+
+    static AudioSource Swing() => Accents().SingleOrDefault();
 
     [Fact]
     public void ARevealADropAndASwingPlayClipsAtTheConfiguredVolumeAndTheSwingIsRelayed()
@@ -43,7 +45,7 @@ public class WorldAudioTests
         using var weaponVolume = WorldFx.Setting("Audio", "EquipmentVolume", .6f);
         var sword = SteelSword();
         var rank = ItemFate.Read(sword).Rank;
-        GameObject remoteAvatar = null;
+        GameObject remoteAvatar = null, greydwarf = null;
         try
         {
             var reveal = Assert.Single(WorldFx.LastReveal);
@@ -52,15 +54,23 @@ public class WorldAudioTests
 
             Assert.True(Player.EquipItem(sword));
             HostWorld.Frames(5);
-            var swing = Swing();
-            Assert.Equal("sfx_sword_swing", swing.lastPlayedClip.name);
+            // A swing that lands on a greydwarf: a swing accent, and an impact accent a little louder.
+            var t = Player.transform;
+            greydwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), t.position + t.forward * 1.2f, Quaternion.LookRotation(-t.forward));
+            HostWorld.Frames();
+            var accents = Accents();
+            var swing = accents.Single(s => s.lastPlayedClip.name == "sfx_sword_swing");
             var loud = swing.lastPlayedVolume;
             Assert.InRange(loud, .01f, .6f * .8f);
+            Assert.Equal(loud / .8f, accents.Single(s => s.lastPlayedClip.name == "sfx_sword_hit").lastPlayedVolume, 4);
+            UnityEngine.Object.Destroy(greydwarf);
+            HostWorld.Frames();
             using (WorldFx.Setting("Audio", "EquipmentVolume", .3f))
                 Assert.Equal(loud / 2, Swing().lastPlayedVolume, 4);
 
             // Another player's avatar, owned by peer 42, swings the same weapon: its accent arrives over the network.
             var remote = new GameObject("Remote player", typeof(Rigidbody), typeof(ZNetView)).AddComponent<Player>();
+            remote.transform.position = Player.transform.position + Player.transform.right * 2f;
             remoteAvatar = remote.gameObject;
             var zdo = remote.GetComponent<ZNetView>().GetZDO();
             zdo.SetOwner(42);
@@ -76,6 +86,7 @@ public class WorldAudioTests
         finally
         {
             if (remoteAvatar) UnityEngine.Object.Destroy(remoteAvatar);
+            if (greydwarf) UnityEngine.Object.Destroy(greydwarf);
             Player.UnequipItem(sword);
             Player.GetInventory().RemoveItem(sword);
             foreach (var d in ItemDrop.s_instances.Where(d => ItemFate.Read(d.m_itemData)?.ItemId == ItemFate.Read(sword).ItemId).ToList()) UnityEngine.Object.Destroy(d.gameObject);
@@ -116,6 +127,7 @@ public class WorldAudioTests
     public void RelayedAccentsPlayOnlyFromTheAvatarsOwnerInOrderAndNearIt()
     {
         var remote = new GameObject("Remote player", typeof(Rigidbody), typeof(ZNetView)).AddComponent<Player>();
+        remote.transform.position = Player.transform.position + Player.transform.right * 2f;
         try
         {
             var zdo = remote.GetComponent<ZNetView>().GetZDO();

@@ -110,6 +110,7 @@ public class WorldVisualsTests
             Assert.NotEmpty(glow.Attachments.SelectMany(a => a.Effect.Systems));
             Assert.Equal(1, glow.OverlayCount);
             Assert.True(glow.GlowLight);
+            Assert.StartsWith("Authored VFX ready", AuthoredVfxAssets.Diagnostic);
             var worn = Player.GetComponentsInChildren<Transform>().Single(t => t.name == "Weldero worn helmet").GetComponent<FateGlow>();
             Assert.True(worn.HasVisual);
             Assert.Equal(ItemFate.Read(helmet).CosmeticSeed, worn.Seed);
@@ -121,6 +122,10 @@ public class WorldVisualsTests
             var calm = glow.EffectivePower;
             Weldero.Effects.EffectRuntime.Activated(Player, fate.Perks.First(p => PerkVisualPalette.TryGetChannel(p.Id, out _)).Id);
             Assert.True(glow.EffectivePower > calm * 1.1f);
+            var wornEmitter = worn.GetComponentInChildren<ElementalVfx>();
+            calm = wornEmitter.EffectivePower;
+            Weldero.Effects.EffectRuntime.Activated(Player, ItemFate.Read(helmet).Perks.First(p => PerkVisualPalette.TryGetChannel(p.Id, out _)).Id);
+            Assert.True(wornEmitter.EffectivePower > calm * 1.1f);
 
             Player.UnequipItem(sword);
             Player.UnequipItem(helmet);
@@ -138,9 +143,10 @@ public class WorldVisualsTests
     }
 
     [Fact]
-    public void ParticlesIntensityAndReducedEffectsSettingsTakeEffect()
+    public void ParticlesIntensityTrailsAndReducedEffectsSettingsTakeEffect()
     {
-        var sword = WorldFx.CraftQualifying("SwordIron");
+        // Fire, frost and lightning accents may leave world-space trails.
+        var sword = WorldFx.CraftQualifying("SwordIron", s => s.VisibleChannels.Any(c => c < 3 && s.ElementStrength(c) >= .25f));
         try
         {
             Player.EquipItem(sword);
@@ -148,6 +154,14 @@ public class WorldVisualsTests
             var glow = RightModel.GetComponent<WeaponSurfaceGlow>();
             int Capacity() => glow.Attachments.Sum(a => a.Effect ? a.Effect.ParticleCapacity : 0);
             var full = Capacity();
+            int Trailing() => Player.GetComponentsInChildren<ParticleSystem>().Count(p => p.main.simulationSpace == ParticleSystemSimulationSpace.World);
+            Assert.True(Trailing() > 0);
+            using (WorldFx.Setting("Visuals", "Trails", false))
+            {
+                HostWorld.Frames(30);
+                Assert.True(glow.HasSurface);
+                Assert.Equal(0, Trailing());
+            }
             using (WorldFx.Setting("Visuals", "Particles", false))
             {
                 HostWorld.Frames(30);
