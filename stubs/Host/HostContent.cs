@@ -104,7 +104,7 @@ public static class HostContent
             item.AddComponent<Rigidbody>(); item.AddComponent<BoxCollider>().size = Vector3.one * .3f;
         }
         var tree = Prefab("Beech1", "static_solid", new Vector3(.6f, 8f, .6f), typeof(TreeBase)).GetComponent<TreeBase>();
-        tree.m_health = 200f; tree.m_dropWhenDestroyed.m_drops.Add(Drop("Wood", 10));
+        tree.m_health = 400f; tree.m_dropWhenDestroyed.m_drops.Add(Drop("Wood", 10));
         var rock = Prefab("rock4_copper", "static_solid", new Vector3(2f, 1.5f, 2f), typeof(MineRock)).GetComponent<MineRock>();
         rock.m_health = 200f; rock.m_dropItems.m_drops.Add(Drop("Stone", 10));
         var wall = Prefab("woodwall", "piece", new Vector3(2f, 2f, .2f), typeof(Piece), typeof(WearNTear));
@@ -183,9 +183,9 @@ public static class HostContent
         Item(db, scene, prefabs, "Fish1", ItemDrop.ItemData.ItemType.Material, Skills.SkillType.None, default, 20).m_maxQuality = 5;
         Item(db, scene, prefabs, "BeltStrength", ItemDrop.ItemData.ItemType.Utility, Skills.SkillType.None, default, 1);
         Recipe(db, "BeltStrength", ("Fish1", 1), ("Iron", 5));
+        db.m_recipes[^1].m_craftingStation = scene.GetPrefab("piece_workbench").GetComponent<CraftingStation>();
         Item(db, scene, prefabs, "AxeJotunBane", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, new HitData.DamageTypes { m_slash = 40, m_poison = 20, m_chop = 40 }, 1);
         Recipe(db, "AxeJotunBane", ("Wood", 2), ("Iron", 10));
-        db.m_recipes[^1].m_craftingStation = scene.GetPrefab("piece_workbench").GetComponent<CraftingStation>();
         var chest = new GameObject("piece_chest_wood");
         chest.transform.SetParent(prefabs, false);
         chest.AddComponent<ZNetView>();

@@ -40,7 +40,7 @@ public class ForgeTests(PluginFixture world)
         if (amount > 0) Inv.AddItem(prefab, amount, 1, 0, 0L, "", new Vector2i(-1, -1));
     }
 
-    /// <summary>Crafts at the workbench through the game's crafting window and returns the new item.</summary>
+    /// <summary>Crafts at the workbench through the game's crafting window and returns the new, signed item.</summary>
     static ItemDrop.ItemData Craft(string prefab)
     {
         P.SetCraftingStation(HostWorld.Workbench);
@@ -102,8 +102,6 @@ public class ForgeTests(PluginFixture world)
             Assert.Equal(new[] { "15 / 40", "2 / 48" }, Texts("MaterialAmount"));
 
             var oldFate = sword.m_customData[ItemFate.DataKey];
-            var profile = Path.Combine(Application.persistentDataPath, "characters_local", "player.fch");
-            var savedBefore = File.Exists(profile) ? File.GetLastWriteTimeUtc(profile) : DateTime.MinValue;
             Click("Primary");
             var chimed = false;
             Assert.True(Until(() =>
@@ -112,15 +110,19 @@ public class ForgeTests(PluginFixture world)
                 return ForgeService.LastReforgedItem == sword && Label("Primary") == "Reforge item";
             }));
 
-            // Paid from the inventory once, in a verified save, and the new signed fate is written.
+            // Paid from the inventory once, in the verified save, and the new signed fate is written.
             Assert.Equal((25, 46), (Count("Iron"), Count("Wood")));
-            Assert.True(File.GetLastWriteTimeUtc(profile) > savedBefore);
+            var profile = new PlayerProfile(Game.instance.GetPlayerProfile().GetFilename(), FileHelpers.FileSource.Local);
+            Assert.True(profile.Load());
+            var saved = new Inventory("Saved", null, 8, 4);
+            saved.Load(new ZPackage(profile.m_playerData));
+            Assert.Equal(25, saved.CountItems("$item_iron"));
             Assert.False(P.m_customData.ContainsKey("weldero.forge.session"));
             var fate = sword.m_customData[ItemFate.DataKey];
             Assert.NotEqual(oldFate, fate);
             Assert.True(NetworkAuthority.Verify(fate, "SwordIron", sword.m_customData[ItemFate.SignatureKey], sword.m_customData["weldero.issuer"]));
             Assert.False(sword.m_customData.ContainsKey("weldero.forge.lock"));
-            // The reveal showed the new fate perk by perk, with its impacts.
+            // The reveal showed the new fate perk by perk, with its sounds.
             var revealed = ItemFate.Read(sword);
             Assert.Equal(revealed.Perks.Count, Texts("PerkName").Length);
             Assert.Contains(" · " + revealed.Perks.Count + " ", Text("Details/Scroll/Viewport/Content/Fate"));
@@ -131,7 +133,7 @@ public class ForgeTests(PluginFixture world)
             Assert.Equal((int)ForgeState.Applied, (int)record["State"]);
             Assert.Contains(Journal("WelderoBackups"), r => JToken.DeepEquals(r, record));
 
-            // PageDown scrolls the details when they overflow.
+            // PageDown and PageUp scroll the details when they overflow.
             var scroll = Panel.GetComponentInChildren<ScrollRect>(true);
             Input.SetKey(KeyCode.PageDown, true); HostWorld.Frames(30); Input.SetKey(KeyCode.PageDown, false);
             Assert.True(scroll.content.anchoredPosition.y > 0);

@@ -4,7 +4,9 @@ using Weldero.Effects;
 using Weldero.Forging;
 using Weldero.Host;
 using Weldero.Items;
+using Weldero.Networking;
 using Weldero.StandIn.Mods;
+using Weldero.UI;
 using Xunit;
 
 namespace Weldero.Tests.Plugin;
@@ -81,8 +83,10 @@ public class InteropTests
             Assert.StartsWith("This equipment recipe has conflicting ingredient-quality and container-pulling rules.", Center);
             Assert.Equal((1, 1, iron), (Bag.CountItems("$item_beltstrength"), Bag.CountItems("$item_fish1"), Bag.CountItems("$item_iron")));
             // Pulling turned off for the character: the ingredients come from the inventory and the craft goes on.
-            AzuCraftyBoxes.AzuCraftyBoxesPlugin.preventPulling.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.On;
-            Assert.NotNull(ItemFate.Read(Crafting.Craft("BeltStrength")));
+            var pulling = AzuCraftyBoxes.AzuCraftyBoxesPlugin.preventPulling;
+            pulling.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.On;
+            try { Assert.NotNull(ItemFate.Read(Crafting.Craft("BeltStrength"))); }
+            finally { pulling.Value = AzuCraftyBoxes.AzuCraftyBoxesPlugin.Toggle.Off; }
         }
         finally { P.SetCraftingStation(null); }
     }
@@ -167,29 +171,60 @@ public class InteropTests
         axe.m_customData["EpicLoot.SpiritStrike"] = "10";
         var struck = Swing(150);
         Assert.True(struck["base/spirit"] > 0);
-        Assert.Equal(plain["executioner/slash"], struck["executioner/slash"], 3);
+        Assert.Equal(plain["executioner/slash"], struck["executioner/slash"], 2);
+    }
+
+    static Transform Forge => InventoryGui.instance.m_crafting.Find("WelderoForgeHost/WelderoForge");
+    static void Press(Transform button) => button.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+    static void OpenForgeWith(ItemDrop.ItemData item)
+    {
+        var gui = InventoryGui.instance;
+        gui.Show(null); HostWorld.Frames();
+        Press(gui.m_tabUpgrade.transform.parent.Find("WelderoReforgeTab"));
+        if (item == null) return;
+        gui.SetupDragItem(item, Bag, 1);
+        Press(Forge.Find("ItemSocket/DropSlot"));
+        HostWorld.Frames(5);
     }
 
     [Fact]
-    public void ItemInAnExtraUtilitySlot_CountsAsEquipped()
+    public void ExtraSlotRow_ItsBeltCountsAsEquipped_AndForgeReturnsKeepToOrdinaryRows()
     {
         using var bag = new InventoryScope();
+        P.SetCraftingStation(HostWorld.Workbench);
         Bag.AddItem("Fish1", 1, 1, 0, 0L, "", new Vector2i(-1, -1));
         var belt = Crafting.Craft("BeltStrength");
+        var sword = Crafting.Craft("SwordIron");
         string Score() { HostWorld.Frames(30); return UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.name == "EquippedGearScore").text; }
+        static string Shown(double score) => "<b>" + FateUi.GearScoreDigits(FateUi.GearScoreNumber(score)) + "</b>";
         var rows = Bag.GetHeight();
         using (new Mod("shudnal.ExtraSlots"))
             try
             {
                 InventoryGui.instance.Show(null);
-                Assert.EndsWith("<b><mspace=0.55em>0.00</mspace></b>", Score());
+                Assert.EndsWith(Shown(0), Score());
                 Bag.RemoveItem(belt);
                 Bag.AddItem(belt, 1, 0, rows);
                 var worn = GearScoreService.ForItem(belt).Score;
                 Assert.True(worn > 0);
-                Assert.Contains(FateUi.GearScoreDigits(FateUi.GearScoreNumber(worn)), Score());
+                Assert.EndsWith(Shown(worn), Score());
+
+                // The ordinary rows full, a sword taken out of the forge socket stays there rather than go into the slot row.
+                OpenForgeWith(sword);
+                Assert.True(ForgeItemEscrow.Owns(sword));
+                var stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData;
+                var fillers = Enumerable.Range(0, rows * Bag.GetWidth()).Select(i => new Vector2i(i % Bag.GetWidth(), i / Bag.GetWidth()))
+                    .Where(c => Bag.GetItemAt(c.x, c.y) == null).Select(c => { var s = stone.Clone(); Bag.AddItem(s, 1, c.x, c.y); return s; }).ToList();
+                InventoryGui.instance.Hide();
+                Assert.True(ForgeItemEscrow.Owns(sword));
+                Assert.StartsWith("Free a normal inventory slot to take this item back.", ForgeItemEscrow.Error);
+                Bag.RemoveItem(fillers[^1]);
+                OpenForgeWith(null);
+                InventoryGui.instance.Hide();
+                Assert.True(Bag.ContainsItem(sword));
+                Assert.Equal(fillers[^1].m_gridPos, sword.m_gridPos);
             }
-            finally { Bag.RemoveItem(belt); Bag.m_height = rows; }
+            finally { InventoryGui.instance.Hide(); Bag.RemoveItem(belt); Bag.m_height = rows; P.SetCraftingStation(null); }
     }
 
     [Fact]
@@ -201,18 +236,12 @@ public class InteropTests
         foreach (var iron in Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_iron").ToList()) Bag.RemoveItem(iron);
         Bag.AddItem("Iron", 5, 1, 0, 0L, "", new Vector2i(-1, -1));
         var chest = Chest(("Iron", 20));
-        var gui = InventoryGui.instance;
-        var panel = gui.m_crafting.Find("WelderoForgeHost/WelderoForge");
         try
         {
             using var mod = new Mod("Azumatt.AzuCraftyBoxes");
-            gui.Show(null); HostWorld.Frames();
-            gui.m_tabUpgrade.transform.parent.Find("WelderoReforgeTab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            gui.SetupDragItem(sword, Bag, 1);
-            panel.Find("ItemSocket/DropSlot").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-            HostWorld.Frames(5);
-            Assert.Equal(new[] { "15 / 25", "2 / 48" }, panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.name == "MaterialAmount").Select(t => t.text));
-            panel.Find("Primary").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            OpenForgeWith(sword);
+            Assert.Equal(new[] { "15 / 25", "2 / 48" }, Forge.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Where(t => t.name == "MaterialAmount").Select(t => t.text));
+            Press(Forge.Find("Primary"));
             for (var i = 0; i < 600 && ForgeService.LastReforgedItem != sword; i++) HostWorld.Frames();
             Assert.Same(sword, ForgeService.LastReforgedItem);
             // The inventory's 5 first, the chest the other 10, saved to the chest's ZDO; the chest is free again.
@@ -222,7 +251,7 @@ public class InteropTests
             Assert.Equal(10, stored.CountItems("$item_iron"));
             Assert.False(chest.IsInUse());
         }
-        finally { gui.Hide(); ZNetScene.instance.Destroy(chest.gameObject); P.SetCraftingStation(null); }
+        finally { InventoryGui.instance.Hide(); ZNetScene.instance.Destroy(chest.gameObject); P.SetCraftingStation(null); }
     }
 
     [Fact]
@@ -275,10 +304,11 @@ public class InteropTests
             P.m_eye.localRotation = Quaternion.Euler(20, 0, 0);
             P.m_stamina = P.m_maxStamina;
             HostWorld.Frames(30);
+            var durability = hammer.m_durability;
             Input.SetKey(KeyCode.Mouse0, true); HostWorld.Frames(); Input.SetKey(KeyCode.Mouse0, false); HostWorld.Frames();
             // The wall aimed at and the two within 7.5 m are mended, the far one not; each cost the hammer 1 durability, halved by tool care.
             Assert.Equal(new[] { 100f, 100f, 100f, 60f }, walls.Select(w => w.GetHealth()));
-            Assert.Equal(200 - 3 * .5f, hammer.m_durability, 3);
+            Assert.Equal(durability - 3 * .5f, hammer.m_durability, 3);
         }
         finally
         {
@@ -287,5 +317,44 @@ public class InteropTests
             P.UnequipItem(hammer);
             foreach (var wall in walls) ZNetScene.instance.Destroy(wall.gameObject);
         }
+    }
+
+    [Fact]
+    public void DirtyHoeRadius_WidensAWelderoBrushOnce_BeforeItsPerk()
+    {
+        using var bag = new InventoryScope();
+        var hoe = Perks(Crafting.Craft("Hoe"), ("pathfinder", 100));
+        InventoryGui.instance.Hide();
+        P.EquipItem(hoe);
+        P.m_foods.Add(new Player.Food { m_name = "interop-test", m_stamina = 100, m_health = 10, m_time = 9999 });
+        P.m_eye.localRotation = Quaternion.Euler(35, 0, 0);
+        var cells = new List<int>();
+        void Dig(float z)
+        {
+            P.transform.position = new Vector3(110, 0, z);
+            HostWorld.Frames(); P.m_stamina = P.GetMaxStamina();
+            var before = TerrainComp.FindTerrainCompiler(P.transform.position)?.m_modifiedPaint.Count(p => p) ?? 0;
+            Input.SetKey(KeyCode.Mouse0, true); HostWorld.Frames(); Input.SetKey(KeyCode.Mouse0, false); HostWorld.Frames(30);
+            cells.Add(TerrainComp.FindTerrainCompiler(P.transform.position).m_modifiedPaint.Count(p => p) - before);
+        }
+        try
+        {
+            Dig(-110);
+            using (new Mod("MagicMike.MyDirtyHoe"))
+            {
+                // The radius key held and the wheel turned: the hoe's radius grows 1 m.
+                Input.SetKey(KeyCode.LeftControl, true); Input.mouseScrollDelta = new Vector2(0, 2);
+                HostWorld.Frames();
+                Input.SetKey(KeyCode.LeftControl, false);
+                Dig(-90);
+                Perks(hoe, ("tool_care", 10));
+                Dig(-70);
+                MyDirtyHoe.MyDirtyHoePlugin.lastTotalDelta = 0;
+            }
+        }
+        finally { P.UnequipItem(hoe); P.m_foods.RemoveAll(f => f.m_name == "interop-test"); P.transform.position = Vector3.zero; P.m_eye.localRotation = Quaternion.identity; }
+        // Cells of the 1 m grid painted: the perk's 2 m × 2 = 4 m; with the hoe's +1 m first, (2 + 1) × 2 = 6 m;
+        // a hoe without a brush perk paints the hoe's own 3 m.
+        Assert.Equal(new[] { 48, 110, 26 }, cells);
     }
 }

@@ -16,7 +16,7 @@ public class WorldAudioTests
     static ItemDrop.ItemData SteelSword() => WorldFx.CraftQualifying("SwordIron", s => s.VisibleChannels.Contains(5));
 
     static float RevealVolume(AudioSource source, float volume, int rank) =>
-        volume * ForgeRevealAudio.Gain(.35f, rank - 1, true) * (source.GetComponents<AudioSource>().Length > 1 ? .68f : 1f);
+        volume * (rank > 0 ? ForgeRevealAudio.Gain(.35f, rank - 1, true) : .5f) * (source.GetComponents<AudioSource>().Length > 1 ? .68f : 1f);
 
     static AudioSource NewRaritySound(Action act)
     {
@@ -171,6 +171,33 @@ public class WorldAudioTests
             Player.UnequipItem(sword);
             Player.GetInventory().RemoveItem(sword);
             foreach (var d in ItemDrop.s_instances.Where(d => ItemFate.Read(d.m_itemData)?.ItemId == ItemFate.Read(sword).ItemId).ToList()) UnityEngine.Object.Destroy(d.gameObject);
+            HostWorld.Frames();
+        }
+    }
+
+    [Fact]
+    public void ABowShotSoundsItsAccentsAtLaunchAndAtImpact()
+    {
+        var bow = WorldFx.CraftQualifying("BowFineWood", s => s.VisibleChannels.Contains(5));
+        var t = Player.transform;
+        var greydwarf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), t.position + t.forward * 4f, Quaternion.LookRotation(-t.forward));
+        try
+        {
+            Player.EquipItem(bow);
+            HostWorld.Frames();
+            Player.m_attackDrawTime = 1f;
+            var accents = Accents();
+            var launch = accents.Single(s => s.lastPlayedClip.name == "sfx_sword_swing");
+            var impact = accents.Single(s => s.lastPlayedClip.name == "sfx_sword_hit");
+            Assert.Equal(launch.lastPlayedVolume / .8f, impact.lastPlayedVolume, 4);
+            Assert.True(greydwarf.GetComponent<Character>().GetHealth() < 200f);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(greydwarf);
+            foreach (var arrow in UnityEngine.Object.FindObjectsOfType<Projectile>()) UnityEngine.Object.Destroy(arrow.gameObject);
+            Player.UnequipItem(bow);
+            Player.GetInventory().RemoveItem(bow);
             HostWorld.Frames();
         }
     }

@@ -67,7 +67,7 @@ internal static class WorldFx
             }
         }
         finally { Weldero.Plugin.ApplyConfiguration(original); }
-        throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 20 crafts; " + MessageHud.instance.m_messageCenterText.text + " | " + string.Join(" | ", MessageHud.instance.m_msgQeue.Select(m => m.m_text)) + " | inventory " + inventory.GetAllItems().Count);
+        throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 20 crafts; " + MessageHud.instance.m_messageCenterText.text);
     }
 
     internal static FateVisualStyle Style(ItemDrop.ItemData item) => FateVisualStyle.FromFate(item == null ? null : ItemFate.Read(item), item);
@@ -122,15 +122,17 @@ public class WorldVisualsTests
             var calm = glow.EffectivePower;
             Weldero.Effects.EffectRuntime.Activated(Player, fate.Perks.First(p => PerkVisualPalette.TryGetChannel(p.Id, out _)).Id);
             Assert.True(glow.EffectivePower > calm * 1.1f);
+
+            Player.UnequipItem(sword);
+            HostWorld.Frames(30);
+            Assert.Empty(Player.GetComponentsInChildren<WeaponSurfaceGlow>());
             var wornEmitter = worn.GetComponentInChildren<ElementalVfx>();
             calm = wornEmitter.EffectivePower;
             Weldero.Effects.EffectRuntime.Activated(Player, ItemFate.Read(helmet).Perks.First(p => PerkVisualPalette.TryGetChannel(p.Id, out _)).Id);
             Assert.True(wornEmitter.EffectivePower > calm * 1.1f);
 
-            Player.UnequipItem(sword);
             Player.UnequipItem(helmet);
             HostWorld.Frames(30);
-            Assert.Empty(Player.GetComponentsInChildren<WeaponSurfaceGlow>());
             Assert.Empty(Player.GetComponentsInChildren<ParticleSystem>());
             Assert.Equal(0, Player.GetComponent<FateEquipmentAnchors>().ActiveSlots);
             Assert.Equal(0, Player.GetComponent<ZNetView>().GetZDO().GetInt("weldero.right.rank"));
@@ -252,8 +254,9 @@ public class WorldVisualsTests
         Assert.True(quarter.IsVisible);
         Assert.Equal(1, quarter.Tier);
         Assert.InRange(quarter.Neutral, .12, .15);
-        var negative = Registry.CreateDefault(true).First(d => d.Class == PerkClass.Negative && d.Parameters.Any(p => p.Id == "amount"));
-        Assert.False(PerkVisualPower.Evaluate(new[] { Perk(negative.Id, 10000) }).IsVisible);
+        var negative = Registry.CreateDefault(true).ToDictionary(d => d.Id);
+        negative["crushing_force"].Class = PerkClass.Negative;
+        Assert.False(PerkVisualPower.Evaluate(new[] { Perk("crushing_force", 10000) }, PerkVisualElements.None, negative).IsVisible);
         var stale = Perk("crushing_force", 9000);
         stale.DefinitionVersion++;
         Assert.False(PerkVisualPower.Evaluate(new[] { stale }).IsVisible);
@@ -264,6 +267,10 @@ public class WorldVisualsTests
         Assert.Equal(new[] { 6, 5 }, AuthoredVfxAssets.DominantChannels(style));
         Assert.Equal("Oathsteel", style.Composition.Name);
         Assert.True(style.Composition.PrimaryWeight > .66 && style.Composition.SecondaryWeight < .34);
+        // Runic potency takes the colour of the item's own elements.
+        var fiery = new ItemDrop.ItemData { m_shared = new() { m_damages = new() { m_fire = 10 } } };
+        Assert.Equal(new[] { 10 }, FateVisualStyle.FromFate(new Fateprint { Perks = { Perk("runic_potency", 8000) } }).VisibleChannels);
+        Assert.Equal(new[] { 0 }, FateVisualStyle.FromFate(new Fateprint { Perks = { Perk("runic_potency", 8000) } }, fiery).VisibleChannels);
         // A tie keeps the earlier family first.
         var tie = FateVisualStyle.FromChannels(0, 0, 0, 0, 0, 5001, 5001, 5001);
         Assert.Equal(new[] { 5, 6 }, tie.VisibleChannels);
