@@ -47,6 +47,27 @@ public class ConfigurationAndCommandTests(PluginFixture world)
         Assert.Equal(65, Weldero.Plugin.Settings.Limits.MovementSpeedPercent);
     }
 
+    [Fact]
+    public void ANewServerSessionAppliesTheStartupFileAgain()
+    {
+        var custom = JObject.Parse(Defaults());
+        custom["Limits"]["MovementSpeedPercent"] = 40;
+        Weldero.Plugin.ApplyConfiguration(custom.ToString());
+        var world = ZNet.instance;
+        var session = new GameObject("NextSession").AddComponent<ZNet>();
+        try
+        {
+            HostWorld.Frames();
+            Assert.Equal(65, Weldero.Plugin.Settings.Limits.MovementSpeedPercent);
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(session.gameObject);
+            ZNet.instance = world; ZDOMan.instance = world.m_zdoMan; ZRoutedRpc.instance = world.m_routedRpc;
+            HostWorld.Frames();
+        }
+    }
+
     [Theory]
     [InlineData("Class", "A perk's execution class cannot be changed")]
     [InlineData("Effect", "Unsupported effect ID or definition version")]
