@@ -20,6 +20,8 @@ public static class HostContent
         // The sword's own swing and hit sounds, as effect prefabs with a sound player.
         sword.m_attack.m_triggerEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Sound(prefabs, "sfx_sword_swing", .4f) } };
         sword.m_attack.m_hitEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Sound(prefabs, "sfx_sword_hit", .5f) } };
+        Item(db, scene, prefabs, "KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, Damage(slash: 20), 1);
+        Item(db, scene, prefabs, "MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, Damage(blunt: 40), 1);
         Item(db, scene, prefabs, "AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, Damage(slash: 30, chop: 40), 1);
         Item(db, scene, prefabs, "PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, Damage(pierce: 20, pickaxe: 40), 1).m_attack.m_pickaxeSpecial = true;
         var bow = Item(db, scene, prefabs, "BowFineWood", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, Damage(pierce: 32), 1).m_attack;
@@ -30,9 +32,22 @@ public static class HostContent
         bow.m_attackProjectile.transform.SetParent(prefabs, false);
         bow.m_attackProjectile.AddComponent<ZNetView>(); bow.m_attackProjectile.AddComponent<Projectile>();
         bow.m_projectileVel = 60f; bow.m_projectileVelMin = 2f;
+        // A crossbow that reloads between shots and looses the bolts equipped as its ammo, straight (no spread).
+        var crossbow = Item(db, scene, prefabs, "CrossbowArbalest", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows, Damage(pierce: 60), 1);
+        crossbow.m_animationState = ItemDrop.ItemData.AnimationState.Crossbow;
+        var shot = crossbow.m_attack;
+        shot.m_attackType = Attack.AttackType.Projectile; shot.m_requiresReload = true; shot.m_reloadTime = 2f; shot.m_reloadStaminaDrain = 2f;
+        shot.m_projectileVel = shot.m_projectileVelMin = 100f; shot.m_projectileAccuracy = shot.m_projectileAccuracyMin = 0f;
+        var bolt = Item(db, scene, prefabs, "BoltIron", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None, Damage(pierce: 20), 100).m_attack;
+        bolt.m_attackProjectile = new GameObject("bolt_projectile");
+        bolt.m_attackProjectile.transform.SetParent(prefabs, false);
+        bolt.m_attackProjectile.AddComponent<ZNetView>(); bolt.m_attackProjectile.AddComponent<Projectile>();
+        bolt.m_projectileVel = bolt.m_projectileVelMin = bolt.m_projectileAccuracy = bolt.m_projectileAccuracyMin = 0f;
         Item(db, scene, prefabs, "ShieldWood", ItemDrop.ItemData.ItemType.Shield, Skills.SkillType.Blocking, default, 1);
         Item(db, scene, prefabs, "ArmorIronChest", ItemDrop.ItemData.ItemType.Chest, Skills.SkillType.None, default, 1);
         Item(db, scene, prefabs, "HelmetIron", ItemDrop.ItemData.ItemType.Helmet, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "ArmorIronLegs", ItemDrop.ItemData.ItemType.Legs, Skills.SkillType.None, default, 1);
+        Item(db, scene, prefabs, "CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, Skills.SkillType.None, default, 1);
         var pieces = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
         pieces.transform.SetParent(prefabs, false);
         Item(db, scene, prefabs, "Hammer", ItemDrop.ItemData.ItemType.Tool, Skills.SkillType.None, default, 1).m_buildPieces = pieces;
@@ -43,11 +58,17 @@ public static class HostContent
         Work(db, scene, prefabs, pieces, rod);
         Recipe(db, "SwordIron", ("Wood", 2), ("Iron", 20));
         Recipe(db, "AxeIron", ("Wood", 2), ("Iron", 20));
+        Recipe(db, "KnifeFlint", ("Wood", 2), ("Stone", 2));
+        Recipe(db, "MaceIron", ("Wood", 2), ("Iron", 20));
         Recipe(db, "PickaxeIron", ("Wood", 3), ("Iron", 20));
         Recipe(db, "BowFineWood", ("Wood", 10), ("Resin", 5));
         Recipe(db, "ShieldWood", ("Wood", 10), ("Resin", 4));
+        Recipe(db, "CrossbowArbalest", ("Wood", 10), ("Iron", 10));
+        Recipe(db, "BoltIron", ("Wood", 2), ("Iron", 1));
         Recipe(db, "ArmorIronChest", ("Iron", 20));
         Recipe(db, "HelmetIron", ("Iron", 20));
+        Recipe(db, "ArmorIronLegs", ("Iron", 20));
+        Recipe(db, "CapeLinen", ("Wood", 2));
         Recipe(db, "Hammer", ("Wood", 3), ("Stone", 2));
         Recipe(db, "Cultivator", ("Wood", 5), ("Iron", 5));
         Recipe(db, "FishingRod", ("Wood", 8), ("Resin", 2));
@@ -58,11 +79,12 @@ public static class HostContent
         ModContent(db, scene, prefabs);
         Creature(scene, prefabs, "Greydwarf", 200f);
         // Staves whose cast raises an area on the caster: an elemental nova that hurts enemies, a blood ward that shields the caster.
-        Staff(db, scene, prefabs, "StaffNova", Skills.SkillType.ElementalMagic, Damage(blunt: 20), Area(prefabs, "staff_nova_aoe", ""));
+        // The nova costs eitr, the blood ward health.
+        Staff(db, scene, prefabs, "StaffNova", Skills.SkillType.ElementalMagic, Damage(blunt: 20), Area(prefabs, "staff_nova_aoe", "")).m_attackEitr = 20f;
         Effect<SE_Shield>(db, "Staff_shield", 60f);
         var ward = Area(prefabs, "staff_shield_aoe", "Staff_shield");
         ward.m_hitOwner = ward.m_hitFriendly = true; ward.m_hitEnemy = false;
-        Staff(db, scene, prefabs, "StaffShield", Skills.SkillType.BloodMagic, default, ward);
+        Staff(db, scene, prefabs, "StaffShield", Skills.SkillType.BloodMagic, default, ward).m_attackHealth = 10f;
         // The game's burning, poison and wet effects, which hits and SEMan add by name.
         Effect<SE_Burning>(db, "Burning", 5f); Effect<SE_Burning>(db, "Spirit", 3f); Effect<SE_Poison>(db, "Poison", 0f); Effect<SE_Wet>(db, "Wet", 60f);
         // Rested, which resting by a fire gives (its length grows with comfort).
@@ -133,6 +155,9 @@ public static class HostContent
         var fishPrefab = db.GetItemPrefab("Fish2");
         fishPrefab.AddComponent<Fish>().m_baits.Add(db.GetItemPrefab("FishingBait"));
         fishPrefab.GetComponent<Fish>().m_pickupItem = fishPrefab;
+        // An older fish with no item of its own: its catch is picked up through the fish's Pickup RPC.
+        var legacy = Prefab("Fish2Legacy", "Default", Vector3.zero, typeof(Fish)).GetComponent<Fish>();
+        legacy.m_baits.Add(db.GetItemPrefab("FishingBait")); legacy.m_pickupItem = fishPrefab;
     }
 
     /// <summary>A creature prefab: a body collider on the character layer, its AI and health.</summary>
@@ -149,13 +174,14 @@ public static class HostContent
         scene.m_namedPrefabs[name.GetStableHashCode()] = go;
     }
 
-    static void Staff(ObjectDB db, ZNetScene scene, Transform prefabs, string name, Skills.SkillType skill, HitData.DamageTypes damage, Aoe area)
+    static Attack Staff(ObjectDB db, ZNetScene scene, Transform prefabs, string name, Skills.SkillType skill, HitData.DamageTypes damage, Aoe area)
     {
         var cast = Item(db, scene, prefabs, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, skill, damage, 1).m_attack;
         cast.m_attackType = Attack.AttackType.None;
         cast.m_attackAnimation = "staff_cast";
         cast.m_spawnOnTrigger = area.gameObject;
         Recipe(db, name, ("Wood", 5), ("Resin", 2));
+        return cast;
     }
 
     static Aoe Area(Transform prefabs, string name, string statusEffect)

@@ -19,14 +19,19 @@ public abstract class CombatArena : IDisposable
     protected static Player Me => HostWorld.LocalPlayer;
 
     readonly Vector3 home = Me.transform.position;
+    readonly Player.Food meal = new() { m_name = "Sausages", m_time = 3000, m_eitr = 100 };
+    static readonly Skills.SkillType[] Pinned = { Skills.SkillType.Swords, Skills.SkillType.Knives, Skills.SkillType.Clubs, Skills.SkillType.Crossbows, Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic };
 
     protected CombatArena()
     {
         // A clear field away from what other tests leave around the start.
         Me.transform.position = new Vector3(250, 0, 250);
         DamageTelemetry.Reset();
-        // A skill at its top keeps the swing's skill roll in one range, so seeded swings match.
-        Me.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 100;
+        // Skills at their top keep the swing's skill roll (and a cast's cost) in one range, so seeded swings match.
+        foreach (var skill in Pinned) Me.GetSkills().GetSkill(skill).m_level = 100;
+        // A meal that gives eitr, for the staves' casts.
+        Me.m_foods.Add(meal);
+        Me.m_maxEitr = Me.m_eitr = 100;
     }
 
     public void Dispose()
@@ -34,7 +39,8 @@ public abstract class CombatArena : IDisposable
         foreach (var item in items) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
         foreach (var go in spawned) if (go) UnityEngine.Object.Destroy(go);
         foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
-        Me.GetSkills().m_skillData.Remove(Skills.SkillType.Swords);
+        foreach (var skill in Pinned) Me.GetSkills().m_skillData.Remove(skill);
+        Me.m_foods.Remove(meal);
         Me.m_blocking = false;
         Me.transform.position = home;
         HostWorld.Frames(121);
@@ -102,7 +108,7 @@ public abstract class CombatArena : IDisposable
     /// <summary>Swings the equipped weapon; the skill roll is seeded on the frame the hit lands.</summary>
     protected static void Swing(bool secondary = false, int seed = 7)
     {
-        Me.m_stamina = Me.m_maxStamina;
+        Me.m_stamina = Me.m_maxStamina; Me.m_eitr = Me.m_maxEitr;
         Assert.True(Me.StartAttack(null, secondary));
         var attack = Me.m_currentAttack;
         while (!attack.m_triggered) { UnityEngine.Random.InitState(seed); HostWorld.Frames(); }

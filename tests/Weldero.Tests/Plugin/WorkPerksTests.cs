@@ -12,7 +12,7 @@ namespace Weldero.Tests.Plugin;
 /// (a swing, a click, a cast, a step) against the same action without the perks.
 /// </summary>
 [Collection("Plugin")]
-public class WorkPerksTests
+public partial class WorkPerksTests
 {
     static Player P => HostWorld.LocalPlayer;
 
