@@ -93,6 +93,7 @@ public partial class WorkPerksTests
     /// </summary>
     static (List<float> Strokes, int Wood) Fell(Vector3 at)
     {
+        var lying = Live<ItemDrop>();
         var tree = Spawn("Beech1", at + new Vector3(0, 0, 1.2f));
         var zdo = tree.GetComponent<ZNetView>().GetZDO();
         var skill = P.GetSkills().GetSkill(Skills.SkillType.Axes);
@@ -107,9 +108,10 @@ public partial class WorkPerksTests
             strokes.Add(health - left); health = left;
         }
         skill.m_level = level;
-        var wood = Live<ItemDrop>().Count(d => d.m_itemData.m_shared.m_name == "$item_wood");
-        Clear<ItemDrop>(d => d.m_itemData.m_shared.m_name == "$item_wood");
-        return (strokes, wood);
+        // Only the wood this tree dropped counts (and goes), not wood lying about from before.
+        var wood = Live<ItemDrop>().Where(d => d.m_itemData.m_shared.m_name == "$item_wood" && !lying.Contains(d)).ToArray();
+        foreach (var d in wood) ZNetScene.instance.Destroy(d.gameObject);
+        return (strokes, wood.Length);
     }
 
     // J9: the hit is stamped with the axe's proof, the tree's owner verifies it and adds drops,
@@ -118,13 +120,22 @@ public partial class WorkPerksTests
     public void Felling_with_gathering_perks_yields_more_wood_and_a_harder_sixth_stroke()
     {
         using var scope = new Scope();
-        var axe = Craft("AxeIron");
+        // The plain axe has no perks: a rolled one (Resource Breaker, a yield perk) would change the plain fell.
+        var axe = Sign(Craft("AxeIron"));
         P.EquipItem(axe);
         Stand(40, 0);
         P.m_enableAutoPickup = false;
-        var plain = Fell(P.transform.position);
-        Sign(axe, ("veinbreaker", 90), ("earths_bounty", 50), ("natures_favor", 20));
-        var perked = Fell(P.transform.position);
+        var limits = global::Weldero.Plugin.Settings.Limits;
+        var cap = limits.ResourceBonusPercent;
+        (List<float> Strokes, int Wood) plain, perked;
+        try
+        {
+            limits.ResourceBonusPercent = 250;
+            plain = Fell(P.transform.position);
+            Sign(axe, ("veinbreaker", 90), ("earths_bounty", 50), ("natures_favor", 20));
+            perked = Fell(P.transform.position);
+        }
+        finally { limits.ResourceBonusPercent = cap; }
         Assert.Equal(10, plain.Wood);
         Assert.True(perked.Wood > 10, $"wood {perked.Wood}");
         // A full-skill stroke takes 34-40; every sixth hits 1.9 times as hard (65-76).

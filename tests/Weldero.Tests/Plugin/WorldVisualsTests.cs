@@ -46,14 +46,16 @@ internal static class WorldFx
 
     /// <summary>
     /// Crafts until the item's perks qualify for world effects (and pass <paramref name="accept"/>), under a
-    /// customised gameplay configuration whose strength bands roll every perk at 25% quality or more.
+    /// customised gameplay configuration whose strength bands roll every perk at 25% quality or more
+    /// (and that <paramref name="tune"/> may steer further).
     /// </summary>
-    internal static ItemDrop.ItemData CraftQualifying(string prefab, Func<FateVisualStyle, bool> accept = null)
+    internal static ItemDrop.ItemData CraftQualifying(string prefab, Func<FateVisualStyle, bool> accept = null, Action<GameplayConfig> tune = null)
     {
         var inventory = HostWorld.LocalPlayer.GetInventory();
         var original = JsonConvert.SerializeObject(Weldero.Plugin.Settings);
         var custom = JsonConvert.DeserializeObject<GameplayConfig>(original);
         custom.StrengthBands = new() { new() { MinScore = 0, MaxScore = 2499, Weight = 0 }, new() { MinScore = 2500, MaxScore = 10000, Weight = 10000 } };
+        tune?.Invoke(custom);
         Weldero.Plugin.ApplyConfiguration(JsonConvert.SerializeObject(custom));
         try
         {
@@ -69,6 +71,13 @@ internal static class WorldFx
         finally { Weldero.Plugin.ApplyConfiguration(original); }
         throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 20 crafts; " + MessageHud.instance.m_messageCenterText.text);
     }
+
+    /// <summary>Gives Common all the rarity weight and the perk nearly all the perk weight.</summary>
+    internal static Action<GameplayConfig> OnePerk(string perk) => config =>
+    {
+        foreach (var rarity in config.Rarities) rarity.Weight = rarity.Id == "common" ? 10000 : 0;
+        config.Perks.Single(p => p.Id == perk).Weight = 1_000_000_000;
+    };
 
     internal static FateVisualStyle Style(ItemDrop.ItemData item) => FateVisualStyle.FromFate(item == null ? null : ItemFate.Read(item), item);
 
@@ -94,8 +103,10 @@ public class WorldVisualsTests
     [Fact]
     public void EquippingQualifyingCraftsBuildsTheirEffectsAPerkPulsesThemAndUnequippingRemovesThem()
     {
-        var sword = WorldFx.CraftQualifying("SwordIron");
-        var helmet = WorldFx.CraftQualifying("HelmetIron");
+        // Steered to Common items whose one perk is (all but surely) a visual one, so the pulse below
+        // does not rest on a lucky roll.
+        var sword = WorldFx.CraftQualifying("SwordIron", tune: WorldFx.OnePerk("emberbound"));
+        var helmet = WorldFx.CraftQualifying("HelmetIron", tune: WorldFx.OnePerk("lightweight"));
         var fate = ItemFate.Read(sword);
         try
         {
@@ -147,8 +158,14 @@ public class WorldVisualsTests
     [Fact]
     public void ParticlesIntensityTrailsAndReducedEffectsSettingsTakeEffect()
     {
-        // Fire, frost and lightning accents may leave world-space trails.
-        var sword = WorldFx.CraftQualifying("SwordIron", s => s.VisibleChannels.Any(c => c < 3 && s.ElementStrength(c) >= .25f));
+        // Fire, frost and lightning accents may leave world-space trails. The roll is steered to a Common
+        // sword whose one perk is (all but surely) Emberbound, so the test does not rest on a lucky roll.
+        var sword = WorldFx.CraftQualifying("SwordIron", s => s.VisibleChannels.Any(c => c < 3 && s.ElementStrength(c) >= .25f), WorldFx.OnePerk("emberbound"));
+        // The settings this test starts from, whatever other tests left behind.
+        using var trails = WorldFx.Setting("Visuals", "Trails", true);
+        using var particles = WorldFx.Setting("Visuals", "Particles", true);
+        using var intensity = WorldFx.Setting("Visuals", "Intensity", .8f);
+        using var reduced = WorldFx.Setting("Visuals", "ReducedEffects", false);
         try
         {
             Player.EquipItem(sword);
