@@ -76,6 +76,18 @@ public class ForgeTests(PluginFixture world)
         }
     }
 
+    /// <summary>Makes every fate rolled until disposal take the given rarity, then restores the configuration.</summary>
+    static IDisposable Rarity(string id)
+    {
+        var original = Newtonsoft.Json.JsonConvert.SerializeObject(Weldero.Plugin.Settings);
+        var custom = Newtonsoft.Json.JsonConvert.DeserializeObject<GameplayConfig>(original);
+        foreach (var rarity in custom.Rarities) rarity.Weight = rarity.Id == id ? 10000 : 0;
+        Weldero.Plugin.ApplyConfiguration(Newtonsoft.Json.JsonConvert.SerializeObject(custom));
+        return new Undo(() => Weldero.Plugin.ApplyConfiguration(original));
+    }
+
+    sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
+
     JObject[] Journal(string folder) =>
         Directory.GetFiles(Path.Combine(world.Data, "BepInEx", folder, "forge"), "*.json")
             .SelectMany(f => ((JArray)JObject.Parse(File.ReadAllText(f))["Records"]).Cast<JObject>()).ToArray();
@@ -102,13 +114,17 @@ public class ForgeTests(PluginFixture world)
             Assert.Equal(new[] { "15 / 40", "2 / 48" }, Texts("MaterialAmount"));
 
             var oldFate = sword.m_customData[ItemFate.DataKey];
-            Click("Primary");
+            // The new fate is rolled as a three-perk Rare: the reveal's length grows with the perk count.
             var chimed = false;
-            Assert.True(Until(() =>
+            using (Rarity("rare"))
             {
-                chimed |= UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.clip && s.clip.name.StartsWith("Weldero forge "));
-                return ForgeService.LastReforgedItem == sword && Label("Primary") == "Reforge item";
-            }));
+                Click("Primary");
+                Assert.True(Until(() =>
+                {
+                    chimed |= UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.clip && s.clip.name.StartsWith("Weldero forge "));
+                    return ForgeService.LastReforgedItem == sword && Label("Primary") == "Reforge item";
+                }));
+            }
 
             // Paid from the inventory once, in the verified save, and the new signed fate is written.
             Assert.Equal((25, 46), (Count("Iron"), Count("Wood")));
@@ -124,6 +140,7 @@ public class ForgeTests(PluginFixture world)
             Assert.False(sword.m_customData.ContainsKey("weldero.forge.lock"));
             // The reveal showed the new fate perk by perk, with its sounds.
             var revealed = ItemFate.Read(sword);
+            Assert.Equal(("rare", 3), (revealed.RarityId, revealed.Perks.Count));
             Assert.Equal(revealed.Perks.Count, Texts("PerkName").Length);
             Assert.Contains(" · " + revealed.Perks.Count + " ", Text("Details/Scroll/Viewport/Content/Fate"));
             Assert.True(chimed);
