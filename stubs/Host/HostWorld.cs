@@ -18,18 +18,20 @@ public static class HostWorld
     public static CraftingStation Workbench { get; private set; }
 
     /// <summary>
-    /// Sets the loader's paths under the data folder, starts the world, loads the other mods given
-    /// (stand-ins, by GUID; none is the default) as the loader does before this plug-in, which
-    /// soft-depends on them, and then loads the plug-in.
+    /// Sets the loader's paths under the data folder, loads the other mods given (stand-ins, by
+    /// GUID; none is the default) as the loader does before this plug-in, which soft-depends on
+    /// them, loads the plug-in, and then, as the game does long after, starts the world and spawns
+    /// the local player.
     /// </summary>
     public static Plugin Start(string dataFolder, params string[] mods)
     {
         Paths.SetGameRoot(dataFolder);
         // The game's own save folder (character profiles) under the data folder too.
         Application.persistentDataPath = Path.Combine(Paths.GameRootPath, "Valheim");
-        StartWorld();
         foreach (var guid in mods) Weldero.StandIn.Mods.ModRegistry.Register(guid);
-        return LoadPlugin();
+        LoadPlugin();
+        StartWorld();
+        return Plugin;
     }
 
     public static void StartWorld()
@@ -47,9 +49,12 @@ public static class HostWorld
         var box = ground.AddComponent<BoxCollider>(); box.size = new Vector3(256f, 1f, 256f); box.center = new Vector3(0f, -.5f, 0f);
         var prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
+        // The scene and the item database wake with their content, as their prefab does in the game.
+        Root.SetActive(false);
         var scene = Root.AddComponent<ZNetScene>();
         var db = Root.AddComponent<ObjectDB>();
         HostContent.Fill(db, scene, prefabs.transform);
+        Root.SetActive(true);
         var events = new GameObject("EventSystem", typeof(EventSystem), typeof(InputSystemUIInputModule));
         events.transform.SetParent(Root.transform, false);
         Console = new GameObject("Console").AddComponent<Console>();

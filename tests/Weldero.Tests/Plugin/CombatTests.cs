@@ -115,6 +115,26 @@ public abstract class CombatArena : IDisposable
         HostWorld.Frames(30);
     }
 
+    /// <summary>
+    /// Hands the creature to another peer, as when a remote player has it in range; the hits sent to
+    /// that owner come back to the test as the owner receives them.
+    /// </summary>
+    protected static List<HitData> OwnedBy(Character c, long peer)
+    {
+        var received = new List<HitData>();
+        var view = c.GetComponent<ZNetView>();
+        view.GetZDO().SetOwner(peer);
+        view.Register<HitData>("RPC_Damage", (_, hit) => received.Add(hit));
+        return received;
+    }
+
+    /// <summary>A peer's routed call to the local player's object.</summary>
+    protected static void FromPeer(long peer, string method, ZPackage parameter)
+    {
+        var call = new ZPackage(); call.Write(parameter);
+        ZRoutedRpc.instance.HandleRoutedRPC(new ZRoutedRpc.RoutedRPCData { m_senderPeerID = peer, m_targetZDO = Me.GetZDOID(), m_methodHash = method.GetStableHashCode(), m_parameters = new ZPackage(call.GetArray()) });
+    }
+
     protected static float Lost(Character c, Action act) { var before = c.GetHealth(); act(); return before - c.GetHealth(); }
 
     protected static HitData Blow(Character attacker, float slash, float pure = 0, bool ranged = false)
@@ -150,6 +170,31 @@ public class CombatTests : CombatArena
         Assert.Equal(plain * 1.2f, boosted, 2);
         // Within the stormspark cooldown the second confirmed hit chains nothing.
         Assert.Equal(0f, again);
+    }
+
+    [Fact]
+    public void AHitOnACreatureARemotePeerOwns_IsConfirmedOnlyByThatPeersReceipt_Once()
+    {
+        Me.EquipItem(Perks(Craft("SwordIron"), ("stormspark", 50)));
+        var bystander = Spawn(4, 1.2f);
+        var target = Spawn(0, 1.2f);
+        const long owner = 7001, stranger = 7002;
+        var sent = OwnedBy(target, owner);
+        Swing();
+        Assert.True(CombatRuntime.Stamps.TryGetValue(Assert.Single(sent), out var stamp));
+        float Chain(long from, string token)
+        {
+            var receipt = new ZPackage();
+            receipt.Write(token); receipt.Write(target.GetZDOID()); receipt.Write(20f); receipt.Write(false);
+            return Lost(bystander, () => { FromPeer(from, "Weldero.ActualDamage", receipt); HostWorld.Frames(); });
+        }
+        Assert.Equal(0f, Chain(stranger, stamp.Token));
+        Assert.Equal(0f, Chain(owner, Guid.NewGuid().ToString("N")));
+        // The owner's receipt: the chain lightning carries half of the 20 it confirms.
+        Assert.Equal(10f, Chain(owner, stamp.Token), 3);
+        // Sent again, with the cooldown over, it confirms nothing more.
+        foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
+        Assert.Equal(0f, Chain(owner, stamp.Token));
     }
 
     [Fact]

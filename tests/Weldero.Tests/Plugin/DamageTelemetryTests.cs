@@ -41,6 +41,27 @@ public class DamageTelemetryTests : CombatArena
     }
 
     [Fact]
+    public void ATelemetryReceiptFromACreaturesRemoteOwner_AddsThePerksLaneToTheLedger()
+    {
+        Me.EquipItem(Perks(Craft("SwordIron"), ("razor_edge", 25)));
+        var target = Spawn(0, 1.2f);
+        const long owner = 7001;
+        var sent = OwnedBy(target, owner);
+        Swing();
+        Assert.True(CombatRuntime.Stamps.TryGetValue(Assert.Single(sent), out var stamp));
+        Assert.Equal(0, DamageTelemetry.Snapshot().HitCount);
+        // The owner's receipt of what the hit took, lane by lane as the hit carried them.
+        var receipt = new ZPackage();
+        receipt.Write(stamp.Token + ":" + target.GetZDOID()); receipt.Write(target.GetZDOID()); receipt.Write(target.GetCenterPoint()); receipt.Write(target.m_name); receipt.Write(false);
+        receipt.Write(stamp.Parts.Count);
+        foreach (var part in stamp.Parts) { receipt.Write(part.OriginId); receipt.Write(part.SourceId); receipt.Write(part.Element); receipt.Write(part.Amount); }
+        FromPeer(owner, "Weldero.Telemetry.v2", receipt);
+        var ledger = DamageTelemetry.Snapshot();
+        Assert.Equal(stamp.Parts.Sum(x => x.Amount), ledger.TotalDamage, 3);
+        Assert.Equal(ledger.BaseDamage * .25, Assert.Single(ledger.Sources, x => x.SourceId == "razor_edge").Damage, 2);
+    }
+
+    [Fact]
     public void BurningTicks_AreCreditedToThePerkThatAddedTheFire()
     {
         var ticks = new List<DamageHit>();
