@@ -144,12 +144,15 @@ public static class HostContent
         level.GetComponent<Piece>().m_name = "$piece_mud_road";
         level.GetComponent<TerrainOp>().m_settings = new TerrainOp.Settings { m_level = true, m_levelRadius = 2f, m_square = true, m_paintCleared = true, m_paintRadius = 2f };
         db.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(level);
-        // The rod casts its float as a drawn projectile that takes the bait equipped as its ammo.
+        // The rod's drawn cast looses a falling projectile that takes the bait equipped as its ammo
+        // and spawns the float where it lands.
         Item(db, scene, prefabs, "FishingBait", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None, default, 100);
         var fishingFloat = Prefab("FishingFloat", "Default", Vector3.zero, typeof(FishingFloat)).GetComponent<FishingFloat>();
         fishingFloat.m_pullLineSpeed = 3f;
+        var cast = Prefab("fishingrod_projectile", "Default", Vector3.zero, typeof(Projectile)).GetComponent<Projectile>();
+        cast.m_gravity = 9.81f; cast.m_spawnOnHit = fishingFloat.gameObject;
         rod.m_attack.m_attackType = Attack.AttackType.Projectile; rod.m_attack.m_bowDraw = true;
-        rod.m_attack.m_attackProjectile = fishingFloat.gameObject;
+        rod.m_attack.m_attackProjectile = cast.gameObject;
         rod.m_attack.m_projectileVel = rod.m_attack.m_projectileVelMin = 10f; rod.m_attack.m_projectileAccuracy = rod.m_attack.m_projectileAccuracyMin = 0f;
         Item(db, scene, prefabs, "Fish2", ItemDrop.ItemData.ItemType.Fish, Skills.SkillType.None, default, 20);
         var fishPrefab = db.GetItemPrefab("Fish2");

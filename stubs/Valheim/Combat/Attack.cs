@@ -327,6 +327,9 @@ public class Projectile : MonoBehaviour, IProjectile
                 OnHit(hit.collider, hit.point, false, hit.normal);
                 return;
             }
+        // A step that goes under the sea level lands on the water.
+        float sea = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : float.MinValue;
+        if (pos.y > sea && pos.y + step.y <= sea) { OnHit(null, pos + step * ((pos.y - sea) / -step.y), true, Vector3.up); return; }
         transform.position = pos + step;
         if ((m_ttl -= dt) <= 0f) Despawn();
     }

@@ -16,12 +16,13 @@ public class CoreJobTests
     [Fact]
     public void RollIsRepeatableForASeedAndHoldsKnownPerks()
     {
-        var first = Roll(7);
-        Assert.Equal(JsonConvert.SerializeObject(first), JsonConvert.SerializeObject(Roll(7)));
-        Assert.NotEmpty(first.RarityId);
+        var first = Roll(21);
+        Assert.Equal(JsonConvert.SerializeObject(first), JsonConvert.SerializeObject(Roll(21)));
+        Assert.Equal("very_rare", first.RarityId);
         var known = Registry.CreateDefault(true).Select(p => p.Id).ToHashSet();
+        Assert.Equal(4, first.Perks.Count);
         Assert.All(first.Perks, p => Assert.Contains(p.Id, known));
-        Assert.Equal("item-7", first.ItemId);
+        Assert.Equal("item-21", first.ItemId);
     }
 
     [Fact]
@@ -73,7 +74,8 @@ public class CoreJobTests
         var bare = GearScoreEngine.Evaluate(new GearScoreItem { Identity = "a", Profile = Sword(), Stats = stats, BaseRating = 40 }, Defaults());
         var rolled = GearScoreEngine.Evaluate(new GearScoreItem { Identity = "a", Profile = Sword(), Stats = stats, BaseRating = 40, Perks = fate.Perks }, Defaults());
         Assert.True(bare.Score > 0);
-        Assert.True(fate.Perks.Count == 0 || rolled.Score != bare.Score);
+        Assert.NotEmpty(fate.Perks);
+        Assert.True(rolled.Score > bare.Score);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -98,25 +97,38 @@ public class ConfigurationAndCommandTests(PluginFixture world)
     }
 
     [Fact]
-    public void ConfigurationProblemIsShownTopLeftEveryThirtySeconds()
+    public void AnInvalidFileReadAtTheStart_IsNamedByStatusAndTopLeftEveryThirtySeconds_AndTheDefaultsStay()
     {
-        const string text = "Invalid Weldero gameplay configuration: test";
+        var valid = File.ReadAllText(world.SettingsPath);
+        var settings = Weldero.Plugin.Settings;
         var hud = MessageHud.instance;
-        bool Shown() { var shown = hud.m_messageText.text == text || hud.m_msgQeue.Any(m => m.m_text == text); hud.m_messageText.text = ""; hud.m_msgQeue.Clear(); return shown; }
-        var problem = typeof(Weldero.Plugin).GetProperty(nameof(Weldero.Plugin.ConfigurationProblem))!;
-        HostWorld.Frames(60 * 31);
+        string[] Shown() { var shown = hud.m_msgQeue.Select(m => m.m_text).Prepend(hud.m_messageText.text).Where(t => t.Length > 0).ToArray(); hud.m_messageText.text = ""; hud.m_msgQeue.Clear(); return shown; }
         Shown();
-        problem.SetValue(null, text);
+        // The plug-in loaded again, as at a start, over a gameplay file with a syntax error.
+        File.WriteAllText(world.SettingsPath, "{\"Perks\": [ }");
+        HostWorld.Stop();
+        HostWorld.LoadPlugin();
         try
         {
             HostWorld.Frames(1);
-            Assert.True(Shown());
+            var problem = Assert.Single(Shown());
+            Assert.Contains("Perks", problem);
+            Assert.Contains(problem, HostWorld.Command("weldero status")[0]);
+            Assert.Same(settings, Weldero.Plugin.Settings);
+            Assert.Equal("All configured and currently loaded craftable equipment pools validate.", HostWorld.Command("weldero validate").Last());
+            Shown();
             HostWorld.Frames(60 * 29);
-            Assert.False(Shown());
+            Assert.Empty(Shown());
             HostWorld.Frames(60 * 2);
-            Assert.True(Shown());
+            Assert.Equal(problem, Assert.Single(Shown()));
         }
-        finally { problem.SetValue(null, ""); }
+        finally
+        {
+            File.WriteAllText(world.SettingsPath, valid);
+            HostWorld.Stop();
+            HostWorld.LoadPlugin();
+            HostWorld.Frames(10);
+        }
     }
 
     [Fact]
@@ -132,15 +144,5 @@ public class ConfigurationAndCommandTests(PluginFixture world)
         Assert.Equal("Hover equipment in an inventory or equip it first.", HostWorld.Command("weldero inspect").Last());
         Assert.Contains("guide", HostWorld.Command("weldero welcome").Last());
         Assert.Contains("Fate forge", HostWorld.Command("weldero forge").Last());
-    }
-
-    [Fact]
-    public void ValidateAnswersWhileNoGeneratorIsLoaded()
-    {
-        var property = typeof(Weldero.Plugin).GetProperty(nameof(Weldero.Plugin.Generator))!;
-        var generator = Weldero.Plugin.Generator;
-        property.SetValue(null, null);
-        try { Assert.Equal("All configured and currently loaded craftable equipment pools validate.", HostWorld.Command("weldero validate").Last()); }
-        finally { property.SetValue(null, generator); }
     }
 }

@@ -315,29 +315,32 @@ public partial class WorkPerksTests
     }
 
     // J10: cast, nibble, reel and catch: the line holds longer, reeling costs less, the catch
-    // claim gives one extra fish on the confirmed pickup, and the bait comes back.
+    // claim gives one extra fish on the confirmed pickup, the bait comes back, and long_cast
+    // lands the float farther.
     [Fact]
     public void Fishing_perks_give_an_extra_fish_keep_the_bait_and_ease_the_reel()
     {
         using var scope = new Scope();
         var (rod, bait) = Rod();
-        var results = new List<(float Break, int Fish, int Bait, float Stamina)>();
-        foreach (var perks in new[] { new (string, double)[0], new[] { ("aegirs_favor", 100.0), ("bait_keeper", 100.0), ("unbroken_line", 100.0), ("patient_angler", 25.0) } })
+        var results = new List<(float Break, int Fish, int Bait, float Stamina, float Cast)>();
+        foreach (var perks in new[] { new (string, double)[0], new[] { ("aegirs_favor", 100.0), ("bait_keeper", 100.0), ("unbroken_line", 100.0), ("patient_angler", 25.0) }, new[] { ("long_cast", 50.0) } })
         {
             Sign(rod, perks);
             Stand(-60, 40 * results.Count);
             int fishBefore = P.GetInventory().CountItems("$item_fish2"), baitBefore = P.GetInventory().CountItems("$item_fishingbait");
             var lure = Cast();
-            var line = lure.m_breakDistance;
+            var line = lure.m_breakDistance; var cast = lure.transform.position.z - P.transform.position.z;
             Nibble(lure);
             P.m_blocking = true; var stamina = P.m_stamina;
             for (var i = 0; i < 600 && lure; i++) HostWorld.Frames(1);
             Assert.False(lure);
-            results.Add((line, P.GetInventory().CountItems("$item_fish2") - fishBefore, baitBefore - P.GetInventory().CountItems("$item_fishingbait"), stamina - P.m_stamina));
+            results.Add((line, P.GetInventory().CountItems("$item_fish2") - fishBefore, baitBefore - P.GetInventory().CountItems("$item_fishingbait"), stamina - P.m_stamina, cast));
         }
         Assert.Equal((4f, 1, 1), (results[0].Break, results[0].Fish, results[0].Bait));
         Assert.Equal((8f, 2, 0), (results[1].Break, results[1].Fish, results[1].Bait));
         Assert.InRange(results[1].Stamina / results[0].Stamina, .72f, .78f);
+        // long_cast 50 flies the float 1.5 times as far from the launch 1.5 m ahead: 7.1 m becomes 9.9 m.
+        Assert.InRange(results[2].Cast / results[0].Cast, 1.35f, 1.45f);
     }
 
     // J10 rules: a late pull misses the native 0.5 s hook window, which hook_window widens; a
