@@ -1,6 +1,7 @@
 using UnityEngine;
 using Weldero.Host;
 using Xunit;
+using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 

@@ -4,6 +4,7 @@ using Weldero.Effects;
 using Weldero.Host;
 using Weldero.Items;
 using Xunit;
+using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 
@@ -13,9 +14,8 @@ namespace Weldero.Tests.Plugin;
 /// </summary>
 public abstract class CombatArena : IDisposable
 {
-    static readonly Dictionary<string, PerkDefinition> Definitions = Registry.CreateDefault(true).ToDictionary(x => x.Id);
     protected readonly List<GameObject> spawned = new();
-    readonly List<ItemDrop.ItemData> items = new();
+    readonly InventoryScope bag = new();
     protected static Player Me => HostWorld.LocalPlayer;
 
     readonly Vector3 home = Me.transform.position;
@@ -36,9 +36,9 @@ public abstract class CombatArena : IDisposable
 
     public void Dispose()
     {
-        foreach (var item in items) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
+        bag.Dispose();
         foreach (var go in spawned) if (go) UnityEngine.Object.Destroy(go);
-        foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
+        ClearCooldowns();
         foreach (var skill in Pinned) Me.GetSkills().m_skillData.Remove(skill);
         Me.m_foods.Remove(meal);
         Me.m_blocking = false;
@@ -48,50 +48,7 @@ public abstract class CombatArena : IDisposable
         Me.m_stamina = Me.m_maxStamina;
     }
 
-    /// <summary>Crafts the item as the game does (InventoryGui.DoCrafting) and waits for its signed Fateprint.</summary>
-    protected ItemDrop.ItemData Craft(string prefab)
-    {
-        var gui = InventoryGui.instance;
-        if (!InventoryGui.IsVisible()) gui.Show(null);
-        var before = Me.GetInventory().GetAllItems().ToList();
-        gui.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == prefab);
-        gui.m_craftUpgradeItem = null;
-        Me.m_noPlacementCost = true;
-        try
-        {
-            gui.DoCrafting(Me);
-            for (var i = 0; i < 200; i++)
-            {
-                HostWorld.Frames();
-                var made = Me.GetInventory().GetAllItems().Except(before).FirstOrDefault(x => x.m_dropPrefab && x.m_dropPrefab.name == prefab);
-                if (made != null && ItemFate.Read(made) != null) { items.Add(made); gui.Hide(); HostWorld.Frames(); return made; }
-            }
-        }
-        finally { Me.m_noPlacementCost = false; }
-        throw new Xunit.Sdk.XunitException("the craft of " + prefab + " gave no signed item");
-    }
-
-    /// <summary>
-    /// Puts the perks under test at known amounts into the item's Fateprint and has the authority
-    /// sign it again (ItemFate.Write → NetworkAuthority.Sign), as a reforge does.
-    /// </summary>
-    internal static ItemDrop.ItemData Perks(ItemDrop.ItemData item, params (string Id, double Amount)[] perks)
-    {
-        var fate = ItemFate.Read(item);
-        fate.Perks = perks.Select(p =>
-        {
-            var d = Definitions[p.Id];
-            var values = d.Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Min);
-            return new RolledPerk { Id = p.Id, DefinitionVersion = d.DefinitionVersion, Values = values, QualityScores = values.ToDictionary(x => x.Key, _ => 5000) };
-        }).ToList();
-        fate.Odds = null;
-        fate.Rank = perks.Length;
-        fate.RarityId = Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
-        ItemFate.Write(item, fate);
-        return item;
-    }
-
-    protected static double Max(string id) => Definitions[id].Parameters.First(x => x.Id == "amount").Max;
+    protected static double Max(string id) => Crafting.Definitions[id].Parameters.First(x => x.Id == "amount").Max;
 
     /// <summary>A greydwarf at an offset in the player's frame, already aware of the player (no backstab).</summary>
     protected Character Spawn(float right, float ahead)
@@ -193,7 +150,7 @@ public class CombatTests : CombatArena
         // The owner's receipt: the chain lightning carries half of the 20 it confirms.
         Assert.Equal(10f, Chain(owner, stamp.Token), 3);
         // Sent again, with the cooldown over, it confirms nothing more.
-        foreach (var key in Me.m_customData.Keys.Where(k => k.StartsWith("Weldero.Cooldown.")).ToList()) Me.m_customData.Remove(key);
+        ClearCooldowns();
         Assert.Equal(0f, Chain(owner, stamp.Token));
     }
 

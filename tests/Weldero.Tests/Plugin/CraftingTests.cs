@@ -253,30 +253,6 @@ public class CraftingTests
     }
 }
 
-/// <summary>Crafting through the game's inventory window.</summary>
-static class Crafting
-{
-    public static Recipe Recipe(string item) => ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + item);
-
-    public static InventoryGui Gui()
-    {
-        if (!InventoryGui.IsVisible()) InventoryGui.instance.Show(null);
-        return InventoryGui.instance;
-    }
-
-    /// <summary>Presses Craft, lets the game's timer run out and returns the crafted item.</summary>
-    public static ItemDrop.ItemData Craft(string item)
-    {
-        var before = HostWorld.LocalPlayer.GetInventory().GetAllItems().Select(i => (i, i.m_stack)).ToList();
-        var gui = Gui();
-        gui.SetRecipe(Recipe(item));
-        gui.OnCraftPressed();
-        HostWorld.Frames(130);
-        return HostWorld.LocalPlayer.GetInventory().GetAllItems()
-            .Single(i => Utils.GetPrefabName(i.m_dropPrefab) == item && !before.Contains((i, i.m_stack)));
-    }
-}
-
 /// <summary>Puts the player's inventory back as it was (a character save and load), and the HUD's messages.</summary>
 sealed class InventoryScope : IDisposable
 {

@@ -3,6 +3,7 @@ using UnityEngine;
 using Weldero.Effects;
 using Weldero.Host;
 using Xunit;
+using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 

@@ -40,20 +40,6 @@ public class ForgeTests(PluginFixture world)
         if (amount > 0) Inv.AddItem(prefab, amount, 1, 0, 0L, "", new Vector2i(-1, -1));
     }
 
-    /// <summary>Crafts at the workbench through the game's crafting window and returns the new, signed item.</summary>
-    static ItemDrop.ItemData Craft(string prefab)
-    {
-        P.SetCraftingStation(HostWorld.Workbench);
-        Gui.Show(null);
-        var before = Inv.GetAllItems().ToList();
-        Gui.m_selectedRecipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + prefab);
-        Gui.OnCraftPressed();
-        ItemDrop.ItemData crafted = null;
-        Assert.True(Until(() => (crafted = Inv.GetAllItems().Except(before).FirstOrDefault(i => i.m_dropPrefab.name == prefab)) != null
-            && crafted.m_customData.ContainsKey(ItemFate.SignatureKey)));
-        return crafted;
-    }
-
     /// <summary>Runs a forge scenario on a fresh sword with 60 iron and 50 wood, then puts the inventory back.</summary>
     static void WithSword(Action<ItemDrop.ItemData> scenario)
     {
@@ -61,7 +47,10 @@ public class ForgeTests(PluginFixture world)
         try
         {
             Stock("Iron", 60); Stock("Wood", 50);
-            var sword = Craft("SwordIron");
+            // Crafted at the workbench, whose inventory window the forge tab is in.
+            P.SetCraftingStation(HostWorld.Workbench);
+            Gui.Show(null);
+            var sword = Crafting.Craft("SwordIron");
             Assert.Equal(40, Count("Iron"));
             scenario(sword);
         }

@@ -26,21 +26,6 @@ public class InteropTests
         public void Dispose() { foreach (var g in guids) ModRegistry.Unregister(g); }
     }
 
-    static readonly Dictionary<string, PerkDefinition> Definitions = Registry.CreateDefault(true).ToDictionary(d => d.Id);
-
-    /// <summary>Puts the given perks into the item's Fateprint and has the authority sign it again, as a reforge does.</summary>
-    static ItemDrop.ItemData Perks(ItemDrop.ItemData item, params (string Id, double Amount)[] perks)
-    {
-        var fate = ItemFate.Read(item);
-        fate.Perks = perks.Select(p => new RolledPerk { Id = p.Id, DefinitionVersion = Definitions[p.Id].DefinitionVersion,
-            Values = Definitions[p.Id].Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Min),
-            QualityScores = Definitions[p.Id].Parameters.ToDictionary(x => x.Id, _ => 5000) }).ToList();
-        (fate.Odds, fate.Rank) = (null, perks.Length);
-        fate.RarityId = Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
-        ItemFate.Write(item, fate);
-        return item;
-    }
-
     static string Center => MessageHud.instance.m_messageCenterText.text;
     static Container Chest(params (string Item, int Amount)[] items)
     {
@@ -118,7 +103,7 @@ public class InteropTests
     {
         using var bag = new InventoryScope();
         using var mod = new Mod("randyknapp.mods.epicloot");
-        var sword = Perks(Crafting.Craft("SwordIron"), ("razor_edge", 20), ("runic_potency", 50));
+        var sword = Crafting.Perks(Crafting.Craft("SwordIron"), ("razor_edge", 20), ("runic_potency", 50));
         sword.m_customData["EpicLoot.AddFireDamage"] = "10";
         var preview = EpicLoot.MagicItemEffects.ModifyDamage.GetDamageWithMagicEffects(sword);
         // 55 slash raised 20% once; EpicLoot's fire (10% of the 55) raised by the runic 50%.
@@ -157,7 +142,7 @@ public class InteropTests
     {
         using var bag = new InventoryScope();
         using var mod = new Mod("randyknapp.mods.epicloot");
-        var axe = Perks(Crafting.Craft("AxeJotunBane"), ("runic_potency", 50), ("executioner", 7));
+        var axe = Crafting.Perks(Crafting.Craft("AxeJotunBane"), ("runic_potency", 50), ("executioner", 7));
         InventoryGui.instance.Hide();
         P.EquipItem(axe);
         // Half the poison becomes true damage; a third of that poison was the runic perk's.
@@ -288,7 +273,7 @@ public class InteropTests
     public void AreaRepair_MendsThePiecesAround_WithTheHammersDurabilityPerk()
     {
         using var bag = new InventoryScope();
-        var hammer = Perks(Crafting.Craft("Hammer"), ("tool_care", 50));
+        var hammer = Crafting.Perks(Crafting.Craft("Hammer"), ("tool_care", 50));
         InventoryGui.instance.Hide();
         P.EquipItem(hammer);
         P.m_selectedPiece = P.m_buildPieces.m_pieces.FindIndex(p => p.GetComponent<Piece>().m_repairPiece);
@@ -323,7 +308,7 @@ public class InteropTests
     public void DirtyHoeRadius_WidensAWelderoBrushOnce_BeforeItsPerk()
     {
         using var bag = new InventoryScope();
-        var hoe = Perks(Crafting.Craft("Hoe"), ("pathfinder", 100));
+        var hoe = Crafting.Perks(Crafting.Craft("Hoe"), ("pathfinder", 100));
         InventoryGui.instance.Hide();
         P.EquipItem(hoe);
         P.m_foods.Add(new Player.Food { m_name = "interop-test", m_stamina = 100, m_health = 10, m_time = 9999 });
@@ -347,7 +332,7 @@ public class InteropTests
                 HostWorld.Frames();
                 Input.SetKey(KeyCode.LeftControl, false);
                 Dig(-90);
-                Perks(hoe, ("tool_care", 10));
+                Crafting.Perks(hoe, ("tool_care", 10));
                 Dig(-70);
                 MyDirtyHoe.MyDirtyHoePlugin.lastTotalDelta = 0;
             }

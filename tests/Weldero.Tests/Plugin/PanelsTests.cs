@@ -20,11 +20,12 @@ public class PanelsTests
     static Player P => HostWorld.LocalPlayer;
     static InventoryGui Gui => InventoryGui.instance;
 
-    /// <summary>A craft whose roll can only land on one rarity (a server admin's gameplay.json).</summary>
+    /// <summary>A craft whose roll can only land on one rarity (a server admin's gameplay.json), with the inventory left open.</summary>
     static ItemDrop.ItemData Craft(string item, string rarity)
     {
         var config = JObject.FromObject(weldero.Settings);
         foreach (var r in config["Rarities"]!) r["Weight"] = (string)r["Id"]! == rarity ? 10000 : 0;
+        Crafting.Gui();
         using (new SettingsScope(config.ToString())) return Crafting.Craft(item);
     }
 

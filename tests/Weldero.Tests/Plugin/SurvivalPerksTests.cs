@@ -1,6 +1,7 @@
 using Weldero.Host;
 using UnityEngine;
 using Xunit;
+using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 
@@ -15,7 +16,7 @@ public partial class WorkPerksTests
     {
         Stand(20, z);
         P.Jump(); var ground = P.m_currentVel.y;
-        float Air() { HostWorld.Frames(5); var before = P.m_currentVel.y; P.Jump(); return P.m_currentVel.y > before ? P.m_currentVel.y : 0f; }
+        float Air() { HostWorld.Frames(5); ClearCooldowns(); var before = P.m_currentVel.y; P.Jump(); return P.m_currentVel.y > before ? P.m_currentVel.y : 0f; }
         var air = Air(); var again = Air();
         HostWorld.Frames(180);
         Assert.True(P.IsOnGround());
@@ -28,12 +29,12 @@ public partial class WorkPerksTests
     public void Jump_perks_raise_the_jump_and_add_one_air_jump_within_the_height_cap()
     {
         using var scope = new Scope();
-        var legs = Sign(Craft("ArmorIronLegs")); var cape = Sign(Craft("CapeLinen"));
+        var legs = Perks(Craft("ArmorIronLegs")); var cape = Perks(Craft("CapeLinen"));
         P.EquipItem(legs); P.EquipItem(cape);
         var plain = Leap(100);
-        Sign(legs, ("featherbound", 50)); Sign(cape, ("skyward_leap", 40));
+        Perks(legs, ("featherbound", 50)); Perks(cape, ("skyward_leap", 40));
         var perked = Leap(110);
-        Sign(legs, ("featherbound", 100)); Sign(cape, ("featherbound", 100), ("skyward_leap", 100));
+        Perks(legs, ("featherbound", 100)); Perks(cape, ("featherbound", 100), ("skyward_leap", 100));
         var capped = Leap(120);
         Assert.Equal((0f, 0f), (plain.Air, plain.Again));
         Assert.Equal((1.225f, 1.378f, 0f), (R(perked.Ground / plain.Ground), R(perked.Air / plain.Ground), perked.Again));
@@ -60,10 +61,10 @@ public partial class WorkPerksTests
     public void Valkyrie_poise_softens_a_fall_refunds_stamina_and_stays_within_the_reduction_limit()
     {
         using var scope = new Scope();
-        var legs = Sign(Craft("ArmorIronLegs"));
+        var legs = Perks(Craft("ArmorIronLegs"));
         P.EquipItem(legs);
         var plain = Fall(130);
-        Sign(legs, ("valkyrie_poise", 50));
+        Perks(legs, ("valkyrie_poise", 50));
         var perked = Fall(140);
         var limits = global::Weldero.Plugin.Settings.Limits;
         var cap = limits.CostReductionPercent;
@@ -112,13 +113,13 @@ public partial class WorkPerksTests
     public void Shadowweave_and_measured_parry_change_stealth_and_parry_within_their_caps()
     {
         using var scope = new Scope();
-        var legs = Sign(Craft("ArmorIronLegs")); var cape = Sign(Craft("CapeLinen")); var shield = Sign(Craft("ShieldWood"));
+        var legs = Perks(Craft("ArmorIronLegs")); var cape = Perks(Craft("CapeLinen")); var shield = Perks(Craft("ShieldWood"));
         P.EquipItem(legs); P.EquipItem(cape); P.EquipItem(shield);
         var stealth = new List<float> { Sneak(170) };
         var parried = new List<float> { Parry() };
-        Sign(legs, ("shadowweave", 45)); Sign(shield, ("measured_parry", 60));
+        Perks(legs, ("shadowweave", 45)); Perks(shield, ("measured_parry", 60));
         stealth.Add(Sneak(180)); parried.Add(Parry());
-        Sign(cape, ("shadowweave", 45)); Sign(shield, ("measured_parry", 100));
+        Perks(cape, ("shadowweave", 45)); Perks(shield, ("measured_parry", 100));
         stealth.Add(Sneak(190)); parried.Add(Parry());
         // A blow of at most twice the block power takes damage² / (4 × power), so the loss falls as the bonus rises.
         Assert.Equal(new[] { 1f, .55f, .25f }, stealth.Select(s => MathF.Round(s / stealth[0], 3)));
@@ -143,10 +144,10 @@ public partial class WorkPerksTests
     public void Storm_step_raises_stamina_regeneration_for_four_seconds_after_a_dodge()
     {
         using var scope = new Scope();
-        var legs = Sign(Craft("ArmorIronLegs"));
+        var legs = Perks(Craft("ArmorIronLegs"));
         P.EquipItem(legs);
         var plain = Regen(200);
-        Sign(legs, ("storm_step", 100));
+        Perks(legs, ("storm_step", 100));
         var perked = Regen(210);
         Assert.Equal(2f, perked.During / plain.During, 1);
         Assert.Equal(plain.After, perked.After, 1);
@@ -162,7 +163,7 @@ public partial class WorkPerksTests
         var results = new List<(bool Hooked, int Fish)>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("hooked_fortune", 100.0), ("aegirs_favor", 100.0) } })
         {
-            Sign(rod, perks);
+            Perks(rod, perks);
             Stand(-60, 200 + 40 * results.Count);
             var before = P.GetInventory().CountItems("$item_fish2");
             var lure = Cast();

@@ -3,6 +3,7 @@ using Weldero.Host;
 using Weldero.Items;
 using UnityEngine;
 using Xunit;
+using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 
@@ -15,39 +16,6 @@ namespace Weldero.Tests.Plugin;
 public partial class WorkPerksTests
 {
     static Player P => HostWorld.LocalPlayer;
-
-    /// <summary>Crafts the item at the host's bench as the game does (its materials are handed over first).</summary>
-    static ItemDrop.ItemData Craft(string prefab)
-    {
-        var recipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_" + prefab);
-        foreach (var r in recipe.m_resources) P.GetInventory().AddItem(r.m_resItem.gameObject.name, r.m_amount, 1, 0, 0L, "", new Vector2i(-1, -1));
-        var before = P.GetInventory().GetAllItems().ToList();
-        InventoryGui.instance.Show(null);
-        InventoryGui.instance.m_selectedRecipe = recipe;
-        InventoryGui.instance.OnCraftPressed();
-        HostWorld.Frames(200);
-        InventoryGui.instance.Hide();
-        return P.GetInventory().GetAllItems().Single(i => !before.Contains(i) && i.m_dropPrefab.name == prefab);
-    }
-
-    /// <summary>Gives the crafted item exactly these perks (cooldowns 0), signed again by the authority.</summary>
-    static ItemDrop.ItemData Sign(ItemDrop.ItemData item, params (string Id, double Amount)[] perks)
-    {
-        var fate = item.Read();
-        fate.Perks = perks.Select(p =>
-        {
-            var d = global::Weldero.Plugin.Registry.Single(x => x.Id == p.Id);
-            return new RolledPerk
-            {
-                Id = p.Id, DefinitionVersion = d.DefinitionVersion,
-                Values = d.Parameters.ToDictionary(x => x.Id, x => x.Id == "amount" ? p.Amount : x.Id == "cooldown" ? 0 : x.Max),
-                QualityScores = d.Parameters.ToDictionary(x => x.Id, _ => 500)
-            };
-        }).ToList();
-        fate.Odds = null; fate.Rank = perks.Length; fate.RarityId = Defaults.Rarities().First(r => r.Rank == perks.Length).Id;
-        ItemFate.Write(item, fate);
-        return item;
-    }
 
     /// <summary>Puts the fed player at the spot, looking down by the pitch, with full stamina.</summary>
     static void Stand(float x, float z, float pitch = 0f)
@@ -121,7 +89,7 @@ public partial class WorkPerksTests
     {
         using var scope = new Scope();
         // The plain axe has no perks: a rolled one (Resource Breaker, a yield perk) would change the plain fell.
-        var axe = Sign(Craft("AxeIron"));
+        var axe = Perks(Craft("AxeIron"));
         P.EquipItem(axe);
         Stand(40, 0);
         P.m_enableAutoPickup = false;
@@ -132,7 +100,7 @@ public partial class WorkPerksTests
         {
             limits.ResourceBonusPercent = 250;
             plain = Fell(P.transform.position);
-            Sign(axe, ("veinbreaker", 90), ("earths_bounty", 50), ("natures_favor", 20));
+            Perks(axe, ("veinbreaker", 90), ("earths_bounty", 50), ("natures_favor", 20));
             perked = Fell(P.transform.position);
         }
         finally { limits.ResourceBonusPercent = cap; }
@@ -149,7 +117,7 @@ public partial class WorkPerksTests
     public void Gathering_bonus_needs_a_verified_proof_and_stays_within_the_resource_limit()
     {
         using var scope = new Scope();
-        var axe = Sign(Craft("AxeIron"), ("earths_bounty", 50), ("natures_favor", 20));
+        var axe = Perks(Craft("AxeIron"), ("earths_bounty", 50), ("natures_favor", 20));
         P.EquipItem(axe);
         Stand(40, 20);
         P.m_enableAutoPickup = false;
@@ -178,7 +146,7 @@ public partial class WorkPerksTests
         var results = new List<(float Equip, bool Placed, float Stamina, float Wear, float Hit)>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("efficient_labor", 20.0), ("tool_care", 50.0), ("tool_grace", 50.0), ("fortress_oath", 50.0) } })
         {
-            Sign(hammer, perks);
+            Perks(hammer, perks);
             P.UnequipItem(hammer); P.m_actionQueue.Clear();
             P.QueueEquipAction(hammer);
             var equip = P.m_actionQueue[0].m_duration;
@@ -208,7 +176,7 @@ public partial class WorkPerksTests
         var grow = new List<float>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("verdant_clock", 50.0), ("freyrs_garden", 50.0) } })
         {
-            Sign(cultivator, perks);
+            Perks(cultivator, perks);
             Stand(80, 40 * grow.Count, 35);
             Click(KeyCode.Mouse0);
             grow.Add(Live<Plant>().Single().GetGrowTime());
@@ -236,7 +204,7 @@ public partial class WorkPerksTests
     public void Freyrs_garden_refuses_without_seeds_for_all_nine()
     {
         using var scope = new Scope();
-        var cultivator = Sign(Craft("Cultivator"), ("freyrs_garden", 50));
+        var cultivator = Perks(Craft("Cultivator"), ("freyrs_garden", 50));
         P.EquipItem(cultivator);
         P.GetInventory().AddItem("CarrotSeeds", 8, 1, 0, 0L, "", new Vector2i(-1, -1));
         Stand(80, 60, 35);
@@ -262,7 +230,7 @@ public partial class WorkPerksTests
         var cells = new List<int>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("pathfinder", 100.0) } })
         {
-            Sign(hoe, perks);
+            Perks(hoe, perks);
             Stand(-110, -25 + 20 * cells.Count, 35);
             var before = Painted(P.transform.position);
             Click(KeyCode.Mouse0);
@@ -325,7 +293,7 @@ public partial class WorkPerksTests
         var results = new List<(float Break, int Fish, int Bait, float Stamina, float Cast)>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("aegirs_favor", 100.0), ("bait_keeper", 100.0), ("unbroken_line", 100.0), ("patient_angler", 25.0) }, new[] { ("long_cast", 50.0) } })
         {
-            Sign(rod, perks);
+            Perks(rod, perks);
             Stand(-60, 40 * results.Count);
             int fishBefore = P.GetInventory().CountItems("$item_fish2"), baitBefore = P.GetInventory().CountItems("$item_fishingbait");
             var lure = Cast();
@@ -353,7 +321,7 @@ public partial class WorkPerksTests
         var hooked = new List<bool>();
         foreach (var perks in new[] { new (string, double)[0], new[] { ("hook_window", 100.0), ("aegirs_favor", 100.0) } })
         {
-            Sign(rod, perks);
+            Perks(rod, perks);
             Stand(-60, 80 + 40 * hooked.Count);
             var lure = Cast();
             var fish = Nibble(lure);
@@ -401,12 +369,12 @@ public partial class WorkPerksTests
     public void Worn_survival_perks_change_carry_walk_food_noise_wet_and_rest()
     {
         using var scope = new Scope();
-        var chest = Sign(Craft("ArmorIronChest")); var helmet = Sign(Craft("HelmetIron"));
+        var chest = Perks(Craft("ArmorIronChest")); var helmet = Perks(Craft("HelmetIron"));
         P.EquipItem(chest); P.EquipItem(helmet);
         Stand(0, 60);
         var plain = Measure();
-        Sign(chest, ("haulers_strength", 15), ("fleetfoot", 5), ("endurance", 10));
-        Sign(helmet, ("muffled_steps", 50), ("rain_shedding", 50), ("camp_memory", 50));
+        Perks(chest, ("haulers_strength", 15), ("fleetfoot", 5), ("endurance", 10));
+        Perks(helmet, ("muffled_steps", 50), ("rain_shedding", 50), ("camp_memory", 50));
         Stand(0, 60);
         var perked = Measure();
         Assert.Equal((1.15f, 1.05f, 1.1f, .5f, 2f, 1.5f), (R(perked.Carry / plain.Carry), R(perked.Walked / plain.Walked), R(perked.Stamina / plain.Stamina),
@@ -419,8 +387,8 @@ public partial class WorkPerksTests
     public void Survival_perks_stay_within_the_balance_limits()
     {
         using var scope = new Scope();
-        var chest = Sign(Craft("ArmorIronChest"), ("muffled_steps", 50), ("fleetfoot", 5));
-        var helmet = Sign(Craft("HelmetIron"), ("muffled_steps", 50));
+        var chest = Perks(Craft("ArmorIronChest"), ("muffled_steps", 50), ("fleetfoot", 5));
+        var helmet = Perks(Craft("HelmetIron"), ("muffled_steps", 50));
         P.EquipItem(chest); P.EquipItem(helmet);
         var limits = global::Weldero.Plugin.Settings.Limits;
         var cap = limits.MovementSpeedPercent;

@@ -17,33 +17,6 @@ internal static class WorldFx
     internal static AudioSource[] Sources(string name) =>
         UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(s => s.name == name).ToArray();
 
-    static ItemDrop.ItemData Craft(string prefab)
-    {
-        var player = HostWorld.LocalPlayer;
-        var gui = InventoryGui.instance;
-        if (!InventoryGui.IsVisible()) gui.Show(null);
-        var before = player.GetInventory().GetAllItems().ToList();
-        var sounds = Sources("Weldero rarity sound");
-        gui.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == prefab);
-        gui.m_craftUpgradeItem = null;
-        player.m_noPlacementCost = true;
-        try
-        {
-            gui.DoCrafting(player);
-            for (var i = 0; i < 120; i++)
-            {
-                HostWorld.Frames();
-                var made = player.GetInventory().GetAllItems().Except(before).FirstOrDefault(x => ItemFate.Read(x) != null);
-                if (made == null) continue;
-                HostWorld.Frames();
-                LastReveal = Sources("Weldero rarity sound").Except(sounds).ToArray();
-                return made;
-            }
-            return null;
-        }
-        finally { player.m_noPlacementCost = false; gui.Hide(); }
-    }
-
     /// <summary>
     /// Crafts until the item's perks qualify for world effects (and pass <paramref name="accept"/>), under a
     /// customised gameplay configuration whose strength bands roll every perk at 25% quality or more
@@ -57,18 +30,21 @@ internal static class WorldFx
         custom.StrengthBands = new() { new() { MinScore = 0, MaxScore = 2499, Weight = 0 }, new() { MinScore = 2500, MaxScore = 10000, Weight = 10000 } };
         tune?.Invoke(custom);
         Weldero.Plugin.ApplyConfiguration(JsonConvert.SerializeObject(custom));
+        HostWorld.LocalPlayer.m_noPlacementCost = true;
         try
         {
             for (var i = 0; i < 20; i++)
             {
-                var item = Craft(prefab);
+                var sounds = Sources("Weldero rarity sound");
+                var item = Crafting.Craft(prefab);
+                LastReveal = Sources("Weldero rarity sound").Except(sounds).ToArray();
                 var style = Style(item);
                 if (style.IsVisible && ItemFate.Read(item).Rank != 0 && (accept == null || accept(style))) return item;
                 if (item != null) inventory.RemoveItem(item);
                 HostWorld.Frames(5);
             }
         }
-        finally { Weldero.Plugin.ApplyConfiguration(original); }
+        finally { HostWorld.LocalPlayer.m_noPlacementCost = false; Weldero.Plugin.ApplyConfiguration(original); }
         throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 20 crafts; " + MessageHud.instance.m_messageCenterText.text);
     }
 
