@@ -42,7 +42,7 @@ public class FishingFloat : MonoBehaviour, IProjectile
 
     public Character GetOwner() => Find<Character>("rodOwner");
     public Fish GetCatch() => Find<Fish>("catchID");
-    public string GetBait() => m_nview.GetZDO().GetString("bait");
+    public string GetBait() => m_nview.IsValid() ? m_nview.GetZDO().GetString("bait") : "";
     T Find<T>(string key) where T : Component
     {
         var go = m_nview.IsValid() && ZNetScene.instance ? ZNetScene.instance.FindInstance(m_nview.GetZDO().GetZDOID(key)) : null;
