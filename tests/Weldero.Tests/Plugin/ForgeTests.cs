@@ -66,16 +66,7 @@ public class ForgeTests(PluginFixture world)
     }
 
     /// <summary>Makes every fate rolled until disposal take the given rarity, then restores the configuration.</summary>
-    static IDisposable Rarity(string id)
-    {
-        var original = Newtonsoft.Json.JsonConvert.SerializeObject(Weldero.Plugin.Settings);
-        var custom = Newtonsoft.Json.JsonConvert.DeserializeObject<GameplayConfig>(original);
-        foreach (var rarity in custom.Rarities) rarity.Weight = rarity.Id == id ? 10000 : 0;
-        Weldero.Plugin.ApplyConfiguration(Newtonsoft.Json.JsonConvert.SerializeObject(custom));
-        return new Undo(() => Weldero.Plugin.ApplyConfiguration(original));
-    }
-
-    sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
+    static IDisposable Rarity(string id) => new SettingsScope(CraftingTests.WithWeights(Weldero.Plugin.Settings, id));
 
     JObject[] Journal(string folder) =>
         Directory.GetFiles(Path.Combine(world.Data, "BepInEx", folder, "forge"), "*.json")

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -23,10 +22,8 @@ public class PanelsTests
     /// <summary>A craft whose roll can only land on one rarity (a server admin's gameplay.json), with the inventory left open.</summary>
     static ItemDrop.ItemData Craft(string item, string rarity)
     {
-        var config = JObject.FromObject(weldero.Settings);
-        foreach (var r in config["Rarities"]!) r["Weight"] = (string)r["Id"]! == rarity ? 10000 : 0;
         Crafting.Gui();
-        using (new SettingsScope(config.ToString())) return Crafting.Craft(item);
+        using (new SettingsScope(CraftingTests.WithWeights(weldero.Settings, rarity))) return Crafting.Craft(item);
     }
 
     static InventoryElement Slot(ItemDrop.ItemData item) => Gui.m_playerGrid.m_elements.First(e => e.m_pos == item.m_gridPos);

@@ -25,11 +25,10 @@ internal static class WorldFx
     internal static ItemDrop.ItemData CraftQualifying(string prefab, Func<FateVisualStyle, bool> accept = null, Action<GameplayConfig> tune = null)
     {
         var inventory = HostWorld.LocalPlayer.GetInventory();
-        var original = JsonConvert.SerializeObject(Weldero.Plugin.Settings);
-        var custom = JsonConvert.DeserializeObject<GameplayConfig>(original);
+        var custom = JsonConvert.DeserializeObject<GameplayConfig>(JsonConvert.SerializeObject(Weldero.Plugin.Settings));
         custom.StrengthBands = new() { new() { MinScore = 0, MaxScore = 2499, Weight = 0 }, new() { MinScore = 2500, MaxScore = 10000, Weight = 10000 } };
         tune?.Invoke(custom);
-        Weldero.Plugin.ApplyConfiguration(JsonConvert.SerializeObject(custom));
+        using var settings = new SettingsScope(JsonConvert.SerializeObject(custom));
         HostWorld.LocalPlayer.m_noPlacementCost = true;
         try
         {
@@ -44,7 +43,7 @@ internal static class WorldFx
                 HostWorld.Frames(5);
             }
         }
-        finally { HostWorld.LocalPlayer.m_noPlacementCost = false; Weldero.Plugin.ApplyConfiguration(original); }
+        finally { HostWorld.LocalPlayer.m_noPlacementCost = false; }
         throw new Xunit.Sdk.XunitException("no qualifying " + prefab + " in 20 crafts; " + MessageHud.instance.m_messageCenterText.text);
     }
 
