@@ -34,7 +34,7 @@ internal static class ImpactfulCraftingBounds
         if (!cooking && recipe.m_amount > 1 && Read<bool>(config, "EnableCraftBonusAsFraction")) oneBatch = checked((int)Math.Round(recipe.m_amount * Read<float>(config, "CraftBonusFractionOfCraftNumber"), MidpointRounding.ToEven));
         int oneBatchMaximum = Read<int>(config, cooking ? "CookingBonusItemMaxAmount" : "CraftingMaxBonus");
         // Negative settings are clamped to zero and overflow throws instead of wrapping.
-        return checked(Math.Max(0, oneBatch) * Math.Max(0, oneBatchMaximum));
+        return checked(Math.Max(0, oneBatch) * Math.Max(0, oneBatchMaximum) * multiplier);
     }
     internal static int MaximumIngredientBonus(Recipe recipe, int multiplier)
     {
