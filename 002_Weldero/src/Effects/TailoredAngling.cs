@@ -181,10 +181,11 @@ internal static class PlacementWork
 [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
 internal static class PlacedWork
 {
-    static void Postfix(Player __instance, bool __runOriginal)
+    static void Postfix(Player __instance, bool __runOriginal, bool __result)
     {
         if (
             __runOriginal
+            && __result
             && PlacementWork.Current is { } action
             && action.Player == __instance
         )
