@@ -126,11 +126,11 @@ namespace Weldero.Forging
             if(reply.RequestId==null||!Pending.TryGetValue(reply.RequestId,out pending))return;
             // The action and transaction ID must match the stored copy. This stops a reply meant
             // for another request from completing this one.
-            if(reply.Action!=pending.Request.Action||reply.TransactionId!=pending.Request.TransactionId)return;
+            if((reply.Action??"")!=(pending.Request.Action??"")||(reply.TransactionId??"")!=(pending.Request.TransactionId??""))return;
             // An empty TransactionId is allowed only for a recover request with no ID. In that
             // case the journal picks the pending record, so the record's ID cannot be checked in
             // advance.
-            if(reply.Record!=null&&pending.Request.TransactionId.Length>0&&reply.Record.TransactionId!=pending.Request.TransactionId)return;
+            if(reply.Record!=null&&!string.IsNullOrEmpty(pending.Request.TransactionId)&&reply.Record.TransactionId!=pending.Request.TransactionId)return;
             Pending.Remove(reply.RequestId);
             // The generation seed is zeroed before the callback runs, so client code never sees
             // the value that decides the roll. The authority path in Handle zeroes it as well.
