@@ -123,9 +123,10 @@ internal static class ForgeRecipeCost
             var inputs = ConversionInputs(prefab);
             if (inputs.Length > 1)
                 throw new InvalidOperationException("Cannot safely price equipment ingredient '" + prefab + "': it has multiple conversion inputs.");
-            // With no conversion input, the upgrade-only recipes fall through to the single-recipe
-            // check, which then rejects them as alternative-based or fails on count.
+            // With no conversion input, the upgrade-only recipes carry no base cost of their own,
+            // so the item is rejected.
             if (inputs.Length == 1) return EquipmentMaterials(inputs[0], conversionPath);
+            throw new InvalidOperationException("Cannot safely price equipment ingredient '" + prefab + "': expected one enabled base material recipe.");
         }
         if (recipes.Length != 1) throw new InvalidOperationException("Cannot safely price equipment ingredient '" + prefab + "': expected one enabled base material recipe.");
         recipe = recipes[0];

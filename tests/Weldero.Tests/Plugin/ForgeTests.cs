@@ -316,6 +316,15 @@ public class ForgeTests(PluginFixture world)
         Assert.Equal(new[] { ("Iron", 20), ("Wood", 2) }, cost.Select(m => (m.Prefab, m.Amount)));
         recipes["Blade"] = recipes["Sword"] = new[] { M("Blade", 1) };
         Assert.Contains("cycle", Assert.Throws<InvalidOperationException>(() => ReforgeCost.Calculate("Sword", new[] { M("Blade", 1) }, p => recipes.GetValueOrDefault(p))).Message);
+
+        // An equipment ingredient with only an upgrade-only recipe and no conversion has no base cost and is refused.
+        var cape = ObjectDB.instance.m_recipes.Single(r => r.m_item && r.m_item.gameObject.name == "CapeLinen");
+        var sword = ScriptableObject.CreateInstance<Recipe>();
+        sword.m_item = ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>();
+        sword.m_resources = new[] { new Piece.Requirement { m_resItem = cape.m_item, m_amount = 1 } };
+        cape.m_noCraftOnlyUpgrade = true;
+        try { Assert.Contains("CapeLinen", Assert.Throws<InvalidOperationException>(() => ForgeRecipeCost.Reforge(sword, null)).Message); }
+        finally { cape.m_noCraftOnlyUpgrade = false; }
     }
 
     [Fact]
