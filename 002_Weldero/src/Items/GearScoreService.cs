@@ -295,7 +295,7 @@ public static class GearScoreService
     private static IReadOnlyDictionary<string, double> DamageMultipliers(HitData.DamageModifiers modifiers)
     {
         var result = new Dictionary<string, double>(System.StringComparer.Ordinal);
-        foreach (var type in new[] { HitData.DamageType.Damage, HitData.DamageType.Blunt, HitData.DamageType.Slash, HitData.DamageType.Pickaxe, HitData.DamageType.Fire, HitData.DamageType.Frost, HitData.DamageType.Lightning, HitData.DamageType.Poison })
+        foreach (var type in new[] { HitData.DamageType.Damage, HitData.DamageType.Blunt, HitData.DamageType.Slash, HitData.DamageType.Pierce, HitData.DamageType.Fire, HitData.DamageType.Frost, HitData.DamageType.Lightning, HitData.DamageType.Poison, HitData.DamageType.Spirit })
         {
             var modifier = modifiers.GetModifier(type);
             // Any modifier not listed here, including normal, maps to 1.

@@ -73,6 +73,16 @@ public class PanelsTests
         var equipped = GearScoreService.ForEquipment(P).Score;
         Assert.True(equipped > 0);
         Assert.Contains(equipped.ToString("0.00", CultureInfo.InvariantCulture), Gui.GetComponent<GearScoreInventoryWidget>().Label.text);
+
+        // An armour piece's pierce and spirit resistances count in its score.
+        var helmet = ObjectDB.instance.GetItemPrefab("HelmetIron").GetComponent<ItemDrop>().m_itemData;
+        var plain = GearScoreService.ForItem(helmet.Clone()).Score;
+        foreach (var type in new[] { HitData.DamageType.Pierce, HitData.DamageType.Spirit })
+        {
+            helmet.m_shared.m_damageModifiers.Add(new() { m_type = type, m_modifier = HitData.DamageModifier.Resistant });
+            try { Assert.True(GearScoreService.ForItem(helmet.Clone()).Score > plain, type.ToString()); }
+            finally { helmet.m_shared.m_damageModifiers.Clear(); }
+        }
     }
 
     [Fact]
