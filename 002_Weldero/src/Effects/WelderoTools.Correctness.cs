@@ -128,9 +128,9 @@ static class TailoredPlacement
         ToolPerks.Current = new() { Player = __instance, Tool = tool, Piece = piece, Position = pos, Proof = ToolPerks.Proof(tool) };
         ToolPerks.Kind(__instance, ToolPerks.PieceKind(piece));
     }
-    static void Postfix(bool __runOriginal)
+    static void Postfix(bool __runOriginal, bool __result)
     {
-        if (__runOriginal && ToolPerks.Current is { Piece: { } piece } placement && piece.GetComponent<Plant>() && !ToolEffects.GardenRunning) ToolPerks.HarvestMoon(placement);
+        if (__runOriginal && __result && ToolPerks.Current is { Piece: { } piece } placement && piece.GetComponent<Plant>() && !ToolEffects.GardenRunning) ToolPerks.HarvestMoon(placement);
     }
     /// <summary>
     /// The previous scope is restored even when PlacePiece throws, so a nested or failed placement
