@@ -1,544 +1,216 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Weldero.Core;
 
 namespace Weldero.UI;
 
-/// <summary>Native Fateprint tooltip: the original Valheim body stays below ours.</summary>
-public static class FateHoverController
+/// <summary>A mouse-anchored inventory projection. Separate from Valheim's tooltip.</summary>
+public sealed class FateHoverPanel : IDisposable
 {
-    private static readonly FieldInfo CurrentField = AccessTools.Field(typeof(UITooltip), "m_current");
-    private static readonly FieldInfo NativeField = AccessTools.Field(typeof(UITooltip), "m_tooltip");
-    private static readonly FieldInfo DragItemField = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
-    private static readonly Vector3[] Corners = new Vector3[4];
-    private static FateHoverPanel? _panel;
-    private static RectTransform? _parent;
-    private static Canvas? _canvas, _host;
-    private static UITooltip? _source;
-    private static ItemDrop.ItemData? _item;
-    private static GameObject? _native;
-    private static CanvasGroup? _nativeGroup;
-    private static bool _nativeRaycasts, _nativeInteractable, _blocked, _comparing;
-    private static string _body = "", _fateSource = "", _title = "", _lastFailure = "";
-    private static float _nativeAlpha, _nextComparisonRefresh, _transferUntil;
-    private static int _wheelFrame = -1;
-    private static bool _pinned;
+    private const float Margin = 12f;
+    private const float FooterHeight = 27f;
+    private static readonly Color BodyColor = new Color32(224, 214, 190, 255);
+    private static readonly Color QuietColor = new Color32(179, 166, 137, 255);
+    private static readonly Color HeadingColor = new Color32(230, 178, 87, 255);
+    private readonly RectTransform _parent;
+    private readonly RectTransform _header, _body, _viewport, _content, _columns, _nativeColumn, _perkColumn, _footerRule;
+    private readonly ScrollRect _scroll; private readonly Image _border, _accent, _icon;
+    private readonly TextMeshProUGUI _title, _rarity, _subtitle, _gearScore, _comparisonContext, _nativeHeading, _nativeBody, _perkHeading, _changeSummary, _empty, _footer;
+    private readonly List<CompactPerkRow> _cards = new();
+    private readonly CompactPerkDetails _details; private FateHoverModel? _model; private float _scale = 1f;
+    private Vector2 _lastParentSize, _lastPointer; private bool _placed, _disposed;
 
-    public static bool AnimatedQuality = true;
-    public static bool IsVisible => _panel?.IsVisible == true;
-    public static bool Comparing => IsVisible && _comparing;
-    public static bool NativeSuppressed => _nativeGroup && _nativeGroup.alpha == 0f;
-    public static RectTransform? Root => _panel?.Root;
-    public static UITooltip? Source => _source;
-
-    internal static bool IsDragging =>
-        ForgeController.IsDraggingItem
-        || (InventoryGui.instance && DragItemField.GetValue(InventoryGui.instance) != null);
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    internal static bool ComparisonHeld() =>
-        Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
-
-    /// <summary>
-    /// Only the tooltip the game considers current is handled. Any exception hides our panel and
-    /// falls back to the native tooltip, and a repeated failure message is logged only once.
-    /// </summary>
-    public static void Observe(UITooltip instance, UITooltip? current)
+    public FateHoverPanel(RectTransform parent)
     {
-        if (instance != current) return;
-        try { ObserveCurrent(instance); }
-        catch (Exception exception)
-        {
-            Hidden();
-            var failure = exception.GetType().Name + ": " + exception.Message;
-            if (_lastFailure != failure) Plugin.LogWarning("Item hover uses the native tooltip: " + failure);
-            _lastFailure = failure;
-        }
+        if (!parent) throw new ArgumentNullException(nameof(parent)); _parent = parent;
+        Root = NornWidgets.Rect("WelderoItemHover", parent); Root.gameObject.SetActive(false); Root.anchorMin = Root.anchorMax = Root.pivot = NornWidgets.TopLeft;
+        _border = NornWidgets.SurfaceAt(Root, new Color32(30, 24, 17, 250));
+        var group = Root.gameObject.AddComponent<CanvasGroup>(); group.interactable = group.blocksRaycasts = true;
+
+        _header = NornWidgets.Rect("Header", Root); _accent = NornWidgets.SurfaceAt(NornWidgets.Rect("RarityRule", Root), HeadingColor);
+        var iconBacking = NornWidgets.Rect("IconBacking", _header); NornWidgets.At(iconBacking, 14, 13, 44, 44); var icon = NornWidgets.Rect("ItemIcon", iconBacking);
+        NornWidgets.Fill(icon); _icon = NornWidgets.SurfaceAt(icon, Color.white); _icon.preserveAspect = true;
+        _title = Text(_header, "ItemTitle", 23, HeadingColor); _title.fontStyle = FontStyles.Bold; _title.enableWordWrapping = false; _title.overflowMode = TextOverflowModes.Ellipsis;
+        _rarity = Text(_header, "Rarity", 15, HeadingColor);
+        _subtitle = Text(_header, "ItemSubtitle", 12, QuietColor);
+        _gearScore = Text(_header, "GearScore", 24, HeadingColor); _gearScore.alignment = TextAlignmentOptions.TopRight;
+        _gearScore.enableAutoSizing = true; _gearScore.fontSizeMin = 18; _gearScore.fontSizeMax = 24;
+        _comparisonContext = Text(_header, "ComparisonContext", 13, HeadingColor);
+        _body = NornWidgets.Rect("Scroll", Root); _scroll = _body.gameObject.AddComponent<ScrollRect>(); _scroll.horizontal = _scroll.vertical = false; _scroll.inertia = false;
+        _viewport = NornWidgets.Rect("Viewport", _body); NornWidgets.Fill(_viewport); NornWidgets.SurfaceAt(_viewport, Color.white).gameObject.AddComponent<Mask>().showMaskGraphic = false;
+        _content = NornWidgets.Rect("Content", _viewport); NornWidgets.Fill(_content); _columns = NornWidgets.Rect("Columns", _content); NornWidgets.Fill(_columns);
+        _nativeColumn = NornWidgets.Rect("Equipment", _columns); _nativeHeading = Text(_nativeColumn, "Heading", 13, HeadingColor);
+        _nativeBody = Text(_nativeColumn, "NativeStats", 15, BodyColor);
+        _nativeBody.overflowMode = TextOverflowModes.Overflow;
+        _perkColumn = NornWidgets.Rect("Fateprint", _columns); _perkHeading = Text(_perkColumn, "Heading", 13, HeadingColor);
+        _changeSummary = Text(_perkColumn, "ChangeSummary", 12, QuietColor);
+        _empty = Text(_perkColumn, "NoPerks", 15, QuietColor);
+        _scroll.viewport = _viewport; _scroll.content = _content;
+        _footerRule = NornWidgets.Rect("FooterRule", Root); NornWidgets.SurfaceAt(_footerRule, new Color32(142, 113, 63, 100));
+        _footer = Text(Root, "Footer", 12, QuietColor);
+        CompactPerkDetails.ApplyNativeStyle(_border, _title, _rarity, _subtitle, _gearScore, _comparisonContext, _nativeBody, _nativeHeading, _perkHeading, _changeSummary, _empty, _footer);
+        _details = new CompactPerkDetails(parent);
     }
 
-    private static void ObserveCurrent(UITooltip instance)
+    public bool IsVisible => !_disposed && Root && Root.gameObject.activeInHierarchy;
+    public RectTransform Root { get; }
+    public CompactPerkDetails Details => _details;
+    public bool ContainsScreenPoint(Vector2 point) => IsVisible && (CompactPerkDetails.Contains(Root, point) || _details.ContainsScreenPoint(point));
+
+    public void Show(FateHoverModel model) => Show(model, false);
+
+    public void Show(FateHoverModel model, bool preserveScroll)
     {
-        if (IsDragging)
-        {
-            Hidden();
-            UITooltip.HideTooltip();
-            return;
-        }
-        // While the pointer is over our panel, a different tooltip that becomes current must not
-        // take over, so the pointer can move across other slots on its way onto the panel.
-        if (_source != instance && IsVisible && _panel!.ContainsScreenPoint(ZInput.pointerPosition)) return;
-        var native = NativeField.GetValue(null) as GameObject;
-        // A tooltip with neither topic nor text has nothing to show, so the native one is hidden
-        // as well.
-        if (instance && native && string.IsNullOrEmpty(instance.m_topic) && string.IsNullOrEmpty(instance.m_text))
-        {
-            Hidden();
-            UITooltip.HideTooltip();
-            return;
-        }
-        if (!instance || !native || !TooltipTopicPatch.Items.TryGetValue(instance, out var reference) || reference.Item is null)
-        {
-            Hidden();
-            return;
-        }
-        // While the expanded view is open, our panel is hidden, but the native tooltip stays
-        // suppressed.
-        if (FateUi.Expanded)
-        {
-            _panel?.Hide();
-            Suppress(native);
-            return;
-        }
-        if (_blocked || !native.activeInHierarchy)
-        {
-            Hidden();
-            return;
-        }
-        var comparison = ComparisonHeld();
-        // Items with neither a fate record nor a classification keep the plain native tooltip.
-        if (Items.ItemFate.Read(reference.Item) is null && Items.Classification.Describe(reference.Item) is null)
-        {
-            Hidden();
-            return;
-        }
-        if (!EnsurePanel(instance))
-        {
-            Hidden();
-            return;
-        }
-        var fate = reference.Item.m_customData.TryGetValue("weldero.fate", out var raw) ? raw ?? "" : "";
-        var body = reference.NativeBody ?? instance.m_text;
-        // Unlike the rebuild test below, this leaves out the native body and the comparison state,
-        // so a Shift toggle or a body change still counts as the same item.
-        var unchanged = _source == instance && _item == reference.Item && _fateSource == fate && _title == instance.m_topic;
-        // Rebuild only when an input changed, the panel is hidden, Shift was pressed or released,
-        // or the 0.75 s refresh deadline passed, so comparison data against equipped gear stays
-        // current without rebuilding every frame.
-        if (_source != instance || _item != reference.Item || _body != body || _fateSource != fate
-            || _title != instance.m_topic || !_panel!.IsVisible || _comparing != comparison
-            || Time.unscaledTime >= _nextComparisonRefresh)
-        {
-            var comparisonModel = comparison
-                ? EquipmentComparison.Build(reference.Item, Player.m_localPlayer, null, EquipmentComparisonController.German, false)
-                : null;
-            // Passing the unchanged flag lets the panel keep its state, such as scroll position,
-            // when only the body text or the refresh timer caused the rebuild.
-            _panel!.Show(FateHoverModel.Build(reference.Item, body, comparisonModel), unchanged && _panel.IsVisible);
-            _source = instance;
-            _item = reference.Item;
-            _body = body;
-            _fateSource = fate;
-            _title = instance.m_topic;
-            _comparing = comparison;
-            _nextComparisonRefresh = Time.unscaledTime + 0.75f;
-        }
-        if (!_pinned) Place(instance);
-        _panel!.Animate(Time.unscaledTime, !AnimatedQuality || FateIcon.ReducedMotion || Weldero.Visuals.FateVisuals.Reduced);
-        if (_panel.IsVisible && _canvas && _canvas.isActiveAndEnabled)
-        {
-            Suppress(native);
-            _lastFailure = "";
-        }
-        else Hidden();
+        if (_disposed || !Root) return; if (model is null) throw new ArgumentNullException(nameof(model));
+        // Re-showing the same model instance skips rebinding, which keeps card state and text as
+        // they were; only a parent resize forces a new layout.
+        if (ReferenceEquals(_model, model)) { Root.gameObject.SetActive(true); if (_lastParentSize != _parent.rect.size) Layout(); return; }
+        _model = model; _title.text = model.Title ?? "";
+        _rarity.text = model.RarityLabel ?? ""; _rarity.color = model.RarityColor;
+        _subtitle.text = (model.Subtitle ?? "").Replace(" · permanent Fateprint", "").Replace(" · dauerhafter Fateprint", "");
+        _nativeHeading.text = EquipmentComparisonController.German ? "Ausrüstung" : "Equipment";
+        _nativeBody.text = (model.NativeBody ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Trim();
+        _details.Bind(_nativeColumn, new CompactPerkData { Name = _nativeHeading.text, Details = model.NativeBody ?? "", Color = HeadingColor });
+        _comparisonContext.text = model.ComparisonActive ? model.ComparisonContext ?? "" : "";
+        _comparisonContext.gameObject.SetActive(_comparisonContext.text.Length > 0);
+        _changeSummary.text = model.ComparisonActive ? model.ChangeSummary ?? "" : ""; _changeSummary.gameObject.SetActive(_changeSummary.text.Length > 0);
+        _gearScore.text = model.GearScore.Length == 0 ? "" :
+            $"<size=12>GEAR SCORE</size>\n<b>{FateUi.GearScoreDigits(model.GearScore)}</b>{(model.GearScoreDifference.Length == 0 ? "" : $" <size=14>{model.GearScoreDifference}</size>")}";
+        _gearScore.gameObject.SetActive(_gearScore.text.Length > 0);
+        _accent.color = new Color(model.RarityColor.r, model.RarityColor.g, model.RarityColor.b, .35f); _icon.sprite = model.Icon; _icon.enabled = model.Icon;
+        var rows = model.Perks.Select(p => p.Compact()).ToList();
+        // Legacy lost-perk strings are used only when the comparison supplies no structured
+        // removed perks, so the two lists never both appear.
+        if (model.ComparisonActive) { rows.AddRange(model.RemovedPerks.Select(p => p.Compact())); if (model.RemovedPerks.Count == 0) rows.AddRange(model.LostPerks.Select(LegacyRemoved)); }
+        _perkHeading.text = rows.Count == 0 ? "Fateprint" : "Perks"; _empty.text = rows.Count == 0 ? (EquipmentComparisonController.German ? "Keine Perks auf diesem Item." : "No perks on this item.") : ""; _empty.gameObject.SetActive(rows.Count == 0);
+        // Rows are pooled: a card is created only when the list grows past any earlier show, and
+        // existing cards are rebound.
+        for (var i = 0; i < rows.Count; i++) { if (_cards.Count <= i) _cards.Add(CompactPerkRow.Create(_perkColumn, "Perk_" + i, rows[i], _details, 24f)); _cards[i].Root.gameObject.SetActive(true); _cards[i].Set(rows[i]); }
+        // Leftover cards from a longer earlier list are hidden, not destroyed; Layout counts only
+        // active cards.
+        for (var i = rows.Count; i < _cards.Count; i++) _cards[i].Root.gameObject.SetActive(false);
+        Root.gameObject.SetActive(true); Root.SetAsLastSibling(); Layout();
+        // Rebinding can change the size, so the last pointer position is reapplied to keep the
+        // panel inside the screen.
+        if (_placed) Place(_lastPointer);
+        // Raising the panel above could cover an open details popup, so the popup is raised again
+        // after it.
+        if (_details.IsVisible) _details.Root.SetAsLastSibling();
     }
 
-    public static void Tick(bool blocked)
+    public void Hide()
     {
-        var player = Player.m_localPlayer;
-        var text = TextInput.instance;
-        _blocked = blocked || IsDragging || !player || player.IsDead() || !InventoryGui.IsVisible()
-            || Menu.IsVisible() || Console.IsVisible()
-            || (text && text.m_panel && text.m_panel.activeInHierarchy);
-        // The source tooltip was disabled or is no longer the game's current tooltip, so our panel
-        // no longer belongs to anything.
-        if (_source
-            && (!_source!.isActiveAndEnabled || CurrentField.GetValue(null) as UITooltip != _source))
-        {
-            Hidden();
-            return;
-        }
-        if (FateUi.Expanded) { _panel?.Hide(); return; }
-        if (_blocked) { Hidden(); return; }
-        if (!IsVisible || !_source) return;
-        // Once pinned, the native tooltip is hidden as soon as the pointer has left both the panel
-        // and the approach band; HideTooltip also clears our state through the patch.
-        if (_pinned && !KeepNativeTooltip())
-        {
-            UITooltip.HideTooltip();
-            return;
-        }
-        // Scroll at most once per frame, because this tick and the scroll handling may both see
-        // the same wheel delta.
-        if (_wheelFrame != Time.frameCount && Input.mouseScrollDelta.y != 0f && CapturesScroll(ZInput.pointerPosition))
-        {
-            _wheelFrame = Time.frameCount;
-            _panel!.ScrollBy(Input.mouseScrollDelta.y);
-        }
+        if (_disposed || !Root) return;
+        _details.Hide(); Root.gameObject.SetActive(false); _scroll.StopMovement();
     }
 
-    /// <summary>
-    /// Resets every piece of hover state and gives the native tooltip back its original look; safe
-    /// to call repeatedly.
-    /// </summary>
-    public static void Hidden()
+    public void Place(Vector2 pointerInParent)
     {
-        _panel?.Hide();
-        RestoreNative();
-        _source = null; _item = null;
-        _title = _fateSource = _body = "";
-        _comparing = _pinned = false;
-        _transferUntil = 0f;
-        _nextComparisonRefresh = 0f;
-        // Hover tracking is left as it is while the expanded view is open, because that view still
-        // uses it.
-        if (!FateUi.Expanded) { FateUi.Hovered = null; FateUi.HoverTime = float.NegativeInfinity; }
+        if (_disposed || !Root || !_parent) return; _lastPointer = pointerInParent; _placed = true;
+        // A resize since the last layout changes the scale, and the position math below uses the
+        // scaled size, so layout must run first.
+        if (_lastParentSize != _parent.rect.size && _model is not null) Layout();
+        var r = _parent.rect; var width = Root.sizeDelta.x*_scale; var height = Root.sizeDelta.y*_scale;
+        var x = pointerInParent.x + 18f*_scale;
+        // If the panel would cross the right margin, it flips to the pointer's left side with the
+        // same 18-unit gap.
+        if (x + width > r.xMax - Margin) x = pointerInParent.x - width - 18f*_scale;
+        // The right clamp bound never drops below the left one, so on a parent narrower than the
+        // panel it pins to the left margin instead of producing an inverted range.
+        x = Mathf.Clamp(x, r.xMin + Margin, Mathf.Max(r.xMin + Margin, r.xMax - Margin - width));
+        // Anchored top-left, so y is the panel's top edge: it may rise 38 scaled units above the
+        // pointer but is held between the top margin and a point that leaves the full height above
+        // the bottom margin.
+        var y = Mathf.Clamp(pointerInParent.y + 38f*_scale, r.yMin + Margin + height, r.yMax - Margin);
+        // Converts from parent-rect coordinates to an offset from the parent's top-left corner,
+        // matching the top-left anchor and pivot set in the constructor.
+        Root.anchoredPosition = new Vector2(x - r.xMin, y - r.yMax);
     }
 
-    public static void Shutdown()
+    /// <summary>Intentionally static: no looping animation.</summary>
+    public void Animate(float unscaledTime, bool reducedMotion)
     {
-        Hidden();
-        _panel?.Dispose(); _panel = null;
-        // Destroy releases the hover canvas together with the panel's objects beneath it.
-        if (_parent) UnityEngine.Object.Destroy(_parent!.gameObject);
-        _parent = null; _canvas = null; _host = null;
-        _blocked = false;
-        _wheelFrame = -1;
-        _lastFailure = "";
+        if (!IsVisible) return;
+        // Only a parent resize is handled here; the details popup is hidden because its position
+        // would no longer match the relaid panel.
+        if (_lastParentSize != _parent.rect.size) { Layout(); _details.Hide(); if (_placed) Place(_lastPointer); }
     }
 
-    internal static bool CapturesScroll(Vector2 screenPoint) =>
-        !_blocked && !IsDragging && !FateUi.Expanded
-        && IsVisible && _source && _source!.isActiveAndEnabled
-        && (CurrentField.GetValue(null) as UITooltip) == _source
-        && ZInput.IsMouseActive()
-        && _panel!.ContainsScreenPoint(screenPoint);
-
-    internal static bool KeepNativeTooltip()
+    public void ScrollBy(float delta)
     {
-        // Keep the panel only while the same tooltip is current, still points at the same item,
-        // and the mouse is in use; any mismatch lets the native hide go ahead.
-        if (_blocked || IsDragging || FateUi.Expanded || !IsVisible || !_source || !_source!.isActiveAndEnabled
-            || !ZInput.IsMouseActive() || CurrentField.GetValue(null) as UITooltip != _source
-            || (string.IsNullOrEmpty(_source.m_topic) && string.IsNullOrEmpty(_source.m_text))
-            || !TooltipTopicPatch.Items.TryGetValue(_source, out var reference)
-            || reference.Item != _item) return false;
-        var pointer = ZInput.pointerPosition;
-        if (_panel!.ContainsScreenPoint(pointer))
-        {
-            _pinned = true;
-            _transferUntil = 0f;
-            return true;
-        }
-        // Over the source slot's own compact perk details the pin is released, but a hide is held
-        // back once if the panel was pinned until then.
-        if (_source.transform is RectTransform anchor && CompactPerkDetails.Contains(anchor, pointer))
-        {
-            var wasPinned = _pinned;
-            _pinned = false;
-            _transferUntil = 0f;
-            return wasPinned;
-        }
-        var panel = _panel.Root;
-        var canvas = panel.GetComponentInParent<Canvas>();
-        var camera = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-        if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(panel, pointer, camera, out var point)) return false;
-        var rect = panel.rect;
-        // Distance from the pointer to the nearest point of the panel rectangle; inside the
-        // rectangle this is zero.
-        var nearest = new Vector2(Mathf.Clamp(point.x, rect.xMin, rect.xMax), Mathf.Clamp(point.y, rect.yMin, rect.yMax));
-        // Outside a 48-unit band around the panel the pointer is treated as leaving, not as moving
-        // onto the panel.
-        if (Vector2.Distance(point, nearest) > 48f) return false;
-        // The first frame in the band starts a 0.35 s grace window; once it runs out the hide goes
-        // through, so resting near the edge does not pin the panel forever.
-        if (_transferUntil == 0f) _transferUntil = Time.unscaledTime + 0.35f;
-        if (Time.unscaledTime >= _transferUntil) return false;
-        _pinned = true;
-        return true;
+        if (!IsVisible) return;
+        // A positive wheel delta moves towards the top, as in NornScrollRect; the offset stays
+        // within how far the taller column overflows the viewport.
+        var overflow = Mathf.Max(0f, Mathf.Max(_nativeColumn.rect.height, _perkColumn.rect.height) - _viewport.rect.height);
+        _content.anchoredPosition = new Vector2(0f, Mathf.Clamp(_content.anchoredPosition.y - NornUiMetrics.ScrollUnits(delta, _viewport.rect.height), 0f, overflow));
     }
 
-    internal static void SourceDisabled(UITooltip source)
+    public void Dispose()
+    { if (_disposed) return; _disposed=true; _model=null; _details.Dispose(); if (Root) { Root.gameObject.SetActive(false); UnityEngine.Object.Destroy(Root.gameObject); } _cards.Clear(); }
+
+    private void Layout()
     {
-        if (_source == source) Hidden();
-    }
-
-    internal static bool CanStart(UITooltip source) =>
-        _source == source || !IsVisible || !_panel!.ContainsScreenPoint(ZInput.pointerPosition);
-
-    /// <summary>
-    /// The panel lives in its own canvas under the root canvas of the hovered slot, and is rebuilt
-    /// when that root changes or its parent was lost.
-    /// </summary>
-    private static bool EnsurePanel(UITooltip source)
-    {
-        var nativeCanvas = source ? source.GetComponentInParent<Canvas>() : null;
-        var host = nativeCanvas ? nativeCanvas!.rootCanvas : null;
-        var hostRect = host ? host.transform as RectTransform : null;
-        if (!host || !host.isActiveAndEnabled || hostRect is null
-            || hostRect.rect.width < 80f || hostRect.rect.height < 80f) return false;
-        if (_panel?.Root && _parent && _parent!.gameObject.activeInHierarchy && _host == host) return true;
-        _panel?.Dispose();
-        if (_parent) UnityEngine.Object.Destroy(_parent!.gameObject);
-        _host = host;
-        _parent = NornWidgets.Rect("WelderoHoverCanvas", hostRect);
-        NornWidgets.Fill(_parent, 0f, 0f, 0f, 0f);
-        _canvas = _parent!.gameObject.AddComponent<Canvas>();
-        _canvas!.overrideSorting = true;
-        // Override sorting keeps the panel above the host; the order is at least 2000 and always
-        // above the host's own order.
-        _canvas.sortingOrder = Mathf.Max(2000, host.sortingOrder + 1);
-        _canvas.additionalShaderChannels = host.additionalShaderChannels;
-        _parent.gameObject.AddComponent<GraphicRaycaster>();
-        _panel = new FateHoverPanel(_parent);
-        return true;
-    }
-
-    private static void Place(UITooltip source)
-    {
-        if (!_parent) return;
-        var screen = ZInput.pointerPosition;
-        // With a gamepad or touch only, there is no useful pointer, so the panel is anchored to
-        // the midpoint of the slot's bottom edge; world corners run bottom-left, top-left,
-        // top-right, bottom-right.
-        if ((ZInput.IsExclusiveGamepadActive() || ZInput.IsTouchActive()) && !ZInput.IsMouseActive()
-            && source.transform is RectTransform item)
-        {
-            item.GetWorldCorners(Corners);
-            var nativeCanvas = source.GetComponentInParent<Canvas>();
-            var camera = nativeCanvas && nativeCanvas.renderMode != RenderMode.ScreenSpaceOverlay
-                ? nativeCanvas.worldCamera : null;
-            screen = RectTransformUtility.WorldToScreenPoint(camera, (Corners[2] + Corners[3]) * 0.5f);
-        }
-        var cameraForPanel = _canvas && _canvas!.renderMode != RenderMode.ScreenSpaceOverlay ? _canvas.worldCamera : null;
-        if (RectTransformUtility.ScreenPointToLocalPointInRectangle(_parent!, screen, cameraForPanel, out var local))
-            _panel!.Place(local);
-    }
-
-    /// <summary>
-    /// The native tooltip is made invisible and click-through through a CanvasGroup rather than
-    /// deactivated, so the game keeps driving its content and position.
-    /// </summary>
-    private static void Suppress(GameObject native)
-    {
-        if (_native == native && _nativeGroup)
-        {
-            _nativeGroup!.alpha = 0f; _nativeGroup.blocksRaycasts = false; _nativeGroup.interactable = false;
-            return;
-        }
-        // A new native object: first put the previous one back, then record this one's original
-        // group values so RestoreNative can return them exactly.
-        RestoreNative();
-        _native = native;
-        _nativeGroup = native.GetComponent<CanvasGroup>();
-        // A CanvasGroup added here stays on the object; RestoreNative only returns its values.
-        if (!_nativeGroup) _nativeGroup = native.AddComponent<CanvasGroup>();
-        _nativeAlpha = _nativeGroup!.alpha;
-        _nativeRaycasts = _nativeGroup.blocksRaycasts;
-        _nativeInteractable = _nativeGroup.interactable;
-        _nativeGroup.alpha = 0f; _nativeGroup.blocksRaycasts = false; _nativeGroup.interactable = false;
-    }
-
-    private static void RestoreNative()
-    {
-        if (_nativeGroup)
-        {
-            _nativeGroup!.alpha = _nativeAlpha;
-            _nativeGroup.blocksRaycasts = _nativeRaycasts;
-            _nativeGroup.interactable = _nativeInteractable;
-        }
-        _native = null; _nativeGroup = null;
-    }
-}
-
-[HarmonyPatch(typeof(UITooltip), "HideTooltip")]
-internal static class FateHoverHiddenPatch
-{
-    /// <summary>
-    /// The result goes both to Harmony, where false skips the native hide, and to the postfix, so
-    /// our panel is cleared only when the native tooltip really hides.
-    /// </summary>
-    private static bool Prefix(out bool __state)
-    {
-        __state = !FateHoverController.KeepNativeTooltip();
-        return __state;
-    }
-
-    private static void Postfix(bool __state)
-    {
-        if (__state) FateHoverController.Hidden();
-    }
-}
-
-[HarmonyPatch(typeof(UITooltip), "OnDisable")]
-internal static class FateHoverSourceDisabledPatch
-{
-    private static void Prefix(UITooltip __instance) => FateHoverController.SourceDisabled(__instance);
-}
-
-[HarmonyPatch(typeof(UITooltip), "OnHoverStart")]
-internal static class FateHoverSourceStartPatch
-{
-    /// <summary>
-    /// While the pointer is over our panel, other tooltips cannot start, so slots under the panel
-    /// do not take over.
-    /// </summary>
-    private static bool Prefix(UITooltip __instance) => FateHoverController.CanStart(__instance);
-}
-
-[HarmonyPatch(typeof(ScrollRect), "OnScroll")]
-internal static class FateHoverScrollPatch
-{
-    /// <summary>
-    /// Returning false skips the scroll view's own handling while the wheel is meant for our panel,
-    /// so the inventory below does not scroll too.
-    /// </summary>
-    private static bool Prefix(PointerEventData __0) => !FateHoverController.CapturesScroll(__0.position);
-}
-
-public sealed class FateHoverPerk
-{
-    public string Name = "", Effect = "", Quality = "", Summary = "", Value = "", Description = "", Details = "";
-    public string DropChance = "", Score = "";
-    public Color Color = Color.white;
-    public PerkTextAppearance? NameStyle;
-    public PerkClass? Class;
-    public float QualityScore = -1f;
-    public bool IsPenalty;
-    public string ChangeLabel = "";
-    public Color ChangeColor = Color.white;
-    /// <summary>
-    /// Sort key for comparison view: 0 added, 1 changed, 2 unchanged, 3 removed.
-    /// </summary>
-    public int ChangeOrder = 2;
-
-    public CompactPerkData Compact() => new()
-    {
-        Name = Name,
-        Summary = Summary.Length > 0 ? Summary : CompactPerkData.Shorten(Effect), Value = Value,
-        Description = Description, Details = Details.Length > 0 ? Details : Effect,
-        Quality = Quality, DropChance = DropChance, Score = Score, Color = Color, NameStyle = NameStyle,
-        Class = Class,
-        ChangeLabel = ChangeLabel, ChangeColor = ChangeColor
-    };
-}
-
-public sealed class FateHoverModel
-{
-    public string Title = "", NativeBody = "", RarityLabel = "", Subtitle = "";
-    public string ComparisonContext = "", ChangeSummary = "", ChangeOverview = "", GearScore = "", GearScoreDifference = "";
-    public bool ComparisonActive;
-    public Color RarityColor = Color.white;
-    public Sprite? Icon;
-    public List<FateHoverPerk> Perks = new();
-    public List<string> LostPerks = new();
-    public List<FateHoverPerk> RemovedPerks = new();
-
-    public static FateHoverModel Build(ItemDrop.ItemData item, string nativeBody, EquipmentComparisonModel? comparison = null)
-    {
-        var fate = Items.ItemFate.Read(item);
-        var rarity = FateUi.Rarity(fate);
+        // The scale is taken from the parent size first, then refined by FitScale once the panel's
+        // real size is known.
+        if (_model is null || !_parent) return; _lastParentSize = _parent.rect.size; _scale = NornUiMetrics.Scale(_lastParentSize);
+        _nativeBody.fontSize = 15f;
+        var idealNative = _nativeBody.GetPreferredValues(_nativeBody.text, 32767f, 32767f).x;
+        // The native column follows its unwrapped text width held to 245–290; the perk column adds
+        // an 18 gap and a fixed 570. Example: native 260 gives perks 848 and width 880 after 16
+        // padding each side.
+        float native = Mathf.Clamp(idealNative, 245f, 290f), perks = native + 18f + 570f, width = perks + 32f;
+        var activeRows = _cards.Count(c => c.Root.gameObject.activeSelf);
+        var subtitleH = PreferredHeight(_subtitle, width - 32f);
+        var comparisonH = _comparisonContext.gameObject.activeSelf ? PreferredHeight(_comparisonContext, width - 32f) + 3f : 0f;
+        var headerH = 69f + subtitleH + comparisonH;
+        var delta = _changeSummary.gameObject.activeSelf ? PreferredHeight(_changeSummary, 570f) + 3f : 0f;
+        // Past 12 rows each row shrinks from 24 to 21 so long perk lists take less height.
+        var rowH = activeRows > 12 ? 21f : 24f;
+        // 24 reserves the perk heading; with no rows, 42 leaves room for the empty-list text.
+        var stream = 24f + delta + (activeRows == 0 ? 42f : activeRows * rowH);
+        var nativeH = PreferredHeight(_nativeBody, native) + 24f;
+        _nativeHeading.text = EquipmentComparisonController.German ? "Ausrüstung" : "Equipment";
+        var bodyH = Mathf.Max(nativeH, stream);
+        // Height is at least 190. FitScale can lower the scale so the full size fits the parent
+        // within the margin.
+        var height = Mathf.Max(190f, headerH + FooterHeight + 7f + bodyH); _scale = NornUiMetrics.FitScale(_lastParentSize, new Vector2(width, height), _scale, Margin); Root.localScale = Vector3.one*_scale; Root.sizeDelta = new Vector2(width, height);
+        NornWidgets.At(_header, 0, 0, width, headerH); NornWidgets.At(_accent.rectTransform, 16, headerH - 1, width - 32, 1);
+        _gearScore.fontSize = 24f;
+        var titleX = _model.Icon ? 68f : 16f;
+        // The gear score box is its preferred width plus 4, held between 155 and 40% of the panel
+        // width; the title and rarity lose the same width.
+        var gearWidth = _gearScore.gameObject.activeSelf ? Mathf.Clamp(Mathf.Ceil(_gearScore.GetPreferredValues(_gearScore.text, 32767f, 32767f).x) + 4f, 155f, width*.4f) : 0f;
+        _icon.transform.parent.gameObject.SetActive(_model.Icon); NornWidgets.At(_title.rectTransform, titleX, 10, width - titleX - 16 - gearWidth, 29); NornWidgets.At(_rarity.rectTransform, titleX, 39, width - titleX - 16 - gearWidth, 22);
+        NornWidgets.At(_gearScore.rectTransform, width - gearWidth - 16, 10, Mathf.Max(1f, gearWidth), 51);
+        NornWidgets.At(_subtitle.rectTransform, 16, 64, width - 32, subtitleH);
+        NornWidgets.At(_comparisonContext.rectTransform, 16, 67 + subtitleH, width - 32, Mathf.Max(1f, comparisonH - 3));
+        NornWidgets.At(_body, 16, headerH + 4, perks, bodyH);
+        NornWidgets.At(_nativeColumn, 0, 0, native, nativeH); NornWidgets.At(_nativeHeading.rectTransform, 0, 0, native, 21);
+        NornWidgets.At(_nativeBody.rectTransform, 0, 24, native, Mathf.Max(1f, nativeH - 24));
+        NornWidgets.At(_perkColumn, native + 18, 0, 570, stream);
+        NornWidgets.At(_perkHeading.rectTransform, 0, 0, 570, 21); NornWidgets.At(_changeSummary.rectTransform, 0, 23, 570, Mathf.Max(1f, delta-3f)); var y = 24f + delta;
+        var visibleRows = _cards.Where(c => c.Root.gameObject.activeSelf).ToList(); var columns = CompactPerkRow.MeasureColumns(visibleRows, 570, 15f);
+        foreach (var row in visibleRows) { NornWidgets.At(row.Root, 0, y, 570, rowH); row.Layout(570, rowH, 15, columns); y += rowH; }
+        NornWidgets.At(_empty.rectTransform, 4, y, 562, 42); NornWidgets.At(_footerRule, 16, height-FooterHeight, width-32, 1); NornWidgets.At(_footer.rectTransform, 16, height-FooterHeight+5, width-32, 19);
         var german = EquipmentComparisonController.German;
-        var score = Items.Classification.Describe(item) is null ? null : Items.GearScoreService.ForItem(item);
-        var model = new FateHoverModel
-        {
-            Title = FateUi.Title(item),
-            NativeBody = Localization.instance is null ? nativeBody : Localization.instance.Localize(nativeBody),
-            Icon = item.GetIcon(),
-            GearScore = score is null ? "" : FateUi.GearScoreNumber(score.Score),
-            RarityColor = FateUi.ColorOf(fate?.Rank ?? 0),
-            RarityLabel = rarity is null ? Items.ItemFate.HasMetadata(item) ? german ? "Fateprint ausstehend / inaktiv" : "Fateprint pending / inactive" : "Unrated"
-                : rarity.Name + (fate!.Rank == 0 ? "" : " · " + (fate.Rank > 0 ? "+" : "") + fate.Rank.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            Subtitle = fate is null ? german ? "Kein aktiver Fateprint" : "No active Fateprint"
-                : fate.Perks.Count == 0 ? german ? "Normale Ausrüstung · keine Perks" : "Normal equipment · no perks"
-                : fate.Perks.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)
-                    + (fate.Rank < 0 ? german ? " Nachteile" : " penalties" : " perks")
-                    + (german ? " · dauerhafter Fateprint" : " · permanent Fateprint")
-        };
-        if (comparison is not null)
-        {
-            model.ComparisonActive = true;
-            model.ComparisonContext = HoverComparison.Context(comparison, german);
-            model.ChangeSummary = HoverComparison.ChangeSummary(comparison, german);
-            model.ChangeOverview = HoverComparison.ChangeOverview(comparison, german);
-            model.GearScoreDifference = HoverComparison.GearScoreDifference(comparison, german);
-            model.NativeBody = HoverComparison.AnnotateNativeBody(model.NativeBody, comparison, german);
-            model.LostPerks.AddRange(HoverComparison.LostPerks(comparison, german));
-            if (model.LostPerks.Count > 0)
-            {
-                // Perks that were active on the item before and have no match after, plus perks
-                // from other equipped items that the swap would remove, limited to effects that
-                // are actually implemented.
-                var removed = comparison.Perks.Where(p => p.BeforeActive && p.Before is not null && p.After is null)
-                    .Select(p => p.Before!)
-                    .Concat(comparison.AdditionalRemovedItems.Where(p => p.IsEquipped && p.Fate is not null)
-                        .SelectMany(p => p.Fate!.Perks)
-                        .Where(Effects.EffectRuntime.IsImplemented));
-                foreach (var rolled in removed)
-                {
-                    var definition = FateUi.Definition(rolled.Id);
-                    var compact = CompactPerkData.From(definition, rolled, german, null, "");
-                    // A removed penalty is shown green, because losing it is an improvement; any
-                    // other removed perk is shown red.
-                    ColorUtility.TryParseHtmlString(definition?.Class == PerkClass.Negative ? "#8FE0A2" : "#F09393", out var labelColor);
-                    model.RemovedPerks.Add(new FateHoverPerk
-                    {
-                        Name = compact.Name, Effect = compact.Summary, Summary = compact.Summary,
-                        Value = compact.Value, Description = compact.Description, Details = compact.Details,
-                        Quality = compact.Quality, DropChance = compact.DropChance,
-                        Color = compact.Color, NameStyle = compact.NameStyle,
-                        Class = compact.Class, ChangeLabel = german ? "− ENTFÄLLT" : "− REMOVED",
-                        ChangeColor = labelColor, ChangeOrder = 3
-                    });
-                }
-            }
-        }
-        // Runs after the comparison notes are added, so the inserted text is normalized as well.
-        model.NativeBody = PercentageText.Normalize(model.NativeBody, german);
-        if (fate is null) return model;
-        if (fate.Odds is not null)
-            model.Subtitle += " · " + (german ? "Seltenheitschance: " : "Rarity chance: ")
-                + ProbabilityText.Percentage(fate.Odds.RarityProbability);
-        foreach (var rolled in fate.Perks)
-        {
-            var definition = FateUi.Definition(rolled.Id);
-            var supported = definition is not null && Effects.EffectRuntime.IsImplemented(rolled);
-            // Null when the item has no gear score or this perk adds nothing to it.
-            var contribution = score?.Contributions.FirstOrDefault(p => p.PerkId == rolled.Id)?.Score;
-            var compact = CompactPerkData.From(definition, rolled, german, contribution,
-                comparison is null || definition is null ? "" : HoverComparison.PerkEffect(definition, rolled, comparison, german));
-            var item0 = new FateHoverPerk
-            {
-                Name = FateUi.Escape(definition?.Name ?? rolled.Id),
-                Effect = supported ? comparison is null ? FateUi.Escape(PerkGuidance.Describe(definition!, rolled, german, Plugin.Settings.Limits).Summary) : HoverComparison.PerkEffect(definition!, rolled, comparison, german) : "Unsupported effect · disabled",
-                Quality = FateUi.QualityWithOdds(rolled, german),
-                QualityScore = supported ? (float)(FateUi.QualityPercent(rolled) ?? -1d) : -1f,
-                Summary = compact.Summary, Value = compact.Value, Description = compact.Description,
-                Details = compact.Details,
-                DropChance = compact.DropChance, Score = compact.Score, Color = compact.Color,
-                NameStyle = compact.NameStyle, Class = compact.Class,
-                IsPenalty = definition?.Class == PerkClass.Negative
-            };
-            if (comparison is not null)
-            {
-                item0.ChangeLabel = HoverComparison.ChangeLabel(rolled, comparison, german);
-                ColorUtility.TryParseHtmlString(HoverComparison.ChangeColor(rolled, comparison), out item0.ChangeColor);
-                var candidate = HoverComparison.CandidatePerk(rolled, comparison);
-                item0.ChangeOrder = candidate?.Change == PerkChange.Gained ? 0 : candidate?.Change == PerkChange.Changed ? 1 : 2;
-            }
-            // The cap marker is added only to supported perks that have a cap notice.
-            if (supported && FateUi.CapNotice(fate, rolled).Length > 0) item0.Effect += " <color=#F0AA77>[cap: F6]</color>";
-            model.Perks.Add(item0);
-        }
-        // OrderBy is a stable sort, so perks with the same change order keep their rolled order.
-        if (comparison is not null) model.Perks = model.Perks.OrderBy(p => p.ChangeOrder).ToList();
-        return model;
+        var compareText = _model.ComparisonActive ? (german ? "Shift loslassen: Item-Werte" : "Release Shift: item values") : (german ? "Shift halten: vergleichen" : "Hold Shift: compare");
+        _footer.text = (activeRows > 0 ? (german ? "Über Perk fahren: Erklärung · " : "Hover a perk: explanation · ") : "") + compareText + (german ? " · F6: Vergleich & Details" : " · F6: comparison & details"); _content.anchoredPosition = Vector2.zero;
     }
+
+    /// <summary>
+    /// Strips rich-text tags, takes the text before the first " · " as the name and the rest as the
+    /// summary, and drops the "Lost: "/"Entfällt: " prefix and leading minus signs. The raw value
+    /// is kept as details.
+    /// </summary>
+    private static CompactPerkData LegacyRemoved(string value) { var clean = Regex.Replace(value, "<[^>]+>", ""); var split = clean.IndexOf(" · ", StringComparison.Ordinal); var name = (split < 0 ? clean : clean[..split]).Replace("Lost: ", "").Replace("Entfällt: ", "").TrimStart('−', ' '); ColorUtility.TryParseHtmlString("#F09393", out var color); return new CompactPerkData { Name = FateUi.Escape(name), Summary = split < 0 ? "" : clean[(split+3)..], Details = value, ChangeLabel = "− REMOVED", Color = Color.white, ChangeColor = color }; }
+    private static TextMeshProUGUI Text(RectTransform parent, string name, float size, Color color) { var t = NornWidgets.Paragraph(parent, name, "", size, color); t.lineSpacing = 0f; return t; }
+    /// <summary>
+    /// Height at a fixed width with no height limit, rounded up and padded by 2; a width below 1 is
+    /// raised to 1.
+    /// </summary>
+    private static float PreferredHeight(TMP_Text text, float width) => Mathf.Ceil(text.GetPreferredValues(text.text, Mathf.Max(1f, width), 32767f).y) + 2f;
 }
