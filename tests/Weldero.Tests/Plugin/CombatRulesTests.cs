@@ -5,7 +5,7 @@ using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J7's rules on crossbows, staff costs and the hit a melee blow lands with.</summary>
+/// <summary>Rules on crossbows, staff costs and the hit a melee blow lands with.</summary>
 [Collection("Plugin")]
 public class CombatRulesTests : CombatArena
 {

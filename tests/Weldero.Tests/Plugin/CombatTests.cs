@@ -104,7 +104,7 @@ public abstract class CombatArena : IDisposable
 
 }
 
-/// <summary>J7: combat perks on a crafted, signed item, against a stand-in creature.</summary>
+/// <summary>Combat perks on a crafted, signed item, against a stand-in creature.</summary>
 [Collection("Plugin")]
 public class CombatTests : CombatArena
 {

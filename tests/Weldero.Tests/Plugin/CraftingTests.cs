@@ -10,7 +10,7 @@ using WelderoPlugin = global::Weldero.Plugin;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J3 (authority) and J4 (crafting roll), driven through the host's world.</summary>
+/// <summary>The authority and the crafting roll, driven through the host's world.</summary>
 [Collection("Plugin")]
 public class CraftingTests
 {

@@ -7,7 +7,7 @@ using static Weldero.Tests.Plugin.Crafting;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J8: each hit and damage-over-time tick attributed per perk, and shown.</summary>
+/// <summary>Each hit and damage-over-time tick attributed per perk, and shown.</summary>
 [Collection("Plugin")]
 public class DamageTelemetryTests : CombatArena
 {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J6: the forge, from the inventory at the host's workbench, on a crafted and signed item.</summary>
+/// <summary>The forge, from the inventory at the host's workbench, on a crafted and signed item.</summary>
 [Collection("Plugin")]
 public class ForgeTests(PluginFixture world)
 {

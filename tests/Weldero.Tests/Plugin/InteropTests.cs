@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J19: each other mod's stand-in registered as the loader would, and the plug-in's interop doing its part.</summary>
+/// <summary>Each other mod's stand-in registered as the loader would, and the plug-in's interop doing its part.</summary>
 [Collection("Plugin")]
 public class InteropTests
 {

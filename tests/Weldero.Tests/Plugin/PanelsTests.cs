@@ -12,7 +12,7 @@ using weldero = global::Weldero.Plugin;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J12-J16: gear score badges, the F6 window, the hover panel, the guide and the rarity accents.</summary>
+/// <summary>Gear score badges, the F6 window, the hover panel, the guide and the rarity accents.</summary>
 [Collection("Plugin")]
 public class PanelsTests
 {
@@ -53,7 +53,7 @@ public class PanelsTests
     static string Rarity(ItemDrop.ItemData item) => FateUi.Rarity(ItemFate.Read(item)).Name;
     static IEnumerable<string> Perks(ItemDrop.ItemData item) => ItemFate.Read(item).Perks.Select(p => FateUi.Definition(p.Id).Name);
 
-    // J12 ------------------------------------------------------------------------------------
+    // Gear score -----------------------------------------------------------------------------
 
     [Fact]
     public void CraftedEquipmentShowsItsGearScoreOnGridAndHotbarAndTheEquippedScoreInCharacterStats()
@@ -122,7 +122,7 @@ public class PanelsTests
         finally { badges.Value = counts.Value = true; }
     }
 
-    // J13 ------------------------------------------------------------------------------------
+    // The F6 window --------------------------------------------------------------------------
 
     [Fact]
     public void F6OverAHoveredItemOpensItsFateprintWindowWithThreeTabsScrollAndEscape()
@@ -202,7 +202,7 @@ public class PanelsTests
         Assert.False(EquipmentComparisonController.IsVisible);
     }
 
-    // J14 ------------------------------------------------------------------------------------
+    // The hover panel ------------------------------------------------------------------------
 
     [Fact]
     public void HoverReplacesTheGameTooltipWithCompactPerkRowsAndShiftComparesWithTheEquippedItem()
@@ -277,7 +277,7 @@ public class PanelsTests
         Gui.SetupDragItem(null, null, 1);
     }
 
-    // J15 ------------------------------------------------------------------------------------
+    // The guide and intro --------------------------------------------------------------------
 
     [Fact]
     public void WelcomeCommandOpensTheGuideAndEscapeClosesIt()
@@ -334,7 +334,7 @@ public class PanelsTests
         finally { seen.Value = "0.5.4"; ZNet.instance.m_worldUID = world; HostWorld.Frames(); }
     }
 
-    // J16 ------------------------------------------------------------------------------------
+    // Rarity accents -------------------------------------------------------------------------
 
     [Fact]
     public void ARevealShowsTheToastTintsTheSlotAndColoursTheNameOnTheGround()

@@ -9,7 +9,7 @@ using WelderoPlugin = global::Weldero.Plugin;
 
 namespace Weldero.Tests.Plugin;
 
-/// <summary>J5: the foundry's equipment output is signed before anyone can pick it up.</summary>
+/// <summary>The foundry's equipment output is signed before anyone can pick it up.</summary>
 [Collection("Plugin")]
 public class ProcessorOutputTests
 {

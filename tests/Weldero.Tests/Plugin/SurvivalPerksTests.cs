@@ -6,7 +6,7 @@ using static Weldero.Tests.Plugin.Crafting;
 namespace Weldero.Tests.Plugin;
 
 /// <summary>
-/// J10 hooked fortune and the old fish pickup, J11 jump, fall, stealth, parry and dodge perks,
+/// Hooked fortune and the old fish pickup; jump, fall, stealth, parry and dodge perks,
 /// each against the same action without the perk (setup helpers in WorkPerksTests.cs).
 /// </summary>
 public partial class WorkPerksTests
@@ -23,7 +23,7 @@ public partial class WorkPerksTests
         return (ground, air, again);
     }
 
-    // J11: featherbound raises the jump by the square root of its height bonus, skyward_leap adds
+    // featherbound raises the jump by the square root of its height bonus, skyward_leap adds
     // one air jump per landing, and both share the 150% height cap.
     [Fact]
     public void Jump_perks_raise_the_jump_and_add_one_air_jump_within_the_height_cap()
@@ -55,7 +55,7 @@ public partial class WorkPerksTests
         return result;
     }
 
-    // J11: valkyrie_poise cuts fall damage and refunds 30% of what it prevented as stamina; the
+    // valkyrie_poise cuts fall damage and refunds 30% of what it prevented as stamina; the
     // configured cost-reduction limit bounds the cut.
     [Fact]
     public void Valkyrie_poise_softens_a_fall_refunds_stamina_and_stays_within_the_reduction_limit()
@@ -107,7 +107,7 @@ public partial class WorkPerksTests
         return lost;
     }
 
-    // J11: shadowweave lowers the sneaking stealth factor (stacked, up to 75%); measured_parry
+    // shadowweave lowers the sneaking stealth factor (stacked, up to 75%); measured_parry
     // multiplies the shield's timed-block bonus (up to 80%), so a parried blow takes less.
     [Fact]
     public void Shadowweave_and_measured_parry_change_stealth_and_parry_within_their_caps()
@@ -139,7 +139,7 @@ public partial class WorkPerksTests
         return (during, P.m_stamina - start);
     }
 
-    // J11: storm_step, started by the dodge (UpdateDodge), raises stamina regeneration for 4 s only.
+    // storm_step, started by the dodge (UpdateDodge), raises stamina regeneration for 4 s only.
     [Fact]
     public void Storm_step_raises_stamina_regeneration_for_four_seconds_after_a_dodge()
     {
@@ -153,7 +153,7 @@ public partial class WorkPerksTests
         Assert.Equal(plain.After, perked.After, 1);
     }
 
-    // J10: hooked_fortune hooks a correct-bait nibble with no pull; the fish (one without an item
+    // hooked_fortune hooks a correct-bait nibble with no pull; the fish (one without an item
     // of its own) comes in through Fish.RPC_Pickup, where the catch claim pays the extra fish.
     [Fact]
     public void Hooked_fortune_hooks_without_a_pull_and_the_old_pickup_pays_the_catch_claim()

@@ -8,7 +8,7 @@ using static Weldero.Tests.Plugin.Crafting;
 namespace Weldero.Tests.Plugin;
 
 /// <summary>
-/// J9 work, J10 fishing and J11 survival perks, driven from the host: a crafted item whose signed
+/// Work, fishing and survival perks, driven from the host: a crafted item whose signed
 /// Fateprint holds the perks under test (the authority's own signing), then the game's action
 /// (a swing, a click, a cast, a step) against the same action without the perks.
 /// </summary>
@@ -82,7 +82,7 @@ public partial class WorkPerksTests
         return (strokes, wood.Length);
     }
 
-    // J9: the hit is stamped with the axe's proof, the tree's owner verifies it and adds drops,
+    // The hit is stamped with the axe's proof, the tree's owner verifies it and adds drops,
     // and the receipt counts the strokes that make every sixth one a veinbreaker stroke.
     [Fact]
     public void Felling_with_gathering_perks_yields_more_wood_and_a_harder_sixth_stroke()
@@ -112,7 +112,7 @@ public partial class WorkPerksTests
         Assert.DoesNotContain(plain.Strokes, s => s > 50f);
     }
 
-    // J9 rules: an edited Fateprint loses its proof, and the configured resource limit bounds the bonus.
+    // Rules: an edited Fateprint loses its proof, and the configured resource limit bounds the bonus.
     [Fact]
     public void Gathering_bonus_needs_a_verified_proof_and_stays_within_the_resource_limit()
     {
@@ -135,7 +135,7 @@ public partial class WorkPerksTests
         finally { limits.ResourceBonusPercent = cap; }
     }
 
-    // J9: the placement transpiler lets the discounted cost decide, the build stamina and the
+    // The placement transpiler lets the discounted cost decide, the build stamina and the
     // durability loss (DurabilityLoss transpiler) drop, the equip transpiler shortens the equip,
     // and the wall keeps the hammer's proof against hits.
     [Fact]
@@ -164,7 +164,7 @@ public partial class WorkPerksTests
         Assert.Equal((.5f, true, 16f, .5f, 20f), results[1]);
     }
 
-    // J9: one plant grows in half the time; with Left Shift the garden plants nine at nine places
+    // One plant grows in half the time; with Left Shift the garden plants nine at nine places
     // for nine seeds and half the stamina of nine.
     [Fact]
     public void Cultivator_grows_faster_and_freyrs_garden_plants_nine_at_nine_places()
@@ -199,7 +199,7 @@ public partial class WorkPerksTests
         Assert.Equal(90f, spent, 2);
     }
 
-    // J9 error path: the garden is refused as a whole, and nothing is planted, without seeds for all nine.
+    // Error path: the garden is refused as a whole, and nothing is planted, without seeds for all nine.
     [Fact]
     public void Freyrs_garden_refuses_without_seeds_for_all_nine()
     {
@@ -219,7 +219,7 @@ public partial class WorkPerksTests
 
     static int Painted(Vector3 at) => TerrainComp.FindTerrainCompiler(at)?.m_modifiedPaint.Count(p => p) ?? 0;
 
-    // J9: the hoe's widened brush reaches the terrain once (sent as the game's settings with the
+    // The hoe's widened brush reaches the terrain once (sent as the game's settings with the
     // proof, rebuilt by the receiver); a received brush with a forged proof stays native.
     [Fact]
     public void Hoe_paints_a_wider_brush_only_for_a_verified_proof()
@@ -282,7 +282,7 @@ public partial class WorkPerksTests
         return (rod, bait);
     }
 
-    // J10: cast, nibble, reel and catch: the line holds longer, reeling costs less, the catch
+    // Cast, nibble, reel and catch: the line holds longer, reeling costs less, the catch
     // claim gives one extra fish on the confirmed pickup, the bait comes back, and long_cast
     // lands the float farther.
     [Fact]
@@ -311,7 +311,7 @@ public partial class WorkPerksTests
         Assert.InRange(results[2].Cast / results[0].Cast, 1.35f, 1.45f);
     }
 
-    // J10 rules: a late pull misses the native 0.5 s hook window, which hook_window widens; a
+    // Rules: a late pull misses the native 0.5 s hook window, which hook_window widens; a
     // catch claim pays only on a pickup confirmed within its 6 s, so a fish picked up later gives one.
     [Fact]
     public void Hook_window_widens_the_late_pull_and_a_catch_claim_expires()
@@ -363,7 +363,7 @@ public partial class WorkPerksTests
         return result;
     }
 
-    // J11: worn perks change the game's carry weight, walking speed (movement transpiler), food
+    // Worn perks change the game's carry weight, walking speed (movement transpiler), food
     // stamina, noise, how fast Wet wears off, and how long Rested lasts.
     [Fact]
     public void Worn_survival_perks_change_carry_walk_food_noise_wet_and_rest()
@@ -382,7 +382,7 @@ public partial class WorkPerksTests
         static float R(float ratio) => MathF.Round(ratio, 3);
     }
 
-    // J11 limits: stacked noise reduction stops at 80%, and the configured movement limit bounds the speed bonus.
+    // Limits: stacked noise reduction stops at 80%, and the configured movement limit bounds the speed bonus.
     [Fact]
     public void Survival_perks_stay_within_the_balance_limits()
     {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Weldero.Tests.Core;
 
-public class CoreJobTests
+public class CoreTests
 {
     static ItemProfile Sword() => new() { Prefab = "SwordIron", Category = "melee", Capabilities = new(StringComparer.Ordinal) { "physical", "attack_stamina", "stagger_damage", "block", "durability", "weight" } };
     static GameplayConfig Defaults() => new() { Perks = Registry.CreateDefault(true) };
