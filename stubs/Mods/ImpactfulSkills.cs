@@ -77,8 +77,6 @@ namespace ImpactfulSkills
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.DoCrafting))]
     public static class CraftingBonus
     {
-        // The game's ids of the cooking and crafting skills.
-        const Skills.SkillType Cooking = (Skills.SkillType)105, Crafting = (Skills.SkillType)107;
         internal static Recipe Recipe;
         internal static Player Crafter;
 
@@ -89,8 +87,8 @@ namespace ImpactfulSkills
         {
             var station = recipe.m_craftingStation;
             if (!station || !ValConfig.EnableCrafting.Value) return 0;
-            bool cooking = station.m_craftingSkill == Cooking;
-            if (cooking ? !ValConfig.EnableCookingBonusItems.Value : station.m_craftingSkill == Crafting && !ValConfig.EnableBonusItemCrafting.Value) return 0;
+            bool cooking = station.m_craftingSkill == Skills.SkillType.Cooking;
+            if (cooking ? !ValConfig.EnableCookingBonusItems.Value : station.m_craftingSkill == Skills.SkillType.Crafting && !ValConfig.EnableBonusItemCrafting.Value) return 0;
             int batch = !cooking && recipe.m_amount > 1 && ValConfig.EnableCraftBonusAsFraction.Value
                 ? Mathf.RoundToInt(recipe.m_amount * ValConfig.CraftBonusFractionOfCraftNumber.Value) : 1;
             int steps = Mathf.FloorToInt(player.GetSkills().GetSkillFactor(station.m_craftingSkill) * (cooking ? ValConfig.CookingBonusItemMaxAmount.Value : ValConfig.CraftingMaxBonus.Value));

@@ -23,11 +23,10 @@ internal static class ImpactfulCraftingBounds
         if (config is null) return null;
         // Recipes without a station get no skill bonus at all.
         if (recipe.m_craftingStation == null || !Read<bool>(config, "EnableCrafting")) return 0;
-        int skill = (int)recipe.m_craftingStation.m_craftingSkill;
-        bool cooking = skill == 105;
-        // The literal skill ids here select cooking and the generic crafting skill, each with its
-        // own enable flag.
-        if (cooking && !Read<bool>(config, "EnableCookingBonusItems") || skill == 107 && !Read<bool>(config, "EnableBonusItemCrafting")) return 0;
+        var skill = recipe.m_craftingStation.m_craftingSkill;
+        bool cooking = skill == Skills.SkillType.Cooking;
+        // Cooking and the generic crafting skill each have their own enable flag.
+        if (cooking && !Read<bool>(config, "EnableCookingBonusItems") || skill == Skills.SkillType.Crafting && !Read<bool>(config, "EnableBonusItemCrafting")) return 0;
         int oneBatch = 1;
         // With the fraction option a batch of 4 and fraction 0.5 gives 2 per batch; midpoint
         // values round to even, so 2.5 becomes 2.
