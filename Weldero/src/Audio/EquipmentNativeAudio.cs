@@ -224,7 +224,7 @@ internal static partial class EquipmentNativeAudio
             AudioSource source = effect.GetComponent<AudioSource>();
             foreach (AudioClip clip in effect.m_audioClips ?? Array.Empty<AudioClip>())
                 if (clip)
-                    lines.Add($"SFX {effect.name} | {clip.name} | {clip.length}s | loop={(bool)source && source.loop} suitable={Suitable(clip, source)} | {clip.loadType}/{clip.loadState}");
+                    lines.Add($"SFX {effect.name} | {clip.name} | {clip.length}s | loop={source && source.loop} suitable={Suitable(clip, source)} | {clip.loadType}/{clip.loadState}");
         }
         return string.Join("\n", lines);
     }

@@ -23,7 +23,7 @@ public static class FateAudio
 
     public static float[] Synthesize(int rank, out int sampleRate)
     {
-        sampleRate = 32000;
+        sampleRate = ForgeImpactSynthesis.SampleRate;
         // Negative ranks give a quieter impact whose parameter grows by 0.018 per step; positive
         // ranks use the reveal sound.
         rank = Mathf.Clamp(rank, -6, 12);
@@ -80,9 +80,9 @@ public static class FateAudio
             Clips.Add(rank, clip);
         }
 
-        var source = new GameObject("Weldero rarity sound").transform;
-        source.position = position;
-        var audio = source.gameObject.AddComponent<AudioSource>();
+        var anchor = new GameObject("Weldero rarity sound").transform;
+        anchor.position = position;
+        var audio = anchor.gameObject.AddComponent<AudioSource>();
         audio.clip = clip;
         float level = Mathf.Clamp01(Volume) * (rank > 0
             ? ForgeRevealAudio.Gain(.35f, rank - 1, true, reduced) : .5f);
@@ -91,11 +91,11 @@ public static class FateAudio
         Voices.Add(audio);
         audio.Play();
         float hammerLength = nativeHammer
-            ? NativeForgeAudio.AddHammer(source.gameObject, level * .8f,
+            ? NativeForgeAudio.AddHammer(anchor.gameObject, level * .8f,
                 ForgeRevealAudio.Pitch(Math.Max(0, rank - 1), true), worldDrop, Math.Max(0, rank - 1))
             : 0f;
         // The object lives until the longer of the clip and the hammer ends, plus 0.15 seconds.
-        UnityEngine.Object.Destroy(source.gameObject, Math.Max(clip.length, hammerLength) + .15f);
+        UnityEngine.Object.Destroy(anchor.gameObject, Math.Max(clip.length, hammerLength) + .15f);
     }
 
     private static void StopVoice(AudioSource voice)

@@ -74,8 +74,8 @@ internal static class ForgeImpactSynthesis
         double sum = 0;
         foreach (float sample in samples) sum += sample * sample;
         // Distinct notes use different resonant patterns but a stable derived smithing loudness.
-        double rms = RevealRms[index] / Math.Sqrt(Math.Max(1e-7, sum / samples.Length));
-        for (int sample = 0; sample < samples.Length; sample++) samples[sample] = (float)(samples[sample] * rms);
+        double scale = RevealRms[index] / Math.Sqrt(Math.Max(1e-7, sum / samples.Length));
+        for (int sample = 0; sample < samples.Length; sample++) samples[sample] = (float)(samples[sample] * scale);
         return samples;
     }
 
@@ -203,20 +203,20 @@ internal static class ForgeImpactSynthesis
                 double angle = angular[index] * time + phase[index];
                 resonators += amplitude[index] * Math.Sin(angle) * Math.Exp(-time * decay[index]);
             }
-            double startAngle = variation < 0 ? 45 : 59 - variation * 1.35;
-            double demodulation = variation < 0 ? 28 : 33 - variation * .7;
-            double markerAngle = 2 * Math.PI * (startAngle * time + demodulation * .026 * (1 - Math.Exp(-time / .026)));
-            double drum = (Math.Sin(markerAngle) * Math.Exp(-time * (variation < 0 ? 9.8 : 9.8 - variation * .18)) +
-                .37 * Math.Sin(markerAngle * 1.593) * Math.Exp(-time * 16) +
-                .18 * Math.Sin(markerAngle * 2.177) * Math.Exp(-time * 24)) *
+            double baseHz = variation < 0 ? 45 : 59 - variation * 1.35;
+            double glideHz = variation < 0 ? 28 : 33 - variation * .7;
+            double drumPhase = 2 * Math.PI * (baseHz * time + glideHz * .026 * (1 - Math.Exp(-time / .026)));
+            double drum = (Math.Sin(drumPhase) * Math.Exp(-time * (variation < 0 ? 9.8 : 9.8 - variation * .18)) +
+                .37 * Math.Sin(drumPhase * 1.593) * Math.Exp(-time * 16) +
+                .18 * Math.Sin(drumPhase * 2.177) * Math.Exp(-time * 24)) *
                 (variation < 0 ? Drum[stage] : RevealDrum[variation]);
             double click = low * (stage == 0 ? .22 : .75) * Math.Exp(-time * 20);
             double gritInstant = (integrated - low) * (stage * .15 + quality * .006) *
                 Math.Min(1, time / .027) * Math.Exp(-time * (stage >= 2 ? 4.8 : 11));
             // A 1.6 ms attack ramp keeps the strike's onset free of clicks.
-            double impulse = Math.Min(1, time / .0016);
+            double attack = Math.Min(1, time / .0016);
             double value = (raw + resonators * (1 + quality * (variation < 0 ? .09 : .025)) +
-                drum + click + gritInstant) * impulse * gain;
+                drum + click + gritInstant) * attack * gain;
             // Tanh soft-saturates each strike's contribution to between -1 and 1 before it is
             // summed.
             samples[sample] += (float)Math.Tanh(value * .78);
@@ -229,7 +229,7 @@ internal static class ForgeImpactSynthesis
         // Xorshift32 step; a zero state stays zero, so seeds must be nonzero.
         state ^= state << 13; state ^= state >> 17; state ^= state << 5;
         // Maps the full uint range onto -1..1.
-        return (state / 4294967295.0) * 2 - 1;
+        return (state / (double)uint.MaxValue) * 2 - 1;
     }
 
     /// <summary>Inherently stable room response; every delayed tap is attenuated.</summary>

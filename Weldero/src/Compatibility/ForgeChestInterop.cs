@@ -160,7 +160,7 @@ internal static class ForgeChestInterop
         // The cached contract is reused only while the running plugin instance comes from the same
         // assembly.
         return BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(Guid, out PluginInfo info) && info.Instance
-            ? (Cached?.Assembly != info.Instance.GetType().Assembly ? Cached = new((info.Instance as object).GetType().Assembly) : Cached)
+            ? (Cached?.Assembly != info.Instance.GetType().Assembly ? Cached = new(info.Instance.GetType().Assembly) : Cached)
             : null;
     }
     /// <summary>Snapshots the exact reference-assembly types and members this adapter uses.</summary>

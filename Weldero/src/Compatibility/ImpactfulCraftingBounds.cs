@@ -50,7 +50,7 @@ internal static class ImpactfulCraftingBounds
         if (item == null) return 0;
         // Example: max quality 4, amount 2, multiplier 1 and output multiplier 0.5 give
         // (4-1)*2*1*0.5 = 3 extra items per batch.
-        float source = (Math.Max(1, item.m_itemData.m_shared.m_maxQuality) - 1) * recipe.m_amount * recipe.m_qualityResultAmountMultiplier * Read<float>(config, "QualityIngredientOutputMultiplier");
-        return checked((int)Math.Ceiling(Math.Max(0, source)) * multiplier);
+        float extraPerBatch = (Math.Max(1, item.m_itemData.m_shared.m_maxQuality) - 1) * recipe.m_amount * recipe.m_qualityResultAmountMultiplier * Read<float>(config, "QualityIngredientOutputMultiplier");
+        return checked((int)Math.Ceiling(Math.Max(0, extraPerBatch)) * multiplier);
     }
 }

@@ -111,8 +111,8 @@ public static class CraftingService
         if ((upgrade != null && ItemFate.HasMetadata(upgrade)) ||
          Classification.Describe(recipe.m_item.m_itemData) != null)
         {
-            var material = CraftingMaterialInterop.BlockReason(recipe, player);
-            if (material.Length > 0) { Tell(player, material); return false; }
+            var blockReason = CraftingMaterialInterop.BlockReason(recipe, player);
+            if (blockReason.Length > 0) { Tell(player, blockReason); return false; }
         }
         if (upgrade != null)
         {
@@ -339,19 +339,19 @@ public static class CraftingService
     private static void Commit(string transaction, List<ItemDrop.ItemData> requested,
         Player player, bool lookupOnly, Action<string> notifyError = null)
     {
-        var total = requested.Select(x => x.m_customData.TryGetValue("weldero.outputCount", out var raw)
+        var outputCounts = requested.Select(x => x.m_customData.TryGetValue("weldero.outputCount", out var raw)
             && int.TryParse(raw, out var value) ? value : 0)
             .Distinct().ToList();
         // All outputs of a transaction must agree on a single count between 1 and 128, and the id
         // must be a 32-digit N-format GUID; otherwise nothing is sent and the items stay pending.
-        if (total.Count != 1 || total[0] < 1 || total[0] > 128 || !Guid.TryParseExact(transaction, "N", out _))
+        if (outputCounts.Count != 1 || outputCounts[0] < 1 || outputCounts[0] > 128 || !Guid.TryParseExact(transaction, "N", out _))
         { NetworkAuthority.Log("Pending craft has invalid identity/count; preserved without effects."); notifyError?.Invoke("Pending craft has invalid identity/count; preserved without effects."); return; }
         // This timestamp throttles RecoverPending to one attempt per transaction every 5 seconds.
         Recovering[transaction] = Time.unscaledTime;
         if (lookupOnly)
-            NetworkAuthority.FetchCommitted(transaction, total[0], reply => Deferred.Enqueue(() => Apply(reply)));
+            NetworkAuthority.FetchCommitted(transaction, outputCounts[0], reply => Deferred.Enqueue(() => Apply(reply)));
         else
-            NetworkAuthority.Commit(transaction, total[0], reply => Deferred.Enqueue(() => Apply(reply)));
+            NetworkAuthority.Commit(transaction, outputCounts[0], reply => Deferred.Enqueue(() => Apply(reply)));
         return;
         void Apply(AuthorityReply reply)
         {
@@ -363,14 +363,14 @@ public static class CraftingService
             try
             {
                 // The authority must return exactly one signed result per output index.
-                if (reply.Items.Count != total[0]) throw new InvalidOperationException("Authority output count does not match the transaction.");
+                if (reply.Items.Count != outputCounts[0]) throw new InvalidOperationException("Authority output count does not match the transaction.");
                 var affected = KnownItems(player).Concat(requested)
                     .Where(x => PendingTransaction(x) == transaction &&
                     !x.m_customData.ContainsKey("weldero.craftAborted") && !ItemFate.HasCompletedMetadata(x)).Distinct().ToList();
                 // Verify every slot before changing any inventory item.
                 foreach (var item in affected)
                 {
-                    if (!item.m_customData.TryGetValue("weldero.outputCount", out var raw) || !int.TryParse(raw, out var count) || count != total[0] ||
+                    if (!item.m_customData.TryGetValue("weldero.outputCount", out var raw) || !int.TryParse(raw, out var count) || count != outputCounts[0] ||
                         !item.m_customData.TryGetValue("weldero.output", out var index) || !int.TryParse(index, out var output) || output < 0 || output >= reply.Items.Count) throw new InvalidOperationException("Pending item output identity is invalid.");
                     var signed = reply.Items[output];
                     var parsed = FateprintSerializer.Deserialize(signed.Json);

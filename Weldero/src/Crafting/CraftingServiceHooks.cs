@@ -77,7 +77,7 @@ internal static class CraftedCapacityPatch
     private static bool Prefix(Inventory __instance, GameObject prefab, int stack, ref bool __result)
     {
         var context = CraftingService.Active;
-        if (context is null || context.Upgrade != null || (object)context.Player.GetInventory() != __instance
+        if (context is null || context.Upgrade != null || context.Player.GetInventory() != __instance
             || prefab != context.Recipe.m_item.gameObject)
         {
             return true;
@@ -112,7 +112,7 @@ internal static class InventoryRecoveryPatch
             return;
         }
         CraftingService.ObserveInventory(__instance);
-        if ((object)Player.m_localPlayer.GetInventory() == __instance)
+        if (Player.m_localPlayer.GetInventory() == __instance)
         {
             CraftingService.MarkInventoryDirty();
         }

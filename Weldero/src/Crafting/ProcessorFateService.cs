@@ -458,8 +458,8 @@ public static class ProcessorFateService
             {
                 continue;
             }
-            var current = ReadMarker(drop.m_itemData);
-            if (current.Transaction != response.Transaction
+            var marker = ReadMarker(drop.m_itemData);
+            if (marker.Transaction != response.Transaction
                 || response.Transaction != TransactionFor(zdo))
             {
                 continue;
@@ -485,7 +485,7 @@ public static class ProcessorFateService
             // at half of the new maximum.
             var ratio = maximum <= 0f ? 1f : Mathf.Clamp01(drop.m_itemData.m_durability / maximum);
             ItemFate.WriteSigned(drop.m_itemData, response.Result!);
-            drop.m_itemData.m_durability = (current.FullDurability ? 1f : ratio) * drop.m_itemData.GetMaxDurability();
+            drop.m_itemData.m_durability = (marker.FullDurability ? 1f : ratio) * drop.m_itemData.GetMaxDurability();
             drop.m_itemData.m_customData.Remove("weldero.processor");
             ItemDrop.SaveToZDO(drop.m_itemData, zdo);
             Pending.Remove(drop);
