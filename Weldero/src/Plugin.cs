@@ -284,13 +284,13 @@ namespace Weldero
                 args =>
                 {
                     // With no subcommand the command behaves as "status".
-                    string a = args.Length > 1 ? args[1].ToLowerInvariant() : "status";
-                    if (a == "recover") { args.Context.AddString(Crafting.CraftingService.RecoverLegacyPending()); return; }
-                    if (a == "forge") { UI.ForgeController.RequestOpen(false); args.Context.AddString("Close the console and open your inventory to view the Fate forge. No action starts automatically."); return; }
-                    if (a == "welcome") { _presentation?.RequestWelcome(); args.Context.AddString("The Weldero guide opens in the current world."); return; }
-                    if (a == "damage") { _presentation?.OpenDetails(); return; }
-                    if (a == "status") { args.Context.AddString($"Weldero {PluginVersion}; authority ready={Networking.NetworkAuthority.Ready}; definitions={Registry.Count}; {ConfigurationProblem}"); args.Context.AddString(Networking.NetworkAuthority.StatusMessage); if (Networking.NetworkAuthority.IsAuthority) { args.Context.AddString("Authority data: " + JournalDirectory); args.Context.AddString("Authority backups: " + AuthorityBackupDirectory); } return; }
-                    if (a == "inspect")
+                    string subcommand = args.Length > 1 ? args[1].ToLowerInvariant() : "status";
+                    if (subcommand == "recover") { args.Context.AddString(Crafting.CraftingService.RecoverLegacyPending()); return; }
+                    if (subcommand == "forge") { UI.ForgeController.RequestOpen(false); args.Context.AddString("Close the console and open your inventory to view the Fate forge. No action starts automatically."); return; }
+                    if (subcommand == "welcome") { _presentation?.RequestWelcome(); args.Context.AddString("The Weldero guide opens in the current world."); return; }
+                    if (subcommand == "damage") { _presentation?.OpenDetails(); return; }
+                    if (subcommand == "status") { args.Context.AddString($"Weldero {PluginVersion}; authority ready={Networking.NetworkAuthority.Ready}; definitions={Registry.Count}; {ConfigurationProblem}"); args.Context.AddString(Networking.NetworkAuthority.StatusMessage); if (Networking.NetworkAuthority.IsAuthority) { args.Context.AddString("Authority data: " + JournalDirectory); args.Context.AddString("Authority backups: " + AuthorityBackupDirectory); } return; }
+                    if (subcommand == "inspect")
                     {
                         var p = Player.m_localPlayer; var item = UI.FateUi.InspectionItem;
                         // With nothing inspected, the currently equipped weapon is used instead.
@@ -300,7 +300,7 @@ namespace Weldero
                         args.Context.AddString(read is null ? Items.ItemFate.Diagnose(item).Message : UI.FateUi.Describe(read, true));
                         return;
                     }
-                    if (a == "validate")
+                    if (subcommand == "validate")
                     {
                         var problems = ConfigurationValidator.Validate(Settings, Core.Registry.ValidationProfiles(), true);
                         if (ObjectDB.instance)
@@ -315,7 +315,7 @@ namespace Weldero
                         args.Context.AddString(problems.Count == 0 ? "All configured and currently loaded craftable equipment pools validate." : string.Join("\n", problems));
                         return;
                     }
-                    if (a == "simulate")
+                    if (subcommand == "simulate")
                     {
                         int count = 10000;
                         // A missing or unparsable count falls back to 10000.

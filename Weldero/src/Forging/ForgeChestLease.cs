@@ -56,7 +56,7 @@ internal sealed class ForgeChestLease : IDisposable
     {
         internal long Owner;
         internal long Sender;
-        internal long Player;
+        internal long PlayerID;
         internal ZDOID Character;
     }
 
@@ -433,8 +433,8 @@ internal sealed class ForgeChestLease : IDisposable
         {
             NativeResponses.RemoveAll(response => !NativeResponseStillValid(response));
             // At most 16 replies are replayed per drain. The rest wait for later Update calls.
-            int replayed = NativeResponseBudget;
-            for (int index = 0; index < NativeResponses.Count && replayed > 0;)
+            int budget = NativeResponseBudget;
+            for (int index = 0; index < NativeResponses.Count && budget > 0;)
             {
                 DeferredNativeResponse response = NativeResponses[index];
                 // Replies for chests that are still reserved stay queued, and the loop moves past
@@ -445,7 +445,7 @@ internal sealed class ForgeChestLease : IDisposable
                     continue;
                 }
                 NativeResponses.RemoveAt(index);
-                --replayed;
+                --budget;
                 replaying = response;
                 try
                 {
@@ -500,7 +500,7 @@ internal sealed class ForgeChestLease : IDisposable
             {
                 Owner = before.Owner,
                 Sender = sender,
-                Player = character.GetLong(ZDOVars.s_playerID),
+                PlayerID = character.GetLong(ZDOVars.s_playerID),
                 Character = character.m_uid
             };
         }
@@ -525,7 +525,7 @@ internal sealed class ForgeChestLease : IDisposable
         {
             if (container && ViewField.GetValue(container) is ZNetView view && view && view.IsValid() &&
                 view.GetZDO().GetOwner() == grant.Owner && grant.Owner == ZNet.GetUID() &&
-                SenderCharacter(grant.Sender, grant.Player).m_uid == grant.Character)
+                SenderCharacter(grant.Sender, grant.PlayerID).m_uid == grant.Character)
             {
                 return true;
             }

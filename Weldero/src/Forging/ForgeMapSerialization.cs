@@ -140,14 +140,14 @@ namespace Weldero.Forging
                     continue;
                 // Loops inside exception blocks are not touched.
                 if (code.Skip(i).Take(18).Any(instruction => instruction.blocks.Count > 0)) return -1;
-                HashSet<object> locals = new HashSet<object>(code.Skip(i + 1).Take(17).SelectMany(instruction => InstructionLabels(instruction).Cast<object>()));
+                HashSet<object> loopLabels = new HashSet<object>(code.Skip(i + 1).Take(17).SelectMany(instruction => InstructionLabels(instruction).Cast<object>()));
                 for (int j = 0; j < code.Count; j++)
                 {
                     if (j >= i && j < i + 18) continue;
                     // A jump from outside into the removed range would point at a deleted label,
                     // so any such use rejects the match.
-                    if (code[j].operand != null && locals.Contains(code[j].operand)) return -1;
-                    if (code[j].operand is Array ids && ids.Cast<object>().Any(locals.Contains)) return -1;
+                    if (code[j].operand != null && loopLabels.Contains(code[j].operand)) return -1;
+                    if (code[j].operand is Array ids && ids.Cast<object>().Any(loopLabels.Contains)) return -1;
                 }
                 // A second matching loop makes the target ambiguous, so neither is replaced.
                 if (result >= 0) return -1;
@@ -174,14 +174,14 @@ namespace Weldero.Forging
         {
             // Copying the first instruction keeps its labels so jumps into the loop start land on
             // the replacement.
-            CodeInstruction condition = new CodeInstruction(code[start]);
+            CodeInstruction loadPackage = new CodeInstruction(code[start]);
             // The loop body loads the package from the local stored at start + 3, used as the
             // first argument to WriteExplored.
-            condition.opcode = code[start + 3].opcode;
-            condition.operand = code[start + 3].operand;
+            loadPackage.opcode = code[start + 3].opcode;
+            loadPackage.operand = code[start + 3].operand;
             CodeInstruction[] replacement =
             {
-                condition,
+                loadPackage,
                 new CodeInstruction(OpCodes.Ldarg_0),
                 new CodeInstruction(OpCodes.Ldfld, code[start + 5].operand),
                 new CodeInstruction(OpCodes.Ldarg_0),

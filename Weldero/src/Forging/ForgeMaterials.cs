@@ -46,12 +46,12 @@ internal sealed class ForgeMaterials
         {
             GameObject? pf = ObjectDB.instance.GetItemPrefab(prefab);
             ItemDrop.ItemData? template = pf is null ? null : pf.GetComponent<ItemDrop>()?.m_itemData;
-            long protectedAmount = source.Inventory.GetAllItems()
+            long sameNameAmount = source.Inventory.GetAllItems()
                 .Where(i => i.m_shared.m_name == template?.m_shared.m_name)
                 .Sum(i => (long)i.m_stack);
             // With LeaveOne set, one item with the same shared name stays in the chest. For
             // example, 5 in a chest allows 4 to be used, and 1 allows 0.
-            total = Math.Min(total, Math.Max(0L, protectedAmount - 1L));
+            total = Math.Min(total, Math.Max(0L, sameNameAmount - 1L));
         }
         return (int)Math.Min(int.MaxValue, total);
     }

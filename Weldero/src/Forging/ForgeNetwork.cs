@@ -154,7 +154,7 @@ namespace Weldero.Forging
                 if(!Rates.TryGetValue(sender,out var rate)||(now-rate.Started).TotalMinutes>=1)rate=(now,0);
                 rate.Count++;Rates[sender]=rate;
                 if(rate.Count>180)throw new InvalidOperationException("Too many forge requests. Wait a minute and recover the pending transaction.");
-                NetworkAuthority.Identity(sender,out var ownerNumber,out var owner,out var host);
+                NetworkAuthority.Identity(sender,out var ownerNumber,out var ownerName,out var host);
                 var ownerId=ownerNumber.ToString(CultureInfo.InvariantCulture);
                 var store=OpenStore(ownerId,host);
                 var journal=store.Journal;ForgeRecord result;
@@ -203,7 +203,7 @@ namespace Weldero.Forging
                         // The server recomputes the materials and must agree exactly with what the
                         // client was shown.
                         if(!salvage&&materials.Count==0||MaterialsJson(materials)!=MaterialsJson(request.Order.Materials))throw new InvalidOperationException("The material preview changed. Refresh the forge preview before confirming.");
-                        var stored=new StoredOrder{Configuration=NetworkAuthority.SaveConfigurationSnapshot(),Items=request.Order.Items.ToList(),Materials=materials,Profile=profile,CrafterName=owner};
+                        var stored=new StoredOrder{Configuration=NetworkAuthority.SaveConfigurationSnapshot(),Items=request.Order.Items.ToList(),Materials=materials,Profile=profile,CrafterName=ownerName};
                         // The fingerprint binds the kind, items and materials. ReadOrder later
                         // rejects any stored payload whose fingerprint differs from the record's.
                         stored.Fingerprint=ForgeRules.Hash((salvage?"salvage\n":"reforge-immediate\n")+ItemsJson(stored.Items)+"\n"+MaterialsJson(stored.Materials));
@@ -324,13 +324,13 @@ namespace Weldero.Forging
             var keys=new HashSet<string>(StringComparer.Ordinal);
             foreach(var item in order.Items)
             {
-                if(item==null||!ValidId(item.Key)||!keys.Add(item.Key)||!Text(item.Prefab,256)||!Text(item.Recipe,256)||item.Ingredient==null||item.Ingredient.Length>256||
+                if(item==null||!ValidId(item.Key)||!keys.Add(item.Key)||!ValidText(item.Prefab,256)||!ValidText(item.Recipe,256)||item.Ingredient==null||item.Ingredient.Length>256||
                     item.Quality<1||item.Quality>MaximumItemQuality||item.Variant<0||item.WorldLevel<0||item.WorldLevel>MaximumItemQuality||item.Original==null)
                     throw new InvalidDataException("Invalid or duplicate equipment snapshot.");
                 if(item.Original.Json==null||item.Original.Json.Length>100000||item.Original.Signature==null||item.Original.Signature.Length>2048||item.Original.Issuer==null||item.Original.Issuer.Length>128)
                     throw new InvalidDataException("Invalid signed equipment metadata.");
             }
-            foreach(var material in order.Materials)if(material==null||!Text(material.Prefab,256)||material.Amount<1||material.Amount>1000000)throw new InvalidDataException("Invalid forge material amount.");
+            foreach(var material in order.Materials)if(material==null||!ValidText(material.Prefab,256)||material.Amount<1||material.Amount>1000000)throw new InvalidDataException("Invalid forge material amount.");
         }
         private static void ValidateOriginal(ForgeItem item)
         {
@@ -347,17 +347,17 @@ namespace Weldero.Forging
             var stationObject=ZNetScene.instance.GetPrefab(zdo.GetPrefab());var station=stationObject?stationObject.GetComponent<CraftingStation>():null;
             var required=recipe.GetRequiredStation(1);
             if(station==null||station.m_upgrader||(required!=null&&station.m_name!=required.m_name))throw new InvalidOperationException("The selected equipment requires a different crafting station.");
-            Vector3 player;Player user;
-            if(sender==ZNet.GetUID()&&Player.m_localPlayer){user=Player.m_localPlayer;player=user.transform.position;}
+            Vector3 playerPosition;Player user;
+            if(sender==ZNet.GetUID()&&Player.m_localPlayer){user=Player.m_localPlayer;playerPosition=user.transform.position;}
             else
             {
                 var peer=ZNet.instance.GetPeer(sender)??throw new InvalidOperationException("The forging player disconnected.");
-                player=(ZDOMan.instance.GetZDO(peer.m_characterID)??throw new InvalidOperationException("The forging player is not spawned.")).GetPosition();
+                playerPosition=(ZDOMan.instance.GetZDO(peer.m_characterID)??throw new InvalidOperationException("The forging player is not spawned.")).GetPosition();
                 var playerObject=ZNetScene.instance.FindInstance(peer.m_characterID);user=playerObject?playerObject.GetComponent<Player>():null;
             }
             // The allowed range is the station's use distance plus 3, with a floor of 6. A NaN
             // position would make every distance comparison false, so it is rejected outright.
-            if(float.IsNaN(player.x)||float.IsNaN(player.y)||float.IsNaN(player.z)||Vector3.Distance(player,zdo.GetPosition())>Math.Max(6,station.m_useDistance+3))throw new InvalidOperationException("Move back to the crafting station before preparing a forge operation.");
+            if(float.IsNaN(playerPosition.x)||float.IsNaN(playerPosition.y)||float.IsNaN(playerPosition.z)||Vector3.Distance(playerPosition,zdo.GetPosition())>Math.Max(6,station.m_useDistance+3))throw new InvalidOperationException("Move back to the crafting station before preparing a forge operation.");
             var instance=ZNetScene.instance.FindInstance(key);var instantiated=instance?instance.GetComponent<CraftingStation>():null;
             // Level, shelter and fire are checked only when the station and player instances are
             // loaded on this machine. Otherwise only type and distance apply.
@@ -375,7 +375,7 @@ namespace Weldero.Forging
         }
         private static string ItemsJson(IEnumerable<ForgeItem>items)=>JsonConvert.SerializeObject(items.OrderBy(i=>i.Key,StringComparer.Ordinal),Settings);
         private static string MaterialsJson(IEnumerable<ForgeIngredient>materials)=>JsonConvert.SerializeObject(ForgeRules.Combine(materials),Settings);
-        private static bool Text(string value,int limit)=>!string.IsNullOrWhiteSpace(value)&&value.Length<=limit&&value.IndexOf('\0')<0;
+        private static bool ValidText(string value,int limit)=>!string.IsNullOrWhiteSpace(value)&&value.Length<=limit&&value.IndexOf('\0')<0;
         private static bool ValidId(string value)=>value!=null&&Guid.TryParseExact(value,"N",out _);
         /// <summary>
         /// Only lowercase hex is accepted, so uppercase fingerprints fail.

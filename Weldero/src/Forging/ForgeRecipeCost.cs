@@ -68,12 +68,12 @@ internal static class ForgeRecipeCost
         // wins, otherwise the first that prices at all.
         foreach (string prefab in BaseMaterials(recipe).Select(material => material.Prefab).Distinct(StringComparer.Ordinal))
         {
-            List<ForgeIngredient> item;
-            try { item = Reforge(recipe, prefab); }
+            List<ForgeIngredient> cost;
+            try { cost = Reforge(recipe, prefab); }
             catch (Exception exception) when (exception is InvalidOperationException || exception is OverflowException)
             { lastError ??= exception.Message; continue; }
             first ??= prefab;
-            if (item.All(material => available(material.Prefab) >= material.Amount)) return prefab;
+            if (cost.All(material => available(material.Prefab) >= material.Amount)) return prefab;
         }
         return first ?? throw new InvalidOperationException(
             lastError ?? "This recipe has no supported alternative material cost.");

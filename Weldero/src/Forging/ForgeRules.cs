@@ -79,10 +79,10 @@ internal static class ForgeRules
             ?? throw new InvalidOperationException(T("No crafting recipe for this equipment.", "Kein Herstellungsrezept für diese Ausrüstung."));
         if (!item.m_customData.TryGetValue(ItemKey, out var key))
         {
-            var role = Weldero.Items.ItemFate.Read(item)?.ItemId;
+            var fateItemId = Weldero.Items.ItemFate.Read(item)?.ItemId;
             // An existing fate ItemId takes precedence as the key. Otherwise a GUID in "N" format
             // gives 32 hex characters, which is the length Recipe requires.
-            key = role ?? (assignKey ? Guid.NewGuid().ToString("N") : new string('0', 32));
+            key = fateItemId ?? (assignKey ? Guid.NewGuid().ToString("N") : new string('0', 32));
             // Only with assignKey is the key written back, so a preview leaves the item's custom
             // data unchanged.
             if (assignKey) item.m_customData[ItemKey] = key;
@@ -157,9 +157,9 @@ internal static class ForgeRules
             var item = prefab ? prefab.GetComponent<ItemDrop>()?.m_itemData : null;
             // Without a ForgeMaterials instance, Available falls back to the local inventory
             // count.
-            var inventory = Player.m_localPlayer == null ? 0 : MaterialItems(Player.m_localPlayer.GetInventory(), m.Prefab).Sum(i => i.m_stack);
+            var inventoryCount = Player.m_localPlayer == null ? 0 : MaterialItems(Player.m_localPlayer.GetInventory(), m.Prefab).Sum(i => i.m_stack);
             return new ForgeMaterial { Name = item == null ? m.Prefab : Name(item), Amount = m.Amount,
-                Available = materials?.Available(m.Prefab) ?? inventory, InventoryAvailable = inventory, Icon = item?.GetIcon() };
+                Available = materials?.Available(m.Prefab) ?? inventoryCount, InventoryAvailable = inventoryCount, Icon = item?.GetIcon() };
         }).ToList();
     internal static void Eligible(ItemDrop.ItemData item, bool allowLocked = false)
     {

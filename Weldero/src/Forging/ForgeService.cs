@@ -691,11 +691,11 @@ public static partial class ForgeService
             Data = new Dictionary<string, string>(i.m_customData), Shared = i.m_shared
         }).ToArray();
         var extensionData = new Dictionary<string, string>(player.m_customData);
-        var character = session is null ? null : JsonConvert.SerializeObject(session);
+        var sessionJson = session is null ? null : JsonConvert.SerializeObject(session);
         var chestSnapshots = (chests ?? Array.Empty<ForgeChestSource>())
             .Select(source => (Source: source, Items: source.Inventory.GetAllItems().ToArray(),
                 Stacks: source.Inventory.GetAllItems().Select(i => i.m_stack).ToArray())).ToArray();
-        var changedInventory = false;
+        var saveAttempted = false;
         saving = true;
         Mutating = true;
         try
@@ -729,8 +729,8 @@ public static partial class ForgeService
             // This is set just before profile.Save on purpose. From here on the file on disk may
             // already hold the change, so a failure must block the session instead of restoring
             // the old memory state.
-            changedInventory = true;
-            if (!profile.Save()) { changedInventory = false; throw new IOException("The character profile could not be saved."); }
+            saveAttempted = true;
+            if (!profile.Save()) { saveAttempted = false; throw new IOException("The character profile could not be saved."); }
             // Reloads the file just written into a separate profile and compares its raw player
             // bytes with what was serialized. A save that returns true but stored different data
             // still counts as a failure.
@@ -751,7 +751,7 @@ public static partial class ForgeService
         {
             // Rollback puts back the same item instances rather than clones, because other code,
             // such as equipped slots and escrow, holds references to them.
-            if (!changedInventory)
+            if (!saveAttempted)
             {
                 // Put back the existing instances (no cloning), their original order and flags.
                 inventory.GetAllItems().Clear();
@@ -768,7 +768,7 @@ public static partial class ForgeService
                 ForgeItemEscrow.Invalidate();
                 // The session is rebuilt from its JSON copy because the change may have edited the
                 // live object, for example setting Paid or Delivered.
-                session = character is null ? null : JsonConvert.DeserializeObject<Session>(character);
+                session = sessionJson is null ? null : JsonConvert.DeserializeObject<Session>(sessionJson);
                 foreach (var chest in chestSnapshots)
                 {
                     chest.Source.Inventory.GetAllItems().Clear();

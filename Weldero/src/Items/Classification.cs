@@ -18,10 +18,10 @@ public static class Classification {
         var prefab = PrefabName(item);
         // The first override whose Prefab matches exactly is used; later duplicates for the same
         // prefab are ignored. With no ConfigProvider set, no overrides apply.
-        var profile = ConfigProvider?.Invoke().ItemOverrides.FirstOrDefault(x => x.Prefab == prefab);
+        var itemOverride = ConfigProvider?.Invoke().ItemOverrides.FirstOrDefault(x => x.Prefab == prefab);
         // An override entry with Enabled false hides the item entirely, before any classification
         // is done.
-        if (profile != null && !profile.Enabled) {
+        if (itemOverride != null && !itemOverride.Enabled) {
             return null;
         }
 
@@ -58,8 +58,8 @@ public static class Classification {
                     classification = "hoe";
                 } else if (shared.m_buildPieces != null) {
                     classification = "hammer";
-                } else if (profile != null && !string.IsNullOrEmpty(profile.Category)) {
-                    classification = profile.Category;
+                } else if (itemOverride != null && !string.IsNullOrEmpty(itemOverride.Category)) {
+                    classification = itemOverride.Category;
                 } else {
                     return null;
                 }
@@ -95,17 +95,17 @@ public static class Classification {
             default:
                 // Other item types, such as materials or consumables, are only profiled when an
                 // override gives them a Category.
-                if (profile == null || string.IsNullOrEmpty(profile.Category)) {
+                if (itemOverride == null || string.IsNullOrEmpty(itemOverride.Category)) {
                     return null;
                 }
-                classification = profile.Category;
+                classification = itemOverride.Category;
                 break;
         }
 
         // A per-item Category always wins, even over the item-type switch above; it is re-applied
         // here so tool and weapon items get it too.
-        if (profile != null && !string.IsNullOrEmpty(profile.Category)) {
-            classification = profile.Category;
+        if (itemOverride != null && !string.IsNullOrEmpty(itemOverride.Category)) {
+            classification = itemOverride.Category;
         }
 
         var result = new ItemProfile { Prefab = prefab, Category = classification };
@@ -197,12 +197,12 @@ public static class Classification {
 
         // Override capabilities and effects are added to the computed ones; they cannot remove
         // anything the code detected.
-        if (profile != null) {
-            foreach (var capability in profile.Capabilities) {
+        if (itemOverride != null) {
+            foreach (var capability in itemOverride.Capabilities) {
                 result.Capabilities.Add(capability);
             }
 
-            foreach (var effect in profile.NativeEffects) {
+            foreach (var effect in itemOverride.NativeEffects) {
                 result.NativeEffects.Add(effect);
             }
         }

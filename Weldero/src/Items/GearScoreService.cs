@@ -241,7 +241,7 @@ public static class GearScoreService
         // as the base item.
         var metadata = diagnostic.Status is FateStatus.Active or FateStatus.Default ? ItemFate.Read(item) : null;
         if (ItemFate.HasMetadata(item) && metadata == null) warnings.Add("Pending or inactive Fateprint: only the base item is rated. Saved perks are preserved.");
-        var base5 = Weldero.Core.GearScoreBaseRatings.Resolve(profile, stats, item.m_quality, out var source);
+        var baseRating = Weldero.Core.GearScoreBaseRatings.Resolve(profile, stats, item.m_quality, out var source);
         // World-level scaling raises the base rating by the square root of the stat gain. For
         // example, armour going from 20 to 45 gives a ratio of 2.25, which multiplies the rating
         // by 1.5. Ratios below 1 have no effect.
@@ -251,12 +251,12 @@ public static class GearScoreService
             baseDamageForScale.Add(shared.m_damagesPerLevel, level);
             double baseDamageTotal = baseDamageForScale.m_damage + baseDamageForScale.m_blunt + baseDamageForScale.m_slash + baseDamageForScale.m_pierce + baseDamageForScale.m_fire + baseDamageForScale.m_frost + baseDamageForScale.m_lightning + baseDamageForScale.m_poison + baseDamageForScale.m_spirit;
             double ratio = profile.Capabilities.Contains("armor") && shared.m_armor + level * shared.m_armorPerLevel > 0 ? stats.Armor / (shared.m_armor + level * shared.m_armorPerLevel) : profile.Capabilities.Contains("attack") && baseDamageTotal > 0 ? (stats.GenericDamage + stats.PhysicalDamage + stats.ElementalDamage) / baseDamageTotal : 1.0;
-            base5 *= System.Math.Sqrt(System.Math.Max(1.0, ratio));
+            baseRating *= System.Math.Sqrt(System.Math.Max(1.0, ratio));
         }
         if (source.StartsWith("Native role", System.StringComparison.Ordinal)) warnings.Add($"{source}: {profile.Prefab}.");
         // Items without a Fateprint id get a random per-object id that lasts as long as the item
         // object.
-        return new Weldero.Core.GearScoreItem { Identity = metadata is { ItemId: { Length: > 0 } id } ? id : Identities.GetValue(item, _ => new()).Value, Profile = profile, Stats = stats, BaseRating = base5, BaseRatingSource = source, Perks = metadata?.Perks ?? [], Warnings = warnings };
+        return new Weldero.Core.GearScoreItem { Identity = metadata is { ItemId: { Length: > 0 } id } ? id : Identities.GetValue(item, _ => new()).Value, Profile = profile, Stats = stats, BaseRating = baseRating, BaseRatingSource = source, Perks = metadata?.Perks ?? [], Warnings = warnings };
     }
     /// <summary>
     /// Gives a standard number of seconds per attack by weapon role. For example, a reload time of

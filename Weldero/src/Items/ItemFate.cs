@@ -182,7 +182,7 @@ namespace Weldero.Items
         {
             // Copies only when no copy was made for this item, or when m_shared has since been
             // swapped. Repeated calls then reuse one copy instead of cloning each time.
-            if (!Isolated.TryGetValue(item, out var owner) || owner != item.m_shared)
+            if (!Isolated.TryGetValue(item, out var isolatedShared) || isolatedShared != item.m_shared)
             {
                 item.m_shared = (ItemDrop.ItemData.SharedData)Memberwise.Invoke(item.m_shared, null);
                 Isolated.Remove(item);

@@ -39,7 +39,7 @@ namespace Weldero.Networking
         private static RSACryptoServiceProvider signer;
         private static RSACryptoServiceProvider verifier;
         private static readonly Dictionary<string, Action<AuthorityReply>> Callbacks = new Dictionary<string, Action<AuthorityReply>>(StringComparer.Ordinal);
-        private static readonly Dictionary<long, (DateTime Minute, int Count)> Rates = new Dictionary<long, (DateTime, int)>();
+        private static readonly Dictionary<long, (DateTime Started, int Count)> Rates = new Dictionary<long, (DateTime, int)>();
         private static readonly Dictionary<string, bool> SignatureCache = new Dictionary<string, bool>(StringComparer.Ordinal);
         private static bool helloSent;
         private static float nextHello;
@@ -212,9 +212,9 @@ namespace Weldero.Networking
                 // The window is fixed, not sliding: it starts at the first request and resets once
                 // a full minute has passed, allowing 180 requests per peer per window. Denied
                 // requests still count.
-                if (Rates.TryGetValue(sender, out var rate) && (now - rate.Minute).TotalMinutes < 1)
+                if (Rates.TryGetValue(sender, out var rate) && (now - rate.Started).TotalMinutes < 1)
                 {
-                    Rates[sender] = (rate.Minute, rate.Count + 1);
+                    Rates[sender] = (rate.Started, rate.Count + 1);
                     if (rate.Count + 1 > 180)
                         throw new InvalidOperationException("Too many crafting requests; please wait a minute.");
                 }
