@@ -385,11 +385,10 @@ namespace Weldero.Forging
         {
             // Duplicate property names throw, so two copies of a field cannot be read differently
             // by different parsers.
-            var value=JObject.Parse(json,new JsonLoadSettings
+            return JObject.Parse(json,new JsonLoadSettings
             {
                 DuplicatePropertyNameHandling=DuplicatePropertyNameHandling.Error,
-            }).ToObject<T>(JsonSerializer.Create(Settings));
-            return value??throw new InvalidDataException("Empty forge message.");
+            }).ToObject<T>(JsonSerializer.Create(Settings))??throw new InvalidDataException("Empty forge message.");
         }
         /// <summary>
         /// The message is truncated to 4096 characters so a failure reply stays small.

@@ -47,7 +47,7 @@ internal static class ForgeRules
             throw new InvalidOperationException(T("Invalid forge item identity.", "Ungültige Item-Identität für die Schmiede."));
         }
         // Quality is limited to 1–1000 inclusive.
-        if (item.Quality < 1 || item.Quality > 1000)
+        if (item.Quality < 1 || item.Quality > ForgeNetwork.MaximumItemQuality)
         {
             throw new InvalidOperationException(T("Unsupported item quality (supported: 1–1000).", "Nicht unterstützte Item-Stufe (unterstützt: 1–1000)."));
         }

@@ -152,8 +152,8 @@ public static partial class ForgeService
             result.Materials = ForgeRules.Display(order.Materials, chestMaterials);
             result.Explanation = salvage
                 ? ForgeRules.T(
-                    PercentageText.Format((double)NetworkAuthority.Config.Forge.SalvageReturnPercent, false) + " of base recipe materials, rounded down per item. Upgrades and reforges are not refunded.",
-                    PercentageText.Format((double)NetworkAuthority.Config.Forge.SalvageReturnPercent, true) + " der Grundrezept-Materialien, pro Item abgerundet. Upgrades und Umschmieden werden nicht erstattet.")
+                    PercentageText.Format(NetworkAuthority.Config.Forge.SalvageReturnPercent, false) + " of base recipe materials, rounded down per item. Upgrades and reforges are not refunded.",
+                    PercentageText.Format(NetworkAuthority.Config.Forge.SalvageReturnPercent, true) + " der Grundrezept-Materialien, pro Item abgerundet. Upgrades und Umschmieden werden nicht erstattet.")
                 : "75.00% of base crafting materials, rounded up per material. Equipment ingredients are priced as their base crafting materials. One paid roll replaces rarity and perks immediately; upgrades and durability stay unchanged. " + chestMaterials!.Hint + ".";
             if (!salvage)
             {
@@ -615,8 +615,7 @@ public static partial class ForgeService
 
     private static bool CanReceive(ForgeOrder order, IReadOnlyList<ItemDrop.ItemData> removed)
     {
-        var owner = Player.m_localPlayer!;
-        var source = owner.GetInventory();
+        var source = Player.m_localPlayer!.GetInventory();
         var inventory = new Inventory("Weldero capacity preview", source.GetBkg(), source.GetWidth(), source.GetHeight());
         // Capacity is simulated on clones in a throwaway inventory, skipping items about to be
         // consumed, so the real inventory never changes during the check.
@@ -735,8 +734,7 @@ public static partial class ForgeService
             // bytes with what was serialized. A save that returns true but stored different data
             // still counts as a failure.
             var verification = new PlayerProfile(profile.GetFilename(), profile.m_fileSource);
-            var loaded = verification.Load();
-            if (loaded)
+            if (verification.Load())
             {
                 var expected = SavedPlayerData.GetValue(profile) as byte[];
                 var actual = SavedPlayerData.GetValue(verification) as byte[];

@@ -236,10 +236,9 @@ public static class GearScoreService
         if (drawSeconds > 0) warnings.Add("Draw costs use one full native charge, without extra time holding the shot; shot and reload costs remain separate.");
         if (profile.Category == "support_staff") warnings.Add("Support staff uses a role benchmark; summons, shields and their current skill scaling are not simulated.");
         if (!string.IsNullOrEmpty(shared.m_setName)) warnings.Add("Set effects count in the equipped total only when enough set pieces are equipped.");
-        var diagnostic = ItemFate.Diagnose(item);
         // Perks count only for active or default Fateprints; pending or inactive ones are scored
         // as the base item.
-        var metadata = diagnostic.Status is FateStatus.Active or FateStatus.Default ? ItemFate.Read(item) : null;
+        var metadata = ItemFate.Diagnose(item).Status is FateStatus.Active or FateStatus.Default ? ItemFate.Read(item) : null;
         if (ItemFate.HasMetadata(item) && metadata == null) warnings.Add("Pending or inactive Fateprint: only the base item is rated. Saved perks are preserved.");
         var baseRating = Weldero.Core.GearScoreBaseRatings.Resolve(profile, stats, item.m_quality, out var source);
         // World-level scaling raises the base rating by the square root of the stat gain. For

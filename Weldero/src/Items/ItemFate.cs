@@ -138,8 +138,7 @@ namespace Weldero.Items
 
         public static void Write(ItemDrop.ItemData item, Fateprint fate)
         {
-            SignedFate signed = NetworkAuthority.Sign(fate, Classification.PrefabName(item));
-            WriteSigned(item, signed);
+            WriteSigned(item, NetworkAuthority.Sign(fate, Classification.PrefabName(item)));
         }
 
         public static void WriteSigned(ItemDrop.ItemData item, SignedFate signed)
