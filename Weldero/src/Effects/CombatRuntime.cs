@@ -158,12 +158,12 @@ namespace Weldero.Effects
   {
    if(CombatRuntime.Stamps.TryGetValue(__instance,out CombatRuntime.Stamp old))
    {
-    CombatRuntime.Stamp neu=CombatRuntime.Stamps.GetOrCreateValue(__result);
-    neu.Token=old.Token;neu.Proc=old.Proc;neu.FateJson=old.FateJson;neu.Signature=old.Signature;
-    neu.Issuer=old.Issuer;neu.Prefab=old.Prefab;
+    CombatRuntime.Stamp copy=CombatRuntime.Stamps.GetOrCreateValue(__result);
+    copy.Token=old.Token;copy.Proc=old.Proc;copy.FateJson=old.FateJson;copy.Signature=old.Signature;
+    copy.Issuer=old.Issuer;copy.Prefab=old.Prefab;
     // Parts are copied one by one so that edits on the clone do not change the original hit's
     // attribution.
-    neu.Parts=old.Parts.Select(x=>x.Copy()).ToList();
+    copy.Parts=old.Parts.Select(x=>x.Copy()).ToList();
    }
   }
  }

@@ -50,11 +50,11 @@ namespace Weldero.Effects
         /// </summary>
         private static bool Prefix(Component __instance,HitData hit,object[] __args,out GatheringRuntime.ResourceContext __state){
             __state=null;
-            var target=__instance.GetComponent<ZNetView>();var damage=__args.OfType<int>().FirstOrDefault();
+            var target=__instance.GetComponent<ZNetView>();var areaIndex=__args.OfType<int>().FirstOrDefault();
             if(!target||!target.IsValid()||!target.IsOwner()||__instance.GetComponentInParent<Piece>()||!CombatRuntime.Stamps.TryGetValue(hit,out var stamp)||stamp.Token.Length==0)return true;
-            // The same token and damage pair on one target is accepted once, so a repeated RPC
+            // The same token and area-index pair on one target is accepted once, so a repeated RPC
             // neither applies damage nor yields drops again.
-            if(!Events.TryAccept(target.GetZDO().m_uid.ToString(),"resource",$"{stamp.Token}:{damage}"))return false;
+            if(!Events.TryAccept(target.GetZDO().m_uid.ToString(),"resource",$"{stamp.Token}:{areaIndex}"))return false;
             var proof=GatheringRuntime.Verified(stamp);if(proof==null)return true;
             var reader=GatheringRuntime.Health(__instance,__args);if(reader==null)return true;
             // The yield bonus is the sum of both perks, capped at the configured limit; the health

@@ -45,25 +45,25 @@ internal static class GatheringRuntime
         if (!Receipts.TryAccept(p.GetPlayerID().ToString(), "working_action", pending.WorkToken.Length > 0 ? pending.WorkToken : id)) return;
         var count = EffectRuntime.Count(p, "gathering");
         EffectRuntime.SuccessfulWork(p, pending.Item, pending.Stamina);
-        var yggdrasil = EffectRuntime.Find(pending.Item, "ymirs_awakening");
+        var awakening = EffectRuntime.Find(pending.Item, "ymirs_awakening");
         // The area proc is considered only on every eighth accepted gathering hit.
-        if (count % 8 != 0 || !EffectRuntime.Activate(p, yggdrasil)) return;
+        if (count % 8 != 0 || !EffectRuntime.Activate(p, awakening)) return;
         var seen = new HashSet<Component>();
         // Building pieces are skipped. Each resource node is damaged at most once, and each cloned
         // hit gets a fresh token, a proc flag and the item's signed proof.
-        foreach (var collider in Physics.OverlapSphere(pending.Position, 3)) { var owner = collider.GetComponentInParent<Piece>(); if (owner) continue; var rock = (Component)collider.GetComponentInParent<MineRock5>()??(Component)collider.GetComponentInParent<MineRock>(); var tree = rock??(Component)collider.GetComponentInParent<TreeBase>()??collider.GetComponentInParent<TreeLog>(); if (tree==null||!seen.Add(tree)) continue; var copy = pending.Hit.Clone(); var s=CombatRuntime.Stamps.GetOrCreateValue(copy); s.Token=Guid.NewGuid().ToString("N"); s.Proc=true; CopyProof(s,pending.Item); copy.m_hitCollider=collider; copy.m_point=collider.ClosestPoint(pending.Position); copy.m_damage.Modify(EffectRuntime.Value(yggdrasil) / 100); ((IDestructible)tree).Damage(copy); }
+        foreach (var collider in Physics.OverlapSphere(pending.Position, 3)) { if (collider.GetComponentInParent<Piece>()) continue; var rock = (Component)collider.GetComponentInParent<MineRock5>()??collider.GetComponentInParent<MineRock>(); var node = rock??(Component)collider.GetComponentInParent<TreeBase>()??collider.GetComponentInParent<TreeLog>(); if (node==null||!seen.Add(node)) continue; var copy = pending.Hit.Clone(); var s=CombatRuntime.Stamps.GetOrCreateValue(copy); s.Token=Guid.NewGuid().ToString("N"); s.Proc=true; CopyProof(s,pending.Item); copy.m_hitCollider=collider; copy.m_point=collider.ClosestPoint(pending.Position); copy.m_damage.Modify(EffectRuntime.Value(awakening) / 100); ((IDestructible)node).Damage(copy); }
     }
     internal static Func<float> Health(Component node, object[] args)
     {
-        var manager = node.GetComponent<ZNetView>(); var zdo = manager.GetZDO();
+        var zdo = node.GetComponent<ZNetView>().GetZDO();
         if (node is TreeBase tree) return () => zdo.GetFloat(ZDOVars.s_health, tree.m_health);
         if (node is TreeLog log) return () => zdo.GetFloat(ZDOVars.s_health, log.m_health);
-        var point = args.OfType<int>().FirstOrDefault();
+        var areaIndex = args.OfType<int>().FirstOrDefault();
         // Simple rocks store health per area, under a key of "Health" plus the area index.
-        if (node is MineRock simple) { var key = "Health" + point; var fallback = simple.GetHealth(); return () => zdo.GetFloat(key, fallback); }
+        if (node is MineRock simple) { var key = "Health" + areaIndex; var fallback = simple.GetHealth(); return () => zdo.GetFloat(key, fallback); }
         // The area's health is loaded first so the field read reflects the stored value. A missing
         // area gives null.
-        if (node is MineRock5) { AccessTools.Method(typeof(MineRock5), "LoadHealth").Invoke(node, Array.Empty<object>()); var area=AccessTools.Method(typeof(MineRock5), "GetHitArea").Invoke(node, new object[] { point }); if (area == null) return null; var field=AccessTools.Field(area.GetType(), "m_health"); return () => (float)field.GetValue(area); }
+        if (node is MineRock5) { AccessTools.Method(typeof(MineRock5), "LoadHealth").Invoke(node, Array.Empty<object>()); var area=AccessTools.Method(typeof(MineRock5), "GetHitArea").Invoke(node, new object[] { areaIndex }); if (area == null) return null; var field=AccessTools.Field(area.GetType(), "m_health"); return () => (float)field.GetValue(area); }
         return null;
     }
 }

@@ -512,7 +512,7 @@ internal static class MeleeCleave045
         int insertAt = matches[0];
         // Copies the divide instruction first so its labels and exception blocks carry over to the
         // inserted Ldarg_0, keeping branches that targeted the divide valid.
-        CodeInstruction computedDivisor = new(code[insertAt])
+        CodeInstruction loadAttack = new(code[insertAt])
         {
             opcode = System.Reflection.Emit.OpCodes.Ldarg_0, operand = null
         };
@@ -520,7 +520,7 @@ internal static class MeleeCleave045
         // already on the stack plus the attack loaded by the inserted instruction.
         code[insertAt] = new CodeInstruction(System.Reflection.Emit.OpCodes.Call,
             AccessTools.Method(typeof(MeleeExpansionEffects), nameof(MeleeExpansionEffects.CleaveDivide)));
-        code.Insert(insertAt, computedDivisor);
+        code.Insert(insertAt, loadAttack);
         return code;
     }
 }

@@ -130,7 +130,7 @@ static class RainShedding
     static void Prefix(float ___m_time, out float __state) => __state = ___m_time;
     static void Postfix(SE_Wet __instance, ref float ___m_time, float __state)
     {
-        if (((SE_Stats)__instance).m_character is not Player player || !player.IsOwner()) return;
+        if (__instance.m_character is not Player player || !player.IsOwner()) return;
         float shedding = Mathf.Clamp(SurvivalPerks.Raw(player, "rain_shedding"), 0, 85) / 100;
         // Dividing by 1 - shedding stretches the wet timer's progress; the 85% cap keeps the
         // divisor above 0.15.
@@ -146,7 +146,7 @@ static class CampMemory
     static void Prefix(SE_Rested __instance, out Vector2 __state)
     {
         __state = new(__instance.m_baseTTL, __instance.m_TTLPerComfortLevel);
-        if (((SE_Stats)__instance).m_character is not Player player) return;
+        if (__instance.m_character is not Player player) return;
         float bonus = 1 + Mathf.Clamp(SurvivalPerks.Raw(player, "camp_memory"), 0, 100) / 100;
         __instance.m_baseTTL *= bonus; __instance.m_TTLPerComfortLevel *= bonus;
     }

@@ -269,11 +269,11 @@ internal static class ReelingScope
             _ => new() { Player = player, Tool = tool }
         );
         var state = EffectRuntime.Get(player);
-        var drag =
+        var speedBonus =
             EffectRuntime.Item(tool, "swift_labor") - EffectRuntime.Item(tool, "sluggish")
             + (state.MomentumUntil > Time.time ? state.Momentum : 0);
         var multiplier = EffectRuntime.Multiplier(
-            drag,
+            speedBonus,
             (float)Plugin.Settings.Limits.AttackSpeedPercent
         );
         __instance.m_pullLineSpeed *= multiplier;

@@ -80,7 +80,7 @@ internal static class ToolEffects
                     && PrivateArea.CheckAccess(wear.transform.position, 0f, true, false)
                     && (!pulsePiece.m_craftingStation
                         || CraftingStation.HaveBuildStationInRange(pulsePiece.m_craftingStation.m_name, player.transform.position)
-                        || ZoneSystem.instance.GetGlobalKey((GlobalKeys)27))
+                        || ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench))
                     && wear.Repair())
                     cap--;
             }

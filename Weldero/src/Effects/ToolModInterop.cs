@@ -55,15 +55,14 @@ internal static class ToolModInterop
         }
         if (Chainloader.PluginInfos.TryGetValue(AreaRepair, out var repairInfo) && repairInfo.Metadata.Version == new System.Version(1, 1, 7))
         {
-            var enabled = AccessTools.Field(repairInfo.Instance.GetType(), "EnableAreaRepair");
-            areaEnabled = enabled?.GetValue(null);
+            areaEnabled = AccessTools.Field(repairInfo.Instance.GetType(), "EnableAreaRepair")?.GetValue(null);
         }
     }
     static MethodInfo? FindHoeWireDelta(Type pluginType)
     {
-        var radius = pluginType.Assembly.GetType("MyDirtyHoe.Radius_Patches");
+        var patchesType = pluginType.Assembly.GetType("MyDirtyHoe.Radius_Patches");
         const string name = "DeltaOf";
-        var method = radius == null ? null : AccessTools.Method(radius, name, [typeof(TerrainOp)]);
+        var method = patchesType == null ? null : AccessTools.Method(patchesType, name, [typeof(TerrainOp)]);
         // Accepted only as a static method returning float, matching the prefix signature.
         return method is { IsStatic: true, ReturnType: Type result } && result == typeof(float) ? method : null;
     }

@@ -236,8 +236,8 @@ static class DeepRoots
     [HarmonyBefore("advize.PlantEverything")] static void Prefix(Plant __instance, out State __state)
     {
         __state = new() { Radius = new(__instance.m_growRadius, __instance.m_growRadiusVines) };
-        var fate = ToolPerks.World(__instance); var distance = 1f - Mathf.Clamp(ToolPerks.Value(fate, "deep_roots"), 0f, 35f) / 100f;
-        __instance.m_growRadius *= distance; __instance.m_growRadiusVines *= distance;
+        var fate = ToolPerks.World(__instance); var scale = 1f - Mathf.Clamp(ToolPerks.Value(fate, "deep_roots"), 0f, 35f) / 100f;
+        __instance.m_growRadius *= scale; __instance.m_growRadiusVines *= scale;
     }
     /// <summary>
     /// The grow radii are always restored, so the shortened values apply only during this check.
@@ -341,7 +341,7 @@ static class TailoredFishing
 {
     internal sealed class Cast { internal ItemDrop.ItemData Tool; internal Player Player; internal string Bait = ""; internal bool Claimed; }
     internal static readonly ConditionalWeakTable<FishingFloat, Cast> Casts = new();
-    internal static readonly Dictionary<int, (Cast Cast, float Score)> CatchReceipts = [];
+    internal static readonly Dictionary<int, (Cast Cast, float Expires)> CatchReceipts = [];
     internal static readonly FieldInfo Nibbler = AccessTools.Field(typeof(FishingFloat), "m_nibbler");
     internal static readonly FieldInfo NibbleAt = AccessTools.Field(typeof(FishingFloat), "m_nibbleTime");
     internal static readonly MethodInfo TryHook = AccessTools.Method(typeof(FishingFloat), "TryToHook");

@@ -61,11 +61,11 @@ internal static class FishCatchScopePatch
             FishClaims.Pending.Remove(id);
         var data = fish.GetComponent<ItemDrop>()?.m_itemData ?? fish.m_pickupItem?.GetComponent<ItemDrop>()?.m_itemData;
         if (data is null) return;
-        var id2 = fish.gameObject.GetInstanceID();
+        var fishId = fish.gameObject.GetInstanceID();
         // The first claim for a fish object wins; a repeated Catch does not refresh its expiry or
         // chance.
-        if (!FishClaims.Pending.ContainsKey(id2))
-            FishClaims.Pending[id2] = new CatchClaim
+        if (!FishClaims.Pending.ContainsKey(fishId))
+            FishClaims.Pending[fishId] = new CatchClaim
             {
                 Item = data.Clone(), Player = player, Tool = tool, Spent = FishingActions.Current?.Spent ?? 0f,
                 Chance = EffectRuntime.Value(perk, "amount"), Expires = Time.unscaledTime + 6f
