@@ -68,25 +68,25 @@ namespace Weldero.Core
                 throw Failure("The data and backup identity witnesses disagree. Preserve both directories and restore the original matching authority backup while the server is stopped.");
             string witness = primaryWitness ?? backupWitness;
 
-            KeyMaterial primary = ReadKey(SafePath(data, KeyFileName)), offline = ReadKey(SafePath(backup, KeyFileName));
+            KeyMaterial primary = ReadKey(SafePath(data, KeyFileName)), backupKey = ReadKey(SafePath(backup, KeyFileName));
             // Every immutable key in keys/ plus the live backup key must share one fingerprint.
             // Otherwise startup stops rather than picking one. SavedKeys throws if a file's name
             // differs from its fingerprint.
             List<KeyMaterial> backupKeys = SavedKeys(backup).ToList();
-            if (offline != null) backupKeys.Add(offline);
+            if (backupKey != null) backupKeys.Add(backupKey);
             if (backupKeys.Select(k => k.Fingerprint).Distinct(StringComparer.Ordinal).Count() > 1)
                 throw Failure("The backup contains different signing identities. No identity was selected automatically. Preserve all keys and restore a matching data/backup pair offline.");
             // With no live backup key, any archived key stands in for it. At this point all of
             // them share one fingerprint.
-            offline = offline ?? backupKeys.FirstOrDefault();
+            backupKey = backupKey ?? backupKeys.FirstOrDefault();
             if (primary != null && witness != null && primary.Fingerprint != witness) throw Failure("The primary signing key does not match the saved server identity. No key was overwritten. Restore the matching original key offline.");
-            if (offline != null && witness != null && offline.Fingerprint != witness) throw Failure("The backup signing key does not match the saved server identity. No key was overwritten. Restore a matching original backup offline.");
-            if (primary != null && offline != null && primary.Fingerprint != offline.Fingerprint) throw Failure("The primary and backup signing keys disagree. Preserve both keys and restore a matching authority backup offline.");
+            if (backupKey != null && witness != null && backupKey.Fingerprint != witness) throw Failure("The backup signing key does not match the saved server identity. No key was overwritten. Restore a matching original backup offline.");
+            if (primary != null && backupKey != null && primary.Fingerprint != backupKey.Fingerprint) throw Failure("The primary and backup signing keys disagree. Preserve both keys and restore a matching authority backup offline.");
 
             // The primary key wins, then the backup. The legacy key is used only when neither
             // exists. "restoredFromBackup" marks the case where only the backup survived.
-            KeyMaterial legacyKey = ReadKey(SafePath(legacy, KeyFileName)), selected = primary ?? offline;
-            bool migrated = false, restoredFromBackup = primary == null && offline != null, generated = false;
+            KeyMaterial legacyKey = ReadKey(SafePath(legacy, KeyFileName)), selected = primary ?? backupKey;
+            bool migrated = false, restoredFromBackup = primary == null && backupKey != null, generated = false;
             if (selected == null && legacyKey != null)
             {
                 if (witness != null && legacyKey.Fingerprint != witness) throw Failure("The legacy config key does not match the saved server identity. The original signing key is required; no replacement was generated.");
@@ -286,14 +286,14 @@ namespace Weldero.Core
         {
             try {
                 if (relative.Replace('\\', '/').StartsWith("configurations/", StringComparison.Ordinal))
-                    return Hash(text) == Path.GetFileNameWithoutExtension(relative) && (object)JObject.Parse(text) != null;
+                    return Hash(text) == Path.GetFileNameWithoutExtension(relative) && JObject.Parse(text) != null;
                 JObject record = JObject.Parse(text);
                 if (record["Transaction"] == null || record["Transaction"].Type != JTokenType.String) return false;
                 if (record.Value<string>("Transaction") != Path.GetFileNameWithoutExtension(relative)) return false;
-                if ((object)record["Config"] != null && record["Config"].Type != JTokenType.String) return false;
+                if (record["Config"] != null && record["Config"].Type != JTokenType.String) return false;
                 if (record["Committed"] == null || record["Committed"].Type != JTokenType.Boolean) return false;
                 JArray envelopes;
-                if ((object)(envelopes = record["Items"] as JArray) == null) return false;
+                if ((envelopes = record["Items"] as JArray) == null) return false;
                 JToken exclusionValue = record["OutputExclusion"];
                 bool exclusionPresent = exclusionValue != null && exclusionValue.Type != JTokenType.Null;
                 // An uncommitted record must have no items and no exclusion. A committed record
@@ -308,15 +308,15 @@ namespace Weldero.Core
                         if (envelopes.Count == 0)
                         {
                             if (!exclusionPresent || !ValidSignedEnvelope(exclusionValue, record.Value<string>("Prefab"), rsa)) return false;
-                            JObject kind = JObject.Parse(exclusionValue.Value<string>("Json")); JToken kindToken = kind["Kind"];
-                            if (kindToken == null || kindToken.Type != JTokenType.String || kind.Value<string>("Kind") != "processor-exclusion-v1") return false;
+                            JObject exclusion = JObject.Parse(exclusionValue.Value<string>("Json")); JToken kindToken = exclusion["Kind"];
+                            if (kindToken == null || kindToken.Type != JTokenType.String || exclusion.Value<string>("Kind") != "processor-exclusion-v1") return false;
                             // The signed exclusion must repeat the record's transaction, prefab,
                             // host and recipe. This stops an exclusion being moved onto another
                             // record.
                             foreach (string name in new[] { "Transaction", "Prefab", "Host", "Recipe" })
                             {
-                                JToken recordToken = record[name], kindFieldToken = kind[name];
-                                if (recordToken == null || recordToken.Type != JTokenType.String || kindFieldToken == null || kindFieldToken.Type != JTokenType.String || record.Value<string>(name) != kind.Value<string>(name)) return false;
+                                JToken recordToken = record[name], exclusionToken = exclusion[name];
+                                if (recordToken == null || recordToken.Type != JTokenType.String || exclusionToken == null || exclusionToken.Type != JTokenType.String || record.Value<string>(name) != exclusion.Value<string>(name)) return false;
                             }
                             if (!record.Value<string>("Host").StartsWith("processor:", StringComparison.Ordinal) || !record.Value<string>("Recipe").StartsWith("processor:piece_FrostFoundry:", StringComparison.Ordinal)) return false;
                         }

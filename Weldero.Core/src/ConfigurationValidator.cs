@@ -10,11 +10,11 @@ public static class ConfigurationValidator {
     // Null entries also return early, since the per-entry loops below read members without null
     // checks.
     if(config.Rarities.Any(r=>r is null)||config.StrengthBands.Any(b=>b is null)||config.Perks.Any(p=>p is null)||config.ItemOverrides.Any(o=>o is null)){errors.Add("Configuration tables must not contain null entries.");return errors;}
-    var defaultRarity=config.Rarities.Any(r=>r.Rank==0);
+    var hasDefaultRarity=config.Rarities.Any(r=>r.Rank==0);
     if(config.Forge.SalvageReturnPercent<0||config.Forge.SalvageReturnPercent>50)errors.Add("Forge salvage return percentage must be between 0 and 50.");
     // Rank-zero Default is optional, so the expected count is 18, or 19 when any rarity has rank
     // 0.
-    if(config.Rarities.Count!=18+(defaultRarity?1:0))errors.Add("The full 18 nonzero rarities are required, optionally with rank-zero Default as a nineteenth outcome.");
+    if(config.Rarities.Count!=18+(hasDefaultRarity?1:0))errors.Add("The full 18 nonzero rarities are required, optionally with rank-zero Default as a nineteenth outcome.");
     // Summed as long so that large weights cannot overflow before the comparison with 10,000.
     if(config.Rarities.Sum(r=>(long)r.Weight)!=10000)errors.Add("Rarity weights must total exactly 10,000; automatic normalization is forbidden.");
     if(config.Rarities.Select(r=>r.Id).Distinct(StringComparer.Ordinal).Count()!=config.Rarities.Count)errors.Add("Rarity IDs must be unique.");
@@ -32,11 +32,11 @@ public static class ConfigurationValidator {
     }
     if(config.StrengthBands.Count==0||config.StrengthBands.Sum(b=>(long)b.Weight)!=10000)errors.Add("Strength band weights must total exactly 10,000.");
     // Each band must start one past the previous MaxScore; for example, bands 0–4999 and
-    // 5000–10000 leave expectedBand at 10001.
-    int expectedBand=0;foreach(var b in config.StrengthBands){if(b.MinScore!=expectedBand||b.MaxScore<b.MinScore||b.MaxScore>10000||b.Weight<0)errors.Add("Strength bands must cover scores 0–10000 exactly once in order, without gaps or overlap.");expectedBand=b.MaxScore+1;}
+    // 5000–10000 leave expectedMinScore at 10001.
+    int expectedMinScore=0;foreach(var b in config.StrengthBands){if(b.MinScore!=expectedMinScore||b.MaxScore<b.MinScore||b.MaxScore>10000||b.Weight<0)errors.Add("Strength bands must cover scores 0–10000 exactly once in order, without gaps or overlap.");expectedMinScore=b.MaxScore+1;}
     // Catches bands that stop short of 10000, and also an empty band list, which leaves
-    // expectedBand at 0.
-    if(expectedBand!=10001)errors.Add("Strength bands must include the exact score 10000.");
+    // expectedMinScore at 0.
+    if(expectedMinScore!=10001)errors.Add("Strength bands must include the exact score 10000.");
     var ids=new HashSet<string>(StringComparer.Ordinal);
     foreach(var p in config.Perks){
       // The ID is added before the blank check, so a blank ID is still recorded and can later

@@ -45,7 +45,7 @@ public static class DamagePartition
     {
         return values.Where(x => Finite(x.Amount) && x.Amount > 0)
             .GroupBy(x => x.OwnerId + "\u001F" + x.SourceId + "\u001F" + x.Element)
-            .Select(g => { var first = g.Last().Copy(); first.Amount = g.Sum(x => x.Amount); return first; }).ToList();
+            .Select(g => { var merged = g.Last().Copy(); merged.Amount = g.Sum(x => x.Amount); return merged; }).ToList();
     }
 
     public static List<DamageContribution> RoundPartition(IEnumerable<DamageContribution> values, double total)

@@ -37,7 +37,7 @@ namespace Weldero.Core
             var damage = Safe(stats.GenericDamage) + Safe(stats.PhysicalDamage) + Safe(stats.ElementalDamage);
             // The 0.2-second floor keeps the division below finite. For example, damage 50 at 1.25
             // seconds gives 10 * sqrt(40) ≈ 63.2.
-            var speed = Math.Max(0.2, Safe(stats.AttackSeconds));
+            var attackSeconds = Math.Max(0.2, Safe(stats.AttackSeconds));
             double estimate;
             switch (profile.Category)
             {
@@ -48,7 +48,7 @@ namespace Weldero.Core
                 case "accessory": estimate = 20.0; break;
                 case "pickaxe": estimate = 15.0 + 1.5 * Safe(stats.GatheringDamage) + 5.0 * Safe(stats.ToolTier); break;
                 case "support_staff": estimate = 25.0 + 10.0 * Math.Sqrt(Safe(stats.SupportPower)); break;
-                default: estimate = 10.0 * Math.Sqrt(damage / speed); break;
+                default: estimate = 10.0 * Math.Sqrt(damage / attackSeconds); break;
             }
             // Every estimate is clamped to 1 through 10,000, so a zero-stat item still scores 1.
             return Math.Max(1.0, Math.Min(10_000.0, estimate));

@@ -66,7 +66,7 @@ namespace Weldero.Core
                 // At least one hit per encounter keeps the division below from hitting zero. E.g.
                 // a 6 s fight at a 1.5 s cycle gives 4 hits.
                 int totalHits = Math.Max(1, (int)Math.Ceiling(encounter.DurationSeconds / cycle));
-                share += encounter.Weight * (double)EligibleHits(totalHits, healthPercent, above) / totalHits;
+                share += encounter.Weight * EligibleHits(totalHits, healthPercent, above) / totalHits;
             }
             // Weights sum to 1, so the result stays between 0 and 1.
             return share;

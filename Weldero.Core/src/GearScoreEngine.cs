@@ -188,8 +188,8 @@ namespace Weldero.Core
             // by id and then identity keeps the Bucket sums deterministic.
             foreach (Row row in rows.OrderBy(row => row.Rule.Mode == "burning" || row.Rule.Mode == "frozen" ? 1 : 0).ThenBy(row => row.Perk.Id, StringComparer.Ordinal).ThenBy(row => row.Item.Identity, StringComparer.Ordinal)) Apply(row, row.Rule.Local ? local[row.Index] : shared, local[row.Index], rows, limits);
 
-            Points points = new Points(); double attack = 0, armor = 0, block = 0, weight = 0, direction = 0, healthRegen = 0, staminaRegen = 0, eitrRegen = 0, carry = 0, fall = 0, reduction = 0, support = 0, equipmentEitrRegen = 0;
-            bool usesRune = items.Any(item => Raw(item.Stats.EitrCost) + Raw(item.Stats.AimEitrCost) + Raw(item.Stats.ReloadEitrCost) > 0 || item.Profile.Category == "support_staff" || item.Profile.Category == "offensive_staff"), usesTool = items.Any(item => IsTool(item.Profile.Category)), buff = items.Count == 1 && items[0].Profile.Category == "shield";
+            Points points = new Points(); double attack = 0, armor = 0, block = 0, weight = 0, movementModifier = 0, healthRegen = 0, staminaRegen = 0, eitrRegen = 0, carry = 0, fall = 0, reduction = 0, support = 0, equipmentEitrRegen = 0;
+            bool usesRune = items.Any(item => Raw(item.Stats.EitrCost) + Raw(item.Stats.AimEitrCost) + Raw(item.Stats.ReloadEitrCost) > 0 || item.Profile.Category == "support_staff" || item.Profile.Category == "offensive_staff"), usesTool = items.Any(item => IsTool(item.Profile.Category)), loneShield = items.Count == 1 && items[0].Profile.Category == "shield";
             double life = 0, utility = 0;
             for (int i = 0; i < items.Count; i++)
             {
@@ -200,13 +200,13 @@ namespace Weldero.Core
                 // 0.5 reload, speed 2 and reload cost 1 gives 1 + 0.25 + 0.5 = 1.75. Without draw
                 // or reload, only crossbows have their interval scaled by the reload cost.
                 double interval = draw + reload > 0 ? seconds - draw - reload + draw / speed + reload * rCost : seconds / speed * (category == "crossbow" ? rCost : 1);
-                double physical = Raw(stats.PhysicalDamage) * Mult(values["physical"], limits), elemental = Raw(stats.ElementalDamage) * Mult(values["elemental"], limits), totalDamage = Raw(stats.GenericDamage) + Raw(stats.PhysicalDamage) + Raw(stats.ElementalDamage), addFire = totalDamage * (values["addedFire"] + values["addedFrost"]) / 100;
+                double physical = Raw(stats.PhysicalDamage) * Mult(values["physical"], limits), elemental = Raw(stats.ElementalDamage) * Mult(values["elemental"], limits), totalDamage = Raw(stats.GenericDamage) + Raw(stats.PhysicalDamage) + Raw(stats.ElementalDamage), addedElemental = totalDamage * (values["addedFire"] + values["addedFrost"]) / 100;
                 // Direct elemental damage is capped at the total elemental damage. Only the added
                 // frost share counts here.
                 double nonphysical = Raw(stats.GenericDamage) + physical + Clamp(stats.DirectElementalDamage == null ? stats.ElementalDamage : stats.DirectElementalDamage.Value, 0, Raw(stats.ElementalDamage)) * Mult(values["elemental"], limits) + totalDamage * values["addedFrost"] / 100;
                 // The next-hit bonus is scaled down when attacks come faster than every 3 seconds.
-                bool melee = category == "melee" || category == "axe" || category == "pickaxe"; double summon = melee ? shared["nextMeleeHit"] * Math.Min(1, interval / 3) : 0;
-                double rawDamage = ((Raw(stats.GenericDamage) + physical + elemental + addFire) * Mult(values["conditionalDamage"], limits) + nonphysical * (values["arsenalDamage"] + summon + (melee ? shared["meleeBuff"] : 0)) / 100) * Mult(values["procDamage"], limits);
+                bool melee = category == "melee" || category == "axe" || category == "pickaxe"; double nextHitBonus = melee ? shared["nextMeleeHit"] * Math.Min(1, interval / 3) : 0;
+                double rawDamage = ((Raw(stats.GenericDamage) + physical + elemental + addedElemental) * Mult(values["conditionalDamage"], limits) + nonphysical * (values["arsenalDamage"] + nextHitBonus + (melee ? shared["meleeBuff"] : 0)) / 100) * Mult(values["procDamage"], limits);
                 double attackCost = Cost(shared["attackCost"] + shared["allCost"] + values["secondaryCost"], limits), aim = Cost(values["aimCost"] + values["aimPenalty"], limits) * attackCost / speed, eitrCost = Cost(values["eitrCost"], limits);
                 // Only 35% of damage depends on stamina. For example, an average cost factor of
                 // 0.5 gives 0.65 + 0.35/0.5 = 1.35.
@@ -220,7 +220,7 @@ namespace Weldero.Core
                 double parry = Clamp(stats.ParryMultiplier, 1, 10) * (1 + Clamp(values["parry"], 0, 80) / 100);
                 // Only the best block on the loadout counts, not the sum.
                 block = Math.Max(block, Raw(stats.BlockPower) * Mult(values["block"], limits) * (.8 + .2 * parry));
-                weight += Raw(stats.Weight) * Mult(values["weight"], limits); direction += Clamp(stats.MovementModifierPercent, -100, 100) + values["shieldMovement"] + (includeNative ? Clamp(stats.NativeMovementModifierPercent, -100, 100) : 0);
+                weight += Raw(stats.Weight) * Mult(values["weight"], limits); movementModifier += Clamp(stats.MovementModifierPercent, -100, 100) + values["shieldMovement"] + (includeNative ? Clamp(stats.NativeMovementModifierPercent, -100, 100) : 0);
                 // Native stats are left out when computing the calibration reference. Fall and
                 // damage reduction take the best value, while the other native stats add up.
                 if (includeNative) { healthRegen += Clamp(stats.NativeHealthRegenPercent, -100, Bound); staminaRegen += Clamp(stats.NativeStaminaRegenPercent, -100, Bound); eitrRegen += Clamp(stats.NativeEitrRegenPercent, -100, Bound); equipmentEitrRegen += Clamp(stats.NativeEquipmentEitrRegenPercent, -100, Bound); carry += Raw(stats.NativeCarryBonus); fall = Math.Max(fall, Clamp(stats.NativeFallReductionPercent, 0, 100)); reduction = Math.Max(reduction, Clamp(stats.NativeDamageReductionPercent, 0, 95)); }
@@ -256,11 +256,11 @@ namespace Weldero.Core
             double eitrFactor = Mult(shared["eitr"], limits), eitrRegenFactor = Math.Max(Clamp(limits.StatFloorMultiplier, .05, 1), Mult(eitrRegen, limits) * Mult(shared["eitrRegen"], limits) + equipmentEitrRegen / 100);
             // Stamina and eitr each affect only 20% of attack output. A single shield adds 40
             // times its melee buff multiplier.
-            double result = attack * (.8 + .1 * Math.Sqrt(staminaFactor) + .1 * Math.Sqrt(staminaRegenFactor)); if (usesRune) result *= .8 + .1 * Math.Sqrt(eitrFactor) + .1 * Math.Sqrt(eitrRegenFactor); if (buff) result += 40 * Mult(shared["meleeBuff"] + shared["nextMeleeHit"] / 3, limits); result += shared["retaliation"];
+            double result = attack * (.8 + .1 * Math.Sqrt(staminaFactor) + .1 * Math.Sqrt(staminaRegenFactor)); if (usesRune) result *= .8 + .1 * Math.Sqrt(eitrFactor) + .1 * Math.Sqrt(eitrRegenFactor); if (loneShield) result += 40 * Mult(shared["meleeBuff"] + shared["nextMeleeHit"] / 3, limits); result += shared["retaliation"];
             points.AttackOutput = Math.Max(0, result);
             // The subtraction cancels the 40-point buff base. A lone shield with no bonuses
             // therefore scores 10·√40 − 10·√40 = 0 offense.
-            points.Offense = 10 * Math.Sqrt(Math.Max(0, result)) - (buff ? 10 * Math.Sqrt(40) : 0);
+            points.Offense = 10 * Math.Sqrt(Math.Max(0, result)) - (loneShield ? 10 * Math.Sqrt(40) : 0);
 
             double armorScore = 40 * Math.Log(1 + armor / 20), blockCost = Cost(shared["blockCost"] + shared["allCost"], limits) * (1 - Clamp(shared["blockRefund"], 0, 100) / 100);
             double blockScore = 15 * Math.Log(1 + block / 20) * (.85 + .15 / Math.Max(.15, blockCost));
@@ -281,12 +281,12 @@ namespace Weldero.Core
             }
             weightedDamage *= 1 - reduction / 100;
             // Healing per second from heals plus life steal is capped at 3.
-            double hp = Mult(shared["health"], limits), ehp = Math.Min(Clamp(limits.HealingMaxHealthPerSecondPercent, 0, 3), shared["heal"] + life);
+            double hp = Mult(shared["health"], limits), healingPerSecond = Math.Min(Clamp(limits.HealingMaxHealthPerSecondPercent, 0, 3), shared["heal"] + life);
             double hpRegenFactor = Mult(healthRegen, limits) * Mult(shared["healthRegen"], limits);
             double buffer = shared["barrier"], rescue = shared["rescue"];
-            points.Defense += armorScore + blockScore + 35 * Math.Log(Math.Max(.05, hp / Math.Max(.01, weightedDamage))) + 8 * Math.Log(Math.Max(.2, hpRegenFactor)) + 8 * Math.Log(1 + ehp) + 15 * Math.Log(1 + buffer / 100) + 12 * Math.Log(1 + rescue) + 3 * Math.Log(1 + Clamp(shared["staggerReduction"], 0, reductionLimit) / 100) + 2 * Math.Log(Math.Max(.2, 1 + shared["receivedKnockback"] / 100));
+            points.Defense += armorScore + blockScore + 35 * Math.Log(Math.Max(.05, hp / Math.Max(.01, weightedDamage))) + 8 * Math.Log(Math.Max(.2, hpRegenFactor)) + 8 * Math.Log(1 + healingPerSecond) + 15 * Math.Log(1 + buffer / 100) + 12 * Math.Log(1 + rescue) + 3 * Math.Log(1 + Clamp(shared["staggerReduction"], 0, reductionLimit) / 100) + 2 * Math.Log(Math.Max(.2, 1 + shared["receivedKnockback"] / 100));
             // The combined movement modifier is held between -80 and 100 before conversion.
-            double moveFactor = Mult(Clamp(direction, -80, 100), limits) * Mult(shared["move"], limits, Clamp(limits.MovementSpeedPercent, 0, 300));
+            double moveFactor = Mult(Clamp(movementModifier, -80, 100), limits) * Mult(shared["move"], limits, Clamp(limits.MovementSpeedPercent, 0, 300));
             points.Utility = points.Utility + utility + support + 12 * Math.Log(moveFactor) + 5 * Math.Log(staminaFactor) + (usesTool ? 8 : 4) * Math.Log(staminaRegenFactor);
             // Eitr stats count in full for rune users and at 0.35 for mage or eitr-regen gear.
             // Otherwise they do not count.
@@ -400,7 +400,7 @@ namespace Weldero.Core
         /// 50% gives 1.5. The multiplier never falls below the configured floor, which is itself
         /// held between 0.05 and 1.
         /// </summary>
-        private static double Mult(double percent, BalanceLimits limits, double cap = 1000000d) { return Math.Max(Clamp(limits.StatFloorMultiplier, .05, 1), 1 + Math.Min(percent, cap) / 100); }
+        private static double Mult(double percent, BalanceLimits limits, double cap = Bound) { return Math.Max(Clamp(limits.StatFloorMultiplier, .05, 1), 1 + Math.Min(percent, cap) / 100); }
         /// <summary>
         /// A 30% reduction gives 0.7. Reductions are capped by CostReductionPercent (at most 95),
         /// and negative reductions raise the cost up to MaximumCostMultiplier.
