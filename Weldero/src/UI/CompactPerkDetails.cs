@@ -126,7 +126,7 @@ public sealed class CompactPerkDetails : IDisposable
         if (_source is CompactPerkHover hover && hover.IsHovered) return;
         // The pop-up stays open while the pointer is over it, so the pointer can move from the row
         // onto the pop-up without it closing.
-        if (ContainsScreenPoint((Vector2)ZInput.pointerPosition)) return;
+        if (ContainsScreenPoint(ZInput.pointerPosition)) return;
         if (Time.unscaledTime>=_releaseAt) Hide();
     }
     public void Dispose() { Hide(); if(Root) UnityEngine.Object.Destroy(Root.gameObject); }

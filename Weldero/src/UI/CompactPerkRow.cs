@@ -55,27 +55,27 @@ public readonly struct CompactPerkProjection
         // This assumes Normalize and the replacement keep the marker; if it were removed IndexOf
         // would return -1 and the slicing would throw.
         var marker = description.IndexOf('\uE000');
-        var suffix = description[..marker].Trim();
-        var prefix = description[(marker + 1)..].Trim();
-        var labelSplit = suffix.IndexOf(':');
-        var label = labelSplit >= 0 ? suffix[..labelSplit].Trim() : "";
+        var effect = description[..marker].Trim();
+        var afterValue = description[(marker + 1)..].Trim();
+        var labelSplit = effect.IndexOf(':');
+        var label = labelSplit >= 0 ? effect[..labelSplit].Trim() : "";
         // Text before a colon is treated as a trigger label and moved to the end, so "Hit:
         // {amount}% bonus" becomes "bonus · Hit".
-        suffix = (labelSplit >= 0 ? suffix[(labelSplit + 1)..].Trim() : suffix) + " " + prefix;
-        suffix = Regex.Replace(suffix, @"\s+", " ").Trim(' ', ',', ':', '·');
+        effect = (labelSplit >= 0 ? effect[(labelSplit + 1)..].Trim() : effect) + " " + afterValue;
+        effect = Regex.Replace(effect, @"\s+", " ").Trim(' ', ',', ':', '·');
         // A sentence ending in "deals" has lost its object with the value removed, so it is
         // completed as "damage".
-        suffix = Regex.Replace(suffix, @"\bdeals$", "damage");
+        effect = Regex.Replace(effect, @"\bdeals$", "damage");
         // These perks get fixed wording because their templates do not shorten into a readable
         // column.
-        if (definition.Id == "fenrirs_hunger") suffix = german ? "Direktschaden als Heilung" : "direct damage healed";
-        if (definition.Id == "einherjars_return") suffix = german ? "Maximal-LP bei tödlichem Treffer + 2 s Schutz" : "max HP on lethal hit + 2s protection";
+        if (definition.Id == "fenrirs_hunger") effect = german ? "Direktschaden als Heilung" : "direct damage healed";
+        if (definition.Id == "einherjars_return") effect = german ? "Maximal-LP bei tödlichem Treffer + 2 s Schutz" : "max HP on lethal hit + 2s protection";
         if (definition.Id == "master_repair" || definition.Id == "worldsmith")
-            suffix = german ? "Reparaturradius · bis zu " + (definition.Id == "master_repair" ? "3" : "10") + " eigene Bauteile" : "repair radius · up to " + (definition.Id == "master_repair" ? "3" : "10") + " owned pieces";
-        if (definition.Id == "tool_courier") suffix = german ? "Vorräte heranziehen · bis zu 24" : "supply pull radius · up to 24 drops";
+            effect = german ? "Reparaturradius · bis zu " + (definition.Id == "master_repair" ? "3" : "10") + " eigene Bauteile" : "repair radius · up to " + (definition.Id == "master_repair" ? "3" : "10") + " owned pieces";
+        if (definition.Id == "tool_courier") effect = german ? "Vorräte heranziehen · bis zu 24" : "supply pull radius · up to 24 drops";
         // The label is appended last so the effect wording is read first and the trigger after it.
-        if (label.Length > 0) suffix += " · " + label;
-        return new CompactPerkProjection(value.Trim(), CompactPerkData.Shorten(suffix));
+        if (label.Length > 0) effect += " · " + label;
+        return new CompactPerkProjection(value.Trim(), CompactPerkData.Shorten(effect));
     }
 
     /// <summary>
@@ -293,9 +293,9 @@ public sealed class CompactPerkRow : MonoBehaviour, IPointerEnterHandler, IPoint
         var visible = rows.ToArray();
         // The name size is clamped between 14 and 16, reusing the value font size and marker width
         // as the bounds.
-        var defined = Mathf.Clamp(fontSize, ValueFontSize, MarkerWidth);
+        var nameFontSize = Mathf.Clamp(fontSize, ValueFontSize, MarkerWidth);
         var nameWidth = 1f;
-        foreach (var row in visible) nameWidth = Mathf.Max(nameWidth, PreferredWidth(row._name, defined));
+        foreach (var row in visible) nameWidth = Mathf.Max(nameWidth, PreferredWidth(row._name, nameFontSize));
         var valueWidth = 1f;
         foreach (var row in visible) valueWidth = Mathf.Max(valueWidth, PreferredWidth(row._value, ValueFontSize));
         var chanceWidth = 0f;
@@ -303,12 +303,12 @@ public sealed class CompactPerkRow : MonoBehaviour, IPointerEnterHandler, IPoint
             if (row._chance.text.Length > 0) chanceWidth = Mathf.Max(chanceWidth, PreferredWidth(row._chance, ChanceFontSize));
 
         // Names keep the requested size unless the row cannot fit; only then scale them down.
-        if (defined > ValueFontSize && nameWidth + valueWidth + chanceWidth + Padding * 2 + MarkerWidth + ColumnGap * 3 + 150f > width)
+        if (nameFontSize > ValueFontSize && nameWidth + valueWidth + chanceWidth + Padding * 2 + MarkerWidth + ColumnGap * 3 + 150f > width)
         {
-            defined = ValueFontSize; nameWidth = 1f;
-            foreach (var row in visible) nameWidth = Mathf.Max(nameWidth, PreferredWidth(row._name, defined));
+            nameFontSize = ValueFontSize; nameWidth = 1f;
+            foreach (var row in visible) nameWidth = Mathf.Max(nameWidth, PreferredWidth(row._name, nameFontSize));
         }
-        return new(nameWidth, valueWidth, defined, chanceWidth);
+        return new(nameWidth, valueWidth, nameFontSize, chanceWidth);
     }
 
     public void Layout(float width, float height = 24f, float fontSize = 15f, CompactPerkColumns? columns = null)

@@ -210,7 +210,7 @@ public static class EquipmentComparison
         };
     }
 
-    static bool Slot(ItemDrop.ItemData i) => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet
+    static bool IsArmor(ItemDrop.ItemData i) => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Helmet
         || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Chest
         || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Legs
         || i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shoulder;
@@ -565,7 +565,7 @@ public static class EquipmentComparison
         Add("spirit", Tr("Spirit damage", "Geistschaden"), i => DamageTypes(i).m_spirit, note: weaponNote);
         Add("chop", Tr("Woodcutting damage", "Holzfällschaden"), i => DamageTypes(i).m_chop);
         Add("pickaxe", Tr("Mining damage", "Bergbauschaden"), i => DamageTypes(i).m_pickaxe);
-        Add("armor", Tr("Item armor", "Rüstung des Gegenstands"), i => Slot(i) ? i.GetArmor(i.m_quality, i.m_worldLevel) : 0f);
+        Add("armor", Tr("Item armor", "Rüstung des Gegenstands"), i => IsArmor(i) ? i.GetArmor(i.m_quality, i.m_worldLevel) : 0f);
         Add("block", Tr("Block armor (base)", "Blockrüstung (Basis)"), i => Defence(i) ? i.GetBlockPower(i.m_quality, 0f) : 0f, note: Tr("Includes this item's perks; before the Blocking skill and parry multiplier.", "Mit Perks dieses Gegenstands; vor Blockfertigkeit und Pariermultiplikator."));
         Add("parry", Tr("Parry multiplier (base)", "Pariermultiplikator (Basis)"), i => Defence(i) ? i.m_shared.m_timedBlockBonus : 0f, unit: "×", note: Tr("Native item multiplier; equipped parry bonuses are listed as perks, not included here.", "Normaler Gegenstandsmultiplikator; ausgerüstete Parierboni stehen bei den Perks und sind hier nicht enthalten."));
         Add("durability", Tr("Maximum durability", "Maximale Haltbarkeit"), i => i.m_shared.m_useDurability ? i.GetMaxDurability(i.m_quality) : 0f);

@@ -151,17 +151,17 @@ namespace Weldero.UI {
                 RectTransform itemRow=_content;
                 // A side-by-side item row is used only when there is a baseline and at least 720
                 // units of width; otherwise the banners stack straight into the content.
-                if ((object)_model.Baseline!=null && Root.rect.width>=720) {
+                if (_model.Baseline!=null && Root.rect.width>=720) {
                     itemRow=NornWidgets.Rect("ComparedItems",_content); var comparison=itemRow.gameObject.AddComponent<HorizontalLayoutGroup>(); comparison.spacing=10; comparison.childControlHeight=comparison.childControlWidth=true; comparison.childForceExpandWidth=true; comparison.childForceExpandHeight=false;
                 }
-                if ((object)_model.Baseline!=null) ItemBanner(_model.Baseline, _model.BaselineLabel, _model.BaselineFate,itemRow);
+                if (_model.Baseline!=null) ItemBanner(_model.Baseline, _model.BaselineLabel, _model.BaselineFate,itemRow);
                 ItemBanner(_model.Candidate, T("THIS ITEM","BETRACHTETES ITEM"), _model.CandidateFate,itemRow);
             } else {
                 string intro = "<b>"+T("This item: ","Dieses Item: ")+ItemName(_model.Candidate,_model.CandidateFate)+"</b>";
                 // Gear score is shown only for items Classification can describe; other items have
                 // no score.
-                if ((object)Classification.Describe(_model.Candidate)!=null) intro += "   <color=#E6B257>Gear Score "+FateUi.GearScoreDigits(FateUi.GearScoreNumber(GearScoreService.ForItem(_model.Candidate,Int32.MaxValue).Score))+"</color>";
-                if ((object)_model.Baseline!=null) intro+="\n<size=14>"+E(_model.BaselineLabel)+": "+ItemName(_model.Baseline,_model.BaselineFate)+"</size>";
+                if (Classification.Describe(_model.Candidate)!=null) intro += "   <color=#E6B257>Gear Score "+FateUi.GearScoreDigits(FateUi.GearScoreNumber(GearScoreService.ForItem(_model.Candidate,Int32.MaxValue).Score))+"</color>";
+                if (_model.Baseline!=null) intro+="\n<size=14>"+E(_model.BaselineLabel)+": "+ItemName(_model.Baseline,_model.BaselineFate)+"</size>";
                 Paragraph(_content,"CompactIdentity",intro,18);
             }
             // A diagnostic line appears only for problem states. Active and Default need no
@@ -186,7 +186,7 @@ namespace Weldero.UI {
             // The text width estimate must match the layout. A banner placed directly in the
             // content gets the full width minus margins, while two side-by-side banners each get
             // about half. 98 more is taken off for the icon and padding.
-            float availableWidth=(UnityEngine.Object)parent==_content ? Root.rect.width-60 : (Root.rect.width-70)/2;
+            float availableWidth=parent==_content ? Root.rect.width-60 : (Root.rect.width-70)/2;
             // The height is at least 66 so the 54-unit icon fits even when the name takes one
             // line.
             identityLayout.preferredHeight=Mathf.Max(66,name.GetPreferredValues(name.text,Mathf.Max(1,availableWidth-98),32767).y+4);
@@ -201,7 +201,7 @@ namespace Weldero.UI {
         private void Overview() {
             if (_model==null) return;
             GearScoreBreakdown();
-            if ((object)_model.Baseline!=null) {
+            if (_model.Baseline!=null) {
                 string changes=T("Perks: ",
                                  "Perks: ")+_model.Perks.Count(p=>p.Change==PerkChange.Gained)+T(" added"," neu")+"   ·   "+_model.Perks.Count(p=>p.Change==PerkChange.Changed)+T(" changed"," verändert")+"   ·   "+_model.Perks.Count(p=>p.Change==PerkChange.Lost)+T(" removed"," fallen weg")+"   ·   "+_model.Perks.Count(p=>p.Change==PerkChange.Unchanged)+T(" unchanged"," gleich");
                 Paragraph(_content,"ChangeCounts",changes,16,NornWidgets.Pale);
@@ -219,7 +219,7 @@ namespace Weldero.UI {
                 // A note shared by several stats is printed only under the first one.
                 if (!String.IsNullOrEmpty(stat.Note) && statNotes.Add(stat.Note)) Paragraph(row,"StatNote",E(stat.Note),14,NornWidgets.Muted);
             }
-            Section((object)_model.Baseline==null ? T("THIS ITEM'S PERKS","PERKS DIESES ITEMS") : T("PERK CHANGES","PERK-ÄNDERUNGEN"));
+            Section(_model.Baseline==null ? T("THIS ITEM'S PERKS","PERKS DIESES ITEMS") : T("PERK CHANGES","PERK-ÄNDERUNGEN"));
             foreach (var perk in _model.Perks.OrderBy(p=>ChangeOrder(p.Change))) PerkDifference(perk);
             if (_model.Perks.Count==0) Paragraph(_content,"NoPerks",T("Neither item has a stored perk to compare.","Keines der Items hat gespeicherte Perks zum Vergleichen."),17);
             foreach(var note in _model.Notes) Paragraph(_content,"ComparisonNote",E(note),15,NornWidgets.Gold);
@@ -232,7 +232,7 @@ namespace Weldero.UI {
         private static int ChangeOrder(PerkChange change) => change switch { PerkChange.Changed=>1, PerkChange.Gained=>0, PerkChange.Lost=>2, _=>3 };
 
         private void GearScoreBreakdown() {
-            if (_model==null || (object)Classification.Describe(_model.Candidate)==null) return;
+            if (_model==null || Classification.Describe(_model.Candidate)==null) return;
             var score=GearScoreService.ForItem(_model.Candidate,Int32.MaxValue);
             Section(T("GEAR SCORE · ROLE BENCHMARK","GEAR SCORE · EINSATZZWECK"));
             string difference=HoverComparison.GearScoreDifference(_model,_german);
@@ -261,7 +261,7 @@ namespace Weldero.UI {
 
         private void PerkDifference(ComparisonPerk perk) {
             string state=perk.Change==PerkChange.Gained?T("ADDED","KOMMT DAZU"):perk.Change==PerkChange.Lost?T("REMOVED","FÄLLT WEG"):(perk.Change==PerkChange.Changed?T("CHANGED","VERÄNDERT SICH"):T("UNCHANGED","BLEIBT GLEICH"));
-            if ((object)_model?.Baseline==null) state=T("THIS ITEM","DIESES ITEM");
+            if (_model?.Baseline==null) state=T("THIS ITEM","DIESES ITEM");
             var definition=FateUi.Definition(perk.Id);
             var card=PerkCard("PerkChange_"+perk.Id,definition?.Class);
             // For a curse the colors are reversed: gaining one is shown red and losing one green.
@@ -272,12 +272,12 @@ namespace Weldero.UI {
             // used. The offset skips the state word plus its three-space separator, so styling
             // starts at the perk name.
             if (currentRoll!=null) PerkTextStyle.Apply(title,PerkTextStyle.For(definition,currentRoll,perk.After!=null ? perk.AfterActive : perk.BeforeActive),perk.Name.Length,state.Length+3);
-            if ((object)perk.Before!=null && perk.Change!=PerkChange.Unchanged) RollSummary(card,T("Reference: ","Referenz: "),definition,perk.Before,perk.BeforeActive);
-            if ((object)perk.After!=null) RollSummary(card,perk.Change==PerkChange.Unchanged ? "" : T("This item: ","Dieses Item: "),definition,perk.After,perk.AfterActive);
+            if (perk.Before!=null && perk.Change!=PerkChange.Unchanged) RollSummary(card,T("Reference: ","Referenz: "),definition,perk.Before,perk.BeforeActive);
+            if (perk.After!=null) RollSummary(card,perk.Change==PerkChange.Unchanged ? "" : T("This item: ","Dieses Item: "),definition,perk.After,perk.AfterActive);
             // Parameter deltas are listed only when both rolls exist and the loaded definition
             // version matches the perk's version. Otherwise parameter ids could not be trusted to
             // mean the same thing on both sides.
-            if (perk.Change==PerkChange.Changed && (object)definition!=null && definition.DefinitionVersion==perk.DefinitionVersion && perk.Before!=null && perk.After!=null) {
+            if (perk.Change==PerkChange.Changed && definition!=null && definition.DefinitionVersion==perk.DefinitionVersion && perk.Before!=null && perk.After!=null) {
                 foreach (var parameter in definition.Parameters) {
                     // A parameter is skipped when either side lacks it or when the values differ
                     // by less than 1e-6.
@@ -301,7 +301,7 @@ namespace Weldero.UI {
             ExplainFate(_model.CandidateFate,_model.CandidateDiagnostic);
             // The reference section is skipped when the baseline is the candidate itself, so the
             // same perks are not explained twice.
-            if ((object)_model.BaselineFate!=null && (object)_model.Baseline!=(object)_model.Candidate) { Section(T("REFERENCE · PERKS EXPLAINED","REFERENZ · PERKS ERKLÄRT")); ExplainFate(_model.BaselineFate,_model.BaselineDiagnostic); }
+            if (_model.BaselineFate!=null && _model.Baseline!=_model.Candidate) { Section(T("REFERENCE · PERKS EXPLAINED","REFERENZ · PERKS ERKLÄRT")); ExplainFate(_model.BaselineFate,_model.BaselineDiagnostic); }
             Paragraph(_content,"QualityExplanation",E(PerkGuidance.QualityExplanation(_german)),15,NornWidgets.Muted);
             Paragraph(_content,"Glossary",T("HP = health. Eitr = magic energy. Cooldown = time until an effect can activate again. Stagger = making an enemy lose balance; it is not extra health damage.","LP = Lebenspunkte. Eitr = Magieenergie. Abklingzeit = Wartezeit bis zur nächsten Auslösung. Taumeln = Gegner aus dem Gleichgewicht bringen; es ist kein zusätzlicher Lebenspunkte-Schaden."),15,NornWidgets.Muted);
         }
@@ -309,7 +309,7 @@ namespace Weldero.UI {
         private void ExplainFate(Weldero.Core.Fateprint fate,FateDiagnostic diagnostic) {
             bool active=diagnostic.Status==FateStatus.Active;
             if (!active && diagnostic.Status!=FateStatus.Default) Paragraph(_content,"EffectStatus",E(DiagnosticText(diagnostic)),15,NornWidgets.Gold);
-            if ((object)fate!=null) Paragraph(_content,"RarityOdds",E(ProbabilityText.RarityLabel(fate,_german)),14,NornWidgets.Muted);
+            if (fate!=null) Paragraph(_content,"RarityOdds",E(ProbabilityText.RarityLabel(fate,_german)),14,NornWidgets.Muted);
             // With no fate, the diagnostic text explains why; with an empty fate, the item is
             // ordinary gear whose base values still apply.
             if (fate==null || fate.Perks.Count==0) { Paragraph(_content,"NoActivePerks",fate==null ? E(DiagnosticText(diagnostic)) : T("Normal equipment with no perks. The item values still apply.","Normale Ausrüstung ohne Perks. Die Item-Werte gelten trotzdem."),17); return; }
@@ -332,13 +332,13 @@ namespace Weldero.UI {
             if (_model==null) return;
             Section(T("SAVED VALUES · THIS ITEM","GESPEICHERTE WERTE · DIESES ITEM"));
             ExactFate(_model.CandidateFate,_model.CandidateDiagnostic);
-            if ((object)_model.BaselineFate!=null && (object)_model.Baseline!=(object)_model.Candidate) { Section(T("SAVED VALUES · REFERENCE","GESPEICHERTE WERTE · REFERENZ")); ExactFate(_model.BaselineFate,_model.BaselineDiagnostic); }
+            if (_model.BaselineFate!=null && _model.Baseline!=_model.Candidate) { Section(T("SAVED VALUES · REFERENCE","GESPEICHERTE WERTE · REFERENZ")); ExactFate(_model.BaselineFate,_model.BaselineDiagnostic); }
             Section(T("VALHEIM ITEM DETAILS","VALHEIM-ITEMDETAILS"));
             Paragraph(_content,"NativeInfoHelp",T("Original item descriptions, native effects and set requirements. These are native tooltip values for the current character; they do not simulate the complete loadout after a swap.","Originale Beschreibungen, angeborene Effekte und Set-Anforderungen. Diese normalen Tooltip-Werte beziehen sich auf den aktuellen Charakter; sie simulieren nicht die komplette Ausrüstung nach einem Wechsel."),15,NornWidgets.Muted);
             var nativeCandidate=Card("NativeCandidate",FateUi.ColorOf(_model.CandidateFate?.Rank ?? 0));
             Paragraph(nativeCandidate,"NativeTitle",T("THIS ITEM · ","DIESES ITEM · ")+ItemName(_model.Candidate,_model.CandidateFate),18);
             Paragraph(nativeCandidate,"NativeItemInfo",_model.CandidateNativeInfo,16);
-            if ((object)_model.Baseline!=null && (object)_model.Baseline!=(object)_model.Candidate) {
+            if (_model.Baseline!=null && _model.Baseline!=_model.Candidate) {
                 var nativeBaseline=Card("NativeBaseline",FateUi.ColorOf(_model.BaselineFate?.Rank ?? 0)); Paragraph(nativeBaseline,"NativeTitle",E(_model.BaselineLabel)+" · "+ItemName(_model.Baseline,_model.BaselineFate),18); Paragraph(nativeBaseline,"NativeItemInfo",_model.BaselineNativeInfo,16);
             }
             Paragraph(_content,"RangeExplanation",T("Ranges below are the current server definitions for this rarity. Existing rolls remain saved permanently and can differ after a balance change. An item's PQS does not predict its drop chance or your final combat damage.","Die Spannen stammen aus den aktuellen Server-Regeln für diese Seltenheit. Bestehende Rolls bleiben dauerhaft gespeichert und können nach Balance-Änderungen davon abweichen. PQS sagt weder die Dropchance noch deinen endgültigen Kampfschaden aus."),15,NornWidgets.Muted);
@@ -376,7 +376,7 @@ namespace Weldero.UI {
                                        : "—";
                     NumericRow(card,"Value","<b>"+E(EquipmentComparison.ParameterLabel(parameter.Id,_german))+":</b>",new[]{value,"PQS "+quality},16);
                     NumericRow(card,"ValueRange",T("Current range:","Aktuelle Spanne:"),new[]{Number(range.Min,parameter.Unit)+"–"+Number(range.Max,parameter.Unit)+parameter.Unit},16);
-                    if ((object)roll.Odds!=null && roll.Odds.ParameterQualityOrBetterProbabilities.TryGetValue(parameter.Id,out double qualityOdds)) NumericRow(card,"ParameterOdds",T("This parameter quality or higher:","Diese Parameterqualität oder höher:"),new[]{ProbabilityText.Percentage(qualityOdds)},14,NornWidgets.Muted);
+                    if (roll.Odds!=null && roll.Odds.ParameterQualityOrBetterProbabilities.TryGetValue(parameter.Id,out double qualityOdds)) NumericRow(card,"ParameterOdds",T("This parameter quality or higher:","Diese Parameterqualität oder höher:"),new[]{ProbabilityText.Percentage(qualityOdds)},14,NornWidgets.Muted);
                 }
                 Paragraph(card,"Stacking",T("Stacking rule: ","Kombinationsregel (Originaltext): ")+E(definition.Stacking),14,NornWidgets.Muted);
                 if (definition.SafetyLimits.Length>0) Paragraph(card,"SafetyLimits",T("Limits: ","Grenzen (Originaltext): ")+E(definition.SafetyLimits),14,NornWidgets.Muted);

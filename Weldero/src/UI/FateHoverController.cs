@@ -514,7 +514,7 @@ public sealed class FateHoverModel
             var contribution = score?.Contributions.FirstOrDefault(p => p.PerkId == rolled.Id)?.Score;
             var compact = CompactPerkData.From(definition, rolled, german, contribution,
                 comparison is null || definition is null ? "" : HoverComparison.PerkEffect(definition, rolled, comparison, german));
-            var item0 = new FateHoverPerk
+            var perk = new FateHoverPerk
             {
                 Name = FateUi.Escape(definition?.Name ?? rolled.Id),
                 Effect = supported ? comparison is null ? FateUi.Escape(PerkGuidance.Describe(definition!, rolled, german, Plugin.Settings.Limits).Summary) : HoverComparison.PerkEffect(definition!, rolled, comparison, german) : "Unsupported effect · disabled",
@@ -528,14 +528,14 @@ public sealed class FateHoverModel
             };
             if (comparison is not null)
             {
-                item0.ChangeLabel = HoverComparison.ChangeLabel(rolled, comparison, german);
-                ColorUtility.TryParseHtmlString(HoverComparison.ChangeColor(rolled, comparison), out item0.ChangeColor);
+                perk.ChangeLabel = HoverComparison.ChangeLabel(rolled, comparison, german);
+                ColorUtility.TryParseHtmlString(HoverComparison.ChangeColor(rolled, comparison), out perk.ChangeColor);
                 var candidate = HoverComparison.CandidatePerk(rolled, comparison);
-                item0.ChangeOrder = candidate?.Change == PerkChange.Gained ? 0 : candidate?.Change == PerkChange.Changed ? 1 : 2;
+                perk.ChangeOrder = candidate?.Change == PerkChange.Gained ? 0 : candidate?.Change == PerkChange.Changed ? 1 : 2;
             }
             // The cap marker is added only to supported perks that have a cap notice.
-            if (supported && FateUi.CapNotice(fate, rolled).Length > 0) item0.Effect += " <color=#F0AA77>[cap: F6]</color>";
-            model.Perks.Add(item0);
+            if (supported && FateUi.CapNotice(fate, rolled).Length > 0) perk.Effect += " <color=#F0AA77>[cap: F6]</color>";
+            model.Perks.Add(perk);
         }
         // OrderBy is a stable sort, so perks with the same change order keep their rolled order.
         if (comparison is not null) model.Perks = model.Perks.OrderBy(p => p.ChangeOrder).ToList();

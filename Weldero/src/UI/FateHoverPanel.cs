@@ -160,21 +160,21 @@ public sealed class FateHoverPanel : IDisposable
         _nativeBody.fontSize = 15f;
         var idealNative = _nativeBody.GetPreferredValues(_nativeBody.text, 32767f, 32767f).x;
         // The native column follows its unwrapped text width held to 245–290; the perk column adds
-        // an 18 gap and a fixed 570. Example: native 260 gives perks 848 and width 880 after 16
+        // an 18 gap and a fixed 570. Example: native 260 gives bodyWidth 848 and width 880 after 16
         // padding each side.
-        float native = Mathf.Clamp(idealNative, 245f, 290f), perks = native + 18f + 570f, width = perks + 32f;
+        float native = Mathf.Clamp(idealNative, 245f, 290f), bodyWidth = native + 18f + 570f, width = bodyWidth + 32f;
         var activeRows = _cards.Count(c => c.Root.gameObject.activeSelf);
         var subtitleH = PreferredHeight(_subtitle, width - 32f);
         var comparisonH = _comparisonContext.gameObject.activeSelf ? PreferredHeight(_comparisonContext, width - 32f) + 3f : 0f;
         var headerH = 69f + subtitleH + comparisonH;
-        var delta = _changeSummary.gameObject.activeSelf ? PreferredHeight(_changeSummary, 570f) + 3f : 0f;
+        var changeSummaryH = _changeSummary.gameObject.activeSelf ? PreferredHeight(_changeSummary, 570f) + 3f : 0f;
         // Past 12 rows each row shrinks from 24 to 21 so long perk lists take less height.
         var rowH = activeRows > 12 ? 21f : 24f;
         // 24 reserves the perk heading; with no rows, 42 leaves room for the empty-list text.
-        var stream = 24f + delta + (activeRows == 0 ? 42f : activeRows * rowH);
+        var perkColumnH = 24f + changeSummaryH + (activeRows == 0 ? 42f : activeRows * rowH);
         var nativeH = PreferredHeight(_nativeBody, native) + 24f;
         _nativeHeading.text = EquipmentComparisonController.German ? "Ausrüstung" : "Equipment";
-        var bodyH = Mathf.Max(nativeH, stream);
+        var bodyH = Mathf.Max(nativeH, perkColumnH);
         // Height is at least 190. FitScale can lower the scale so the full size fits the parent
         // within the margin.
         var height = Mathf.Max(190f, headerH + FooterHeight + 7f + bodyH); _scale = NornUiMetrics.FitScale(_lastParentSize, new Vector2(width, height), _scale, Margin); Root.localScale = Vector3.one*_scale; Root.sizeDelta = new Vector2(width, height);
@@ -188,11 +188,11 @@ public sealed class FateHoverPanel : IDisposable
         NornWidgets.At(_gearScore.rectTransform, width - gearWidth - 16, 10, Mathf.Max(1f, gearWidth), 51);
         NornWidgets.At(_subtitle.rectTransform, 16, 64, width - 32, subtitleH);
         NornWidgets.At(_comparisonContext.rectTransform, 16, 67 + subtitleH, width - 32, Mathf.Max(1f, comparisonH - 3));
-        NornWidgets.At(_body, 16, headerH + 4, perks, bodyH);
+        NornWidgets.At(_body, 16, headerH + 4, bodyWidth, bodyH);
         NornWidgets.At(_nativeColumn, 0, 0, native, nativeH); NornWidgets.At(_nativeHeading.rectTransform, 0, 0, native, 21);
         NornWidgets.At(_nativeBody.rectTransform, 0, 24, native, Mathf.Max(1f, nativeH - 24));
-        NornWidgets.At(_perkColumn, native + 18, 0, 570, stream);
-        NornWidgets.At(_perkHeading.rectTransform, 0, 0, 570, 21); NornWidgets.At(_changeSummary.rectTransform, 0, 23, 570, Mathf.Max(1f, delta-3f)); var y = 24f + delta;
+        NornWidgets.At(_perkColumn, native + 18, 0, 570, perkColumnH);
+        NornWidgets.At(_perkHeading.rectTransform, 0, 0, 570, 21); NornWidgets.At(_changeSummary.rectTransform, 0, 23, 570, Mathf.Max(1f, changeSummaryH-3f)); var y = 24f + changeSummaryH;
         var visibleRows = _cards.Where(c => c.Root.gameObject.activeSelf).ToList(); var columns = CompactPerkRow.MeasureColumns(visibleRows, 570, 15f);
         foreach (var row in visibleRows) { NornWidgets.At(row.Root, 0, y, 570, rowH); row.Layout(570, rowH, 15, columns); y += rowH; }
         NornWidgets.At(_empty.rectTransform, 4, y, 562, 42); NornWidgets.At(_footerRule, 16, height-FooterHeight, width-32, 1); NornWidgets.At(_footer.rectTransform, 16, height-FooterHeight+5, width-32, 19);

@@ -231,11 +231,10 @@ public sealed class FateIcon : MonoBehaviour
 
     private Color TargetColor()
     {
-        NativeTone native;
         // Only a strip without a colour-tint button, whose backdrop was copied from the native
         // slot, is remapped to the equipped tone here. With a button, its colour block carries
         // that tone instead.
-        var source = _button == null && NativeTones.TryGetValue(gameObject, out native)
+        var source = _button == null && NativeTones.TryGetValue(gameObject, out _)
             ? VisibleState(_nativeColor, _equippedTone)
             : _nativeColor;
         return Tint(source, FateUi.ColorOf(_rank));

@@ -154,11 +154,10 @@ public static class FateUi
                 Builder.Append("\n<color=#F0AA77>Unsupported effect disabled: ").Append(Escape(Rolled.Id)).Append("</color>");
             else
             {
-                var NameTypeStyle = PerkTextStyle.ClassSuffix(Definition.Class, 12);
+                var ClassSuffix = PerkTextStyle.ClassSuffix(Definition.Class, 12);
                 Builder.Append("\n<color=").Append(PerkColor(Definition, Rolled)).Append("><b>").Append(Escape(Definition.Name));
-                Builder.Append(NameTypeStyle.Length == 0 ? ":</b></color>" : "</b></color>" + NameTypeStyle + ":").Append(" <color=#E4DFD0>");
-                var EffectText = FateUi.EffectText(Definition, Rolled, expanded);
-                Builder.Append(Escape(EffectText)).Append("</color> <color=#91A0AD>[").Append(QualityLabel(Rolled)).Append("]</color>");
+                Builder.Append(ClassSuffix.Length == 0 ? ":</b></color>" : "</b></color>" + ClassSuffix + ":").Append(" <color=#E4DFD0>");
+                Builder.Append(Escape(EffectText(Definition, Rolled, expanded))).Append("</color> <color=#91A0AD>[").Append(QualityLabel(Rolled)).Append("]</color>");
                 if (expanded) Builder.Append("\n  <color=#91A0AD>").Append(Escape(ProbabilityText.Compact(Rolled))).Append("</color>");
                 var Note = CapNotice(fate, Rolled);
                 if (Note.Length > 0) Builder.Append(" <color=#F0AA77>").Append(expanded ? Note : "[cap: F6]").Append("</color>");
@@ -371,9 +370,9 @@ internal static class HoveredFatePatch
         FateHoverController.Observe(__instance, ___m_current);
         if (__instance == ___m_current && !FateUi.Expanded && !string.IsNullOrEmpty(__instance.m_topic) || __instance == ___m_current && !FateUi.Expanded && !string.IsNullOrEmpty(__instance.m_text))
         {
-            if (TooltipTopicPatch.Items.TryGetValue(__instance, out var Item) && ItemFate.Read(Item.Item) is not null)
+            if (TooltipTopicPatch.Items.TryGetValue(__instance, out var Reference) && ItemFate.Read(Reference.Item) is not null)
             {
-                FateUi.Hovered = Item.Item;
+                FateUi.Hovered = Reference.Item;
                 FateUi.HoverTime = Time.unscaledTime;
             }
         }

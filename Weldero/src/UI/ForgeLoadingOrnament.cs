@@ -45,8 +45,8 @@ internal sealed class ForgeLoadingOrnament : MaskableGraphic
         var warm = Color.Lerp(work, incandescent, _heat);
         // Any result colour with nonzero alpha overrides the heat-driven warmth entirely.
         if (_result.a > 0f) warm = _result;
-        var hot = new Color(0.46f, 0.44f, 0.38f, 0.33f * _fade);
-        Line(mesh, new(heatLeft, y), new(right, y), 1f, hot);
+        var track = new Color(0.46f, 0.44f, 0.38f, 0.33f * _fade);
+        Line(mesh, new(heatLeft, y), new(right, y), 1f, track);
         var seam = warm; seam.a = (0.32f + _heat * 0.16f) * _fade;
         // The answered seam ends at the heat fraction: heat 0.5 on a 60 to 160 channel stops at x
         // = 110.

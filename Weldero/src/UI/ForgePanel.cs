@@ -460,7 +460,7 @@ public sealed class ForgePanel : IDisposable
                     ? Mathf.Clamp01(score / 10_000f) : 0f;
                 _revealStarted = Time.unscaledTime;
                 _successHolding = true;
-                _nextReveal = Time.unscaledTime + .4f;
+                _nextReveal = Time.unscaledTime + ForgeRevealTiming.SuccessHold;
                 if (_revealed < _scoreSteps.Length) _presentation.Step(_scoreSteps[_revealed], _revealed, value,
                     FateIcon.ReducedMotion || FateVisuals.Reduced);
                 _loading.Impact(_revealed);
@@ -992,8 +992,7 @@ public sealed class ForgePanel : IDisposable
                 // Each inline cell needs 52 px of icon and padding plus both label widths, with a
                 // 12 px gap from the second cell on.
                 total += 52 + nameWidth + amountWidth + (index > 0 ? columnGap : 0);
-                var details = _perkDetails; var row = cell;
-                details.Bind(row, new CompactPerkData
+                _perkDetails.Bind(cell, new CompactPerkData
                 {
                     Name = E(materialName), Color = NornWidgets.Gold,
                     Details = material.Amount + " required / " + material.Available +
