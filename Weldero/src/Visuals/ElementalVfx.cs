@@ -144,8 +144,8 @@ namespace Weldero.Visuals
             for (int i = 1; i < anchors.Length; i++) bounds.Encapsulate(anchors[i]);
             // The local-space bounds are padded by 0.65 world units converted into local scale, so
             // that drifting particles are not culled; the padding is never below 0.001.
-            float budget = transform.InverseTransformVector(Vector3.one * 0.65f).magnitude;
-            bounds.Expand(Mathf.Max(0.001f, budget));
+            float padding = transform.InverseTransformVector(Vector3.one * 0.65f).magnitude;
+            bounds.Expand(Mathf.Max(0.001f, padding));
             foreach (var channel in channels)
                 if (channel.Renderer) channel.Renderer.localBounds = bounds;
         }

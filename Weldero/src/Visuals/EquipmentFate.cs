@@ -102,12 +102,12 @@ public sealed partial class FateEquipmentAnchors : MonoBehaviour
         var parts = GetComponentsInChildren<Transform>(true)
             .Where(t => names.Any(n => string.Equals(t.name, n, StringComparison.OrdinalIgnoreCase) ||
                                         t.name.EndsWith(":" + n, StringComparison.OrdinalIgnoreCase))).ToArray();
-        var meshes = GetComponentsInChildren<SkinnedMeshRenderer>(true)
+        var bodyRenderers = GetComponentsInChildren<SkinnedMeshRenderer>(true)
             .Where(r => r.sharedMesh && r.name.IndexOf("body", StringComparison.OrdinalIgnoreCase) >= 0 &&
                         !ElementalVfx.IsOwned(r)).Cast<Renderer>().ToArray();
         // The body mesh is wrapped only when matching bones and a body mesh were both found;
         // otherwise the glow gets no surfaces.
-        if (parts.Length > 0 && meshes.Length > 0) glow.FollowSurfaces(meshes, parts);
+        if (parts.Length > 0 && bodyRenderers.Length > 0) glow.FollowSurfaces(bodyRenderers, parts);
         else glow.FollowSurfaces(Array.Empty<Renderer>());
     }
 
@@ -226,16 +226,16 @@ internal static class PublishEquipmentFate
         if (visEq) EquipmentFateVisualPatch.Invalidate(visEq);
     }
 
-    internal static void Publish(Humanoid __instance, VisEquipment visEq)
+    internal static void Publish(Humanoid humanoid, VisEquipment visEq)
     {
-        if (__instance is not Player || !visEq) return;
-        var view = __instance.GetComponent<ZNetView>();
+        if (humanoid is not Player || !visEq) return;
+        var view = humanoid.GetComponent<ZNetView>();
         // Only the owner writes the shared data; other clients read it.
         if (!view || !view.IsValid() || !view.IsOwner()) return;
         var zdo = view.GetZDO();
         for (int i = 0; i < Slots.Length; i++)
         {
-            var item = ItemFields[i]?.GetValue(__instance) as ItemDrop.ItemData;
+            var item = ItemFields[i]?.GetValue(humanoid) as ItemDrop.ItemData;
             var fate = item == null ? null : ItemFate.Read(item);
             var key = "weldero." + Slots[i];
             zdo.Set(key + ".rank", fate?.Rank ?? 0);
@@ -247,9 +247,9 @@ internal static class PublishEquipmentFate
         // Items Humanoid already tracks are excluded, so only one extra item is published: the
         // strongest one that has fate data.
         var native = new HashSet<ItemDrop.ItemData>(ItemFields
-            .Select(f => f?.GetValue(__instance) as ItemDrop.ItemData)
+            .Select(f => f?.GetValue(humanoid) as ItemDrop.ItemData)
             .Where(i => i != null));
-        var extra = EquipmentInterop.Equipped((Player)__instance).Where(i => !native.Contains(i))
+        var extra = EquipmentInterop.Equipped((Player)humanoid).Where(i => !native.Contains(i))
             .Select(i => new { Item = i, Fate = ItemFate.Read(i) })
             .Where(x => x.Fate != null)
             .OrderByDescending(x => FateVisualStyle.FromFate(x.Fate, x.Item).PeakStrength)
@@ -389,7 +389,7 @@ internal static class EquipmentFateVisualPatch
         }
         // The chest, index 3, holds the set centerpiece whenever it is visible. Otherwise the
         // strongest of indices 2 to 5 holds it, even when that slot shows nothing.
-        int seatBearer = styles[3].IsVisible ? 3 : Enumerable.Range(2, 4).OrderByDescending(i => styles[i].PeakStrength).First();
+        int centerpieceSlot = styles[3].IsVisible ? 3 : Enumerable.Range(2, 4).OrderByDescending(i => styles[i].PeakStrength).First();
         for (int i = 0; i < Models.Length; i++)
         {
             var resolved = setPalette == null ? styles[i] : styles[i].WithSetPalette(setPalette);
@@ -399,7 +399,7 @@ internal static class EquipmentFateVisualPatch
                 WeaponVisualBinding.TryApply(model, ModelHashes[i]?.GetValue(__instance) is int h ? h : 0,
                     zdo.GetString("weldero." + PublishEquipmentFate.Slots[i] + ".visual", ""), setPalette, setSeed);
             if (i is >= 2 and <= 5)
-                anchors.Apply(PublishEquipmentFate.Slots[i], ranks[i], seeds[i], resolved, setSeed, i == seatBearer,
+                anchors.Apply(PublishEquipmentFate.Slots[i], ranks[i], seeds[i], resolved, setSeed, i == centerpieceSlot,
                     Models[i]?.GetValue(__instance) is GameObject one ? new[] { one } :
                     Models[i]?.GetValue(__instance) as IEnumerable<GameObject>);
         }

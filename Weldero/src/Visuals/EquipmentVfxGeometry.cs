@@ -43,7 +43,7 @@ public static partial class EquipmentVfxGeometry
             // The texel grid is offset by half a texel, so the four neighbours around px,py are
             // checked. The lowest alpha of the four wins, so a point only passes when every
             // neighbouring texel passes. This keeps samples away from cutout edges.
-            for(int x=0;x<2;x++)for(int y=0;y<2;y++)alpha=Math.Min(alpha,(int)Values[Wrap(y0+y,Height,WrapV)*Width+Wrap(x0+x,Width,WrapU)]);
+            for(int x=0;x<2;x++)for(int y=0;y<2;y++)alpha=Math.Min(alpha,Values[Wrap(y0+y,Height,WrapV)*Width+Wrap(x0+x,Width,WrapU)]);
             return alpha/255f>=cutoff;
         }
     }
@@ -531,7 +531,7 @@ public static partial class EquipmentVfxGeometry
             int streamIndex=mesh.GetVertexAttributeStream(attribute);
             // Each vertex stream is downloaded once and reused for every attribute in it.
             if(!streams.TryGetValue(streamIndex,out var data)){using var buffer=mesh.GetVertexBuffer(streamIndex);data=ReadBuffer(buffer);streams.Add(streamIndex,data);}
-            var format=mesh.GetVertexAttributeFormat(attribute);int offset=(int)checked(vertex*mesh.GetVertexBufferStride(streamIndex)+mesh.GetVertexAttributeOffset(attribute)+component*FormatSize(format));
+            var format=mesh.GetVertexAttributeFormat(attribute);int offset=checked(vertex*mesh.GetVertexBufferStride(streamIndex)+mesh.GetVertexAttributeOffset(attribute)+component*FormatSize(format));
             return ReadComponent(data,offset,format);
         }
         var readVertices=new Vector3[count];var readNormals=new Vector3[count];var readInfluences=new Influence[count][];var readUv=new Vector2[count];
@@ -558,8 +558,8 @@ public static partial class EquipmentVfxGeometry
                 {
                     // baseVertex is added in long arithmetic. Any index outside the vertex range
                     // rejects the whole mesh.
-                    int offset=checked((description.indexStart+i)*indexSize);long oneBasedVertex=(indexSize==4?BitConverter.ToUInt32(indices,offset):BitConverter.ToUInt16(indices,offset))+description.baseVertex;
-                    if(oneBasedVertex<0||oneBasedVertex>=count)return false;readTriangles.Add((int)oneBasedVertex);
+                    int offset=checked((description.indexStart+i)*indexSize);long vertex=(indexSize==4?BitConverter.ToUInt32(indices,offset):BitConverter.ToUInt16(indices,offset))+description.baseVertex;
+                    if(vertex<0||vertex>=count)return false;readTriangles.Add((int)vertex);
                 }
             }
             if(readTriangles.Count<3)return false;
@@ -602,12 +602,12 @@ public static partial class EquipmentVfxGeometry
     }
     private static Blend[] ReadBlends(Mesh mesh,int[] vertices)
     {
-        if(mesh.blendShapeCount==0||vertices.Length==0)return Array.Empty<Blend>();var blends=new List<Blend>();var zero=new Vector3[mesh.vertexCount];var zeroNormals=new Vector3[mesh.vertexCount];
+        if(mesh.blendShapeCount==0||vertices.Length==0)return Array.Empty<Blend>();var blends=new List<Blend>();var deltaVertices=new Vector3[mesh.vertexCount];var deltaNormals=new Vector3[mesh.vertexCount];
         for(int blend=0;blend<mesh.blendShapeCount;blend++)
         {
             var frames=new List<BlendFrame>();for(int i=0;i<mesh.GetBlendShapeFrameCount(blend);i++)
             {
-                mesh.GetBlendShapeFrameVertices(blend,i,zero,zeroNormals,null);frames.Add(new(){Weight=mesh.GetBlendShapeFrameWeight(blend,i),Positions=vertices.Select(index=>zero[index]).ToArray(),Normals=vertices.Select(index=>zeroNormals[index]).ToArray()});
+                mesh.GetBlendShapeFrameVertices(blend,i,deltaVertices,deltaNormals,null);frames.Add(new(){Weight=mesh.GetBlendShapeFrameWeight(blend,i),Positions=vertices.Select(index=>deltaVertices[index]).ToArray(),Normals=vertices.Select(index=>deltaNormals[index]).ToArray()});
             }
             // When no frame sits at weight 0, a zero-delta frame is added. Weights below the first
             // authored frame then interpolate from rest.

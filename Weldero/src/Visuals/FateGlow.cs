@@ -141,32 +141,32 @@ public sealed class FateGlow : MonoBehaviour {
     public void FollowSurfaces(IEnumerable<Renderer> renderers, IReadOnlyCollection<Transform> region = null, bool surfaceArmor = false) {
         if (!root || !emitter) return;
         requiresSurface = true;
-        var meshes = renderers.Where(EquipmentVfxGeometry.IsEquipmentRenderer).Distinct().Take(8).ToArray();
-        if (meshes.Length == 0) { ClearSurfaces(); UpdateSurfaces(); SyncLod(); return; }
+        var sources = renderers.Where(EquipmentVfxGeometry.IsEquipmentRenderer).Distinct().Take(8).ToArray();
+        if (sources.Length == 0) { ClearSurfaces(); UpdateSurfaces(); SyncLod(); return; }
         // Sorted instance IDs make the region signature independent of the order the region was
         // given in.
         var signature = region == null ? "" : string.Join(",", region.Select(t => t.GetInstanceID()).OrderBy(i => i));
         // Rebuilding is skipped only when the region, the renderer list in order, and each
         // renderer's current mesh all match; a mesh swap on the same renderer still forces a
         // rebuild.
-        if (regionSignature == signature && surfaces.Select(s => s.Source).SequenceEqual(meshes) &&
+        if (regionSignature == signature && surfaces.Select(s => s.Source).SequenceEqual(sources) &&
             surfaces.All(s => s.Samples.Mesh == EquipmentVfxGeometry.MeshOf(s.Source))) return;
         ClearSurfaces();
         regionSignature = signature;
-        foreach (var renderer in meshes) {
+        foreach (var renderer in sources) {
             var samples = EquipmentVfxGeometry.Create(renderer,
-                Math.Max(6, (FateVisuals.Reduced ? 20 : 64) / Math.Max(1, meshes.Length)), region);
+                Math.Max(6, (FateVisuals.Reduced ? 20 : 64) / Math.Max(1, sources.Length)), region);
             var follower = new SurfaceFollower { Source = renderer, Samples = samples };
             Mesh mesh = EquipmentVfxGeometry.MeshOf(renderer);
-            // Baking is used only for unrestricted skinned meshes with no region, where the
+            // Baking is used only for unrestricted skinned sources with no region, where the
             // samples cannot already follow the skin themselves.
             if (renderer is SkinnedMeshRenderer skinned && region == null && (samples.UsesSurface || !samples.HasRestrictedMask) &&
                 (!samples.UsesSkinning || mesh && mesh.blendShapeCount > 0 && !samples.UsesBlendShapes)) {
                 follower.Baked = new Mesh { name = "Weldero worn deformation scratch" };
                 skinned.BakeMesh(follower.Baked, true); follower.Baked.GetVertices(follower.Vertices);
                 if (samples.CanRefreshBaked) samples.RefreshBaked(follower.Baked, root.transform);
-                else follower.Indices = Enumerable.Range(0, Math.Min(follower.Vertices.Count, Math.Max(6, 64 / Math.Max(1, meshes.Length))))
-                    .Select(i => (int)((i + .5) * follower.Vertices.Count / Math.Min(follower.Vertices.Count, Math.Max(6, 64 / Math.Max(1, meshes.Length))))).ToArray();
+                else follower.Indices = Enumerable.Range(0, Math.Min(follower.Vertices.Count, Math.Max(6, 64 / Math.Max(1, sources.Length))))
+                    .Select(i => (int)((i + .5) * follower.Vertices.Count / Math.Min(follower.Vertices.Count, Math.Max(6, 64 / Math.Max(1, sources.Length))))).ToArray();
             }
             // A renderer that yields no points is dropped at once and its samples and baked mesh
             // released, so it never counts toward the buffers.

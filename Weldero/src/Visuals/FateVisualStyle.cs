@@ -51,7 +51,7 @@ public sealed class FateVisualStyle
     {
         // Shorter inputs, such as old eight-value data, are padded with zeros and every value is
         // clamped to 0..10001.
-        powers = Enumerable.Range(0, 12).Select(i => i < values.Length ? Math.Max(0, Math.Min(10001, values[i])) : 0).ToArray();
+        powers = Enumerable.Range(0, PerkVisualPalette.ChannelCount).Select(i => i < values.Length ? Math.Max(0, Math.Min(10001, values[i])) : 0).ToArray();
         channels = Enumerable.Range(0, powers.Length).Where(i => powers[i] > 1).ToArray();
         elements = channels.Where(i => i < 5).ToArray();
         Composition = PerkVisualComposition.FromEncoded(powers);
@@ -76,7 +76,7 @@ public sealed class FateVisualStyle
     {
         // Combining keeps the strongest value per channel rather than a sum, so stacked items
         // cannot go past 10001.
-        int[] acc = new int[12];
+        int[] acc = new int[PerkVisualPalette.ChannelCount];
         foreach (FateVisualStyle style in styles)
             for (int i = 0; i < acc.Length; i++) acc[i] = Math.Max(acc[i], style.powers[i]);
         return new FateVisualStyle(acc);
@@ -124,7 +124,7 @@ public sealed class FateVisualStyle
         }
         // Only perks whose effects are implemented contribute to the look.
         PerkVisualPower power = PerkVisualPower.Evaluate(fate.Perks.Where(Effects.EffectRuntime.IsImplemented), damageMask);
-        return new FateVisualStyle(Enumerable.Range(0, 12).Select(power.EncodedStrength).ToArray());
+        return new FateVisualStyle(Enumerable.Range(0, PerkVisualPalette.ChannelCount).Select(power.EncodedStrength).ToArray());
     }
 
     public Color ColorAt(float t, int rank = 0)

@@ -75,7 +75,7 @@ namespace Weldero.Visuals
                 .OrderByDescending(x => x.Style.PeakStrength)
                 .FirstOrDefault();
             if (selected == null || !selected.Style.IsVisible) return;
-            int colour = selected.Fate.Rank;
+            int rank = selected.Fate.Rank;
             var eventStyle = selected.Style;
             var net = player.GetComponent<ZNetView>();
             bool weapon = Classification.Describe(selected.Item)?.Capabilities.Contains("worn") == false;
@@ -85,15 +85,15 @@ namespace Weldero.Visuals
             {
                 ZDO zdo = net.GetZDO();
                 zdo.Set("weldero.activation.effect", effect);
-                zdo.Set("weldero.activation.rank", colour);
+                zdo.Set("weldero.activation.rank", rank);
                 zdo.Set("weldero.activation.style", eventStyle.Signature);
                 zdo.Set("weldero.activation.weapon", weapon);
                 zdo.Set("weldero.activation.seed", selected.Fate.CosmeticSeed);
                 zdo.Set("weldero.activation.time", ZNet.instance.GetTime().Ticks);
             }
             // Weapons pulse by cosmetic seed, and worn gear by style signature, in PlayActivation.
-            PlayActivation(player, effect, colour, eventStyle,
-                weapon ? selected.Fate.CosmeticSeed : (int?)null);
+            PlayActivation(player, effect, rank, eventStyle,
+                weapon ? selected.Fate.CosmeticSeed : null);
         }
 
         private sealed class ActivationState { public float At = -10; }

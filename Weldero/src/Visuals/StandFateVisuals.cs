@@ -144,10 +144,10 @@ public sealed class StandFateVisuals : MonoBehaviour {
                 equipment.Apply(index==6?"accessory":PublishEquipmentFate.Slots[index],
                     fate?.Rank??0,fate?.CosmeticSeed??0,style,null,false,
                     model is GameObject one?new[]{one}:model as IEnumerable<GameObject>);
-            } else if(model is GameObject binding){
-                if(item!=null)WeaponVisualBinding.TryApply(binding,byHash,
+            } else if(model is GameObject weapon){
+                if(item!=null)WeaponVisualBinding.TryApply(weapon,byHash,
                     WeaponVisualBinding.Encode(byHash,fate?.Rank??0,fate?.CosmeticSeed??0,style),null);
-                else Clear(binding);
+                else Clear(weapon);
             }
         }
     }

@@ -72,11 +72,11 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
 
         // A FateGlow on the same model is cleared and disabled, so the two effects never draw
         // together.
-        var derived = model.GetComponent<FateGlow>();
-        if (derived)
+        var particleGlow = model.GetComponent<FateGlow>();
+        if (particleGlow)
         {
-            derived.ClearVisual();
-            derived.enabled = false;
+            particleGlow.ClearVisual();
+            particleGlow.enabled = false;
         }
 
         var existing = model.GetComponent<WeaponSurfaceGlow>();
@@ -128,8 +128,8 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
         HashSet<Renderer> excluded = new();
         foreach (var group in GetComponentsInChildren<LODGroup>(true).Concat(GetComponentsInParent<LODGroup>(true)).Distinct())
         {
-            var lodGroups = group.GetLODs();
-            int owner = Array.FindIndex(lodGroups, lod => lod.renderers.Any(renderer => sources.Contains(renderer)));
+            var levels = group.GetLODs();
+            int owner = Array.FindIndex(levels, lod => lod.renderers.Any(renderer => sources.Contains(renderer)));
             if (owner < 0)
             {
                 continue;
@@ -138,11 +138,11 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
             // Renderers that appear only in coarser LOD levels than the first level holding a
             // source are excluded, so one weapon does not get duplicate effects for each of its
             // LODs.
-            for (int child = owner + 1; child < lodGroups.Length; child++)
+            for (int level = owner + 1; level < levels.Length; level++)
             {
-                foreach (var renderer in lodGroups[child].renderers)
+                foreach (var renderer in levels[level].renderers)
                 {
-                    if (renderer && !lodGroups[owner].renderers.Contains(renderer))
+                    if (renderer && !levels[owner].renderers.Contains(renderer))
                     {
                         excluded.Add(renderer);
                     }
@@ -331,7 +331,7 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
     /// Called with an external LOD group after its LOD list may have changed. It rebuilds every
     /// live mirror that copies that group.
     /// </summary>
-    internal static void RestoreLodOwnership(LODGroup avatar)
+    internal static void RestoreLodOwnership(LODGroup group)
     {
         foreach (var target in Live)
         {
@@ -339,7 +339,7 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
             {
                 foreach (var lod in target.lods)
                 {
-                    if (lod.Source == avatar)
+                    if (lod.Source == group)
                     {
                         target.RefreshLod(lod);
                     }
@@ -580,9 +580,8 @@ public sealed class WeaponSurfaceGlow : MonoBehaviour
             }
         }
 
-        bool enabled = distanceVisible && !cleared && !FateVisuals.Reduced && FateVisuals.Particles &&
-            FateVisuals.Intensity > 0f && visible;
-        glowLight.enabled = enabled && gameObject.activeInHierarchy;
+        glowLight.enabled = distanceVisible && !cleared && !FateVisuals.Reduced && FateVisuals.Particles &&
+            FateVisuals.Intensity > 0f && visible && gameObject.activeInHierarchy;
         glowLight.transform.position = count == 0 ? transform.position : center / count;
         Color blended = Color.black;
         float weight = 0f;

@@ -54,10 +54,10 @@ internal static class GroundFateVisualPatch
 {
     private static void Postfix(ItemDrop __instance) => Refresh(__instance);
 
-    internal static void Refresh(ItemDrop __instance)
+    internal static void Refresh(ItemDrop drop)
     {
         if (!FateVisuals.Available) return;
-        ItemDrop.ItemData item = __instance.m_itemData;
+        ItemDrop.ItemData item = drop.m_itemData;
         Core.Fateprint? fate = ItemFate.Read(item);
         FateVisualStyle style = FateVisualStyle.FromFate(fate, item);
         Core.ItemProfile? profile = Classification.Describe(item);
@@ -65,15 +65,15 @@ internal static class GroundFateVisualPatch
         // items fall through to the particle glow.
         if (profile != null && !profile.Capabilities.Contains("worn"))
         {
-            WeaponSurfaceGlow.Attach(__instance.gameObject, fate?.Rank ?? 0, fate?.CosmeticSeed ?? 0, style, null);
+            WeaponSurfaceGlow.Attach(drop.gameObject, fate?.Rank ?? 0, fate?.CosmeticSeed ?? 0, style, null);
             return;
         }
         // Clears any surface glow left from an earlier refresh before the particle glow is
         // attached, so a drop never shows both.
-        __instance.GetComponent<WeaponSurfaceGlow>()?.ClearSurface();
-        FateGlow? glow = FateVisuals.Attach(__instance.gameObject, fate?.Rank ?? 0, fate?.CosmeticSeed ?? 0, true, false, style, false);
+        drop.GetComponent<WeaponSurfaceGlow>()?.ClearSurface();
+        FateGlow? glow = FateVisuals.Attach(drop.gameObject, fate?.Rank ?? 0, fate?.CosmeticSeed ?? 0, true, false, style, false);
         // Geometry discovery is capped at 8 surfaces.
-        if (glow) glow.FollowSurfaces(EquipmentVfxGeometry.Discover(__instance.transform, 8), null, true);
+        if (glow) glow.FollowSurfaces(EquipmentVfxGeometry.Discover(drop.transform, 8), null, true);
     }
 }
 
