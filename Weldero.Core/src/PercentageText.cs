@@ -33,9 +33,9 @@ namespace Weldero.Core
                 var dotIndex = match.Index + match.Length;
                 // A trailing ".letter" marks a file name such as "50%.png", so it is left alone.
                 if (dotIndex + 1 < text.Length && text[dotIndex] == '.' && char.IsLetter(text[dotIndex + 1])) return match.Value;
-                var first = NormalizeNumber(match.Groups["number"].Value, german) + match.Groups["closing"].Value;
-                if (match.Groups["upper"].Success) first += match.Groups["separator"].Value + match.Groups["opening"].Value + NormalizeNumber(match.Groups["upper"].Value, german) + match.Groups["upperClosing"].Value;
-                return first + match.Groups["space"].Value + "%";
+                var numbers = NormalizeNumber(match.Groups["number"].Value, german) + match.Groups["closing"].Value;
+                if (match.Groups["upper"].Success) numbers += match.Groups["separator"].Value + match.Groups["opening"].Value + NormalizeNumber(match.Groups["upper"].Value, german) + match.Groups["upperClosing"].Value;
+                return numbers + match.Groups["space"].Value + "%";
             });
         }
         static string NormalizeNumber(string number, bool german)

@@ -195,7 +195,7 @@ namespace Weldero.Core
                 if (m.Groups[1].Value == "repair60_100") return number(Math.Min(100d, 60d + 40d * effective / 100d));
                 // The boss bonus replaces the normal bonus. It is added to 100 and is not capped
                 // here. Example: boss 40 gives 140. A missing boss value shows 100.
-                if (m.Groups[1].Value == "boss100") { double b2; return number(100d + (rolled.Values.TryGetValue("boss", out b2) ? b2 : 0d)); }
+                if (m.Groups[1].Value == "boss100") { double boss; return number(100d + (rolled.Values.TryGetValue("boss", out boss) ? boss : 0d)); }
                 // The next-dodge discount is the rolled reduction, but never more than the
                 // server's cost-reduction cap. The larger remaining fraction wins. Example: cap 50
                 // and reduction 30 give 20 × max(0.5, 0.7) = 14.

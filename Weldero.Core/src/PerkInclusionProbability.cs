@@ -30,15 +30,15 @@ public static class PerkInclusionProbability
         var result = new Dictionary<string, double>(StringComparer.Ordinal);
 
         // When every eligible pair combines, each class is resolved independently in closed form.
-        var bipartite = true;
+        var allCombine = true;
         // The break leaves only the inner loop; the outer loop stops through its check of the
         // flag.
-        for (var i = 0; i < pool.Count && bipartite; i++)
+        for (var i = 0; i < pool.Count && allCombine; i++)
             for (var j = i + 1; j < pool.Count; j++)
-                if (!Compatibility.CanCombine(pool[i], pool[j])) { bipartite = false; break; }
-        if (bipartite)
+                if (!Compatibility.CanCombine(pool[i], pool[j])) { allCombine = false; break; }
+        if (allCombine)
         {
-            var valid = true;
+            var closedForm = true;
             for (var cls = 0; cls < slots.Length; cls++)
             {
                 var members = pool.Where(p => (int)p.Class == cls).ToList();
@@ -50,7 +50,7 @@ public static class PerkInclusionProbability
                 // A partly filled multi-slot class with unequal weights has no simple ratio, so it
                 // falls through to the exact search.
                 if (slots[cls] != 1 && slots[cls] != members.Count && members.Any(p => p.Weight != members[0].Weight))
-                { valid = false; break; }
+                { closedForm = false; break; }
                 // Full classes give 1, one slot gives weight over total, and equal weights give
                 // slots over members. For example, weights 1 and 3 in one slot give 0.25 and 0.75,
                 // and 2 slots over 4 equal members give 0.5 each.
@@ -58,7 +58,7 @@ public static class PerkInclusionProbability
                     result.Add(p.Id, slots[cls] == members.Count ? 1d
                         : slots[cls] == 1 ? (double)p.Weight / total : (double)slots[cls] / members.Count);
             }
-            if (valid) return result;
+            if (closedForm) return result;
         }
         // The search throws InvalidOperationException both when a budget runs out and when no
         // allocation exists; both cases are reported as null.
@@ -71,13 +71,13 @@ public static class PerkInclusionProbability
         private readonly Dictionary<string, int> indices;
         private readonly Dictionary<string, Dictionary<string, double>>
             cache = new(StringComparer.Ordinal);
-        private int states, budget;
+        private int stateBudget, searchBudget;
 
-        public InclusionSearch(List<PerkDefinition> pool, int states, int budget)
+        public InclusionSearch(List<PerkDefinition> pool, int stateBudget, int searchBudget)
         {
             indices = pool.Select((p, i) => new { p.Id, i })
                 .ToDictionary(p => p.Id, p => p.i, StringComparer.Ordinal);
-            this.states = states; this.budget = budget;
+            this.stateBudget = stateBudget; this.searchBudget = searchBudget;
         }
 
         public Dictionary<string, double> Run(List<PerkDefinition> pool, int[] slots)
@@ -91,7 +91,7 @@ public static class PerkInclusionProbability
             var key = string.Join(",", slots) + ":" + string.Join(",", pool.Select(p => indices[p.Id]));
             if (cache.TryGetValue(key, out var cached)) return cached;
             // Only uncached subproblems use up the state budget.
-            if (--states < 0) throw new InvalidOperationException("Exact inclusion state budget exhausted.");
+            if (--stateBudget < 0) throw new InvalidOperationException("Exact inclusion state budget exhausted.");
             var members = pool.Where(p => (int)p.Class == cls).ToList();
             if (members.Count < slots[cls]) throw new InvalidOperationException("No complete allocation.");
             // Single-slot, full or equal-weight classes admit closed-form inclusion
@@ -127,7 +127,7 @@ public static class PerkInclusionProbability
                     && Compatibility.CanCombine(candidate, p)).ToList();
                 // A candidate is dropped when choosing it leaves no complete allocation. A copy of
                 // the slots is passed so that remainingSlots stays intact for later branches.
-                if (PerkSelector.Complete(compatible, (int[])remainingSlots.Clone(), ref budget))
+                if (PerkSelector.Complete(compatible, (int[])remainingSlots.Clone(), ref searchBudget))
                     branches.Add((candidate, compatible));
             }
             if (branches.Count == 0) throw new InvalidOperationException("No complete allocation.");
@@ -135,12 +135,12 @@ public static class PerkInclusionProbability
             var values = new Dictionary<string, double>(StringComparer.Ordinal);
             foreach (var branch in branches)
             {
-                var childProbability = (double)branch.Candidate.Weight / denominator;
-                Add(values, branch.Candidate.Id, childProbability);
+                var branchProbability = (double)branch.Candidate.Weight / denominator;
+                Add(values, branch.Candidate.Id, branchProbability);
                 // Child values are conditional on this branch, so they are scaled by the branch
                 // probability.
                 foreach (var child in Run(branch.Compatible, remainingSlots))
-                    Add(values, child.Key, childProbability * child.Value);
+                    Add(values, child.Key, branchProbability * child.Value);
             }
             // Summing across branches can exceed 1 by rounding, so values are clamped to stay
             // valid probabilities.

@@ -58,7 +58,7 @@ namespace Weldero.Core
             new[]{"Tidescript"}
         };
 
-        private PerkVisualComposition(int primary, double a, int secondary, double b)
+        private PerkVisualComposition(int primary, double primaryStrength, int secondary, double secondaryStrength)
         {
             // With no primary a secondary is never set either, since Select fills secondary only
             // after a primary exists.
@@ -72,18 +72,18 @@ namespace Weldero.Core
             if (secondary < 0)
             {
                 Layers = new ReadOnlyCollection<PerkVisualLayer>(new[]
-                    { new PerkVisualLayer(primary, a, 1, PerkVisualLayerRole.Body) });
+                    { new PerkVisualLayer(primary, primaryStrength, 1, PerkVisualLayerRole.Body) });
                 Name = PerkVisualPalette.Name(primary);
                 PairKey = primary.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 return;
             }
-            // The accent gets 0.34 times the strength ratio, at most 0.34 since b never exceeds a;
-            // with a 0.8 and b 0.4 the layers weigh 0.83 and 0.17.
-            var weight = 0.34 * b / a;
+            // The accent gets 0.34 times the strength ratio, at most 0.34 since the secondary strength never exceeds the
+            // primary; with 0.8 and 0.4 the layers weigh 0.83 and 0.17.
+            var weight = 0.34 * secondaryStrength / primaryStrength;
             Layers = new ReadOnlyCollection<PerkVisualLayer>(new[]
             {
-                new PerkVisualLayer(primary, a, 1 - weight, PerkVisualLayerRole.Body),
-                new PerkVisualLayer(secondary, b, weight, PerkVisualLayerRole.Accent)
+                new PerkVisualLayer(primary, primaryStrength, 1 - weight, PerkVisualLayerRole.Body),
+                new PerkVisualLayer(secondary, secondaryStrength, weight, PerkVisualLayerRole.Accent)
             });
             // The key and title use the sorted channel pair, so the same two channels give the
             // same name whichever one is primary.

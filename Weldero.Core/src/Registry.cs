@@ -12,7 +12,7 @@ public static class Registry
         const string tools = "pickaxe,axe,hammer,hoe,cultivator,fishing";
         // Cooldown parameters are measured in seconds and marked lower-is-better, unlike amount
         // parameters.
-        void Cool(PerkDefinition d, double lo, double r) => Ev(d, "cooldown", lo, r, "s", false);
+        void Cool(PerkDefinition d, double lo, double hi) => AddParameter(d, "cooldown", lo, hi, "s", false);
         Standard("razor_edge", "Razor Edge", 2, 32, "+{amount}% physical damage on this weapon.", weapons, "physical");
         Standard("runic_potency", "Runic Potency", 2, 25, "+{amount}% existing elemental damage; added elements are excluded from this baseline.", weapons, "elemental");
         Standard("efficient_strikes", "Efficient Strikes", 2, 20, "-{amount}% attack stamina cost on this weapon.", weapons, "attack_stamina");
@@ -90,9 +90,9 @@ public static class Registry
             weapons), 8, 16);
         Ultra("fenrirs_hunger", "Fenrir's Hunger", 2, 6, "Heal {amount}% of direct damage actually dealt. Fixed ceiling: 3% maximum health per second.", weapons);
         var fatebreaker = Ultra("fatebreaker", "Fatebreaker", 35, 90, "A direct hit against an enemy below 30% health gains +{amount}% damage (+{boss}% against bosses); {cooldown} s cooldown.", weapons);
-        Ev(fatebreaker, "boss", 10, 30, "%"); Cool(fatebreaker, 10, 20);
+        AddParameter(fatebreaker, "boss", 10, 30, "%"); Cool(fatebreaker, 10, 20);
         var phantom = Ultra("phantom_strike", "Phantom Strike", 30, 65, "Direct hits have a {chance}% chance to deal a secondary strike for {amount}% of actual damage; {cooldown} s cooldown.", weapons);
-        Ev(phantom, "chance", 10, 25, "%"); Cool(phantom, 4, 8);
+        AddParameter(phantom, "chance", 10, 25, "%"); Cool(phantom, 4, 8);
         Cool(Ultra("winter_sovereign", "Winter Sovereign", 40, 90, "Every eighth direct hit releases a 5 m frost burst for {amount}% of actual damage; {cooldown} s cooldown. Bosses retain native frost resistance.",
             weapons), 12, 24);
         Cool(Ultra("runic_echo", "Runic Echo", 30, 65, "Every fourth manual offensive cast repeats its direct damage at {amount}% strength; {cooldown} s cooldown. No summons, barriers or proc chaining.",
@@ -101,7 +101,7 @@ public static class Registry
             "pickaxe,axe", "gathering"), 10, 20);
         Ultra("earths_bounty", "Earth's Bounty", 20, 50, "+{amount}% average first-production yield from eligible natural resources.", "pickaxe,axe", "gathering");
         Ultra("eternal_temper", "Eternal Temper", 85, 99, "Each normal durability-loss event has a {amount}% chance to consume no durability.", "", "durability");
-        Ev(Ultra("tireless_creator", "Tireless Creator", 40, 80, "Successful working actions have a {chance}% chance to refund {amount}% of stamina actually spent.", tools), "chance", 15, 35);
+        AddParameter(Ultra("tireless_creator", "Tireless Creator", 40, 80, "Successful working actions have a {chance}% chance to refund {amount}% of stamina actually spent.", tools), "chance", 15, 35);
         Cool(Ultra("runic_momentum", "Runic Momentum", 10, 25, "Every fifth successful working action grants +{amount}% working speed for 6 s; {cooldown} s cooldown.",
             tools, "working"), 15, 30);
         var worldsmith = Ultra("worldsmith", "Worldsmith", 4, 8, "A successful repair repairs up to 10 owned pieces in total within {amount} m; {cooldown} s cooldown.",
@@ -116,7 +116,7 @@ public static class Registry
             "", "", "low_health_barrier"), 45, 90);
         var bifrost = Ultra("bifrost_stride", "Bifrost Stride", 15, 30, "Dodging grants +{amount}% movement speed for 3 s and -{reduction}% cost on the next dodge; {cooldown} s cooldown.",
             "legs,cape", "", "dodge_speed");
-        Ev(bifrost, "reduction", 40, 80); Cool(bifrost, 8, 16);
+        AddParameter(bifrost, "reduction", 40, 80); Cool(bifrost, 8, 16);
         Cool(Ultra("einherjars_return", "Einherjar's Return", 15, 35, "Prevent a lethal hit, restore {amount}% maximum health and gain 2 s protection; {cooldown} s cooldown. One character-wide effect.",
             ""), 1080, 1800);
         Cool(Ultra("heimdalls_bastion", "Heimdall's Bastion", 15, 30, "Three successful blocks within 5 s grant a {amount}% maximum-health barrier for 6 s; {cooldown} s cooldown.",
@@ -180,7 +180,7 @@ public static class Registry
         if (applyPlacementPolicy) PerkEligibility.ApplyDefaultRestrictions(result);
         return result;
 
-        // Every perk has amount as its first parameter; Ev appends more. An empty category or
+        // Every perk has amount as its first parameter; AddParameter appends more. An empty category or
         // capability string gives an empty list, not a list holding one empty string.
         PerkDefinition Create(string id, string name, PerkClass cls, double min, double max, string text, string cats = "", string caps = "", string group = "")
         {
@@ -206,7 +206,7 @@ public static class Registry
     /// <summary>
     /// Parameters default to percent, higher-is-better.
     /// </summary>
-    internal static void Ev(PerkDefinition d, string id, double lo, double hi, string unit = "%", bool high = true)
+    internal static void AddParameter(PerkDefinition d, string id, double lo, double hi, string unit = "%", bool high = true)
     { d.Parameters.Add(new PerkParameter { Id = id, Min = lo, Max = hi, Unit = unit, HigherIsBetter = high }); }
     /// <summary>
     /// Builds one synthetic profile for each entry in Categories, so every category is covered by

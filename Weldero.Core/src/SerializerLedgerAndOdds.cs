@@ -22,7 +22,7 @@ namespace Weldero.Core
             FloatParseHandling = FloatParseHandling.Double,
             MissingMemberHandling = MissingMemberHandling.Ignore
         };
-        private const int CurrentSchemaVersion = 2;
+        private const int CurrentSchemaVersion = Fateprint.CurrentSchema;
 
         public static string Serialize(Fateprint fateprint)
         {
@@ -61,7 +61,7 @@ namespace Weldero.Core
                 {
                     // Schema 1 is upgraded in place by filling defaults only. The result is then
                     // validated as schema 2 like any current record.
-                    root["SchemaVersion"] = 2;
+                    root["SchemaVersion"] = CurrentSchemaVersion;
                     foreach (var perk in (root["Perks"] as JArray ?? new JArray()).OfType<JObject>())
                         if (perk["DefinitionVersion"] == null) perk["DefinitionVersion"] = 1;
                     if (root["CosmeticSeed"] == null) root["CosmeticSeed"] = 0;
