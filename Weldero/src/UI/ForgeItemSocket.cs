@@ -70,7 +70,7 @@ internal sealed class ForgeItemSocket : MonoBehaviour,
         group.blocksRaycasts = false;
         group.interactable = false;
         FateIcon.ShowSlot(_cursor.gameObject, image, ItemFate.Read(item));
-        GearScoreIcon.Show(_cursor.gameObject, image, item);
+        GearScoreIcon.HideSlot(_cursor.gameObject, image, item);
         // Drawn last on the root canvas so it stays above the grid and the other windows.
         _cursor.SetAsLastSibling();
         // Places the cursor at the pointer on the first frame instead of at the canvas centre.

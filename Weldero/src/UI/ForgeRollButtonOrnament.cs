@@ -255,7 +255,7 @@ internal sealed class ForgeRollMetalLightGraphic : MaskableGraphic
         }
         // Positions are fractions of height plus the diagonal drop, so centre 0 starts at the
         // bottom-left corner and 1 clears the top-right one.
-        float transform = r.height + r.width * 0.32f;
+        float span = r.height + r.width * 0.32f;
         const int Segments = 8;
         for (int i = 0; i < Segments; i++)
         {
@@ -263,8 +263,8 @@ internal sealed class ForgeRollMetalLightGraphic : MaskableGraphic
             // reach zero.
             float u0 = i / (float)Segments * 2f - 1f;
             float u1 = (i + 1) / (float)Segments * 2f - 1f;
-            float y0 = r.yMin + (center + u0 * width) * transform;
-            float y1 = r.yMin + (center + u1 * width) * transform;
+            float y0 = r.yMin + (center + u0 * width) * span;
+            float y1 = r.yMin + (center + u1 * width) * span;
             var a = color;
             var b = color;
             a.a *= Mathf.Pow(Mathf.Max(0f, 1f - Mathf.Abs(u0)), 1.7f);

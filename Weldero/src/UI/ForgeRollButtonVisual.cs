@@ -71,15 +71,15 @@ internal sealed class ForgeRevealScreenGraphic : MaskableGraphic
             // not smear across the screen.
             Vector2 tail = head - Vector2.ClampMagnitude(velocity * (.035f + side0 * .038f), 24f * scale);
             float width = (.85f + slot * .95f) * scale;
-            Color base0 = n % 7 == 0 ? cool : Color.Lerp(ember, bright, progress * .5f + _quality * .12f);
+            Color baseColor = n % 7 == 0 ? cool : Color.Lerp(ember, bright, progress * .5f + _quality * .12f);
             float alpha = _strength * progress * (.58f + slot * .16f);
-            Color headColor = base0;
+            Color headColor = baseColor;
             headColor.a = alpha * .24f;
             SoftHead(mesh, head, width * 3.3f, headColor);
-            Color tailColor = base0; tailColor.a = alpha * .72f;
+            Color tailColor = baseColor; tailColor.a = alpha * .72f;
             Color transparent = ember; transparent.a = 0f;
             Taper(mesh, head, tail, width * .68f, tailColor, transparent);
-            Color hotColor = Color.Lerp(base0, bright, progress); hotColor.a = alpha;
+            Color hotColor = Color.Lerp(baseColor, bright, progress); hotColor.a = alpha;
             Taper(mesh, head + velocity.normalized * width, head - velocity.normalized * width * 1.6f, width * .45f, hotColor, tailColor);
         }
         // The lateral flashes fade out linearly within the first 0.24 seconds of age.
@@ -248,19 +248,19 @@ public sealed class ForgeRollButtonVisual : IDisposable
         bool pressed = interactable && _input.Pressed;
         // The first tick after a reset uses a zero elapsed time, so the press easing does not
         // jump.
-        float last = float.IsNegativeInfinity(_motionAt) ? 0f : Mathf.Max(0f, now - _motionAt);
+        float elapsed = float.IsNegativeInfinity(_motionAt) ? 0f : Mathf.Max(0f, now - _motionAt);
         _motionAt = now;
         // This is frame-rate independent exponential smoothing: the press eases in at rate 32 and
         // releases more slowly at rate 20.
-        _pressAmount = _reduced ? 0f : Mathf.Lerp(_pressAmount, pressed ? 1f : 0f, 1f - Mathf.Exp(-last * (pressed ? 32f : 20f)));
+        _pressAmount = _reduced ? 0f : Mathf.Lerp(_pressAmount, pressed ? 1f : 0f, 1f - Mathf.Exp(-elapsed * (pressed ? 32f : 20f)));
         // The tail is snapped to zero so the scale settles exactly at 1.
         if (!pressed && _pressAmount < .001f) _pressAmount = 0f;
         // The impact pulse lasts 0.48 seconds with a squared falloff; at 0.24 seconds it is at
         // 0.25.
         float impactT = _reduced ? 0f : Mathf.Pow(Mathf.Clamp01(1f - (now - _impactAt) / .48f), 2f);
         float eased = _charging ? Mathf.SmoothStep(0f, 1f, _progress) : 0f;
-        float orbit = _charging ? Mathf.SmoothStep(0f,1f,Mathf.Clamp01((_progress - .30f) / .65f)) : 0f;
-        float blue = _charging ? Mathf.Sin(Mathf.Min(1f,_progress/.8f)*Mathf.PI) : 0f;
+        float warm = _charging ? Mathf.SmoothStep(0f,1f,Mathf.Clamp01((_progress - .30f) / .65f)) : 0f;
+        float frost = _charging ? Mathf.Sin(Mathf.Min(1f,_progress/.8f)*Mathf.PI) : 0f;
         // The impact swell grows with the count: 2.8% at 0 and 4.6% at 12. Pressing takes away up
         // to 2.5%.
         _mark.localScale = Vector3.one * (1f + impactT * (.028f + _count * .0015f) - _pressAmount * .025f);
@@ -268,10 +268,10 @@ public sealed class ForgeRollButtonVisual : IDisposable
         if (_reduced) _mark.localScale = Vector3.one;
         _emblem.color = interactable || _charging ? Color.white : new Color(.82f,.82f,.82f,.55f);
         _emblem.canvasRenderer.SetColor(pressed ? new Color(.88f,.88f,.88f) : highlighted ? new Color(1f,.98f,.93f) : Color.white);
-        _light.SetState(_progress, orbit, blue, impactT, _charging, _reduced);
+        _light.SetState(_progress, warm, frost, impactT, _charging, _reduced);
         if (_label) _label!.color = interactable || _charging ? (highlighted ? NornWidgets.Amber : NornWidgets.Gold) : NornWidgets.Muted;
         // A time of zero is passed when nothing animates, which lets the ornament stay static.
-        _ornament.SetState(eased, orbit, blue, impactT, _count, highlighted, _charging, _reduced, !_reduced && (_charging || impactT > 0f) ? now : 0f, interactable || _charging);
+        _ornament.SetState(eased, warm, frost, impactT, _count, highlighted, _charging, _reduced, !_reduced && (_charging || impactT > 0f) ? now : 0f, interactable || _charging);
     }
     public void Impact(int count) { if (_disposed || !_logoMode) return; _count = Math.Max(0, Math.Min(12, count)); _impactAt = Time.unscaledTime; RefreshVisual(); }
     public void Reset()

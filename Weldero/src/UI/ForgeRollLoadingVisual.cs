@@ -3,7 +3,6 @@ using Weldero.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace Weldero.UI;
 
@@ -43,10 +42,9 @@ public sealed class ForgeRollLoadingVisual : IDisposable
     public RectTransform Root { get; }
     public TextMeshProUGUI Label { get; }
     /// <summary>
-    /// The cast to UnityEngine.Object uses Unity's own truthiness, so a destroyed Root reads as
-    /// inactive rather than throwing.
+    /// Unity's own truthiness makes a destroyed Root read as inactive rather than throwing.
     /// </summary>
-    public bool Active => (bool)(Object)Root && Root.gameObject.activeSelf;
+    public bool Active => Root && Root.gameObject.activeSelf;
 
     public ForgeRollLoadingVisual(RectTransform parent)
     {
@@ -98,11 +96,11 @@ public sealed class ForgeRollLoadingVisual : IDisposable
     {
         // Binding the same region twice does nothing; a new region destroys the previous emblem
         // before building another.
-        if (_disposed || !(bool)(Object)freeRegion || _chargeRegion == freeRegion)
+        if (_disposed || !freeRegion || _chargeRegion == freeRegion)
         {
             return;
         }
-        if ((bool)(Object)_hero)
+        if (_hero)
         {
             UnityEngine.Object.Destroy(_hero.gameObject);
         }
@@ -154,7 +152,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     public void Layout(float x, float y, float width, float height)
     {
-        if (_disposed || !(bool)(Object)Root)
+        if (_disposed || !Root)
         {
             return;
         }
@@ -174,7 +172,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     public void Set(float progress, int visibleCount, bool active, bool completing = false)
     {
-        if (_disposed || !(bool)(Object)Root)
+        if (_disposed || !Root)
         {
             return;
         }
@@ -215,7 +213,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     public void ShowSuccess(int count)
     {
-        if (_disposed || !(bool)(Object)Root)
+        if (_disposed || !Root)
         {
             return;
         }
@@ -231,7 +229,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     public void Finish(bool max)
     {
-        if (_disposed || !(bool)(Object)Root)
+        if (_disposed || !Root)
         {
             return;
         }
@@ -248,7 +246,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     internal void TickVisual(float now)
     {
-        if (_disposed || !(bool)(Object)Root || !Root.gameObject.activeInHierarchy)
+        if (_disposed || !Root || !Root.gameObject.activeInHierarchy)
         {
             return;
         }
@@ -294,8 +292,8 @@ public sealed class ForgeRollLoadingVisual : IDisposable
 
     private void TickHero(float now, bool reduced)
     {
-        if (!(bool)(Object)_hero || !(bool)(Object)_chargeRegion || !(bool)(Object)_heroGroup ||
-            !(bool)(Object)_heroBase || !(bool)(Object)_heroHeat || !(bool)(Object)_heroHalo)
+        if (!_hero || !_chargeRegion || !_heroGroup ||
+            !_heroBase || !_heroHeat || !_heroHalo)
         {
             return;
         }
@@ -339,7 +337,7 @@ public sealed class ForgeRollLoadingVisual : IDisposable
             return;
         }
         Suspend();
-        if ((bool)(Object)Root)
+        if (Root)
         {
             Root.gameObject.SetActive(false);
         }
@@ -353,28 +351,28 @@ public sealed class ForgeRollLoadingVisual : IDisposable
         _active = _success = _finishing = false;
         _progress = 0f;
         _impactAt = float.NegativeInfinity;
-        if ((bool)(Object)_visibility)
+        if (_visibility)
         {
             _visibility.alpha = 1f;
         }
-        if ((bool)(Object)_mark)
+        if (_mark)
         {
             _mark.localScale = Vector3.one;
         }
-        if ((bool)(Object)_heat)
+        if (_heat)
         {
             _heat.fillAmount = 0f;
         }
-        if ((bool)(Object)_ornament)
+        if (_ornament)
         {
             _ornament.SetState(0f, 0, 0f, 0f, 0f, false, default);
         }
-        if ((bool)(Object)_hero)
+        if (_hero)
         {
             _hero.localScale = Vector3.one;
             _hero.gameObject.SetActive(false);
         }
-        if ((bool)(Object)Root && Root.gameObject.activeSelf)
+        if (Root && Root.gameObject.activeSelf)
         {
             Root.gameObject.SetActive(false);
         }
@@ -389,11 +387,11 @@ public sealed class ForgeRollLoadingVisual : IDisposable
         Reset();
         // Marked disposed after Reset, because Reset does nothing once disposed.
         _disposed = true;
-        if ((bool)(Object)_hero)
+        if (_hero)
         {
             UnityEngine.Object.Destroy(_hero.gameObject);
         }
-        if ((bool)(Object)Root)
+        if (Root)
         {
             // Destroying Root fires OnDestroy and calls Dispose again, which the disposed flag
             // makes return at once.

@@ -38,7 +38,7 @@ public sealed class GearScoreIcon : MonoBehaviour
     /// Hides any existing badge on the slot. The first call per owner also removes stray score and
     /// count texts that do not belong to the current icon.
     /// </summary>
-    internal static void Show(GameObject owner, Image original, ItemData item, double? visibleScore = null)
+    internal static void HideSlot(GameObject owner, Image original, ItemData item, double? visibleScore = null)
     {
         if (!owner) return;
         if (Icons.TryGetValue(owner, out var current) && current) { current._occupied = false; current.SetCount(0, false); current.Hide(); }
@@ -85,9 +85,9 @@ public sealed class GearScoreIcon : MonoBehaviour
     internal static void ShowRevealCount(GameObject owner, Image original, Core.Fateprint visibleFate, bool animate)
     {
         if (!owner || !original) return;
-        // A fate of rank 0, a missing fate or a hidden icon falls back to Show, which hides the
+        // A fate of rank 0, a missing fate or a hidden icon falls back to HideSlot, which hides the
         // badge.
-        if (!ShowPerkCounts || !original.enabled || !original.gameObject.activeSelf || visibleFate == null || visibleFate.Rank == 0) { Show(owner, original, null); return; }
+        if (!ShowPerkCounts || !original.enabled || !original.gameObject.activeSelf || visibleFate == null || visibleFate.Rank == 0) { HideSlot(owner, original, null); return; }
         Icons.TryGetValue(owner, out var current);
         current = GetOrCreate(owner, current);
         current._original = original;
@@ -124,18 +124,18 @@ public sealed class GearScoreIcon : MonoBehaviour
     {
         // Ratings are cached per ItemData instance and recomputed when any input below changes, or
         // after one second at most.
-        var rating = Ratings.GetValue(item, _ => new Rating()); var data = Value("weldero.fate", item); var seal = Value("weldero.signature", item);
-        var creditor = Value("weldero.issuer", item); var ledger = Value("weldero.pending", item); var abort = Value("weldero.craftAborted", item);
+        var rating = Ratings.GetValue(item, _ => new Rating()); var data = Value("weldero.fate", item); var signature = Value("weldero.signature", item);
+        var issuer = Value("weldero.issuer", item); var pending = Value("weldero.pending", item); var aborted = Value("weldero.craftAborted", item);
         // The cache is keyed on the settings object, shared data, quality, world level, all
         // custom-data strings and network trust state. A change to any of them invalidates the
         // entry.
         if (ReferenceEquals(rating.Settings, Plugin.Settings) && ReferenceEquals(rating.Shared, item.m_shared) &&
-            rating.Quality == item.m_quality && rating.World == item.m_worldLevel && rating.Data == data && rating.Signature == seal &&
-            rating.Issuer == creditor && rating.Pending == ledger && rating.Aborted == abort && rating.Trust == Networking.NetworkAuthority.TrustFingerprint &&
+            rating.Quality == item.m_quality && rating.World == item.m_worldLevel && rating.Data == data && rating.Signature == signature &&
+            rating.Issuer == issuer && rating.Pending == pending && rating.Aborted == aborted && rating.Trust == Networking.NetworkAuthority.TrustFingerprint &&
             rating.Ready == Networking.NetworkAuthority.Ready && Time.unscaledTime < rating.Until)
             return rating;
         rating.Settings = Plugin.Settings; rating.Shared = item.m_shared; rating.Quality = item.m_quality; rating.World = item.m_worldLevel;
-        rating.Data = data; rating.Signature = seal; rating.Issuer = creditor; rating.Pending = ledger; rating.Aborted = abort;
+        rating.Data = data; rating.Signature = signature; rating.Issuer = issuer; rating.Pending = pending; rating.Aborted = aborted;
         rating.Trust = Networking.NetworkAuthority.TrustFingerprint; rating.Ready = Networking.NetworkAuthority.Ready; rating.Until = Time.unscaledTime + 1f;
         rating.Eligible = Items.Classification.Describe(item) != null;
         if (!rating.Eligible) return rating;
@@ -176,7 +176,7 @@ public sealed class GearScoreIcon : MonoBehaviour
                 // HideAndDontSave keeps the material out of scenes, so Shutdown must destroy it
                 // explicitly.
                 material = new Material(source) { name = "Weldero Perk Count", hideFlags = HideFlags.HideAndDontSave };
-                material.SetColor(TMPro.ShaderUtilities.ID_OutlineColor, new Color(0f, 0f, 0f, 1f));
+                material.SetColor(TMPro.ShaderUtilities.ID_OutlineColor, Color.black);
                 material.SetFloat(TMPro.ShaderUtilities.ID_OutlineWidth, 0.5f);
                 material.SetFloat(TMPro.ShaderUtilities.ID_FaceDilate, 0.5f);
                 material.EnableKeyword("OUTLINE_ON");

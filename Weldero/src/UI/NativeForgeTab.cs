@@ -111,18 +111,18 @@ namespace Weldero.UI
             // host are skipped, since a tab there would be switching away from its own panel.
             foreach (var handler in gui.GetComponentsInChildren<TabHandler>(true))
             {
-                var nativeTabs = false;
-                var sourceTabs = false;
+                var hasCraftTab = false;
+                var hasUpgradeTab = false;
                 var foreign = false;
                 foreach (var item in handler.m_tabs)
                 {
-                    nativeTabs |= item.m_button == gui.m_tabCraft;
-                    sourceTabs |= item.m_button == gui.m_tabUpgrade;
+                    hasCraftTab |= item.m_button == gui.m_tabCraft;
+                    hasUpgradeTab |= item.m_button == gui.m_tabUpgrade;
                     if (item.m_page && Host.IsChildOf(item.m_page)) foreign = true;
                 }
                 // Without a matching handler the two tabs still work as plain buttons, but gamepad
                 // tab cycling does not reach them.
-                if (!nativeTabs || !sourceTabs || foreign) continue;
+                if (!hasCraftTab || !hasUpgradeTab || foreign) continue;
                 _handler = handler;
                 _nativeTab = new TabHandler.Tab { m_button = _button, m_onClick = new UnityEvent() };
                 _nativeTab.m_onClick.AddListener(() => open(false));

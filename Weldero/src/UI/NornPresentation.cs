@@ -399,14 +399,14 @@ public sealed class NornPresentation : IDisposable
         // This is the share of all band weights held by the band with the highest MaxScore. It
         // throws if StrengthBands is empty, and the division has no guard against a total weight
         // of zero.
-        string qquality = PercentageText.Number(100 * strength.Weight / Plugin.Settings.StrengthBands.Sum(b => b.Weight), german);
+        string topBandShare = PercentageText.Number(100 * strength.Weight / Plugin.Settings.StrengthBands.Sum(b => b.Weight), german);
         var special = display.FirstOrDefault(r => r.SpecialSlots > 0);
         var ultra = display.FirstOrDefault(r => r.UltraSlots > 0);
         var transcendent = display.FirstOrDefault(r => r.Rank == 12);
         string extremes = (special == null ? "" : (german ? "Special-Perks ab +" : "Special perks from +") + special.Rank + ". ")
             + (ultra == null ? "" : (german ? "Ultra-Perks ab +" : "Ultra perks from +") + ultra.Rank + ". ")
             + (transcendent == null ? "" : "Transcendent: " + transcendent.StandardSlots + " Standard, " + transcendent.SpecialSlots + " Special, " + transcendent.UltraSlots + " Ultra. ");
-        NornWidgets.Paragraph(content, "RollStrength", german ? "<b>Seltenheit und Wertequalität sind getrennt.</b>\nJeder Zahlenwert wird unabhängig gewürfelt. " + qquality + "% der Stärkewürfe landen im höchsten Qualitätsband. " + extremes + "Es gibt keinen Pity-Zähler." : "<b>Rarity and roll quality are separate.</b>\nEach numerical parameter rolls independently. " + qquality + "% of strength rolls land in the top quality band. " + extremes + "There is no pity counter.", 17);
+        NornWidgets.Paragraph(content, "RollStrength", german ? "<b>Seltenheit und Wertequalität sind getrennt.</b>\nJeder Zahlenwert wird unabhängig gewürfelt. " + topBandShare + "% der Stärkewürfe landen im höchsten Qualitätsband. " + extremes + "Es gibt keinen Pity-Zähler." : "<b>Rarity and roll quality are separate.</b>\nEach numerical parameter rolls independently. " + topBandShare + "% of strength rolls land in the top quality band. " + extremes + "There is no pity counter.", 17);
         NornWidgets.Paragraph(content, "Tips", german ? "<b>Drei hilfreiche Tipps</b>\n• Zeige auf Ausrüstung und halte Shift: Grüne und rote Unterschiede erscheinen neben Werten und Perks. F6 zeigt Erklärungen und Beispiele.\n• " + _detailsKey.Value.ToString() + " öffnet dein Schadensprotokoll sowie Zeit- und Anzeigeoptionen. Farbige Perk-Zahlen sind bereits im normalen Trefferschaden enthalten.\n• Inventarsymbole zeigen die Seltenheit. Welteffekte folgen dagegen nur deinen Perks: Ab 25 % PQS des Hauptwerts erwacht ihre Essenz, unabhängig von der Item-Seltenheit. Höhere Werte verstärken sie; Feuer und Frost behalten ihre eigene Stärke. Auch ein Item mit nur einem Perk kann leuchten." : "<b>Three useful tips</b>\n• Hover equipment and hold Shift for green/red differences beside its values and perks. Press F6 for explanations and examples.\n• Press " + _detailsKey.Value.ToString() + " for your damage ledger, timing and display settings. Colored perk numbers are included in the normal hit total.\n• Icons show a compact Gear Score and rarity-coloured perk count, each with its own display toggle. World effects follow perk strength, starting at 25.00% primary-value PQS. Even a one-perk item can glow.", 17);
         NornWidgets.Paragraph(content, "PendingHelp", german ? "<b>Ein älteres Item wartet auf seinen Fateprint?</b>\nBehalte es angelegt oder im Inventar seines ursprünglichen Charakters und seiner ursprünglichen Welt. Wähle dann Ausstehende retten. Die Wiederherstellung nutzt den ursprünglichen Herstellungsvorgang; abgeschlossene Ergebnisse werden nie neu gewürfelt." : "<b>An older item stuck on Fateprint pending?</b>\nKeep it equipped or in your inventory on its original character and world, then choose Recover pending items. Recovery uses the original crafting transaction; completed outcomes never reroll.", 16);
         NornWidgets.Paragraph(content, "AuthorityHelp", german ? "<b>Sicher aktualisieren und wiederherstellen</b>\nDer Host speichert seine Signieridentität und Herstellungsvorgänge in BepInEx/WelderoData, mit automatischen Sicherungen in BepInEx/WelderoBackups. Bewahre beide beim Serverumzug auf. Ein inaktiver abgeschlossener Fateprint benötigt möglicherweise den ursprünglichen Serverschlüssel; Ausstehende retten erklärt den Unterschied. Sichere Welt, Charaktere und Autoritätsordner gemeinsam auch extern." : "<b>Safe updates and recovery</b>\nThe host stores its signing identity and craft records in BepInEx/WelderoData, with automatic backups in BepInEx/WelderoBackups. Keep both when moving the server. An inactive completed Fateprint may need the original server key; Recover pending items explains the difference. Keep an external backup of the world, characters and authority folders together.", 16);
@@ -511,8 +511,8 @@ public sealed class NornPresentation : IDisposable
             }
             else
             {
-                _character.anchorMin = _character.anchorMax = new Vector2(0, 0);
-                _character.pivot = new Vector2(0, 1);
+                _character.anchorMin = _character.anchorMax = Vector2.zero;
+                _character.pivot = NornWidgets.TopLeft;
                 _character.anchoredPosition = new Vector2(0, -9);
             }
             NornWidgets.BrandMark(_character, 12, 8, 28);
@@ -525,8 +525,7 @@ public sealed class NornPresentation : IDisposable
         // The record is hidden while the stats panel shows another player, because the numbers
         // always belong to the local player.
         bool remote = statsPanel && AzuRemoteStats?.Invoke(null, null) is bool azuRemote && azuRemote;
-        bool remotePeer = remote;
-        bool craftingVisible = false;
+        bool overlapsCrafting = false;
         // In the info-panel layout the record is hidden whenever it overlaps the crafting panel.
         // Overlap is tested on world-space bounding rectangles.
         if (!statsPanel && inventory.m_crafting && inventory.m_crafting.gameObject.activeInHierarchy)
@@ -535,9 +534,9 @@ public sealed class NornPresentation : IDisposable
             inventory.m_crafting.GetWorldCorners(_craftingCorners);
             Rect characterRect = Rect.MinMaxRect(_characterCorners.Min(c => c.x), _characterCorners.Min(c => c.y), _characterCorners.Max(c => c.x), _characterCorners.Max(c => c.y));
             Rect craftingRect = Rect.MinMaxRect(_craftingCorners.Min(c => c.x), _craftingCorners.Min(c => c.y), _craftingCorners.Max(c => c.x), _craftingCorners.Max(c => c.y));
-            craftingVisible = characterRect.Overlaps(craftingRect);
+            overlapsCrafting = characterRect.Overlaps(craftingRect);
         }
-        _character.gameObject.SetActive(_characterEnabled.Value && InventoryGui.IsVisible() && parent.gameObject.activeInHierarchy && !remotePeer && !craftingVisible);
+        _character.gameObject.SetActive(_characterEnabled.Value && InventoryGui.IsVisible() && parent.gameObject.activeInHierarchy && !remote && !overlapsCrafting);
     }
 
     private void RenderSnapshot(DamageSnapshot snapshot)

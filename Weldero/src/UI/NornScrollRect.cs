@@ -25,14 +25,14 @@ public sealed class NornScrollRect : ScrollRect
             return;
         // Content no taller than the viewport cannot move, and this guard keeps the division below
         // off zero.
-        var moving = Mathf.Max(0f, content.rect.height - viewport.rect.height);
-        if (moving <= 0f)
+        var extent = Mathf.Max(0f, content.rect.height - viewport.rect.height);
+        if (extent <= 0f)
             return;
         var units = NornUiMetrics.ScrollUnits(ticks, viewport.rect.height);
         if (Mathf.Approximately(units, 0f))
             return;
         // Stopping inertia keeps leftover velocity from adding to the tick step.
         StopMovement();
-        verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + units / moving);
+        verticalNormalizedPosition = Mathf.Clamp01(verticalNormalizedPosition + units / extent);
     }
 }

@@ -18,10 +18,10 @@ public static class NornUiMetrics
         preferred = Finite(preferred) && preferred > 0f ? preferred : 1f;
         // Each axis leaves a margin on both sides; clamping to 1 keeps a zero or negative room or
         // content size from dividing by zero.
-        var width = Mathf.Max(1f, available.x - margin * 2f) / Mathf.Max(1f, content.x);
-        var height = Mathf.Max(1f, available.y - margin * 2f) / Mathf.Max(1f, content.y);
+        var widthScale = Mathf.Max(1f, available.x - margin * 2f) / Mathf.Max(1f, content.x);
+        var heightScale = Mathf.Max(1f, available.y - margin * 2f) / Mathf.Max(1f, content.y);
         // The result never exceeds the preferred scale and never falls below 0.01.
-        return Mathf.Max(0.01f, Mathf.Min(preferred, width, height));
+        return Mathf.Max(0.01f, Mathf.Min(preferred, widthScale, heightScale));
     }
 
     public static float ScrollUnits(float ticks, float viewportHeight)

@@ -308,13 +308,13 @@ internal static class NornWidgets
         if (parent.TryGetComponent<Image>(out var panel) && StyleNativePanel(panel)) return;
         // Fallback only; the intended asset is Valheim's native woodpanel_trophys panel.
         const float weight = 1f;
-        Edge(inlay, "UpperEdge", new Vector2(0,1), Vector2.one, new Vector2(0,-weight), Vector2.zero, Border);
+        Edge(inlay, "UpperEdge", TopLeft, Vector2.one, new Vector2(0,-weight), Vector2.zero, Border);
         Edge(inlay, "LowerEdge", Vector2.zero, new Vector2(1,0), Vector2.zero, new Vector2(0,weight), Border);
-        Edge(inlay, "LeftEdge", Vector2.zero, new Vector2(0,1), Vector2.zero, new Vector2(weight,0), Border);
+        Edge(inlay, "LeftEdge", Vector2.zero, TopLeft, Vector2.zero, new Vector2(weight,0), Border);
         Edge(inlay, "RightEdge", new Vector2(1,0), Vector2.one, new Vector2(-weight,0), Vector2.zero, Border);
         // This strip runs 20 units in from each side and spans 1 unit, from 2 to 1 below the top
         // edge.
-        Edge(inlay, "CopperInlay", new Vector2(0,1), Vector2.one, new Vector2(20,-2), new Vector2(-20,-1), Copper);
+        Edge(inlay, "CopperInlay", TopLeft, Vector2.one, new Vector2(20,-2), new Vector2(-20,-1), Copper);
     }
 
     private static void Edge(RectTransform parent, string name, Vector2 min, Vector2 max, Vector2 insetMin, Vector2 insetMax, Color color)
@@ -371,15 +371,15 @@ internal static class NornWidgets
         selectable.colors = colors;
     }
 
-    /// <summary>Creates a panel; wood=true centers it and lets it catch pointer input.</summary>
-    internal static RectTransform Panel(string name, Transform parent, float width, float height, bool wood = false)
+    /// <summary>Creates a panel; interactive=true centers it and lets it catch pointer input.</summary>
+    internal static RectTransform Panel(string name, Transform parent, float width, float height, bool interactive = false)
     {
         var root = Rect(name, parent);
         root.sizeDelta = new Vector2(width, height);
-        // A panel without wood keeps the default centred anchors but no position change, and does
+        // A panel that is not interactive keeps the default centred anchors but no position change, and does
         // not block pointer input.
-        if (wood) { root.anchorMin = root.anchorMax = root.pivot = new Vector2(0.5f, 0.5f); root.anchoredPosition = Vector2.zero; }
-        SurfaceAt(root, Surface, wood);
+        if (interactive) { root.anchorMin = root.anchorMax = root.pivot = new Vector2(0.5f, 0.5f); root.anchoredPosition = Vector2.zero; }
+        SurfaceAt(root, Surface, interactive);
         Frame(root);
         return root;
     }
@@ -405,7 +405,7 @@ internal static class NornWidgets
         SurfaceAt(viewport, Color.white, true);
         viewport.gameObject.AddComponent<Mask>().showMaskGraphic = false;
         var content = Rect("Content", viewport);
-        content.anchorMin = new Vector2(0, 1);
+        content.anchorMin = TopLeft;
         content.anchorMax = Vector2.one;
         content.pivot = new Vector2(0.5f, 1);
         content.anchoredPosition = Vector2.zero;
@@ -482,7 +482,7 @@ internal static class NornWidgets
         var rule = Rect("Accent", card);
         // The accent is anchored to the left edge only and forced 2 units wide over the full card
         // height.
-        Fill(rule); rule.anchorMax = new Vector2(0, 1); rule.pivot = new Vector2(0, 0.5f); rule.sizeDelta = new Vector2(2, 0); rule.anchoredPosition = Vector2.zero;
+        Fill(rule); rule.anchorMax = TopLeft; rule.pivot = new Vector2(0, 0.5f); rule.sizeDelta = new Vector2(2, 0); rule.anchoredPosition = Vector2.zero;
         // Ignoring layout keeps the accent from becoming the card's first row.
         rule.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
         SurfaceAt(rule, accent ?? Border);
