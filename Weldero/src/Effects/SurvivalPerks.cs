@@ -188,10 +188,10 @@ static class SkywardLeap
         // Mirrors the normal jump's stamina calculation so the air jump costs the same.
         float stamina = p.m_jumpStaminaUsage * (1 - p.GetEquipmentMovementModifier() + p.GetEquipmentJumpStaminaModifier());
         p.GetSEMan().ModifyJumpStaminaUsage(stamina, ref stamina);
-        stamina *= Game.m_moveStaminaRate * Game.m_staminaRate;
+        stamina *= Game.m_moveStaminaRate;
         // The perk activates only once stamina is confirmed, so a failed jump uses no cooldown.
-        if (!p.HaveStamina(stamina) || !EffectRuntime.Activate(p, perk)) return true;
-        state.AirJumpUsed = true;
+        if (!p.HaveStamina(stamina * Game.m_staminaRate) || !EffectRuntime.Activate(p, perk)) return true;
+        state.AirJumpUsed = true; p.UseStamina(stamina);
         Vector3 velocity = p.GetVelocity(); velocity.y = p.m_jumpForce * (1 + p.GetSkills().GetSkillFactor(Skills.SkillType.Jump) * .4f);
         // Restored in finally so a throw inside the jump mods cannot leave the bonus set for later
         // jumps.

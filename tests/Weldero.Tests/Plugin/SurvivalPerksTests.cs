@@ -11,20 +11,20 @@ namespace Weldero.Tests.Plugin;
 /// </summary>
 public partial class WorkPerksTests
 {
-    /// <summary>A jump from the ground, then two tries of a jump in the air; the velocities each gave (0 when refused).</summary>
-    static (float Ground, float Air, float Again) Leap(float z)
+    /// <summary>A jump from the ground, then two tries of a jump in the air; the velocities each gave (0 when refused), and the stamina the ground and first air jump cost.</summary>
+    static (float Ground, float Air, float Again, float GroundCost, float AirCost) Leap(float z)
     {
         Stand(20, z);
-        P.Jump(); var ground = P.m_currentVel.y;
-        float Air() { HostWorld.Frames(5); ClearCooldowns(); var before = P.m_currentVel.y; P.Jump(); return P.m_currentVel.y > before ? P.m_currentVel.y : 0f; }
-        var air = Air(); var again = Air();
+        var stamina = P.m_stamina; P.Jump(); var ground = P.m_currentVel.y; var groundCost = stamina - P.m_stamina;
+        float Air() { HostWorld.Frames(5); ClearCooldowns(); var before = P.m_currentVel.y; stamina = P.m_stamina; P.Jump(); return P.m_currentVel.y > before ? P.m_currentVel.y : 0f; }
+        var air = Air(); var airCost = stamina - P.m_stamina; var again = Air();
         HostWorld.Frames(180);
         Assert.True(P.IsOnGround());
-        return (ground, air, again);
+        return (ground, air, again, groundCost, airCost);
     }
 
     // featherbound raises the jump by the square root of its height bonus, skyward_leap adds
-    // one air jump per landing, and both share the 150% height cap.
+    // one air jump per landing at the ground jump's stamina cost, and both share the 150% height cap.
     [Fact]
     public void Jump_perks_raise_the_jump_and_add_one_air_jump_within_the_height_cap()
     {
@@ -38,6 +38,8 @@ public partial class WorkPerksTests
         var capped = Leap(120);
         Assert.Equal((0f, 0f), (plain.Air, plain.Again));
         Assert.Equal((1.225f, 1.378f, 0f), (R(perked.Ground / plain.Ground), R(perked.Air / plain.Ground), perked.Again));
+        Assert.True(perked.GroundCost > 0);
+        Assert.Equal(perked.GroundCost, perked.AirCost, 3);
         Assert.Equal((1.581f, 1.581f), (R(capped.Ground / plain.Ground), R(capped.Air / plain.Ground)));
         static float R(float ratio) => MathF.Round(ratio, 3);
     }
